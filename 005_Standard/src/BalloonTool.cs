@@ -1,0 +1,77 @@
+using PreCad;
+using PreCad.Plugin;
+using PreCad.Plugin.Libraries;
+using PreCad.Shape;
+using PreCad.Tool;
+using PreCad.Tool.Helper;
+using PreCad.UI.ToolControl;
+using PreCad.Utility;
+using CadMath2D;
+using Standard.Properties;
+
+namespace Standard {
+	/// <summary>
+	/// Balloon callout whose leader grows by one point per left click.
+	/// </summary>
+	public class BalloonTool : IToolPlugin {
+		public string Name => GetType().Name;
+		public string DisplayName => Resources.ToolName_Balloon;
+		public string ToolTip => Resources.ToolTip_Balloon;
+		public ToolCategory ToolCategory => ToolCategory.Annotation;
+		public System.Drawing.Bitmap Icon => Resources.ic_tool_balloon;
+
+		private const string CmdSetting = "ToolOption_Setting";
+
+		private readonly OptionItemText mText = new("ToolOption_Text", "text", true, false, true, 2);
+		private IToolPluginHost mTool;
+
+		public void Initialize(IToolPluginHost tool) {
+			mTool = tool;
+		}
+
+		public void OnActivating() {
+			mTool.AddOptionItem(mText, "Text", 0);
+
+			var btn = new OptionItemButton(CmdSetting, Resources.ToolOption_ButtonOpen);
+			mTool.AddOptionItem(btn, Resources.ToolOption_Settings, 80);
+		}
+
+		public void OnActivated() {
+			mTool.SetStatusMessage(Resources.ToolStatusMessage_Balloon_Set, "");
+		}
+
+		public ContextMenuAction[] GetContextMenuActions() {
+			return new ContextMenuAction[] {
+				new(CmdSetting, () => true, () => mTool.OpenStyleSettingDialog(AttributeMask.TextStyle)),
+			};
+		}
+
+		public bool OnSetPoint(CadPoint p, ButtonAction buttonAction, ModifierKey key) {
+			// A new balloon starts with one point at the cursor, and Points[^1] is the point that
+			// follows the mouse.
+			var s = ToolHelper.GetNewShape<BalloonShape>(mTool, buttonAction == ButtonAction.MouseMove, (s) => s.Points.Add(p.Copy()));
+			if(s is null) return true;
+			s.Invalidate();
+
+
+			s.Text = mText.Value;
+			mTool.ApplyAttributes(s, AttributeMask.Shape, AttributeMask.Text, AttributeMask.TextStyle, AttributeMask.Tag);
+			s.Points[^1].Set(p);
+
+			if(buttonAction == ButtonAction.RButtonUp) {
+				// A right click after the first point finishes the balloon; before that it adds a
+				// second point instead.
+				if(mTool.ProcessCount >= 1) return true;
+				s.Points.Add(p.Copy());
+			} else {
+				if(s.Points.Count > 0) {
+					s.Points[^1].Set(p);
+				}
+			}
+
+			return false;
+		}
+
+
+	}
+}

@@ -1,0 +1,17 @@
+using PreCad.Tool;
+using System.Windows;
+using System.Windows.Controls;
+using static PreCad.Tool.ToolCommandParameter;
+
+namespace PreCad.UI.UIControl
+{
+    public class ToolCommandButton : System.Windows.Controls.Primitives.ToggleButton
+    {
+        static ToolCommandButton()
+        {
+            // Makes WPF look up the theme style keyed to ToolCommandButton instead of the plain
+            // ToggleButton style.
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(ToolCommandButton), new FrameworkPropertyMetadata(typeof(ToolCommandButton)));
+        }
+    }
+}
