@@ -1,4 +1,4 @@
-using CadMath;
+using CadMath2D;
 using System;
 using System.Drawing.Design;
 using System.Windows;
