@@ -1,13 +1,13 @@
 using CadMath2D;
 using CadMath2D.Parameters;
 using Xunit;
+using static PreCad.Tests.CadMath2DTests.Geo;
 
 namespace PreCad.Tests.CadMath2DTests
 {
 	/// <summary>Tangent circles and lines, normals, nearest points and arc editing of circles and ellipses.</summary>
 	public class CircleTests
 	{
-		private static CadPoint P(double x, double y) => new CadPoint(x, y);
 
 		private static double LineDistance(CadPoint a0, CadPoint a1, CadPoint p)
 			=> Math.Abs(CadPoint.Cross(a1 - a0, p - a0)) / (a1 - a0).Hypot();

@@ -1,14 +1,13 @@
 using CadMath2D;
 using CadMath2D.Parameters;
 using Xunit;
+using static PreCad.Tests.CadMath2DTests.Geo;
 
 namespace PreCad.Tests.CadMath2DTests
 {
 	/// <summary>Points, lines, rectangles and transforms: Y up, counter-clockwise positive, radians unless named Deg.</summary>
 	public class CoreTests
 	{
-		private static CadPoint P(double x, double y) => new CadPoint(x, y);
-		private static void AssertPoint(CadPoint expected, CadPoint actual) => Assert.True(CadPoint.PointEQ(expected, actual), $"expected {expected}, got {actual}");
 
 		[Fact]
 		public void AnglesTurnCounterClockwiseAndWrapInDegrees()

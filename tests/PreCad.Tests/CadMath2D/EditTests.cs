@@ -3,14 +3,13 @@ using CadMath2D.Curves;
 using CadMath2D.Parameters;
 using CadMath2D.Path;
 using Xunit;
+using static PreCad.Tests.CadMath2DTests.Geo;
 
 namespace PreCad.Tests.CadMath2DTests
 {
 	/// <summary>Offset, trim, extend, fillet, chamfer and clip: positive offsets go right, cuts come from the callbacks' crossings.</summary>
 	public class EditTests
 	{
-		private static CadPoint P(double x, double y) => new CadPoint(x, y);
-		private static void AssertPoint(CadPoint expected, CadPoint actual) => Assert.True(CadPoint.PointEQ(expected, actual), $"expected {expected}, got {actual}");
 		private static void AssertPoints(CadPoint[] expected, IReadOnlyList<CadPoint> actual)
 		{
 			Assert.Equal(expected.Length, actual.Count);

@@ -4,6 +4,7 @@ using CadMath2D.Hatching;
 using CadMath2D.Parameters;
 using CadMath2D.Path;
 using Xunit;
+using static PreCad.Tests.CadMath2DTests.Geo;
 
 namespace PreCad.Tests.CadMath2DTests
 {

@@ -2,15 +2,14 @@ using CadMath2D;
 using CadMath2D.Curves;
 using CadMath2D.Parameters;
 using Xunit;
+using static PreCad.Tests.CadMath2DTests.Geo;
 
 namespace PreCad.Tests.CadMath2DTests
 {
 	/// <summary>Polyline, line, Bézier and spline helpers: nearest points, cutting, measuring, cleaning and building outlines.</summary>
 	public class PolylineTests
 	{
-		private static CadPoint P(double x, double y) => new CadPoint(x, y);
 		private static List<CadPoint> Pts(params double[] xy) => Enumerable.Range(0, xy.Length / 2).Select(i => P(xy[2 * i], xy[2 * i + 1])).ToList();
-		private static void AssertPoint(CadPoint expected, CadPoint actual) => Assert.True(CadPoint.PointEQ(expected, actual), $"expected {expected}, got {actual}");
 
 		/// <summary>Even-odd inside test, the way GDI+ fills a polygon by default.</summary>
 		private static bool Inside(IReadOnlyList<CadPoint> poly, CadPoint p)
