@@ -38,9 +38,9 @@ namespace ExchangeLilliCad
             {
                 var reader = new LcdReader2(mHost);
                 reader.Read(path);
-                // NoNormalize keeps the sheet and layers exactly as the reader created them.
-                mHost.NormalizeSheets(SheetsNormalizeMode.NoNormalize);
-                mHost.NormalizeLayers(LayersNormalizeMode.NoNormalize);
+                // None keeps the sheet and layers exactly as the reader created them.
+                mHost.NormalizeSheets(SheetsNormalizeMode.None);
+                mHost.NormalizeLayers(LayersNormalizeMode.None);
                 return true;
             });
         }

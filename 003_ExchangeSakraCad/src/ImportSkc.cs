@@ -40,9 +40,9 @@ namespace ExchangeSakraCad
 
             // Sheet and layer tidying must run after Read, so that it sees everything the reader
             // created.
-            mHost!.NormalizeSheets(SheetsNormalizeMode.AutoProcess);
-            // Only creates layers the imported drawing refers to but does not yet have.
-            mHost!.NormalizeLayers(LayersNormalizeMode.CreateIfNecessary);
+            mHost!.NormalizeSheets(SheetsNormalizeMode.AddSuffixNumber);
+            // Layers that share a name are merged into one.
+            mHost!.NormalizeLayers(LayersNormalizeMode.Unification);
         }
 
         public bool PreProcess(string path)

@@ -33,10 +33,10 @@ public class ImportSfc : IImportPlugin
             var reader = new SfcReader(mHost);
             reader.Read(path);
 
-            // Sorts the sheets and layers added by the reader into ascending order once everything
+            // Gives sheets and layers that share a name ascending bracketed numbers once everything
             // is in place.
-            mHost.NormalizeSheets(SheetsNormalizeMode.Ascending);
-            mHost.NormalizeLayers(LayersNormalizeMode.Ascending);
+            mHost.NormalizeSheets(SheetsNormalizeMode.AddSuffixNumber);
+            mHost.NormalizeLayers(LayersNormalizeMode.AddSuffixNumber);
             return true;
         });
     }

@@ -36,8 +36,8 @@ namespace ExchangeJwc
                 var reader = new JwcReader( mHost );
                 reader.Read( fs );
                 fs.Close();
-                mHost.NormalizeSheets( SheetsNormalizeMode.Append );
-                mHost.NormalizeLayers( LayersNormalizeMode.Append );
+                mHost.NormalizeSheets( SheetsNormalizeMode.AddSuffixNumber );
+                mHost.NormalizeLayers( LayersNormalizeMode.AddSuffixNumber );
                 return true;
             } );
         }

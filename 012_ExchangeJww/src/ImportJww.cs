@@ -35,8 +35,8 @@ namespace ExchangeJww
                 reader.Read(path);
                 // Normalization runs after reading, so it also sees the sheets and layers left
                 // after unused ones are removed.
-                mHost.NormalizeSheets(SheetsNormalizeMode.MergeSort);
-                mHost.NormalizeLayers(LayersNormalizeMode.HeadSubList);
+                mHost.NormalizeSheets(SheetsNormalizeMode.Unification);
+                mHost.NormalizeLayers(LayersNormalizeMode.AddSuffixNumber);
                 return true;
             });
         }

@@ -21,7 +21,7 @@ namespace PreCad
 			// Properties.Settings.Default, so saved values load from the portable file.
 			PortableSettingsProvider.SettingsFileName = "settings.config";
 			PortableSettingsProviderBase.SettingsDirectory = SystemUtility.GetSettingRootFolder();
-			PortableSettingsProvider.ApplyProvider(Properties.Settings.Default);
+			PortableSettingsProvider.ApplyProvider(PreCad.Properties.Settings.Default);
 
 			var folder = App.GetAppFolder();
 			LocalizedFolder = folder;

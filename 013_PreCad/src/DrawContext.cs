@@ -65,6 +65,12 @@ namespace PreCad
 		public bool IsEnablePrintString { get; set; }
 
 		/// <summary>
+		/// Pixel format of the screen buffers drawn with this context (premultiplied ARGB, as the
+		/// WPF Pbgra32 bitmap they are copied to).
+		/// </summary>
+		internal System.Drawing.Imaging.PixelFormat PixelFormat { get; } = System.Drawing.Imaging.PixelFormat.Format32bppPArgb;
+
+		/// <summary>
 		/// ペーパー表示時の背景色を戻す
 		/// </summary>
 		internal int PaperColor => ColorHelper.GetBackgroundColor();
@@ -170,6 +176,39 @@ namespace PreCad
 		internal void EndHitTest(System.Drawing.Drawing2D.GraphicsState saved)
 		{
 			HitTestGraphics.Restore(saved);
+		}
+		/// <summary>
+		/// Clears the hit-test bitmap, lets draw paint on it through HitTestGraphics (set up by
+		/// PrepareHitTest) and returns true when any pixel was painted.
+		/// </summary>
+		internal bool DrawHitTestAndCheck(System.Action<DrawContext> draw)
+		{
+			var g = HitTestGraphics;
+			g.Clear(System.Drawing.Color.Transparent);
+			draw(this);
+			g.Flush();
+
+			var bmp = HitTestBitmap;
+			var area = new Rectangle(0, 0, bmp.Width, bmp.Height);
+			var data = bmp.LockBits(area, System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+			try
+			{
+				var pixels = new int[data.Stride / 4 * data.Height];
+				System.Runtime.InteropServices.Marshal.Copy(data.Scan0, pixels, 0, pixels.Length);
+				// 透明でない画素があれば描画された
+				foreach (var argb in pixels)
+				{
+					if ((argb & unchecked((int)0xFF000000)) != 0)
+					{
+						return true;
+					}
+				}
+				return false;
+			}
+			finally
+			{
+				bmp.UnlockBits(data);
+			}
 		}
 
 		internal bool Fill(System.Drawing.Graphics g, FillStyle fillStyle, CadMath2D.CadRect extent, float transformAngle, System.Action<System.Drawing.Brush> action)

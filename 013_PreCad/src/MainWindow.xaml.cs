@@ -109,9 +109,9 @@ namespace PreCad
             
             foreach (ToolCategory cat in Enum.GetValues(typeof(ToolCategory)))
             {
-                // The なし category is never shown as a menu. Categories with no menu name are
+                // The NONE category is never shown as a menu. Categories with no menu name are
                 // skipped as well.
-                if (cat == ToolCategory.なし)
+                if (cat == ToolCategory.NONE)
                 {
                     continue;
                 }

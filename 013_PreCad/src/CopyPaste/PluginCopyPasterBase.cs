@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using PreCad.Plugin;
+using PreCad.Tool;
 using CadMath2D;
 using PreCad.Shape;
 using PreCad.Document;

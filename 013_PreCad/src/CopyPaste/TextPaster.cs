@@ -77,8 +77,8 @@ namespace PreCad.CopyPaste
                 TextShape textShape = new TextShape();
                 textShape.Text = text;
                 tool.ApplyAttributes(textShape,
-                    (int)AttributeId.AttributeText,
-                    (int)AttributeId.AttributePaperSize);
+                    PreCad.Shape.Style.ShapeAttribute.ATTR_TEXT_STYLE,
+                    PreCad.Shape.Style.ShapeAttribute.ATTR_FILL_STYLE);
                 shapes.Add(textShape);
             });
         }
@@ -97,7 +97,7 @@ namespace PreCad.CopyPaste
                 }
                 int maxColumnLength = lines.Max(x => x.Length);
                 int maxRowLength = lines.Count;
-                float fontSize = tool.GetShapeAttributeFloat((int)AttributeId.AttributeTextSize);
+                float fontSize = tool.GetShapeAttributeFloat(PreCad.Shape.Style.ShapeAttribute.ATTR_TEXT_STYLE_HEIGHT_FLOAT);
                 double tX = 0;
 
                 // Cells are laid out column by column. Each row moves down one font size, and each
@@ -120,8 +120,8 @@ namespace PreCad.CopyPaste
                                 textShape.Text = cell;
                                 textShape.P0.Set(tX, tY);
                                 tool.ApplyAttributes(textShape,
-                                    (int)AttributeId.AttributeText,
-                                    (int)AttributeId.AttributePaperSize);
+                                    PreCad.Shape.Style.ShapeAttribute.ATTR_TEXT_STYLE,
+                                    PreCad.Shape.Style.ShapeAttribute.ATTR_FILL_STYLE);
                                 // InitSize needs the attributes applied first, because Width
                                 // depends on them.
                                 textShape.InitSize(dc.DrawContext);

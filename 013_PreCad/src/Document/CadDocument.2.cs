@@ -55,6 +55,10 @@ namespace PreCad.Document
         /// 同シート名は単一に集約する。
         /// </summary>
         Unification,
+        /// <summary>
+        /// Names are left as they are.
+        /// </summary>
+        None,
     }
     /// <summary>
     /// How duplicate layer names are resolved.
@@ -69,5 +73,9 @@ namespace PreCad.Document
         /// 同レイヤ名は単一に集約する。
         /// </summary>
         Unification,
+        /// <summary>
+        /// Names are left as they are.
+        /// </summary>
+        None,
     }
 }

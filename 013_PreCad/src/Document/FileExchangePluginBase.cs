@@ -1,4 +1,3 @@
-using PreCad.Const;
 using PreCad.Plugin;
 using PreCad.Setting;
 using PreCad.Shape;
@@ -63,8 +62,8 @@ internal class FileExchangePluginBase
         return dc;
     }
     public void ImportPage(string title, Func<CadPage, bool> func) => Document.ImportPage(title, func);
-    public Sheet CreateNewSheet(string newName) => Document.PageManager.CreateNewSheet(newName);
-    public CadLayer CreateNewLayer(string newName) => Document.PageManager.CreateNewLayer(newName);
+    public Sheet CreateNewSheet(string? newName = null) => Document.PageManager.CreateNewSheet(newName);
+    public CadLayer CreateNewLayer(string? newName = null) => Document.PageManager.CreateNewLayer(newName);
     public void SetCurrentSheet(Sheet sheet) => dc!.DocumentViewModel.CurrentSheet = sheet;
     public void SetCurrentLayer(CadLayer layer) => dc!.DocumentViewModel.CurrentLayer = layer;
     public void NormalizeSheets(SheetsNormalizeMode mode) => DocumentHelper.NormalizeSheets(Document.PageManager, mode);

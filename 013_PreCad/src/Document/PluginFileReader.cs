@@ -1,4 +1,3 @@
-using PreCad.Const;
 using PreCad.Plugin;
 
 namespace PreCad.Document;

@@ -76,22 +76,22 @@ namespace PreCad.Plugin
         /// <summary>ドキュメント座標on用紙座標に変換</summary>
         /// <param name="x"></param>
         /// <returns></returns>
-        public double DocToPaper(double x);
+        public double DocToPaper(double x, bool enableUnit = true);
 
         /// <summary>図面座標⇒用紙座標に変換</summary>
         /// <param name="p">図面座標</param>
         /// <returns>用紙座標</returns>
-        public CadPoint DocToPaper(CadPoint p);
+        public CadPoint DocToPaper(CadPoint p, bool enableUnit = true);
 
         /// <summary>ドキュメント座標on用紙座標に変換</summary>
         /// <param name="x"></param>
         /// <returns></returns>
-        public double PaperToDoc(double x);
+        public double PaperToDoc(double x, bool enableUnit = true);
 
         /// <summary>用紙座標⇒図面座標に変換</summary>
         /// <param name="p">用紙座標</param>
         /// <returns>図面座標</returns>
-        public CadPoint PaperToDoc(CadPoint p);
+        public CadPoint PaperToDoc(CadPoint p, bool enableUnit = true);
         //task006 ここまで
 
         //--------- 属性、設定の変更 ---------

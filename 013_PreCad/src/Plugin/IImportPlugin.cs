@@ -33,8 +33,8 @@ namespace PreCad.Plugin {
         /// reports success.
         /// </summary>
         void ImportPage(string title, System.Func<CadPage,bool> func);
-        Sheet CreateNewSheet(string newName);
-        CadLayer CreateNewLayer(string newName);
+        Sheet CreateNewSheet(string? newName = null);
+        CadLayer CreateNewLayer(string? newName = null);
         void SetCurrentSheet(Sheet sheet);
         void SetCurrentLayer(CadLayer layer);
         /// <summary>

@@ -5,6 +5,7 @@ using CadMath2D;
 using PreCad.Document;
 using PreCad.Shape;
 using PreCad.Tool;
+using PreCad.UI.PropertyEditor;
 
 namespace PreCad.Plugin
 {

@@ -1,7 +1,7 @@
 using CadMath2D;
 using PreCad.Shape;
 using PreCad.Shape.Style;
-using PrecoParser;
+using static PreCad.Preco.PrecoParser;
 using System;
 using System.Collections.Generic;
 

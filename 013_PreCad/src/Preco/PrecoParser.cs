@@ -613,9 +613,9 @@ namespace PreCad.Preco
             if (tokens.Count == 1)
             {
                 FillStyle fs = mListener.GetCurrentFillStyle(mPreCo);
-                // The listener's fill style is stored directly, whereas the line and text commands
-                // copy individual fields.
-                mPreCo.FillStyle = fs;
+                // The listener's fill style is copied into the context's own object, which is
+                // never replaced.
+                mPreCo.FillStyle.Set(fs);
                 return;
             }
 
@@ -623,11 +623,11 @@ namespace PreCad.Preco
             // By-layer fill ignores the colour value returned with it.
             if (t.isByLayer)
             {
-                mPreCo.FillStyle = FillStyle.CreateByLayerFillStyle();
+                mPreCo.FillStyle.Set(FillStyle.CreateByLayerFillStyle());
             }
             else
             {
-                mPreCo.FillStyle = FillStyle.CreateSolidFillStyle(t.value);
+                mPreCo.FillStyle.Set(FillStyle.CreateSolidFillStyle(t.value));
             }
         }
 
@@ -1042,25 +1042,6 @@ namespace PreCad.Preco
             /// <param name="pc"></param>
             void OnChangeLayer(string layerName, PrecoContext pc);
         }
-    }
-
-    /// <summary>
-    /// Defines the type of Token.
-    /// </summary>
-    enum TokenKind
-    {
-        /// <summary>
-        /// The identifier.
-        /// </summary>
-        Identifier,
-        /// <summary>
-        /// The Number.
-        /// </summary>
-        Number,
-        /// <summary>
-        /// The string.
-        /// </summary>
-        String,
     }
 
     /// <summary>

@@ -4,9 +4,7 @@ using System.Linq;
 using CadMath2D;
 using CadMath2D.Parameters;
 using PreCad.Document.Serialize.ParSerialize;
-using PreCad.Shape.Helper;
 using PreCad.Shape.Style;
-using PreCad.Shape.TextHelpers;
 using PreCad.Snap;
 
 namespace PreCad.Shape

@@ -5,7 +5,6 @@ using PreCad.Shape.Helpers;
 using PreCad.Utility;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using Utility2D;
 using CadMath2D.Parameters;
 
 namespace PreCad.Shape;

@@ -463,7 +463,7 @@ namespace PreCad.Shape
 		/// </summary>
 		/// <param name="i"></param>
 		/// <returns></returns>
-		public CadPoint GetHandle(int i, DrawContext d, bool isPointEdit)
+		public CadPoint GetHandle(int i, DrawContext d, bool isPointEdit = true)
 		{
 			if (!isPointEdit)
 				return GetHandle(i, d);
@@ -476,7 +476,7 @@ namespace PreCad.Shape
 		/// </summary>
 		/// <param name="i"></param>
 		/// <returns></returns>
-		public int SetHandle(int i, CadPoint p, DrawContext d, bool isIsometric, bool isPointEdit)
+		public int SetHandle(int i, CadPoint p, DrawContext d, bool isIsometric = false, bool isPointEdit = true)
 		{
 			if (!isPointEdit)
 				return SetHandle(i, p, d, isIsometric);

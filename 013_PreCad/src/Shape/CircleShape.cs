@@ -262,7 +262,7 @@ namespace PreCad.Shape
         point.Magnify(1, Flatness);
         point.Rotate(rad);
         point.Offset(P0);
-        _ = shape.AddPoint(point);
+        shape.AddPoint(point);
       }
       shape.IsClosed = true;
       shape.LineStyle.Set(LineStyle);
@@ -615,6 +615,13 @@ namespace PreCad.Shape
       Flatness = param.Flatness;
       Angle = param.Angle;
       Invalidate();
+    }
+    /// <summary>
+    /// The same curve as a Bezier shape (an arc keeps its ends and arrows).
+    /// </summary>
+    public BezierShape? CurveToBezierShape()
+    {
+      return ShapeConverters.CurveToBezierShape(this);
     }
     /// <summary>
     /// 円パラメータの取得

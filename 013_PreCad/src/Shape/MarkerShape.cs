@@ -450,7 +450,7 @@ namespace PreCad.Shape
         {
             // Half the displayed line width is added on every side so a stroke on the marker's
             // edge stays inside the extent.
-            double w = LineStyle.GetDisplayLineWidth(d, isTextWidth: true) * 0.5;
+            double w = LineStyle.GetDisplayLineWidth(d, withExpand: true) * 0.5;
             return GetCachedExtent(d).GetInflatedRect(w, w);
         }
 

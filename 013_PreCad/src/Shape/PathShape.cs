@@ -1,10 +1,8 @@
 using CadMath2D;
 using CadMath2D.Curves;
 using CadMath2D.Path;
-using CadMath2D.Shape;
 using PreCad.Document.Serialize.ParSerialize;
 using PreCad.Properties;
-using PreCad.Shape.Base;
 using PreCad.Shape.Helpers;
 using PreCad.Shape.Style;
 using PreCad.Snap;

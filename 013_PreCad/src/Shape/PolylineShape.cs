@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using CadMath2D;
+using PreCad.Document.Serialize;
 using PreCad.Document.Serialize.ParSerialize;
 using PreCad.Shape.Style;
 using PreCad.Snap;
@@ -292,7 +293,7 @@ public class PolylineShape : CadShape, IOpenFillableCurve, IVertexEditable
         return list;
     }
     /// <inheritdoc />
-    public override int GetShapeSegment(DrawContext d, IList<CadShape> shapes, ShapeSegment flag)
+    public override int GetShapeSegment(DrawContext d, IList<CadShape> shapes, ShapeSegment flag = ShapeSegment.SHAPESEGMENT_NONE)
     {
         int found = 0;
         // When whole polylines are allowed, one clone is returned, plus its arrow segments if it

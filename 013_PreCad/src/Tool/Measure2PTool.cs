@@ -5,6 +5,7 @@ using PreCad.Shape;
 using PreCad.Shape.Helpers;
 using PreCad.Shape.Style;
 using PreCad.UI;
+using PreCad.UI.PropertyEditor;
 using PreCad.UI.ToolControl;
 using System.Collections.Generic;
 

@@ -1,10 +1,7 @@
 using CadMath2D;
 using CadMath2D.Curves;
-using CadMath2D.Curves.Splines;
 using CadMath2D.Parameters;
 using CadMath2D.Path;
-using Drawing.Extension;
-using PreCad.Commands;
 using PreCad.Document;
 using PreCad.Properties;
 using PreCad.Shape;

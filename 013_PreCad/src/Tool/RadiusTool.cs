@@ -148,7 +148,7 @@ namespace PreCad.Tool
             menus.Add(new ContextSubMenuItem(Properties.Resources.ToolOption_Option,
                 new[]
                 {
-                    new ContextCheckableMenuItem("Option::TextCenter",Properties.Resources.ToolOption_Center,()=>mDimensionOptions.IsCenterEnable,null,pickMenuClose:true)
+                    new ContextCheckableMenuItem("Option::TextCenter",Properties.Resources.ToolOption_Center,()=>mDimensionOptions.IsCenterEnable,null)
                 }   
                 ));
         }

@@ -1,6 +1,5 @@
 using CadMath2D;
 using PreCad.Shape;
-using PreCad.Support;
 using PreCad.UI.ToolControl;
 using System.Collections.Generic;
 

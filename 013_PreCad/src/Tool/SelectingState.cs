@@ -30,32 +30,32 @@ namespace PreCad.Tool
         /// <summary>
         /// 選択範囲モード
         /// </summary>
-        public SelectType SelectMode { get; set; } = SelectType.IndividualMode | SelectType.ToggleOption;
+        public Helper.SelectType SelectMode { get; set; } = Helper.SelectType.IndividualMode | Helper.SelectType.ToggleOption;
 
         /// <summary>
         /// 単体×個別選択モード時有効
         /// </summary>
-        public bool IsIndividualModeEnable => (SelectMode & SelectType.IndividualMode) != 0;
+        public bool IsIndividualModeEnable => (SelectMode & Helper.SelectType.IndividualMode) != 0;
 
         /// <summary>
         /// 単体×線分連続選択モード時有効
         /// </summary>
-        public bool IsConnectedLineModeEnable => (SelectMode & SelectType.ConnectedLineMode) != 0;
+        public bool IsConnectedLineModeEnable => (SelectMode & Helper.SelectType.ConnectedLineMode) != 0;
 
         /// <summary>
         /// データ外クリック選択クリア選択モード
         /// </summary>
-        public bool IsMissSelectAllClear => (SelectMode & SelectType.MissSelectAllClearOption) != 0;
+        public bool IsMissSelectAllClear => (SelectMode & Helper.SelectType.MissSelectAllClearOption) != 0;
 
         /// <summary>
         /// いずれかの矩形範囲選択サブモード時有効
         /// </summary>
-        public bool IsAnyRectModeEnable => (SelectMode & (SelectType.RectMode | SelectType.RectWholeMode | SelectType.RectPartMode)) != 0;
+        public bool IsAnyRectModeEnable => (SelectMode & (Helper.SelectType.RectMode | Helper.SelectType.RectWholeMode | Helper.SelectType.RectPartMode)) != 0;
 
         /// <summary>
         /// 連続線分交点検出モード
         /// </summary>
-        public bool IsLineIntersectionModeEnable => (SelectMode & SelectType.LineIntersectionMode) != 0;
+        public bool IsLineIntersectionModeEnable => (SelectMode & Helper.SelectType.LineIntersectionMode) != 0;
 
         /// <summary>
         /// ドラッグ完了時に部分一致判定か
@@ -63,12 +63,12 @@ namespace PreCad.Tool
         public bool IsRectPartSelecting {
             get {
                 // A part-only mode wins over the mixed rectangle mode when both flags are set.
-                if ((SelectMode & SelectType.RectPartMode) != 0)
+                if ((SelectMode & Helper.SelectType.RectPartMode) != 0)
                 {
                     // RectPart固定
                     return true;
                 }
-                else if ((SelectMode & SelectType.RectMode) != 0)
+                else if ((SelectMode & Helper.SelectType.RectMode) != 0)
                 {
                     // Rect混合では部分一致判定
                     return SelectingStartPoint.X - SelectingEndPoint.X > IntersectionDelta;
@@ -81,12 +81,12 @@ namespace PreCad.Tool
         /// <summary>
         /// 複数トグルモードである
         /// </summary>
-        public bool IsToggleMultiple => SelectMode.HasFlag(SelectType.ToggleOption) && !SelectMode.HasFlag(SelectType.ToggleIndividualOnly);
+        public bool IsToggleMultiple => SelectMode.HasFlag(Helper.SelectType.ToggleOption) && !SelectMode.HasFlag(Helper.SelectType.ToggleIndividualOnly);
 
         /// <summary>
         /// 単体トグルモードである
         /// </summary>
-        public bool IsToggleIndividual => SelectMode.HasFlag(SelectType.ToggleOption);
+        public bool IsToggleIndividual => SelectMode.HasFlag(Helper.SelectType.ToggleOption);
 
         /// <summary>
         /// 選択開始時の処理

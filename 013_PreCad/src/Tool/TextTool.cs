@@ -83,7 +83,7 @@ namespace PreCad.Tool
 
             if (ProcessCount == 1)
             {
-                DrawController.SupportLine.SetLine(mP[0], mP[1]);
+                DrawController.SupportLine.SetLine(mP[0], mP[1], true);
 
                 // With empty text there is nothing to commit, so the pending modify commands are
                 // cleared.

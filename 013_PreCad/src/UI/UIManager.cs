@@ -429,7 +429,7 @@ namespace PreCad.UI
             // whole rectangle visible.
             if (CadMath.FloatLE(sx, 0) || CadMath.FloatLE(sy, 0)) return;
 
-            mEditorControl.Zoom((float)Math.Min(sx, sy), zoomCenter);
+            mEditorControl.Zoom((float)Math.Min(sx, sy), zoomCenter, true);
         }
 
         public void Zoom(float scale, bool relative)
@@ -518,6 +518,36 @@ namespace PreCad.UI
         {
             var dlg = new SheetListDialog(vm);
             ShowDialog(dlg);
+        }
+
+        /// <summary>
+        /// Opens the style dialog on the style; with OK the edits are written into the style
+        /// itself and true is returned.
+        /// </summary>
+        public bool ShowShapeStyleSettingDialog(PreCad.Shape.Style.ShapeStyle style)
+        {
+            var dlg = new ShapeStyleSettingDialog();
+            dlg.SetShapeStyle(style);
+            return ShowDialog(dlg);
+        }
+
+        /// <summary>
+        /// Edits the text of a text shape in place; other shapes have nothing to edit here and
+        /// give false.
+        /// </summary>
+        public bool ShowShapePropertyDialog(PreCad.Shape.CadShape shape)
+        {
+            if (shape is not PreCad.Shape.ITextShape textShape)
+            {
+                return false;
+            }
+            var dlg = new ShapePropertyDialog(textShape.Text ?? "");
+            if (!ShowDialog(dlg))
+            {
+                return false;
+            }
+            textShape.Text = dlg.Text;
+            return true;
         }
 
         public CopyPasteManager.PasteSpecialItem? ShowPasteSpecialDialog(IReadOnlyList<CopyPasteManager.PasteSpecialItem> items)

@@ -82,7 +82,7 @@ namespace PreCad.Utility
         /// </summary>
         /// <param name="bitmap"></param>
         /// <returns></returns>
-        internal static BitmapSource BitmapToBitmapSource(System.Drawing.Bitmap bitmap)
+        internal static BitmapSource BitmapToBitmapSource(this System.Drawing.Bitmap bitmap)
         {
             // Locking as Format32bppArgb converts any source format. In memory that layout is
             // B,G,R,A per pixel, which matches Bgra32. The bits stay locked until Create returns.

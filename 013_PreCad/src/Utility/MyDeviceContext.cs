@@ -42,6 +42,16 @@ namespace PreCad.Utility
             }
             return hdc;
         }
+
+        public void ReleaseHdc()
+        {
+            // Hands the cached handle back, so the Graphics can draw again.
+            if (hdc != IntPtr.Zero)
+            {
+                graphics.ReleaseHdc(hdc);
+                hdc = IntPtr.Zero;
+            }
+        }
         /// <summary>
         /// Implemented explicitly, so it is reachable only through IDisposable, for example in a
         /// using block.

@@ -7,6 +7,7 @@ using PreCad.Shape;
 using PreCad.Tool;
 using PreCad.UI;
 using PreCad.UI.Dialog;
+using PreCad.UI.PropertyEditor;
 using PreCad.UI.ShapeEditor;
 using PreCad.Utility;
 using System;
@@ -428,7 +429,7 @@ namespace PreCad.ViewModel
             // hit, or only the current layer is shown and this is another layer.
             if (DocumentHelper.IsHitTestable(CurrentSheet) == false) { return null; }
             if (DocumentHelper.IsHitTestable(layer) == false) { return null; }
-            if (LayerVisibility == LayerVisibility.CurrentLayerOnly)
+            if (LayerVisibility == LayerVisibility.Invisible)
             {
                 if (CurrentLayer != layer) { return null; }
             }
@@ -844,13 +845,13 @@ namespace PreCad.ViewModel
         {
             // Hit testing visits the current layer first and then goes from top to bottom, so a
             // shape on the current layer wins over overlapping shapes elsewhere.
-            if (LayerVisibility == LayerVisibility.CurrentLayerOnly) { return EnumLayerOrder.CurrentOnly; }
+            if (LayerVisibility == LayerVisibility.Invisible) { return EnumLayerOrder.CurrentOnly; }
             return EnumLayerOrder.CurrentFirstTopToBottom;
         }
 
         public EnumLayerOrder GetCaptureFlag()
         {
-            if (LayerVisibility == LayerVisibility.CurrentLayerOnly) { return EnumLayerOrder.CurrentOnly; }
+            if (LayerVisibility == LayerVisibility.Invisible) { return EnumLayerOrder.CurrentOnly; }
             // Capture collects from every layer, so only the bottom-to-top order matters here.
             return EnumLayerOrder.BottomToTop;
         }

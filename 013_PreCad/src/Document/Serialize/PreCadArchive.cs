@@ -199,7 +199,7 @@ namespace PreCad.Document.Serialize
 				PreCadReader reader = new(doc.PageManager);
 
 				//インポート処理
-				doc.ImportPage(null, (page) =>
+				doc.ImportPage(p.Title, (page) =>
 				{
 					//読み込み
 					reader.Read(drawingPath);

@@ -1,5 +1,4 @@
 using PreCad.Document.Serialize.ParSerialize;
-using PreCad.SheetNS;
 using PreCad.Snap;
 using PreCad.Utility;
 using System;

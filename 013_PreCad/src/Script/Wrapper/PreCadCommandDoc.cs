@@ -207,14 +207,14 @@ namespace PreCad.Script.Wrapper
 		/// These are the enum values as ints so macros can pass plain numbers. They track the enum,
 		/// so reordering the enum changes them.
 		/// </summary>
-		static public readonly int Individual = (int)PreCad.Tool.Helper.SelectType.Individual;
-		static public readonly int Rect = (int)PreCad.Tool.Helper.SelectType.Rect;
-		static public readonly int RectWhole = (int)PreCad.Tool.Helper.SelectType.RectWhole;
-		static public readonly int RectIntersection = (int)PreCad.Tool.Helper.SelectType.RectIntersection;
-		static public readonly int ConnectedLine = (int)PreCad.Tool.Helper.SelectType.ConnectedLine;
-		static public readonly int MissSelectAllClear = (int)PreCad.Tool.Helper.SelectType.MissSelectAllClear;
-		static public readonly int ToggleSelect = (int)PreCad.Tool.Helper.SelectType.ToggleSelect;
-		static public readonly int LineIntersection = (int)PreCad.Tool.Helper.SelectType.LineIntersection;
+		static public readonly int Individual = (int)PreCad.Tool.Helper.SelectType.IndividualMode;
+		static public readonly int Rect = (int)PreCad.Tool.Helper.SelectType.RectMode;
+		static public readonly int RectWhole = (int)PreCad.Tool.Helper.SelectType.RectWholeMode;
+		static public readonly int RectIntersection = (int)PreCad.Tool.Helper.SelectType.RectPartMode;
+		static public readonly int ConnectedLine = (int)PreCad.Tool.Helper.SelectType.ConnectedLineMode;
+		static public readonly int MissSelectAllClear = (int)PreCad.Tool.Helper.SelectType.MissSelectAllClearOption;
+		static public readonly int ToggleSelect = (int)PreCad.Tool.Helper.SelectType.ToggleOption;
+		static public readonly int LineIntersection = (int)PreCad.Tool.Helper.SelectType.LineIntersectionMode;
 	}
 
 	// CadShapeのラッパー。パラメータはいじれるように
@@ -240,22 +240,22 @@ namespace PreCad.Script.Wrapper
 
 		public object? GetAttribute(int attrCode) => BaseShape.GetAttribute(attrCode);
 		public object? SetAttribute(int attrCode, object obj) => BaseShape.SetAttribute(attrCode, obj);
-		public void SetLineType(string name) => BaseShape.SetAttribute(AttrCode.AttrLineType, name);
-		public void SetLineColor(int color) => BaseShape.SetAttribute(AttrCode.AttrLineColor, color);
+		public void SetLineType(string name) => BaseShape.SetAttribute(PreCad.Shape.Style.ShapeAttribute.ATTR_LINE_STYLE_TYPE_STRING, name);
+		public void SetLineColor(int color) => BaseShape.SetAttribute(PreCad.Shape.Style.ShapeAttribute.ATTR_LINE_STYLE_COLOR_INT, color);
 		/// <summary>
 		/// Line width is stored as float, so a double loses precision here. The same applies to
 		/// arrow sizes and font height.
 		/// </summary>
-		public void SetLineWidth(double w) => BaseShape.SetAttribute(AttrCode.AttrLineWidth, (float)w);
-		public object? GetLineType() => BaseShape.GetAttribute(AttrCode.AttrLineType);
-		public object? GetLineColor() => BaseShape.GetAttribute(AttrCode.AttrLineColor);
-		public object? GetLineWidth() => BaseShape.GetAttribute(AttrCode.AttrLineWidth);
+		public void SetLineWidth(double w) => BaseShape.SetAttribute(PreCad.Shape.Style.ShapeAttribute.ATTR_LINE_STYLE_WIDTH_FLOAT, (float)w);
+		public object? GetLineType() => BaseShape.GetAttribute(PreCad.Shape.Style.ShapeAttribute.ATTR_LINE_STYLE_TYPE_STRING);
+		public object? GetLineColor() => BaseShape.GetAttribute(PreCad.Shape.Style.ShapeAttribute.ATTR_LINE_STYLE_COLOR_INT);
+		public object? GetLineWidth() => BaseShape.GetAttribute(PreCad.Shape.Style.ShapeAttribute.ATTR_LINE_STYLE_WIDTH_FLOAT);
 
-		public void SetFillBrush(FillBrush fillColor) => BaseShape.SetAttribute(AttrCode.AttrFillColor, fillColor.mFillBrush);
+		public void SetFillBrush(FillBrush fillColor) => BaseShape.SetAttribute(PreCad.Shape.Style.ShapeAttribute.ATTR_FILL_STYLE_FILLCOLOR, fillColor.mFillBrush);
 
 		public FillBrush? GetFillBrush()
 		{
-			PreCad.Shape.Style.FillColor? fillColor = BaseShape.GetAttribute(AttrCode.AttrFillColor) as PreCad.Shape.Style.FillColor;
+			PreCad.Shape.Style.FillColor? fillColor = BaseShape.GetAttribute(PreCad.Shape.Style.ShapeAttribute.ATTR_FILL_STYLE_FILLCOLOR) as PreCad.Shape.Style.FillColor;
 			return (fillColor != null) ? new FillBrush(fillColor) : null;
 		}
 		/// <summary>
@@ -264,37 +264,37 @@ namespace PreCad.Script.Wrapper
 		/// </summary>
 		public Shape Style(SelectedShape ss)
 		{
-			var s = ss.GetHitShape().Shape.GetAttribute(AttrCode.AttrStyle);
-			if (s != null) BaseShape.SetAttribute(AttrCode.AttrStyle, s);
+			var s = ss.GetHitShape().Shape.GetAttribute(PreCad.Shape.Style.ShapeAttribute.ATTR_LINE_STYLE);
+			if (s != null) BaseShape.SetAttribute(PreCad.Shape.Style.ShapeAttribute.ATTR_LINE_STYLE, s);
 			return this;
 		}
 		/// <summary>
 		/// The fluent setters return this so that macro calls can be chained, as in
 		/// LineColor(1).LineWidth(0.5).
 		/// </summary>
-		public Shape LineColor(int c) { BaseShape.SetAttribute(AttrCode.AttrLineColor, c); return this; }
-		public Shape LineWidth(double w) { BaseShape.SetAttribute(AttrCode.AttrLineWidth, (float)w); return this; }
-		public Shape LineType(string name) { BaseShape.SetAttribute(AttrCode.AttrLineType, name); return this; }
+		public Shape LineColor(int c) { BaseShape.SetAttribute(PreCad.Shape.Style.ShapeAttribute.ATTR_LINE_STYLE_COLOR_INT, c); return this; }
+		public Shape LineWidth(double w) { BaseShape.SetAttribute(PreCad.Shape.Style.ShapeAttribute.ATTR_LINE_STYLE_WIDTH_FLOAT, (float)w); return this; }
+		public Shape LineType(string name) { BaseShape.SetAttribute(PreCad.Shape.Style.ShapeAttribute.ATTR_LINE_STYLE_TYPE_STRING, name); return this; }
 		/// <summary>
 		/// Sets the arrow at the start point. Type and size are always set together.
 		/// </summary>
 		public Shape SA(int arrowType, double arrowSize)
 		{
-			BaseShape.SetAttribute(AttrCode.AttrStartArrow, arrowType);
-			BaseShape.SetAttribute(AttrCode.AttrStartArrowSize, (float)arrowSize);
+			BaseShape.SetAttribute(PreCad.Shape.Style.ShapeAttribute.ATTR_STARTARROW_STYLE_TYPE_INT, arrowType);
+			BaseShape.SetAttribute(PreCad.Shape.Style.ShapeAttribute.ATTR_STARTARROW_STYLE_SIZE_FLOAT, (float)arrowSize);
 			return this;
 		}
 		public Shape EA(int arrowType, double arrowSize)
 		{
-			BaseShape.SetAttribute(AttrCode.AttrEndArrow, arrowType);
-			BaseShape.SetAttribute(AttrCode.AttrEndArrowSize, (float)arrowSize);
+			BaseShape.SetAttribute(PreCad.Shape.Style.ShapeAttribute.ATTR_ENDARROW_STYLE_TYPE_INT, arrowType);
+			BaseShape.SetAttribute(PreCad.Shape.Style.ShapeAttribute.ATTR_ENDARROW_STYLE_SIZE_FLOAT, (float)arrowSize);
 			return this;
 		}
-		public Shape TextColor(int c) { BaseShape.SetAttribute(AttrCode.AttrTextColor, c); return this; }
+		public Shape TextColor(int c) { BaseShape.SetAttribute(PreCad.Shape.Style.ShapeAttribute.ATTR_TEXT_STYLE_COLOR_INT, c); return this; }
 		public Shape Fill(int c)
 		{
 			var fc = PreCad.Shape.Style.FillColorManager.CreateFillColor(c, false);
-			BaseShape.SetAttribute(AttrCode.AttrFillColor, fc); return this;
+			BaseShape.SetAttribute(PreCad.Shape.Style.ShapeAttribute.ATTR_FILL_STYLE_FILLCOLOR, fc); return this;
 		}
 
 		// キャストのラッパー
@@ -386,6 +386,53 @@ namespace PreCad.Script.Wrapper
 		public override Circle ToCircle() => this;
 	}
 
+	// ArcShapeのラッパー
+	public class Arc : Shape
+	{
+		///マクロに公開するのはここまで
+		private PreCad.Shape.ArcShape Shape { get => (PreCad.Shape.ArcShape)BaseShape; }
+		/// <summary>
+		/// As with Circle, P0 is bound to the shape's centre point. The angles are in degrees; a
+		/// negative sweep runs clockwise.
+		/// </summary>
+		public Arc(PreCad.Shape.ArcShape s) : base(s) => mP0 = new Point2D(s.P0);
+		public Arc() : this(new PreCad.Shape.ArcShape()) { }
+		Point2D mP0;
+		public Point2D P0 { get => mP0; set => mP0.Set(value); }
+		public double Radius
+		{
+			get => Shape.Radius;
+			set => Shape.Radius = value;
+		}
+
+		public double Flatness
+		{
+			get => Shape.Flatness;
+			set => Shape.Flatness = value;
+		}
+
+		public double Angle
+		{
+			get => Shape.Angle;
+			set => Shape.Angle = value;
+		}
+
+		public double StartAngle
+		{
+			get => Shape.StartAngle;
+			set => Shape.StartAngle = value;
+		}
+
+		public double SweepAngle
+		{
+			get => Shape.SweepAngle;
+			set => Shape.SweepAngle = value;
+		}
+
+		public override Arc Clone() => new Arc((PreCad.Shape.ArcShape)Shape.Clone());
+		public override Arc ToArc() => this;
+	}
+
 	// PolylineShapeのラッパー
 	public class Polyline : Shape
 	{
@@ -445,10 +492,11 @@ namespace PreCad.Script.Wrapper
 		{
 			get => (int)Shape.Basis;
 			set {
-				// Any value outside the LeftTop to RightBottom range is stored as LeftTop. This
-				// applies to values on either side of the range.
-				if (value < (int)PreCad.Shape.ShapeBasis.LeftTop) value = (int)PreCad.Shape.ShapeBasis.LeftTop;
-				if (value > (int)PreCad.Shape.ShapeBasis.RightBottom) value = (int)PreCad.Shape.ShapeBasis.LeftTop;
+				// Any value outside the BottomLeft to TopRight range (the lowest and highest
+				// ShapeBasis values) is stored as BottomLeft. This applies to values on either
+				// side of the range.
+				if (value < (int)PreCad.Shape.ShapeBasis.BottomLeft) value = (int)PreCad.Shape.ShapeBasis.BottomLeft;
+				if (value > (int)PreCad.Shape.ShapeBasis.TopRight) value = (int)PreCad.Shape.ShapeBasis.BottomLeft;
 				Shape.Basis = (PreCad.Shape.ShapeBasis)value; }
 		}
 

@@ -1,7 +1,6 @@
 using CadMath2D;
 using CadMath2D.Curves;
 using CadMath2D.Path;
-using PreCad.Shape.Elements;
 using PreCad.Shape;
 using System;
 using System.Collections.Generic;
@@ -96,13 +95,13 @@ namespace PreCad.Shape.Helpers
             // Colour and layer are copied only when the source has them set, so the new shape
             // otherwise keeps its defaults.
             if ( bz != null ) {
-                var c = shape.GetAttribute( CadAttribute.Color );
+                var c = shape.GetAttribute( PreCad.Shape.Style.ShapeAttribute.ATTR_LINE_STYLE_COLOR_INT );
                 if ( c != null ) {
-                    bz.SetAttribute( CadAttribute.Color, c );
+                    bz.SetAttribute( PreCad.Shape.Style.ShapeAttribute.ATTR_LINE_STYLE_COLOR_INT, c );
                 }
-                var layer = shape.GetAttribute( CadAttribute.Layer );
+                var layer = shape.GetAttribute( PreCad.Shape.Style.ShapeAttribute.ATTR_LINE_STYLE_FLAG_INT );
                 if ( layer != null ) {
-                    bz.SetAttribute( CadAttribute.Layer, layer );
+                    bz.SetAttribute( PreCad.Shape.Style.ShapeAttribute.ATTR_LINE_STYLE_FLAG_INT, layer );
                 }
             }
 
@@ -191,13 +190,13 @@ namespace PreCad.Shape.Helpers
             // The attributes overwrite whatever pathShape already has, so with several shapes
             // added, the last one that carries a value wins.
             if ( copyStyle ) {
-                var c = shape.GetAttribute( CadAttribute.Color );
+                var c = shape.GetAttribute( PreCad.Shape.Style.ShapeAttribute.ATTR_LINE_STYLE_COLOR_INT );
                 if ( c != null ) {
-                    pathShape.SetAttribute( CadAttribute.Color, c );
+                    pathShape.SetAttribute( PreCad.Shape.Style.ShapeAttribute.ATTR_LINE_STYLE_COLOR_INT, c );
                 }
-                var layer = shape.GetAttribute( CadAttribute.Layer );
+                var layer = shape.GetAttribute( PreCad.Shape.Style.ShapeAttribute.ATTR_LINE_STYLE_FLAG_INT );
                 if ( layer != null ) {
-                    pathShape.SetAttribute( CadAttribute.Layer, layer );
+                    pathShape.SetAttribute( PreCad.Shape.Style.ShapeAttribute.ATTR_LINE_STYLE_FLAG_INT, layer );
                 }
             }
             return true;
@@ -420,8 +419,8 @@ namespace PreCad.Shape.Helpers
 
                 } else if ( item is ArcShape ) {
                     var arc = item as ArcShape;
-                    // An arc whose Angle is ±360 is written as a full circle.
-                    if ( CadMath.FloatEQ( Math.Abs( arc.Angle ), 360.0 ) ) {
+                    // An arc whose sweep is ±360 is written as a full circle.
+                    if ( CadMath.FloatEQ( Math.Abs( arc.SweepAngle ), 360.0 ) ) {
                         pm.AddCircle( arc.P0, arc.Radius, arc.Flatness, arc.Angle );
                         shapes[i] = null;
                     }
@@ -445,10 +444,10 @@ namespace PreCad.Shape.Helpers
                 } else if ( item is SplineShape ) {
                     var s = item as SplineShape;
                     var bz = CurveConverter.SplineToBezier( s.Points, SplineShape.DefaultTension, s.IsClosed );
-                    if ( bz.Count > 0 && CadPoint.PointEQ( s.Points[0], s.Points.Last() ) ) {
-                        pm.BeginPath( s.Points[0] );
-                        for ( int j = 1; j < s.Points.Count; j += 3 ) {
-                            pm.AddBezier( s.Points[j], s.Points[j + 1], s.Points[j + 2] );
+                    if ( bz.Count > 0 && CadPoint.PointEQ( bz[0], bz.Last() ) ) {
+                        pm.BeginPath( bz[0] );
+                        for ( int j = 1; j < bz.Count; j += 3 ) {
+                            pm.AddBezier( bz[j], bz[j + 1], bz[j + 2] );
                         }
                         pm.EndPath( true );
                         shapes[i] = null;

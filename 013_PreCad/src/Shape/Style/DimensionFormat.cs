@@ -5,11 +5,11 @@ namespace PreCad.Shape.Style
     /// <summary>
     /// 寸法書式指定クラス
     /// </summary>
-    internal class DimensionFormat
+    public class DimensionFormat
     {
-        internal enum POINT { NONE, CENTER, OUT, IN }
+        public enum POINT { NONE, CENTER, OUT, IN }
 
-        internal DimensionFormat(int precision, bool trimEnabled, string preFix, string postFix, double scale = 1.0, POINT pnt = POINT.OUT, bool autoUnit = false, double tol = 0.0, double tolScale = 1.0)
+        public DimensionFormat(int precision, bool trimEnabled, string preFix, string postFix, double scale = 1.0, POINT pnt = POINT.OUT, bool autoUnit = false, double tol = 0.0, double tolScale = 1.0)
         {
             Precision = precision;
             TrimEnabled = trimEnabled;
@@ -25,6 +25,9 @@ namespace PreCad.Shape.Style
         /// <summary>精度</summary>
         internal int Precision;
 
+        /// <summary>小数点以下の桁数（Precision）</summary>
+        public int FractionDigits { get => Precision; set => Precision = value; }
+
         /// <summary>不要な0,ドットを削除する</summary>
         internal bool TrimEnabled;
 
@@ -33,6 +36,9 @@ namespace PreCad.Shape.Style
 
         /// <summary>寸法の追加テキスト（後方）</summary>
         internal string PostFix;
+
+        /// <summary>寸法の追加テキスト（後方, PostFix）</summary>
+        public string Suffix { get => PostFix; set => PostFix = value; }
 
         /// <summary>スケール</summary>
         internal double Scale;
@@ -55,6 +61,20 @@ namespace PreCad.Shape.Style
         /// </summary>
         internal double ToleranceScale;
 
+        public override bool Equals(object? obj)
+        {
+            return obj is DimensionFormat f &&
+                   Precision == f.Precision && TrimEnabled == f.TrimEnabled &&
+                   PreFix == f.PreFix && PostFix == f.PostFix && Scale == f.Scale &&
+                   Point == f.Point && AutoUnit == f.AutoUnit &&
+                   Tolerance == f.Tolerance && ToleranceScale == f.ToleranceScale;
+        }
+
+        public override int GetHashCode()
+        {
+            return HashCode.Combine(Precision, TrimEnabled, PreFix, PostFix, Scale, Point, AutoUnit, HashCode.Combine(Tolerance, ToleranceScale));
+        }
+
         /// <summary>
         /// 寸法文字列を作る
         /// </summary>
@@ -62,7 +82,7 @@ namespace PreCad.Shape.Style
         /// <param name="tol"></param>
         /// <param name="asFeet"></param>
         /// <returns></returns>
-        internal string Convert(double value, double? tol = null, bool asFeet = false)
+        public string Convert(double value, double? tol = null, bool asFeet = false)
         {
             // When the pen table is on, the value is multiplied by the auto scale ratio before
             // Scale and the unit conversion are applied.

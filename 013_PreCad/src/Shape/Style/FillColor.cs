@@ -1,6 +1,5 @@
 using CadMath2D;
 using PreCad.Document.Serialize.ParSerialize;
-using PreCad.Document.Serialize.ParSerialize.Tokenizer;
 using PreCad.Utility;
 using static PreCad.Shape.Style.Gradient;
 

@@ -1,5 +1,4 @@
 using CadMath2D;
-using IxMilia.Dxf.Entities;
 using PreCad.Document.Serialize.ParSerialize;
 using PreCad.Utility;
 using PreCad.ViewModel;

@@ -13,7 +13,7 @@ namespace PreCad.Shape.Style
     /// <summary>
     /// 円形グラデーション
     /// </summary>
-    public class RadialGradient : Gradient
+    public partial class RadialGradient : Gradient
     {
         // Properies
         /// <summary>
@@ -136,7 +136,7 @@ namespace PreCad.Shape.Style
             return v;
         }
 
-        protected override Brush? CreateGradientBrush(CadRect extent, float transformAngle, IReadOnlyList<(float Pos, int Color)> cs)
+        protected override Brush? CreateGradientBrush(CadRect extent, float transformAngle, IReadOnlyList<(float position, int color)> cs)
         {
             try
             {
@@ -174,8 +174,8 @@ namespace PreCad.Shape.Style
                     // PathGradientBrush places position 0 on the boundary and 1 at the center.
                     // Reversing the stops puts stop position 0 at the center.
                     var v = cs[cs.Count - i - 1];    //反転
-                    blend.Positions[i] = 1 - v.Pos;  //反転
-                    blend.Colors[i] = ColorHelper.ToFormsColor(v.Color);
+                    blend.Positions[i] = 1 - v.position;  //反転
+                    blend.Colors[i] = ColorHelper.ToFormsColor(v.color);
                 }
                 brush.InterpolationColors = blend;
 
@@ -216,7 +216,7 @@ namespace PreCad.Shape.Style
                         Y = r.ReadFloat();
                         break;
                     default:
-                        return false;
+                        return ReadCenterTag(r, tag);
                 }
                 return true;
             });

@@ -1,7 +1,6 @@
 using CadMath2D;
 using PreCad.Document;
 using PreCad.Document.Serialize.ParSerialize;
-using PreCad.Document.Serialize.ParSerialize.IO;
 using PreCad.Utility;
 using System;
 

@@ -1,10 +1,8 @@
 using CadMath2D;
 using PreCad.Document.Serialize.ParSerialize;
-using PreCad.Items.Extensions;
 using PreCad.Properties;
 using PreCad.Shape.Helpers;
 using PreCad.Utility;
-using PreCad.Windows.Options;
 
 namespace PreCad.Shape.Style;
 public abstract class ShapeStyle

@@ -181,7 +181,7 @@ namespace PreCad.Tool.Helper
                     // The style is serialized to memory first, so an exception inside Write leaves
                     // the existing file unwritten.
                     var sw = new StringWriter();
-                    var writer = new ParSerializeWriter(sw, isCsvMode: true);
+                    var writer = new ParSerializeWriter(sw);
                     v.Value.style.Write(writer, STYLE_COMMON_NAME);
 
                     sw.Flush();

@@ -73,7 +73,7 @@ namespace PreCad.UI.ShapeEditor
             pen.Width = 0;
             pen.DashStyle = DashStyle.Solid;
 
-            if (SnapPoint.Flag != Snap.ShapeSnapPointFlag.None)
+            if (SnapPoint.Flag != Snap.SnapFlag.None)
             {
                 // Dividing by TranslateScale keeps sizes constant in pixels. For example, at a
                 // scale of 2, r = 2 canvas units, which is 4 pixels.
@@ -116,7 +116,7 @@ namespace PreCad.UI.ShapeEditor
             var tscale = dc.TranslateScale;
             // Example: with 7 px worth 7 paper units and tscale 1 at 100%, the size is 10.5. The
             // result is clamped to at least 1 because Font rejects sizes of zero or below.
-            var size = px * 1.5f * tscale * Properties.Settings.Default.CoordinateFontScalePercent / 100;
+            var size = px * 1.5f * tscale * (float)Properties.Settings.Default.CoordinateFontScalePercent / 100;
             if (size < 1)
             {
                 size = 1;
@@ -171,7 +171,7 @@ namespace PreCad.UI.ShapeEditor
                     }
 
                     //スナップ点があれば、スナップ点のラベルを表示する。
-                    if (SnapPoint.Flag != Snap.ShapeSnapPointFlag.None)
+                    if (SnapPoint.Flag != Snap.SnapFlag.None)
                     {
                         var gstate = g.Save();
                         g.TranslateTransform(p.X, p.Y);

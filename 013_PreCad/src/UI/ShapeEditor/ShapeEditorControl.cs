@@ -876,7 +876,8 @@ namespace PreCad.UI.ShapeEditor
             // The extent is twice the paper size at the current scale, so the paper can scroll
             // until its edge reaches the view centre. For example 297 by 210 at scale 2 gives 1188
             // by 840.
-            var sz = DrawController.DocumentViewModel.PaperSize.GetSize() * mScale * 2;
+            var paper = DrawController.DocumentViewModel.PaperSize;
+            var sz = new CadSize(paper.Width * mScale * 2, paper.Height * mScale * 2);
             mExtent.Width = sz.Width;
             mExtent.Height = sz.Height;
         }
@@ -895,7 +896,8 @@ namespace PreCad.UI.ShapeEditor
         /// </summary>
         private void CalcOrigin()
         {
-            var sz = DrawController.DocumentViewModel.PaperSize.GetSize() * mScale * 2;
+            var paper = DrawController.DocumentViewModel.PaperSize;
+            var sz = new CadSize(paper.Width * mScale * 2, paper.Height * mScale * 2);
 
             float oWidth = (ClientRectangle.Left + ClientRectangle.Right) / 2f;
             float oHeight = (ClientRectangle.Top + ClientRectangle.Bottom) / 2f;

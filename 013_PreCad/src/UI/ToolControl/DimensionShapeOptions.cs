@@ -1,7 +1,6 @@
 using PreCad.Shape;
 using PreCad.Tool;
 using PreCad.Tool.Helper;
-using PreCad.UI.Style;
 using PreCad.UI.UIControl;
 using PreCad.Utility;
 using PreCad.ViewModel;

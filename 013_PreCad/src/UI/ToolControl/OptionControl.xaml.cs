@@ -325,7 +325,7 @@ namespace PreCad.UI.ToolControl
   {
     bool isChecked;
 
-    public OptionItemBoolean(string tag, bool isChecked) : base(tag)
+    public OptionItemBoolean(string tag, bool isChecked = false) : base(tag)
     {
       IsReadOnly = false;
       this.isChecked = isChecked;

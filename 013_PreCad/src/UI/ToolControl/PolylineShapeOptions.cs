@@ -1,6 +1,5 @@
 using PreCad.Tool;
 using PreCad.UI.UIControl;
-using PreCad.UI.UIControl2;
 using PreCad.ViewModel;
 using System;
 using System.Collections.Generic;

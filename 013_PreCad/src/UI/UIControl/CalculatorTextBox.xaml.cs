@@ -1,5 +1,9 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Media;
 using CadMath2D;
-using PreCad.Geometry;
 
 
 namespace PreCad.UI.UIControl;

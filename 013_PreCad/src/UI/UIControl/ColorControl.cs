@@ -1,4 +1,6 @@
 using System.Drawing;
+using System.Windows.Controls;
+using System.Windows.Media;
 using PreCad.Properties;
 using PreCad.Utility;
 using WPFpoint = System.Windows.Point;

@@ -1,3 +1,6 @@
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Media;
 using PreCad.Utility;
 

@@ -395,7 +395,7 @@ namespace PreCad.UI.UIControl
             }
             catch( Exception )
             {
-                UIManager.ShowErrorMessage(Resources.Err_CopyFailed); 
+                UIManager.ShowErrorMessage(Properties.Resources.Err_CopyFailed); 
             }
         }
 
@@ -419,7 +419,7 @@ namespace PreCad.UI.UIControl
             }
             catch( Exception )
             {
-                UIManager.ShowErrorMessage(Resources.Err_PasteFailed);
+                UIManager.ShowErrorMessage(Properties.Resources.Err_PasteFailed);
             }
         }
 
@@ -571,39 +571,39 @@ namespace PreCad.UI.UIControl
                 {
                     mCalcFunctions = new List<CalcFunction>()
                     {
-                        new CalcFunction( "x * 10", Resources.ToolTip_CalcMul10, CalcFunction.ArgSize.One, x=>x[0] * 10 ),
-                        new CalcFunction( "x * 100", Resources.ToolTip_CalcMul100, CalcFunction.ArgSize.One, x=>x[0] * 100 ),
-                        new CalcFunction( "x * 1000", Resources.ToolTip_CalcMul1000, CalcFunction.ArgSize.One, x=>x[0] * 1000 ),
-                        new CalcFunction( "x * 25.4", Resources.ToolTip_CalcMul25_4, CalcFunction.ArgSize.One, x=>x[0] * 25.4 ),
-                        new CalcFunction( "x / 10", Resources.ToolTip_CalcDiv10, CalcFunction.ArgSize.One, x=>x[0] / 10 ),
-                        new CalcFunction( "x / 100", Resources.ToolTip_CalcDiv100, CalcFunction.ArgSize.One, x=>x[0] / 100 ),
-                        new CalcFunction( "x / 1000", Resources.ToolTip_CalcDiv1000, CalcFunction.ArgSize.One, x=>x[0] / 1000 ),
-                        new CalcFunction( "x / 25.4", Resources.ToolTip_CalcDiv25_4, CalcFunction.ArgSize.One, x=>x[0] / 25.4 ),
+                        new CalcFunction( "x * 10", Properties.Resources.ToolTip_CalcMul10, CalcFunction.ArgSize.One, x=>x[0] * 10 ),
+                        new CalcFunction( "x * 100", Properties.Resources.ToolTip_CalcMul100, CalcFunction.ArgSize.One, x=>x[0] * 100 ),
+                        new CalcFunction( "x * 1000", Properties.Resources.ToolTip_CalcMul1000, CalcFunction.ArgSize.One, x=>x[0] * 1000 ),
+                        new CalcFunction( "x * 25.4", Properties.Resources.ToolTip_CalcMul25_4, CalcFunction.ArgSize.One, x=>x[0] * 25.4 ),
+                        new CalcFunction( "x / 10", Properties.Resources.ToolTip_CalcDiv10, CalcFunction.ArgSize.One, x=>x[0] / 10 ),
+                        new CalcFunction( "x / 100", Properties.Resources.ToolTip_CalcDiv100, CalcFunction.ArgSize.One, x=>x[0] / 100 ),
+                        new CalcFunction( "x / 1000", Properties.Resources.ToolTip_CalcDiv1000, CalcFunction.ArgSize.One, x=>x[0] / 1000 ),
+                        new CalcFunction( "x / 25.4", Properties.Resources.ToolTip_CalcDiv25_4, CalcFunction.ArgSize.One, x=>x[0] / 25.4 ),
 
-                        new CalcFunction( "PI", Resources.ToolTip_CalcPi, CalcFunction.ArgSize.None, _=>Math.PI ),
-                        new CalcFunction( "1/x", Resources.ToolTip_CalcInverse , CalcFunction.ArgSize.One, x=>(1.0/x[0]) ),
-                        new CalcFunction( "x^2", Resources.ToolTip_CalcSquared, CalcFunction.ArgSize.One, x=>(x[0]*x[0]) ),
-                        new CalcFunction( "sqrt(x)", Resources.ToolTip_CalcSquareRoot, CalcFunction.ArgSize.One, x=>Math.Sqrt(x[0]) ),
-                        new CalcFunction( "x^y", Resources.ToolTip_CalcPower, CalcFunction.ArgSize.Two, x=>Math.Pow(x[0],x[1]) ),
-                        new CalcFunction( "hypot(x,y)", Resources.ToolTip_CalcHypot, CalcFunction.ArgSize.Two, x=>Math.Sqrt(x[0]*x[0]+x[1]*x[1]) ),
+                        new CalcFunction( "PI", Properties.Resources.ToolTip_CalcPi, CalcFunction.ArgSize.None, _=>Math.PI ),
+                        new CalcFunction( "1/x", Properties.Resources.ToolTip_CalcInverse , CalcFunction.ArgSize.One, x=>(1.0/x[0]) ),
+                        new CalcFunction( "x^2", Properties.Resources.ToolTip_CalcSquared, CalcFunction.ArgSize.One, x=>(x[0]*x[0]) ),
+                        new CalcFunction( "sqrt(x)", Properties.Resources.ToolTip_CalcSquareRoot, CalcFunction.ArgSize.One, x=>Math.Sqrt(x[0]) ),
+                        new CalcFunction( "x^y", Properties.Resources.ToolTip_CalcPower, CalcFunction.ArgSize.Two, x=>Math.Pow(x[0],x[1]) ),
+                        new CalcFunction( "hypot(x,y)", Properties.Resources.ToolTip_CalcHypot, CalcFunction.ArgSize.Two, x=>Math.Sqrt(x[0]*x[0]+x[1]*x[1]) ),
                 
-                        new CalcFunction( "log10(x)", Resources.ToolTip_CalcLog10, CalcFunction.ArgSize.One, x=>Math.Log10(x[0]) ),
-                        new CalcFunction( "log(x)", Resources.ToolTip_CalcLog, CalcFunction.ArgSize.One, x=>Math.Log(x[0]) ),
-                        new CalcFunction( "e(x)", Resources.ToolTip_CalcE, CalcFunction.ArgSize.One, x=>Math.Exp(x[0]) ),
-                        new CalcFunction( "rand", Resources.ToolTip_CalcRand, CalcFunction.ArgSize.None, _=>mRandom.NextDouble() ),
+                        new CalcFunction( "log10(x)", Properties.Resources.ToolTip_CalcLog10, CalcFunction.ArgSize.One, x=>Math.Log10(x[0]) ),
+                        new CalcFunction( "log(x)", Properties.Resources.ToolTip_CalcLog, CalcFunction.ArgSize.One, x=>Math.Log(x[0]) ),
+                        new CalcFunction( "e(x)", Properties.Resources.ToolTip_CalcE, CalcFunction.ArgSize.One, x=>Math.Exp(x[0]) ),
+                        new CalcFunction( "rand", Properties.Resources.ToolTip_CalcRand, CalcFunction.ArgSize.None, _=>mRandom.NextDouble() ),
 
-                        new CalcFunction( "sin(x)", Resources.ToolTip_CalcSin, CalcFunction.ArgSize.One, x=>FunctionHelper.SinX(x[0]) ),
-                        new CalcFunction( "cos(x)", Resources.ToolTip_CalcCos, CalcFunction.ArgSize.One, x=>FunctionHelper.CosX(x[0]) ),
-                        new CalcFunction( "tan(x)", Resources.ToolTip_CalcTan, CalcFunction.ArgSize.One, x=>Math.Tan(x[0]) ),
-                        new CalcFunction( "asin(x)", Resources.ToolTip_CalcAsin, CalcFunction.ArgSize.One, x=>Math.Asin(x[0]) ),
-                        new CalcFunction( "acos(x)", Resources.ToolTip_CalcAcos, CalcFunction.ArgSize.One, x=>Math.Acos(x[0]) ),
-                        new CalcFunction( "atan(x)", Resources.ToolTip_CalcAtan, CalcFunction.ArgSize.One, x=>Math.Atan(x[0]) ),
-                        new CalcFunction( "DegToRad(x)", Resources.ToolTip_CalcDegToRad, CalcFunction.ArgSize.One, x=>CadMath.DegToRad(x[0]) ),
-                        new CalcFunction( "RadToDeg(x)", Resources.ToolTip_CalcRadToDeg, CalcFunction.ArgSize.One, x=>CadMath.RadToDeg(x[0]) ),
+                        new CalcFunction( "sin(x)", Properties.Resources.ToolTip_CalcSin, CalcFunction.ArgSize.One, x=>FunctionHelper.SinX(x[0]) ),
+                        new CalcFunction( "cos(x)", Properties.Resources.ToolTip_CalcCos, CalcFunction.ArgSize.One, x=>FunctionHelper.CosX(x[0]) ),
+                        new CalcFunction( "tan(x)", Properties.Resources.ToolTip_CalcTan, CalcFunction.ArgSize.One, x=>Math.Tan(x[0]) ),
+                        new CalcFunction( "asin(x)", Properties.Resources.ToolTip_CalcAsin, CalcFunction.ArgSize.One, x=>Math.Asin(x[0]) ),
+                        new CalcFunction( "acos(x)", Properties.Resources.ToolTip_CalcAcos, CalcFunction.ArgSize.One, x=>Math.Acos(x[0]) ),
+                        new CalcFunction( "atan(x)", Properties.Resources.ToolTip_CalcAtan, CalcFunction.ArgSize.One, x=>Math.Atan(x[0]) ),
+                        new CalcFunction( "DegToRad(x)", Properties.Resources.ToolTip_CalcDegToRad, CalcFunction.ArgSize.One, x=>CadMath.DegToRad(x[0]) ),
+                        new CalcFunction( "RadToDeg(x)", Properties.Resources.ToolTip_CalcRadToDeg, CalcFunction.ArgSize.One, x=>CadMath.RadToDeg(x[0]) ),
 
-                        new CalcFunction( "round(x)", Resources.ToolTip_CalcRound, CalcFunction.ArgSize.One, x=>Math.Round(x[0],0,MidpointRounding.AwayFromZero) ),
-                        new CalcFunction( "ceil(x)", Resources.ToolTip_CalcCeil, CalcFunction.ArgSize.One, x=>Math.Ceiling(x[0]) ),
-                        new CalcFunction( "floor(x)", Resources.ToolTip_CalcFloor, CalcFunction.ArgSize.One, x=>Math.Floor(x[0]) ),
+                        new CalcFunction( "round(x)", Properties.Resources.ToolTip_CalcRound, CalcFunction.ArgSize.One, x=>Math.Round(x[0],0,MidpointRounding.AwayFromZero) ),
+                        new CalcFunction( "ceil(x)", Properties.Resources.ToolTip_CalcCeil, CalcFunction.ArgSize.One, x=>Math.Ceiling(x[0]) ),
+                        new CalcFunction( "floor(x)", Properties.Resources.ToolTip_CalcFloor, CalcFunction.ArgSize.One, x=>Math.Floor(x[0]) ),
                     };
                 }
                 return mCalcFunctions;
@@ -661,7 +661,7 @@ namespace PreCad.UI.UIControl
         {
             // Clearing asks for confirmation because the lists are shared and saved across
             // sessions.
-            if( MessageBox.Show(Resources.Message_ClearList, Resources.Confirmation, MessageBoxButton.YesNo ) == MessageBoxResult.Yes )
+            if( MessageBox.Show(Properties.Resources.Message_ClearList, Properties.Resources.Confirmation, MessageBoxButton.YesNo ) == MessageBoxResult.Yes )
             {
                 HistoryList.Clear();
             }
@@ -669,7 +669,7 @@ namespace PreCad.UI.UIControl
 
         private void Part_MemoryClear_Click(object sender, RoutedEventArgs e)
         {
-            if( MessageBox.Show(Resources.Message_ClearList, Resources.Confirmation, MessageBoxButton.YesNo ) == MessageBoxResult.Yes )
+            if( MessageBox.Show(Properties.Resources.Message_ClearList, Properties.Resources.Confirmation, MessageBoxButton.YesNo ) == MessageBoxResult.Yes )
             {
                 MemoryList.Clear();
             }

@@ -36,7 +36,7 @@ namespace PreCad.UI.UIControl
         /// This is null when DataContext is null, when there is no current tool, or when the text
         /// attribute is not a TextStyle. DataContext must be a DrawController, or the cast throws.
         /// </summary>
-        private TextStyle? TextStyle => ((DrawController)DataContext)?.CurrentTool?.GetShapeAttribute(AttributeType.Text) as TextStyle;
+        private TextStyle? TextStyle => ((DrawController)DataContext)?.CurrentTool?.GetShapeAttribute(ShapeAttribute.ATTR_TEXT_STYLE) as TextStyle;
 
         public double TextWidthScale
         {

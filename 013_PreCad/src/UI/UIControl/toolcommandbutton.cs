@@ -1,7 +1,6 @@
 using PreCad.Tool;
 using System.Windows;
 using System.Windows.Controls;
-using static PreCad.Tool.ToolCommandParameter;
 
 namespace PreCad.UI.UIControl
 {

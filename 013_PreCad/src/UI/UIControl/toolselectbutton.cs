@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using static PreCad.Tool.ToolCommandParameter;
 using Image = System.Windows.Controls.Image;
 using ToolItem = PreCad.Tool.ToolItem;
 

@@ -98,12 +98,13 @@ namespace PreCad.UI.UIControl
 
         private void Part_ButtonUP_Click(object sender, RoutedEventArgs e)
         {
-
+            // Stops at Max; a value already above Max is set back to Max.
+            Value = Value < Max ? Value + 1 : Max;
         }
 
         private void Part_ButtonDown_Click(object sender, RoutedEventArgs e)
         {
-
+            Value = Value > Min ? Value - 1 : Min;
         }
     }
 }

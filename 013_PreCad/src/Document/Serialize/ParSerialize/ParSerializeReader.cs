@@ -1,5 +1,4 @@
-using PreCad.Internal;
-using PreCad.Shape.Style.Gradient;
+using static PreCad.Shape.Style.Gradient;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,4 +1,4 @@
-using PreCad.Shape.Style.Gradient;
+using static PreCad.Shape.Style.Gradient;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -204,25 +204,26 @@ namespace PreCad.Document.Serialize.ParSerialize
 		}
 
 		/// <summary>
-		/// With linefeed, the body is indented one level deeper and the ')' goes on its own line at
-		/// the outer level. The level is restored only when body returns normally.
+		/// With newLine, the body is indented one level deeper and the ')' goes on its own line at
+		/// the outer level; newLine2 breaks the line after the ')'. The level is restored only when
+		/// body returns normally.
 		/// </summary>
-		public void WriteBody(string tag, Action<ParSerializeWriter> body, bool linefeed = true, bool endLineFeed = false)
+		public void WriteBody(string tag, Action<ParSerializeWriter> body, bool newLine = true, bool newLine2 = false)
 		{
 			_w.Write($"{tag}(");
-			if (linefeed)
+			if (newLine)
 			{
 				_level++;
 				Ln();
 			}
 			body(this);
-			if (linefeed)
+			if (newLine)
 			{
 				_level--;
 				Ln();
 			}
 			_w.Write(')');
-			if (endLineFeed)
+			if (newLine2)
 			{
 				Ln();
 			}

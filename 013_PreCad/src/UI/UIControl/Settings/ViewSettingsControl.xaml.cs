@@ -2,7 +2,6 @@ using Microsoft.Win32;
 using PreCad.Properties;
 using PreCad.UI.ShapeEditor;
 using PreCad.Utility;
-using PreCad.Utility.Language;
 using System;
 using System.ComponentModel;
 using System.Windows;

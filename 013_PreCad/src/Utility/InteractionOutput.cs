@@ -1,0 +1,9 @@
+namespace PreCad.Utility
+{
+    /// <summary>
+    /// Result of a user interaction, passed to IInteractionHandler.ProcessInteractionEvent.
+    /// </summary>
+    class InteractionOutput
+    {
+    }
+}
