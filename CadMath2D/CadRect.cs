@@ -12,9 +12,10 @@ namespace CadMath2D
 		public double Bottom { get; set; }
 
 		public CadRect() { }
+		/// <summary>The rectangle with these edges, as given (not sorted).</summary>
 		public CadRect(double left, double bottom, double right, double top) => Set(left, bottom, right, top);
-		/// <summary>The rectangle with corners p0 and p1, in that order (not sorted).</summary>
-		public CadRect(CadPoint p0, CadPoint p1) : this(p0.X, p0.Y, p1.X, p1.Y) { }
+		/// <summary>The rectangle with opposite corners p0 and p1, in either order (sorted).</summary>
+		public CadRect(CadPoint p0, CadPoint p1) : this(Math.Min(p0.X, p1.X), Math.Min(p0.Y, p1.Y), Math.Max(p0.X, p1.X), Math.Max(p0.Y, p1.Y)) { }
 		/// <summary>The square of half-size radius around center.</summary>
 		public CadRect(CadPoint center, double radius) : this(center.X - radius, center.Y - radius, center.X + radius, center.Y + radius) { }
 		/// <summary>The rectangle whose bottom-left corner is p, with the given size.</summary>

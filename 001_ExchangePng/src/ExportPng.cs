@@ -50,9 +50,9 @@ namespace ExchangePng
             // -1 is opaque white (all bits set); 0x00ffffff keeps white RGB with alpha 0, so
             // transparent pixels still carry a white colour.
             int backColor = BackgroundTransparent ? 0x00ffffff : -1;
-            // The whole sheet starts at origin (0,0) and spans the paper size; otherwise the
+            // The whole paper is centred on the origin (as the editor draws it); otherwise the
             // host's print area is used as is.
-            CadRect printArea = PrintAreaOnly ? mHost!.PrintArea : new CadRect(new CadMath2D.CadPoint(0d, 0d), mHost!.PaperSize.GetSize());
+            CadRect printArea = PrintAreaOnly ? mHost!.PrintArea : new CadRect(new CadMath2D.CadPoint(-mHost!.PaperSize.Width / 2, -mHost!.PaperSize.Height / 2), mHost!.PaperSize.GetSize());
             var image = mHost!.CreateBitmap(printArea, Dpi, PreCad.Utility.ColorHelper.ToFormsColor(backColor), false, Smoothing);
             image.Save(path, ImageFormat.Png);
         }

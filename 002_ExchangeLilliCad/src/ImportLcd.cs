@@ -75,7 +75,7 @@ namespace ExchangeLilliCad
             mHost.Sheets.Add(sheet);
             // Paper size goes to the host and the scale goes to the sheet; both come from the file
             // header.
-            mHost!.SetPaperSize(new CadSize(lcd.Header.PaperWidth, lcd.Header.PaperHeight), isUpdate: true);
+            mHost!.SetPaperSize(new CadSize(lcd.Header.PaperWidth, lcd.Header.PaperHeight), forceStockPaperSize: true);
             sheet.SetScale(lcd.Header.PaperScale, true);
 
             var converter = new LcdToPreCadConverter(mHost, GetPaperOrigin(lcd.Header), lcd.Header.PaperScale);

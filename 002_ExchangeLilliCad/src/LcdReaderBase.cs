@@ -1,9 +1,8 @@
 using CadMath2D;
 using PreCad.Plugin;
-using PreCad.Property;
 using PreCad.Shape;
 using PreCad.Shape.Style;
-using PreCad.Shape.Style.Gradient;
+using static PreCad.Shape.Style.Gradient;
 using PreCad.Utility;
 using System.IO.Compression;
 using System.Text;
@@ -106,7 +105,7 @@ public class LcdReaderBase
         // pattern through GetLineType.
         if ((ls & 0x80) != 0)
         {
-            flag = LineTypeOptions.HideLine;
+            flag = ShapeStyle.STYLE_LINETYPE_CONSTRUCTION;
         }
         shape.SetLineColor(c);
         shape.SetLineWidth(lw);
@@ -118,16 +117,16 @@ public class LcdReaderBase
     {
         // Only zero and non-zero arrow types are told apart. Every non-zero type becomes the same
         // arrow.
-        shape.SetAttribute(ShapeAttributeType.ArrowOpenStart, startArrowType == 0 ? 0 : 1);
-        shape.SetAttribute(ShapeAttributeType.ArrowScaleStart, startArrowSize);
-        shape.SetAttribute(ShapeAttributeType.ArrowOpenEnd, endArrowType == 0 ? 0 : 1);
-        shape.SetAttribute(ShapeAttributeType.ArrowScaleEnd, endArrowSize);
+        shape.SetAttribute(ShapeAttribute.ATTR_STARTARROW_STYLE_TYPE_INT, startArrowType == 0 ? 0 : 1);
+        shape.SetAttribute(ShapeAttribute.ATTR_STARTARROW_STYLE_SIZE_FLOAT, startArrowSize);
+        shape.SetAttribute(ShapeAttribute.ATTR_ENDARROW_STYLE_TYPE_INT, endArrowType == 0 ? 0 : 1);
+        shape.SetAttribute(ShapeAttribute.ATTR_ENDARROW_STYLE_SIZE_FLOAT, endArrowSize);
     }
 
     void SetStartArrow(CadShape shape, int startArrowType, float startArrowSize)
     {
-        shape.SetAttribute(ShapeAttributeType.ArrowOpenStart, startArrowType == 0 ? 0 : 1);
-        shape.SetAttribute(ShapeAttributeType.ArrowScaleStart, startArrowSize);
+        shape.SetAttribute(ShapeAttribute.ATTR_STARTARROW_STYLE_TYPE_INT, startArrowType == 0 ? 0 : 1);
+        shape.SetAttribute(ShapeAttribute.ATTR_STARTARROW_STYLE_SIZE_FLOAT, startArrowSize);
     }
 
     int ConvertColor(string[] tokens, int pos)
@@ -257,14 +256,14 @@ public class LcdReaderBase
                         LinearGradient linearf = new LinearGradient(
                             new List<GradientStop>() { new GradientStop(0.0f, clr1), new GradientStop(1.0f, clr2) },
                             (float)CadMath.RadToDeg(angle));
-                        shape.SetAttribute(ShapeAttributeType.FillColor, linearf);
+                        shape.SetAttribute(ShapeAttribute.ATTR_FILL_STYLE_FILLCOLOR, linearf);
                         break;
                     }
                 case '3':
                     {
                         var cntr = new RadialGradient(new List<GradientStop>() { new GradientStop(0.0f, clr1), new GradientStop(1.0f, clr2) },
                             (float)radialX, (float)radialY);
-                        shape.SetAttribute(ShapeAttributeType.FillColor, cntr);
+                        shape.SetAttribute(ShapeAttribute.ATTR_FILL_STYLE_FILLCOLOR, cntr);
                         break;
                     }
             }
@@ -275,7 +274,7 @@ public class LcdReaderBase
 
         var clr = ConvertInt(tokens, pos++);
         FillSolid solid = new FillSolid(ConvertColor(clr));
-        shape.SetAttribute(ShapeAttributeType.FillColor, solid);
+        shape.SetAttribute(ShapeAttribute.ATTR_FILL_STYLE_FILLCOLOR, solid);
         return pos;
     }
 
@@ -505,8 +504,8 @@ public class LcdReaderBase
     {
         var shape = new PreCad.Shape.PolylineShape();
         var tokens = ReadTokens(sr);
-        double x = ConvertDouble(tokens, 0);
-        double y = ConvertDouble(tokens, 1);
+        double x = ConvertPoint(tokens, 0).X;
+        double y = ConvertPoint(tokens, 0).Y;
         double w = ConvertLength(tokens, 2);
         double h = ConvertLength(tokens, 3);
         shape.IsClosed = true;
@@ -562,8 +561,8 @@ public class LcdReaderBase
                 Radius = a,
             };
         }
-        SetLineStyle(shape, tokens, 3);
-        SetFaceColor(shape, tokens, 6);
+        SetLineStyle(shape, tokens, 4);
+        SetFaceColor(shape, tokens, 7);
         return shape;
     }
 

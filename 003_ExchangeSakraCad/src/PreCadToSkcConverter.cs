@@ -50,9 +50,15 @@ namespace ExchangeSakraCad
         {
             System.Collections.Generic.List<SkcShape> skc = new System.Collections.Generic.List<SkcShape>();
             System.Collections.Generic.List<CadShape> list = new System.Collections.Generic.List<CadShape>();
-            // Splits the shape into primitive segments first. The switch below only handles those
-            // segments, and segment types with no case are dropped silently.
-            preShape.GetShapeSegment(d, list, ShapeSegment.Default);
+            // Splits the shape into primitive segments first, keeping whole every kind SakraCad has
+            // (with its arrows and text frame). The switch below only handles those segments, and
+            // segment types with no case are dropped silently.
+            preShape.GetShapeSegment(d, list, ShapeSegment.SHAPESEGMENT_ALLOWARROW | ShapeSegment.SHAPESEGMENT_ALLOWOVAL
+                | ShapeSegment.SHAPESEGMENT_ALLOWCIRCLE | ShapeSegment.SHAPESEGMENT_ALLOWARC | ShapeSegment.SHAPESEGMENT_ALLOWPOLYLINE
+                | ShapeSegment.SHAPESEGMENT_ALLOWGROUP | ShapeSegment.SHAPESEGMENT_ALLOWMULTITEXT | ShapeSegment.SHAPESEGMENT_ALLOWMARKER
+                | ShapeSegment.SHAPESEGMENT_ALLOWSPLINE | ShapeSegment.SHAPESEGMENT_ALLOWDIMENSION | ShapeSegment.SHAPESEGMENT_ALLOWRADIUS
+                | ShapeSegment.SHAPESEGMENT_ALLOWDIAMETER | ShapeSegment.SHAPESEGMENT_ALLOWANGLE | ShapeSegment.SHAPESEGMENT_ALLOWLEADER
+                | ShapeSegment.SHAPESEGMENT_ALLOWBALLOON);
             foreach (CadShape shape in list)
             {
                 switch (shape)
@@ -156,9 +162,10 @@ namespace ExchangeSakraCad
                         {
                             TextShape ts = (TextShape)shape;
                             string text = ShapeHelper.ConvertToPrintText(d, ts.Text);
-                            // Anchors at the bottom-left of the unrotated text box, then rotates
-                            // that point about P0 by the text angle.
-                            CadPoint cadPoint = ts.GetOriginalTextArea(d).BottomLeft();
+                            // Anchors at the top-left of the unrotated text box (the corner SakraCad
+                            // places a text box by), then rotates that point about P0 by the text
+                            // angle.
+                            CadPoint cadPoint = ts.GetOriginalTextArea(d).TopLeft();
                             cadPoint.Rotate(ts.P0, CadMath.DegToRad(ts.Angle));
                             SkcMultiTextShape textShape = new SkcMultiTextShape() { Text = text, P0 = PreCadToSkc(cadPoint) };
                             textShape.TextAttribute.Angle = ts.Angle;
@@ -170,9 +177,9 @@ namespace ExchangeSakraCad
                             var ta = ConvertTextAttribute(d, ts.TextStyle, ts.FrameMode == TextShape.TextFrameMode.Auto);
                             textShape.TextAttribute.Color = ta.Color;
                             ta.Angle = ts.Angle;
-                            ta.Flag |= SkcTextAttribute.TextFlag.Vertical;
+                            ta.Flag |= ts.TextStyle.IsTextVertical ? SkcTextAttribute.TextFlag.Vertical : 0;
                             ta.Flag |= ((ts.TextStyle.TextAlign == PreCad.Shape.Style.TextAlign.Center) ? SkcTextAttribute.TextFlag.AlignCenter :
-                                       (ts.TextStyle.TextAlign == PreCad.Shape.Style.TextAlign.Right) ? SkcTextAttribute.TextFlag.AlignRight :
+                                       (ts.TextStyle.TextAlign == PreCad.Shape.Style.TextAlign.Far) ? SkcTextAttribute.TextFlag.AlignRight :
                                        SkcTextAttribute.TextFlag.AlignLeft);
                             // Replaces the whole attribute, so the colour and angle set earlier on
                             // textShape.TextAttribute are kept only because ta carries the same
@@ -423,10 +430,10 @@ namespace ExchangeSakraCad
                 FontName = ts.FontName,
             };
             // A false condition adds 0, so each flag is set only when its style option is on.
-            ta.Flag |= ts.IsFontBold ? SkcTextAttribute.TextFlag.Bald : 0;
+            ta.Flag |= ts.IsFontBold ? SkcTextAttribute.TextFlag.Bold : 0;
             ta.Flag |= ts.IsFontItalic ? SkcTextAttribute.TextFlag.Italic : 0;
             ta.Flag |= ts.IsFontStrikeout ? SkcTextAttribute.TextFlag.Strike : 0;
-            ta.Flag |= ts.IsFontUnderline ? SkcTextAttribute.TextFlag.Under : 0;
+            ta.Flag |= ts.IsFontUnderline ? SkcTextAttribute.TextFlag.UnderLine : 0;
             ta.Flag |= frameAuto ? 0 : SkcTextAttribute.TextFlag.PhyFrame;
             ta.Flag |= ts.FrameBorder ? SkcTextAttribute.TextFlag.Border : 0;
             return ta;
@@ -461,7 +468,7 @@ namespace ExchangeSakraCad
                         grad.ID = 2;
                         SetGradationColorStop(rg, grad);
                         grad.P0.X = rg.X;
-                        grad.P0.Y = 1 - rg.X;
+                        grad.P0.Y = 1 - rg.Y;
                         return grad;
                     }
             }
@@ -483,12 +490,12 @@ namespace ExchangeSakraCad
         {
             float s = arrow.Size;
             return
-                arrow.ArrowType == ArrowType.Arrow ? new SkcArrowAttribute(1, s / 3) :
-                arrow.ArrowType == ArrowType.ArrowOpen ? new SkcArrowAttribute(2, s / 3) :
-                arrow.ArrowType == ArrowType.Dot ? new SkcArrowAttribute(3, s) :
-                arrow.ArrowType == ArrowType.Square ? new SkcArrowAttribute(4, s) :
-                arrow.ArrowType == ArrowType.Triangle ? new SkcArrowAttribute(5, s) :
-                arrow.ArrowType == ArrowType.Polyline ? new SkcArrowAttribute(6, s / 3) :
+                arrow.ArrowType == ArrowType.OpenArrow ? new SkcArrowAttribute(1, s / 3) :
+                arrow.ArrowType == ArrowType.UnfilledArrow ? new SkcArrowAttribute(2, s / 3) :
+                arrow.ArrowType == ArrowType.FilledCircle ? new SkcArrowAttribute(3, s) :
+                arrow.ArrowType == ArrowType.Box ? new SkcArrowAttribute(4, s) :
+                arrow.ArrowType == ArrowType.UnfilledArrow ? new SkcArrowAttribute(5, s) :
+                arrow.ArrowType == ArrowType.FilledArrow ? new SkcArrowAttribute(6, s / 3) :
                 arrow.ArrowType == ArrowType.Circle ? new SkcArrowAttribute(7, s) :
                 new SkcArrowAttribute(0, 3);
         }

@@ -7,7 +7,7 @@ using System.IO;
 using PreCad.Shape.Style;
 using SakraCadHelper.Shape;
 using PreCad.Utility;
-using PreCad.Shape.Style.Gradient;
+using static PreCad.Shape.Style.Gradient;
 
 namespace ExchangeSakraCad
 {
@@ -172,16 +172,16 @@ namespace ExchangeSakraCad
                         // The basis is set after SetTextStyle, so the top-left basis replaces
                         // whatever basis the attribute flags chose. For multi-line text, the flags
                         // only control the horizontal alignment below.
-                        text.Basis = ShapeBasis.TL;
-                        if (multiTextShape.TextAttribute.Flag.HasFlag(SkcTextAttribute.TextFlag.MiddleAlign))
+                        text.Basis = ShapeBasis.TopLeft;
+                        if (multiTextShape.TextAttribute.Flag.HasFlag(SkcTextAttribute.TextFlag.AlignCenter))
                         {
                             text.TextStyle.TextAlign = TextAlign.Center;
                         }
                         // This check runs after MiddleAlign, so when both flags are set the text
                         // is right-aligned.
-                        if (multiTextShape.TextAttribute.Flag.HasFlag(SkcTextAttribute.TextFlag.RightAlign))
+                        if (multiTextShape.TextAttribute.Flag.HasFlag(SkcTextAttribute.TextFlag.AlignRight))
                         {
-                            text.TextStyle.TextAlign = TextAlign.Right;
+                            text.TextStyle.TextAlign = TextAlign.Far;
                         }
 
                         text.Text = multiTextShape.Text;
@@ -415,7 +415,7 @@ namespace ExchangeSakraCad
 
                         marker.Angle = markerShape.Angle;
                         marker.P0.Set(SkcToPreCad(markerShape.P0));
-                        marker.MarkerStyle.Size = (float)markerShape.MarkStyle.Radius;
+                        marker.MarkerStyle.Size = (float)markerShape.MarkStyle.Radius * 2;
 
                         SetLineStyle(marker, markerShape.LineColor, markerShape.LineWidth, markerShape.LineStyle);
 
@@ -516,7 +516,7 @@ namespace ExchangeSakraCad
             int h = 0;
             int v = 6;
 
-            if (ta.Flag.HasFlag(SkcTextAttribute.TextFlag.CenterAlign))
+            if (ta.Flag.HasFlag(SkcTextAttribute.TextFlag.AlignCenter))
             {
                 h = 1;
             }
@@ -537,25 +537,25 @@ namespace ExchangeSakraCad
 
         private void SetLineStyle(CadShape s, int lineColor, double lineWidth, int lineStyle)
         {
-            s.SetAttribute(AttributeIndex.LineWidth, (float)lineWidth);
-            s.SetAttribute(AttributeIndex.ColorIndex, ConvertColor(lineColor));
+            s.SetAttribute(ShapeAttribute.ATTR_LINE_STYLE_WIDTH_FLOAT, (float)lineWidth);
+            s.SetAttribute(ShapeAttribute.ATTR_LINE_STYLE_COLOR_INT, ConvertColor(lineColor));
 
             LineType lt = GetLineType(lineStyle);
-            s.SetAttribute(AttributeIndex.LineType, lt.Name);
+            s.SetAttribute(ShapeAttribute.ATTR_LINE_STYLE_TYPE_STRING, lt.Name);
 
             // lineColor = 0x2000000 invisible
             if (lineColor == 0x2000000)
             {
                 // This is applied after the colour and line type are set, so the shape still
                 // carries them but gets the visibility value shown here.
-                s.SetAttribute(AttributeIndex.Visibility, 4096);
+                s.SetAttribute(ShapeAttribute.ATTR_LINE_STYLE_FLAG_INT, 4096);
             }
         }
 
         private void SetSolidStyle(CadShape s, SkcFaceColor? fc)
         {
             FillStyle fs = ConvertFaceColor(fc);
-            s.SetAttribute(AttributeIndex.FillColor, fs);
+            s.SetAttribute(ShapeAttribute.ATTR_FILL_STYLE, fs);
         }
 
         private void SetArrowStyle(CadShape s, SkcArrowAttribute? sa, SkcArrowAttribute? ea)
@@ -565,12 +565,12 @@ namespace ExchangeSakraCad
             if (sa != null)
             {
                 var st = ConvertArrowStyle(sa);
-                s.SetAttribute(AttributeIndex.ArrowStyleFront, st);
+                s.SetAttribute(ShapeAttribute.ATTR_STARTARROW_STYLE, st);
             }
             if (ea != null)
             {
                 var et = ConvertArrowStyle(ea);
-                s.SetAttribute(AttributeIndex.ArrowStyleBack, et);
+                s.SetAttribute(ShapeAttribute.ATTR_ENDARROW_STYLE, et);
             }
         }
 
@@ -663,15 +663,15 @@ namespace ExchangeSakraCad
             // and a tick always has size 0.75. All other types use the stored size.
             return sa.ID switch
             {
-                0 => new ArrowStyle(ArrowType.NonAssociativeArrow, 3.0F),
-                1 => new ArrowStyle(ArrowType.Arrow, size),
-                2 => new ArrowStyle(ArrowType.ClosedArrow, size),
-                3 => new ArrowStyle(ArrowType.Point, size),
-                4 => new ArrowStyle(ArrowType.FilledDot, size),
-                5 => new ArrowStyle(ArrowType.Tick, 0.75F),
-                6 => new ArrowStyle(ArrowType.ClosedFilled, size),
+                0 => new ArrowStyle(ArrowType.None, 3.0F),
+                1 => new ArrowStyle(ArrowType.OpenArrow, size),
+                2 => new ArrowStyle(ArrowType.UnfilledArrow, size),
+                3 => new ArrowStyle(ArrowType.FilledCircle, size),
+                4 => new ArrowStyle(ArrowType.FilledCircle, size),
+                5 => new ArrowStyle(ArrowType.Slash, 0.75F),
+                6 => new ArrowStyle(ArrowType.FilledArrow, size),
                 7 => new ArrowStyle(ArrowType.OpenArrow, size),
-                _ => new ArrowStyle(ArrowType.NonAssociativeArrow, 3.0F)
+                _ => new ArrowStyle(ArrowType.None, 3.0F)
             };
         }
     }

@@ -6,6 +6,7 @@ using PreCad.Shape;
 using PreCad.Shape.Style;
 using PreCad.Tool;
 using PreCad.UI.ToolControl;
+using PreCad.UI.PropertyEditor;
 using Scripting.Properties;
 using Scripting.UI;
 using System.ComponentModel;
@@ -37,7 +38,7 @@ namespace Scripting
 
 		public string ToolTip => Resources.ToolTip_CoordinateFile;
 
-		public ToolCategory ToolCategory => ToolCategory.Extensions;
+		public ToolCategory ToolCategory => ToolCategory.UNCATEGORIZED;
 
 		public Bitmap Icon => Resources.ic_tool_coordinatefile_16;
 
@@ -110,9 +111,9 @@ namespace Scripting
 		}
 
 		/// <summary>
-		/// With shapes queued, a style or selection change since the last click triggers a re-parse
-		/// first, so the shapes pick up the current attributes. Because the re-parse sets mP0 to
-		/// (0,0), the shapes then move by the full click position.
+		/// With shapes queued, a change of the drawing attributes since the last click triggers a
+		/// re-parse first, so the shapes pick up the current attributes. Because the re-parse sets mP0
+		/// to (0,0), the shapes then move by the full click position.
 		/// </summary>
 		public bool OnSetPoint(CadPoint p, ButtonAction buttonAction, ModifierKey key)
 		{
@@ -135,8 +136,9 @@ namespace Scripting
 				}
 			}
 			mAttributeChanged = false;
-			// True only for a double-click while ProcessCount is zero.
-			return mTool!.ProcessCount == 0 && buttonAction == ButtonAction.Double;
+			// True for a double-click, which commits the shapes where they are. (The host counts a
+			// step at every click's release, so a double-click never comes at step zero.)
+			return buttonAction == ButtonAction.DoubleClick;
 		}
 
 		public bool IsCancelable { get => true; }
@@ -154,9 +156,7 @@ namespace Scripting
 		{
 			switch (message)
 			{
-			case NotifyMessage.ShapeSelectionChanged:
-			case NotifyMessage.LineStyleChanged:
-			case NotifyMessage.FillStyleChanged:
+			case NotifyMessage.ShapeAttribute:
 				// Set only when there are queued shapes to refresh; otherwise the flag is cleared.
 				mAttributeChanged = mTool!.ModifyCommands.Count > 0;
 				break;
@@ -313,22 +313,22 @@ namespace Scripting
 
 		public LineStyle GetCurrentLineStyle(PrecoContext pc)
 		{
-			return (mTool!.GetShapeAttribute(ShapeAttributeKind.LineStyle) as LineStyle) ?? throw pc.CreateException("Could not get current line style.");
+			return (mTool!.GetShapeAttribute(ShapeAttribute.ATTR_LINE_STYLE) as LineStyle) ?? throw pc.CreateException("Could not get current line style.");
 		}
 
 		public FillStyle GetCurrentFillStyle(PrecoContext pc)
 		{
-			return (mTool!.GetShapeAttribute(ShapeAttributeKind.FillStyle) as FillStyle) ?? throw pc.CreateException("Could not get current fill style.");
+			return (mTool!.GetShapeAttribute(ShapeAttribute.ATTR_FILL_STYLE) as FillStyle) ?? throw pc.CreateException("Could not get current fill style.");
 		}
 
 		public TextStyle GetCurrentTextStyle(PrecoContext pc)
 		{
-			return (mTool!.GetShapeAttribute(ShapeAttributeKind.TextStyle) as TextStyle) ?? throw pc.CreateException("Could not get current text style.");
+			return (mTool!.GetShapeAttribute(ShapeAttribute.ATTR_TEXT_STYLE) as TextStyle) ?? throw pc.CreateException("Could not get current text style.");
 		}
 
 		public MarkerStyle GetCurrentMarkerStyle(PrecoContext pc)
 		{
-			return (mTool!.GetShapeAttribute(ShapeAttributeKind.MarkerStyle) as MarkerStyle) ?? throw pc.CreateException("Could not get current marker style.");
+			return (mTool!.GetShapeAttribute(ShapeAttribute.ATTR_MARKER_STYLE) as MarkerStyle) ?? throw pc.CreateException("Could not get current marker style.");
 		}
 
 		public void OnAddShape(CadShape shape, string layerName, PrecoContext pc)

@@ -24,7 +24,7 @@ namespace Scripting
 		private Scripting.JwExtTrans.JwcTmpParser? mTmpParser = null;
 
 		public Bitmap Icon => Resources.ic_tool_jwext;
-		public ToolCategory ToolCategory => ToolCategory.Extensions;
+		public ToolCategory ToolCategory => ToolCategory.UNCATEGORIZED;
 		public string Name => GetType().Name;
 		public string DisplayName => Resources.ToolName_JwExtTrans;
 		public string ToolTip => Resources.ToolTip_JwExtTransTool;
@@ -179,7 +179,7 @@ namespace Scripting
 				// the controller.
 				if (
 					mController?.IsExecuting != true &&
-					buttonAction == ButtonAction.Clicked
+					buttonAction == ButtonAction.Up
 				)
 				{
 					mTool!.SetErrorMessage("!");

@@ -1,4 +1,5 @@
 using CadMath2D;
+using PreCad;
 using PreCad.CopyPaste;
 using PreCad.Plugin;
 using PreCad.Preco;
@@ -122,7 +123,7 @@ namespace Scripting
 
 			public FillStyle GetCurrentFillStyle(PrecoContext pc)
 			{
-				return (Parent.mHost!.GetShapeAttribute(ShapeAttributeKind.FillStyle) as FillStyle) ?? throw pc.CreateException("Could not get current fill style."); ;
+				return (Parent.mHost!.GetShapeAttribute(ShapeAttribute.ATTR_FILL_STYLE) as FillStyle) ?? throw pc.CreateException("Could not get current fill style."); ;
 			}
 
 			public string GetCurrentLayerName(PrecoContext pc)
@@ -132,17 +133,17 @@ namespace Scripting
 
 			public LineStyle GetCurrentLineStyle(PrecoContext pc)
 			{
-				return (Parent.mHost!.GetShapeAttribute(ShapeAttributeKind.LineStyle) as LineStyle) ?? throw pc.CreateException("Could not get current line style.");
+				return (Parent.mHost!.GetShapeAttribute(ShapeAttribute.ATTR_LINE_STYLE) as LineStyle) ?? throw pc.CreateException("Could not get current line style.");
 			}
 
 			public MarkerStyle GetCurrentMarkerStyle(PrecoContext pc)
 			{
-				return (Parent.mHost!.GetShapeAttribute(ShapeAttributeKind.MarkerStyle) as MarkerStyle) ?? throw pc.CreateException("Could not get current marker style.");
+				return (Parent.mHost!.GetShapeAttribute(ShapeAttribute.ATTR_MARKER_STYLE) as MarkerStyle) ?? throw pc.CreateException("Could not get current marker style.");
 			}
 
 			public TextStyle GetCurrentTextStyle(PrecoContext pc)
 			{
-				return (Parent.mHost!.GetShapeAttribute(ShapeAttributeKind.TextStyle) as TextStyle) ?? throw pc.CreateException("Could not get current text style.");
+				return (Parent.mHost!.GetShapeAttribute(ShapeAttribute.ATTR_TEXT_STYLE) as TextStyle) ?? throw pc.CreateException("Could not get current text style.");
 			}
 
 			public void OnAddShape(CadShape shape, string layerName, PrecoContext pc)

@@ -1,13 +1,13 @@
 using PreCad;
 using PreCad.Plugin;
-using PreCad.Plugin.Libraries;
+using PreCad.Shape.Style;
 using PreCad.Shape;
 using PreCad.Tool;
 using PreCad.Tool.Helper;
 using PreCad.UI.ToolControl;
 using PreCad.Utility;
 using CadMath2D;
-using CadMath2D.CrossPointHelper;
+using static CadMath2D.CrossPointHelper;
 using Standard.Properties;
 
 namespace Standard {
@@ -29,7 +29,7 @@ namespace Standard {
 		}
 
 		public ToolCategory ToolCategory {
-			get { return ToolCategory.Dimensions; }
+			get { return ToolCategory.DIMENSION; }
 		}
 
 		public System.Drawing.Bitmap Icon {
@@ -38,7 +38,7 @@ namespace Standard {
 
 		private IToolPluginHost mTool;
 			
-		private readonly DimensionShapeOptions mDimensionOptions = new(AttributeMask.DimensionStyle, DimensionShapeOptions.Options.DimensionLine_Arrow | DimensionShapeOptions.Options.ExtensionLine);
+		private readonly DimensionShapeOptions mDimensionOptions = new(ShapeAttribute.ATTR_ANGLE_STYLE, DimensionShapeOptions.Options.Settings | DimensionShapeOptions.Options.Settings);
 
 		public void Initialize(IToolPluginHost tool) {
 			mTool = tool;
@@ -68,11 +68,11 @@ namespace Standard {
 		}
 		
 		public bool OnSetPoint(CadPoint p, ButtonAction buttonAction, ModifierKey key) {
-			var s = ToolHelper.GetNewShape<AngleShape>(mTool, buttonAction == ButtonAction.LButtonUp);
+			var s = ToolHelper.GetNewShape<AngleShape>(mTool, buttonAction == ButtonAction.Up);
 			if(s is null) return false;
 			s.Invalidate();
 
-			mTool.ApplyAttributes(s, AttributeMask.Shape, AttributeMask.Text, AttributeMask.DimensionStyle, AttributeMask.Tag);
+			mTool.ApplyAttributes(s, ShapeAttribute.ATTR_LINE_STYLE, ShapeAttribute.ATTR_FILL_STYLE, ShapeAttribute.ATTR_ANGLE_STYLE, ShapeAttribute.ATTR_TEXT_STYLE);
 			mTool.ApplyDimensionShapeOptions(s, mDimensionOptions);
 
 			var s0 = (LineShape)mTool.SelectedShapes[0].Shape;

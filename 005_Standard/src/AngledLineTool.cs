@@ -1,13 +1,13 @@
 using PreCad;
 using PreCad.Plugin;
-using PreCad.Plugin.Libraries;
+using PreCad.Shape.Style;
 using PreCad.Shape;
 using PreCad.Tool;
 using PreCad.Tool.Helper;
 using PreCad.UI.ToolControl;
 using PreCad.Utility;
 using CadMath2D;
-using CadMath2D.CrossPointHelper;
+using static CadMath2D.CrossPointHelper;
 using Standard.Properties;
 
 namespace Standard {
@@ -18,7 +18,7 @@ namespace Standard {
 	public class AngledLineTool : IToolPlugin {
 		public string Name => GetType().Name;
 		public string DisplayName => Resources.ToolName_AngledLine;
-		public ToolCategory ToolCategory => ToolCategory.Point;
+		public ToolCategory ToolCategory => ToolCategory.LINE;
 		public System.Drawing.Bitmap Icon => Resources.ic_tool_angledline_16;
 		public string ToolTip => Resources.ToolTip_AngledLine;
 
@@ -59,7 +59,7 @@ namespace Standard {
 			if(s is null) return true;
 			s.Invalidate();
 
-			mTool.ApplyAttributes(s, AttributeMask.Shape, AttributeMask.Linetype, AttributeMask.Width);
+			mTool.ApplyAttributes(s, ShapeAttribute.ATTR_LINE_STYLE, ShapeAttribute.ATTR_STARTARROW_STYLE, ShapeAttribute.ATTR_ENDARROW_STYLE);
 
 			// Fills every point from the current step onward, so points not yet fixed follow the
 			// cursor for the preview.

@@ -1,6 +1,6 @@
 using PreCad;
 using PreCad.Plugin;
-using PreCad.Plugin.Libraries;
+using PreCad.Shape.Style;
 using PreCad.Shape;
 using PreCad.Tool;
 using PreCad.Tool.Helper;
@@ -8,7 +8,7 @@ using PreCad.UI.ToolControl;
 using PreCad.Utility;
 using Standard.Properties;
 using CadMath2D;
-using CadMath2D.CrossPointHelper;
+using static CadMath2D.CrossPointHelper;
 
 namespace Standard {
 	/// <summary>
@@ -19,10 +19,10 @@ namespace Standard {
 		public string Name => GetType().Name;
 		public string DisplayName => Resources.ToolName_ArcDimension;
 		public string ToolTip => Resources.ToolTip_ArcDimension;
-		public ToolCategory ToolCategory => ToolCategory.Dimensions;
+		public ToolCategory ToolCategory => ToolCategory.DIMENSION;
 		public System.Drawing.Bitmap Icon => Resources.ic_tool_arcdimension;
 
-		private readonly DimensionShapeOptions mDimensionOptions = new(AttributeMask.ArcDimensionStyle, DimensionShapeOptions.Options.DimensionLine_Backward_Arrow | DimensionShapeOptions.Options.DimensionLine_Forward_Arrow | DimensionShapeOptions.Options.DimensionLine_Arrow | DimensionShapeOptions.Options.ExtensionLine);
+		private readonly DimensionShapeOptions mDimensionOptions = new(ShapeAttribute.ATTR_ARCDIMENSION_STYLE, DimensionShapeOptions.Options.Settings | DimensionShapeOptions.Options.Settings | DimensionShapeOptions.Options.Settings | DimensionShapeOptions.Options.Settings);
 
 
 		private IToolPluginHost mTool;
@@ -74,11 +74,11 @@ namespace Standard {
 
 			mTool.SetAnchorPoint(s0.P0);
 			
-			var s = ToolHelper.GetNewShape<ArcDimensionShape>(mTool, buttonAction == ButtonAction.LButtonUp);
+			var s = ToolHelper.GetNewShape<ArcDimensionShape>(mTool, buttonAction == ButtonAction.Up);
 			if(s is null) return false;
 			s.Invalidate();
 
-			mTool.ApplyAttributes(s, AttributeMask.Shape, AttributeMask.Text, AttributeMask.ArcDimensionStyle, AttributeMask.Tag);
+			mTool.ApplyAttributes(s, ShapeAttribute.ATTR_LINE_STYLE, ShapeAttribute.ATTR_FILL_STYLE, ShapeAttribute.ATTR_ARCDIMENSION_STYLE, ShapeAttribute.ATTR_TEXT_STYLE);
 			mTool.ApplyDimensionShapeOptions(s, mDimensionOptions);
 
 			// Points from the current step onward track the cursor, so later steps preview from
@@ -91,7 +91,7 @@ namespace Standard {
 
 			// With Control held, 360 is subtracted so the dimension runs the other way round the
 			// circle, taking the complementary arc.
-			if(key.HasFlag(ModifierKey.Control)) {
+			if(key.HasFlag(ModifierKey.Ctrl)) {
 				s.StartAngle = (mP[0] - s0.P0).GetAngle360();
 				s.SweepAngle = CadMath.SubtractAngleDeg((mP[1] - s0.P0).GetAngle360(), s.StartAngle) - 360.0;
 			} else {

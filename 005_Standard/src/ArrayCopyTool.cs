@@ -1,11 +1,8 @@
 using System;
 using PreCad;
 using PreCad.Plugin;
-using PreCad.Plugin.Libraries;
 using PreCad.Shape;
 using PreCad.Tool;
-using PreCad.Tool.Helper;
-using PreCad.UIStyle;
 using PreCad.UI.ToolControl;
 using PreCad.Utility;
 using Standard.Properties;
@@ -20,7 +17,7 @@ namespace Standard {
 		public string Name => GetType().Name;
 		public string DisplayName => Resources.ToolName_ArrayCopy;
 		public string ToolTip => Resources.ToolTip_ArrayCopy;
-		public ToolCategory ToolCategory => ToolCategory.Edit;
+		public ToolCategory ToolCategory => ToolCategory.TRANSFORM;
 		public System.Drawing.Bitmap Icon => Resources.ic_tool_arraycopy_16;
 
 		private CadPoint mP0 = new();

@@ -1,6 +1,6 @@
 using PreCad;
 using PreCad.Plugin;
-using PreCad.Plugin.Libraries;
+using PreCad.Shape.Style;
 using PreCad.Shape;
 using PreCad.Tool;
 using PreCad.Tool.Helper;
@@ -17,7 +17,7 @@ namespace Standard {
 		public string Name => GetType().Name;
 		public string DisplayName => Resources.ToolName_Balloon;
 		public string ToolTip => Resources.ToolTip_Balloon;
-		public ToolCategory ToolCategory => ToolCategory.Annotation;
+		public ToolCategory ToolCategory => ToolCategory.DIMENSION;
 		public System.Drawing.Bitmap Icon => Resources.ic_tool_balloon;
 
 		private const string CmdSetting = "ToolOption_Setting";
@@ -42,25 +42,25 @@ namespace Standard {
 
 		public ContextMenuAction[] GetContextMenuActions() {
 			return new ContextMenuAction[] {
-				new(CmdSetting, () => true, () => mTool.OpenStyleSettingDialog(AttributeMask.TextStyle)),
+				new(CmdSetting, () => true, () => mTool.OpenStyleSettingDialog(ShapeAttribute.ATTR_BALLOON_STYLE)),
 			};
 		}
 
 		public bool OnSetPoint(CadPoint p, ButtonAction buttonAction, ModifierKey key) {
 			// A new balloon starts with one point at the cursor, and Points[^1] is the point that
 			// follows the mouse.
-			var s = ToolHelper.GetNewShape<BalloonShape>(mTool, buttonAction == ButtonAction.MouseMove, (s) => s.Points.Add(p.Copy()));
+			var s = ToolHelper.GetNewShape<BalloonShape>(mTool, buttonAction == ButtonAction.None, (s) => s.Points.Add(p.Copy()));
 			if(s is null) return true;
 			s.Invalidate();
 
 
 			s.Text = mText.Value;
-			mTool.ApplyAttributes(s, AttributeMask.Shape, AttributeMask.Text, AttributeMask.TextStyle, AttributeMask.Tag);
+			mTool.ApplyAttributes(s, ShapeAttribute.ATTR_LINE_STYLE, ShapeAttribute.ATTR_FILL_STYLE, ShapeAttribute.ATTR_BALLOON_STYLE, ShapeAttribute.ATTR_TEXT_STYLE);
 			s.Points[^1].Set(p);
 
-			if(buttonAction == ButtonAction.RButtonUp) {
-				// A right click after the first point finishes the balloon; before that it adds a
-				// second point instead.
+			if(buttonAction == ButtonAction.Up) {
+				// A click after the first point finishes the balloon; before that it adds a second
+				// point instead.
 				if(mTool.ProcessCount >= 1) return true;
 				s.Points.Add(p.Copy());
 			} else {

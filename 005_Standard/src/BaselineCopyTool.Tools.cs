@@ -5,7 +5,6 @@ using PreCad.Document;
 using PreCad.Plugin;
 using PreCad.Shape;
 using PreCad.Shape.Helpers;
-using PreCad.Shape.Snap;
 using PreCad.Tool;
 using PreCad.UI.ToolControl;
 using Standard.Properties;
@@ -44,7 +43,7 @@ namespace Standard
 
         public string Name => GetType().Name;
         public string DisplayName => Resources.ToolName_BaselineCopy;
-        public ToolCategory ToolCategory => ToolCategory.Layout;
+        public ToolCategory ToolCategory => ToolCategory.TRANSFORM;
         public Bitmap Icon => Resources.ic_tool_baselinecopy_16;
         public string ToolTip => Resources.ToolTip_BaselineCopy;
         

@@ -31,7 +31,7 @@ namespace Standard
         public string ToolTip => Resources.ToolTip_BaseLine;
         public Bitmap Icon => Resources.ic_tool_baseline_16;
 
-        public ToolCategory ToolCategory => ToolCategory.Line;
+        public ToolCategory ToolCategory => ToolCategory.LINE;
 
         public void Initialize(IToolPluginHost tool)
         {

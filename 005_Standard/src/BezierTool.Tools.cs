@@ -22,7 +22,7 @@ namespace Standard
         public string Name => GetType().Name;
         public string DisplayName => Resources.ToolName_Bezier;
 
-        public ToolCategory ToolCategory => ToolCategory.Line;
+        public ToolCategory ToolCategory => ToolCategory.LINE;
 
         public Bitmap Icon => Resources.ic_tool_bezier_16;
 
@@ -49,13 +49,13 @@ namespace Standard
         {
 
             // Right-button press ends the path instead of adding a point.
-            if (buttonAction == ButtonAction.RButtonDown) {
+            if (buttonAction == ButtonAction.RButtonUp) {
                 OnFinish();
                 return false;
             }
 
             var b = ToolHelper.GetNewShape<BezierShape>(mTool,
-            buttonAction == ButtonAction.LButtonUp, s => {
+            buttonAction == ButtonAction.Up, s => {
                 s.AddPoint(p.Copy());
             });
 
@@ -114,7 +114,7 @@ namespace Standard
 
             // Once a segment's three points are set, a placeholder curve with all points at the
             // cursor is appended for the next segment.
-            if (buttonAction == ButtonAction.RButtonUp && mTool.ProcessCount % 3 == 0) {
+            if (buttonAction == ButtonAction.Up && mTool.ProcessCount % 3 == 0) {
                 b.AddCurve(p.Copy(), p.Copy(), p.Copy());
             }
 

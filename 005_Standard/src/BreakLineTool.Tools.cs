@@ -31,7 +31,7 @@ namespace Standard
         public string Name => GetType().Name;
         public string DisplayName => Resources.ToolName_BreakLine;
         public string ToolTip => Resources.ToolTip_BreakLine;
-        public ToolCategory ToolCategory => ToolCategory.Line;
+        public ToolCategory ToolCategory => ToolCategory.LINE;
         public Bitmap Icon => Resources.ic_tool_breakline;
 
         public void Initialize(IToolPluginHost tool)

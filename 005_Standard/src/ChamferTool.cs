@@ -23,7 +23,7 @@ namespace Standard
         public string Name => GetType().Name;
         public string DisplayName => Resources.ToolName_Chamfer;
         public string ToolTip => Resources.ToolTip_Chamfer;
-        public ToolCategory ToolCategory => ToolCategory.Modify;
+        public ToolCategory ToolCategory => ToolCategory.TRANSFORM;
         public Bitmap Icon { get { return Resources.ic_tool_chamfer_16; } }
 
         public void Initialize(IToolPluginHost tool)
@@ -70,7 +70,7 @@ namespace Standard
             {
                 MakeLine(p, buttonAction);
 
-                bool pb = buttonAction == ButtonAction.LButtonDown;
+                bool pb = buttonAction == ButtonAction.Up;
                 // A right click always ends the operation; a left click ends it only in
                 // fixed-length mode, where the mouse position has no effect on the result.
                 if (buttonAction == ButtonAction.RButtonUp || (pb && mLength.IsChecked))
@@ -130,7 +130,7 @@ namespace Standard
             {
                 // A left click with no fixed length uses the pick midpoint; other actions follow
                 // the cursor point.
-                if (buttonAction == ButtonAction.LButtonDown)
+                if (buttonAction == ButtonAction.Up)
                 {
                     ln = ChamferHelper.MakeChamfer(lp1, lp2, (hs1.P + hs2.P) * 0.5);
                 }
@@ -153,7 +153,7 @@ namespace Standard
             line2.SetLineParameter(lp2);
             lineNew.SetLineParameter(ln);
 
-            mTool.ApplyAttributes(lineNew, AttributeHelper.COLOR);
+            mTool.ApplyAttributes(lineNew, PreCad.Shape.Style.ShapeAttribute.ATTR_LINE_STYLE);
 
             mTool.ModifyCommands.Add(new ModifyShapeCommand(hs1.Hit, line1));
             mTool.ModifyCommands.Add(new ModifyShapeCommand(hs2.Hit, line2));

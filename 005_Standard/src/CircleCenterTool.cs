@@ -27,7 +27,7 @@ namespace Standard
 
         public string ToolTip => Resources.ToolTip_CircleCenter;
 
-        public ToolCategory ToolCategory => ToolCategory.Single;
+        public ToolCategory ToolCategory => ToolCategory.LINE;
 
         public Bitmap Icon => Resources.ic_tool_circlecenter_16;
 
@@ -100,7 +100,7 @@ namespace Standard
         private LineShape CreateLine(CadPoint p0, double rx, double angle)
         {
             LineShape muH = new LineShape();
-            mTool.ApplyAttributes(muH, AttributeHelper.COLOR);
+            mTool.ApplyAttributes(muH, PreCad.Shape.Style.ShapeAttribute.ATTR_LINE_STYLE);
             muH.P0.X = p0.X - rx;
             muH.P0.Y = p0.Y;
             muH.P1.X = p0.X + rx;

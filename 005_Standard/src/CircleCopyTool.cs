@@ -34,7 +34,7 @@ namespace Standard
 
         public string ToolTip => Resources.ToolTip_CircleCopy;
 
-        public ToolCategory ToolCategory => ToolCategory.Copy;
+        public ToolCategory ToolCategory => ToolCategory.COPY;
 
         public Bitmap Icon => Resources.ic_tool_circlecopy_16;
 

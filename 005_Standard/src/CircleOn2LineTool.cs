@@ -31,7 +31,7 @@ namespace Standard
 
         public string DisplayName => Resources.ToolName_CircleOn2Line;
 
-        public ToolCategory ToolCategory => ToolCategory.Generate;
+        public ToolCategory ToolCategory => ToolCategory.CIRCLE;
 
         public Bitmap Icon { get { return Resources.ic_tool_circleon2line; } }
 
@@ -142,7 +142,7 @@ namespace Standard
                     if (ln >= 0)
                     {
                         CircleShape c = mCircles[ln];
-                        mTool.ApplyAttributes(c, AttributeHelper.COLOR, AttributeHelper.LINE_TYPE);
+                        mTool.ApplyAttributes(c, PreCad.Shape.Style.ShapeAttribute.ATTR_LINE_STYLE, PreCad.Shape.Style.ShapeAttribute.ATTR_FILL_STYLE);
                         mTool.ModifyCommands.Add(new NewShapeCommand(c));
                     }
 

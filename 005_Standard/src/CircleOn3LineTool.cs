@@ -20,7 +20,7 @@ namespace Standard
 
         public string ToolTip => Resources.ToolTip_CircleOn3Line;
 
-        public ToolCategory ToolCategory => ToolCategory.Circle;
+        public ToolCategory ToolCategory => ToolCategory.CIRCLE;
 
         public Bitmap? Icon => Resources.ic_tool_circleon3line;
 
@@ -166,7 +166,7 @@ namespace Standard
                     mTool.ApplyAttributes(circle, new int[] { 100, 2000 });
                     mTool.ModifyCommands.Add(new NewShapeCommand(circle, null));
                 }
-                if (buttonAction == ButtonAction.LButtonDoubleClick)
+                if (buttonAction == ButtonAction.DoubleClick)
                 {
                     mCircles.Clear();
                     mTool.IsSelectMode = true;

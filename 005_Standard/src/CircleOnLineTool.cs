@@ -19,7 +19,7 @@ namespace Standard
 
         public string ToolTip => Resources.ToolTip_CircleOnLine;
 
-        public ToolCategory ToolCategory => ToolCategory.Circle;
+        public ToolCategory ToolCategory => ToolCategory.CIRCLE;
 
         public Bitmap? Icon => Resources.ic_tool_circleonline;
 
@@ -54,7 +54,7 @@ namespace Standard
         {
             // Mouse-move calls get a preview shape and clicks get a committed one; a null result
             // means no circle can be made now.
-            var circle = ToolHelper.GetNewShape<CircleShape>(mTool, buttonAction == ButtonAction.MouseMove);
+            var circle = ToolHelper.GetNewShape<CircleShape>(mTool, buttonAction == ButtonAction.None);
             if (circle == null)
                 return false;
             mTool.ApplyAttributes(circle, new int[] { 100, 2000 });
@@ -70,7 +70,7 @@ namespace Standard
                     break;
             }
 
-            if (buttonAction == ButtonAction.LButtonDoubleClick)
+            if (buttonAction == ButtonAction.DoubleClick)
             {
                 mTool.IsSelectMode = true;
                 mTool.SelectedShapes.Clear();

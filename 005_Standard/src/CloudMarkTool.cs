@@ -18,7 +18,7 @@ namespace Standard
 
         public string ToolTip => Resources.ToolTip_CloudMark;
 
-        public ToolCategory ToolCategory => ToolCategory.Modify;
+        public ToolCategory ToolCategory => ToolCategory.TRANSFORM;
 
         public Bitmap? Icon => Resources.ic_tool_cloudmark_16;
 
@@ -49,7 +49,7 @@ namespace Standard
         public bool OnSetPoint(CadPoint p, ButtonAction buttonAction, ModifierKey key)
         {
             // A button press starts a new stroke and drops any earlier points.
-            if (buttonAction == ButtonAction.LButtonDown)
+            if (buttonAction == ButtonAction.Down)
             {
                 mP.Clear();
                 mP.Add(p);
@@ -69,7 +69,7 @@ namespace Standard
                 mTool.ApplyAttributes(cloudmark, new int[] { 100, 2000 });
                 mTool.ModifyCommands.Add(new NewShapeCommand(cloudmark, null));
             }
-            if (buttonAction == ButtonAction.LButtonDoubleClick)
+            if (buttonAction == ButtonAction.Up)
             {
                 mP.Clear();
                 return true;

@@ -3,7 +3,7 @@ using PreCad.Plugin;
 using PreCad.Shape;
 using PreCad.Shape.Helpers;
 using PreCad.Tool;
-using PreCad.Tool.Helper;
+using HitShape = PreCad.Tool.Helper.HitShape;
 using PreCad.UI.ToolControl;
 using Standard.Properties;
 
@@ -20,7 +20,7 @@ namespace Standard
 
         public string ToolTip => Resources.ToolTip_CrossCopy;
 
-        public ToolCategory ToolCategory => ToolCategory.Copy;
+        public ToolCategory ToolCategory => ToolCategory.COPY;
 
         public Bitmap? Icon => Resources.ic_tool_crosscopy_16;
 
@@ -46,12 +46,12 @@ namespace Standard
         /// <summary>
         /// Canceling is possible while either the first or the second selection holds shapes.
         /// </summary>
-        public bool IsCancelable()
+        public bool IsCancelable
             => mSelected.Count > 0 || mTool.SelectedShapes.Count > 0;
 
         public bool OnCancel()
         {
-            if (IsCancelable())
+            if (IsCancelable)
             {
                 mSelected.Clear();
                 mTool.SetStatusMessage("", Resources.ToolStatusMessage_CrossCopy1_Sel);

@@ -28,7 +28,7 @@ namespace Standard
         public string Name => GetType().Name;
         public string DisplayName => Resources.ToolName_CutLine;
         public string ToolTip => Resources.ToolTip_CutLine;
-        public ToolCategory ToolCategory => ToolCategory.Edit;
+        public ToolCategory ToolCategory => ToolCategory.TRANSFORM;
         private static readonly OptionItemSelector.SelectorItem[] cutTypes = new[]
         {
             new OptionItemSelector.SelectorItem("cp", Resources.ToolOption_CutLine_Point),

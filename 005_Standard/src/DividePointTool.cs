@@ -4,7 +4,6 @@ using PreCad;
 using PreCad.Document;
 using PreCad.Plugin;
 using PreCad.Shape;
-using PreCad.Shape.Renderer;
 using PreCad.Tool;
 using PreCad.UI.ToolControl;
 using CadMath2D;
@@ -56,7 +55,7 @@ namespace Standard
 		public string				 Name                    => GetType().Name;
 		public string                DisplayName             => Standard.Properties.Resources.ToolName_DividePoint;
 		public string                ToolTip                 => Standard.Properties.Resources.ToolTip_DividePoint;
-		public ToolCategory          ToolCategory            => ToolCategory.Modify;
+		public ToolCategory          ToolCategory            => ToolCategory.TRANSFORM;
 		public Bitmap                Icon                    => Standard.Properties.Resources.ic_tool_dividepoint;
 
 		public void Initialize(IToolPluginHost tool)
@@ -139,7 +138,7 @@ namespace Standard
 			}
 			// Returning true only after the first point is set with a Point action keeps the tool
 			// waiting for the second end.
-			if (mTool.ProcessCount == 1 && buttonAction == ButtonAction.Point) {
+			if (mTool.ProcessCount == 1 && buttonAction == ButtonAction.Up) {
 				return true;
 			}
 			return false;

@@ -37,7 +37,7 @@ namespace Standard
 		public string		 Name                   => GetType().Name;
 		public string        DisplayName            => Standard.Properties.Resources.ToolName_DoubleLine;
 		public string        ToolTip                => Standard.Properties.Resources.ToolTip_DoubleLine;
-		public ToolCategory ToolCategory           => ToolCategory.Line;
+		public ToolCategory ToolCategory           => ToolCategory.LINE;
 		public Bitmap        Icon                   => Standard.Properties.Resources.ic_tool_doubleline;
 
 		public void Initialize(PreCad.Plugin.IToolPluginHost tool)
@@ -103,12 +103,12 @@ namespace Standard
 
 		public bool OnSetPoint(CadPoint p, ButtonAction buttonAction, ModifierKey key)
 		{
-			if(buttonAction == ButtonAction.RightClick) {
+			if(buttonAction == ButtonAction.RButtonUp) {
 				OnFinish();
 				return false;
 			}
 			if (mTool.ModifyCommands.Count == 0) {
-				if (buttonAction == ButtonAction.LeftClick) {
+				if (buttonAction == ButtonAction.Down) {
 					// Three shapes are created: index 0 holds the centre path and 1 and 2 the two
 					// offset sides; MakeLines and OnFinish depend on this order.
 					mTool.ModifyCommands.Add(new NewShapeCommand(new PolylineShape()));
@@ -120,7 +120,7 @@ namespace Standard
 					return true;
 				}
 			}
-			if(buttonAction == ButtonAction.Point) {
+			if(buttonAction == ButtonAction.Up) {
 				// Adds a second copy on the first Point so one entry stays fixed and the last
 				// always follows the cursor.
 				if (mPoints.Count == 0) {
@@ -135,7 +135,7 @@ namespace Standard
 				// Mouse moves only update the trailing cursor point.
 				mPoints[^1].Set(p);
 			}
-			if (key.HasFlag(ModifierKey.MustOrthogonal)) {
+			if (key.HasFlag(ModifierKey.Shift)) {
 				ToolHelper.GetOrthogonalLastPoint(mPoints, p);
 			}
 
@@ -263,8 +263,8 @@ namespace Standard
 				var l = (PolylineShape)mTool.ModifyCommands[0].GetNewShape();
 				var r = (PolylineShape)mTool.ModifyCommands[1].GetNewShape();
 				var Segments = new List<CadShape>();
-				l.GetShapeSegment(mTool.DrawContext, Segments, ShapeSegment.Allways);
-				r.GetShapeSegment(mTool.DrawContext, Segments, ShapeSegment.Allways);
+				l.GetShapeSegment(mTool.DrawContext, Segments, ShapeSegment.SHAPESEGMENT_NONE);
+				r.GetShapeSegment(mTool.DrawContext, Segments, ShapeSegment.SHAPESEGMENT_NONE);
 
 				mTool.ModifyCommands.Clear();
 				foreach (var s in Segments) {

@@ -4,7 +4,6 @@ using System.Drawing;
 using CadMath2D;
 using PreCad.Plugin;
 using PreCad.Shape;
-using PreCad.Shape.Renderer;
 using PreCad.Tool;
 
 namespace Standard
@@ -18,7 +17,7 @@ namespace Standard
 		PreCad.Plugin.IToolPluginHost mTool;
 
 		public string                DisplayName             => Standard.Properties.Resources.ToolName_EllipseOn2Line;
-		public ToolCategory          ToolCategory            => ToolCategory.Circle;
+		public ToolCategory          ToolCategory            => ToolCategory.CIRCLE;
 		public string                Name                    => GetType().Name;
 		public string                ToolTip                 => Standard.Properties.Resources.ToolTip_EllipseOn2Line;
 		public Bitmap                Icon                    => Standard.Properties.Resources.ic_tool_ellipseon2line;

@@ -8,7 +8,7 @@ using PreCad.Shape;
 using PreCad.Shape.Helpers;
 using PreCad.Shape.Style;
 using PreCad.Tool;
-using PreCad.Tool.Helper;
+using HitShape = PreCad.Tool.Helper.HitShape;
 using PreCad.UI.ToolControl;
 
 namespace Standard
@@ -39,7 +39,7 @@ namespace Standard
         /// <summary>
         /// カテゴリ(ツールの分類を表わします)
         /// </summary>
-        public ToolCategory ToolCategory => ToolCategory.Edit;
+        public ToolCategory ToolCategory => ToolCategory.TRANSFORM;
 
         /// <summary>
         /// アイコン

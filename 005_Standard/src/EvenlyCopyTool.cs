@@ -17,7 +17,7 @@ public class EvenlyCopyTool : IToolPlugin
 
     public string ToolTip => Properties.Resources.ToolTip_EvenlyCopy;
 
-    public ToolCategory ToolCategory => ToolCategory.CopyShape;
+    public ToolCategory ToolCategory => ToolCategory.COPY;
 
     public System.Drawing.Bitmap Icon => Properties.Resources.ic_tool_evenlycopy_16;
 

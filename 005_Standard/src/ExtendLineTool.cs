@@ -17,7 +17,7 @@ public class ExtendLineTool : IToolPlugin
 
     public string ToolTip => Properties.Resources.ToolTip_ExtendLine;
 
-    public ToolCategory ToolCategory => ToolCategory.EditShape;
+    public ToolCategory ToolCategory => ToolCategory.TRANSFORM;
 
     public System.Drawing.Bitmap Icon => Properties.Resources.ic_tool_extendline_16;
 
@@ -48,7 +48,7 @@ public class ExtendLineTool : IToolPlugin
     /// </summary>
     public bool OnPreSelectShape(CadPoint p, ButtonAction buttonAction, ModifierKey key)
     {
-        if (buttonAction == ButtonAction.Clicked) {
+        if (buttonAction == ButtonAction.Up) {
             if (mTool.SelectedShapes.Count > 0) {
                 mTool.SelectType = SelectType.Group | SelectType.Line | SelectType.Constructing;
             } else {

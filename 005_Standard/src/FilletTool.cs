@@ -21,7 +21,7 @@ namespace Standard
 
         public string ToolTip => Properties.Resources.ToolTip_Fillet;
 
-        public ToolCategory ToolCategory => ToolCategory.Modify;
+        public ToolCategory ToolCategory => ToolCategory.TRANSFORM;
 
         public Bitmap Icon => Properties.Resources.ic_tool_fillet_16;
         #endregion
@@ -86,7 +86,7 @@ namespace Standard
             // Clearing first is required: the Make* methods append to the list and MakeArcLL reads
             // items 0 and 1 by index.
             mTool.ModifyCommands.Clear();
-            var isCenterButton = buttonAction == ButtonAction.LeftDoubleClick;
+            var isCenterButton = buttonAction == ButtonAction.DoubleClick;
             try
             {
                 // The order of the branches makes the line always come first in MakeArcLA,
@@ -113,7 +113,7 @@ namespace Standard
                 // A right click, or a double click with a fixed radius, commits the fillet. If
                 // nothing could be built, the throw sends the call to the catch, which reports the
                 // error and resets the tool.
-                if (buttonAction == ButtonAction.RightClick || (isCenterButton && mRadius.IsChecked))
+                if (buttonAction == ButtonAction.RButtonUp || (isCenterButton && mRadius.IsChecked))
                 {
                     mTool.IsSelectMode = true;
                     if (mTool.ModifyCommands.Count == 0) throw new Exception("Could not calculate");
@@ -166,7 +166,7 @@ namespace Standard
 
                 var arc = new ArcShape();
                 arc.SetArcParameter(ap);
-                mTool.ApplyAttributes(arc, ToolProps.Color);
+                mTool.ApplyAttributes(arc, ShapeAttribute.ATTR_LINE_STYLE);
                 mTool.ModifyCommands.Add(new NewShapeCommand(arc, null));
             }
         }
@@ -185,7 +185,7 @@ namespace Standard
 
             var ap = FilletHelper.CreateFillet(line, hsLine.P, arc, hsArc.P, p, radius);
             var newArc = new ArcShape();
-            mTool.ApplyAttributes(newArc, ToolProps.Color);
+            mTool.ApplyAttributes(newArc, ShapeAttribute.ATTR_LINE_STYLE);
             newArc.SetArcParameter(ap);
 
             // The line and arc parameters are written back after CreateFillet, which trims them to
@@ -211,7 +211,7 @@ namespace Standard
 
             var ap = FilletHelper.CreateFillet(arc1, hsArc1.P, arc2, hsArc2.P, p, radius);
             var newArc = new ArcShape();
-            mTool.ApplyAttributes(newArc, ToolProps.Color);
+            mTool.ApplyAttributes(newArc, ShapeAttribute.ATTR_LINE_STYLE);
             newArc.SetArcParameter(ap);
 
             cArc1.SetArcParameter(arc1);

@@ -18,7 +18,7 @@ namespace Standard
         public string Name => GetType().Name;
         public string DisplayName => Properties.Resources.ToolName_FreeHand;
         public string ToolTip => Properties.Resources.ToolTip_FreeHand;
-        public ToolCategory ToolCategory => ToolCategory.Draw;
+        public ToolCategory ToolCategory => ToolCategory.LINE;
         public Bitmap Icon => Properties.Resources.ic_tool_freehand;
         #endregion
 
@@ -41,7 +41,8 @@ namespace Standard
         }
 
         /// <summary>
-        /// LeftDown starts a new polyline whose first point is the press point and sets mP to it.
+        /// The press starts a new polyline whose first point is the press point and sets mP to it;
+        /// the drag adds points and the release ends the stroke.
         /// Snapping is set again on every call so a change to the option applies mid-stroke.
         /// </summary>
         public bool OnSetPoint(CadPoint p, ButtonAction buttonAction, ModifierKey key)
@@ -49,24 +50,24 @@ namespace Standard
             mTool.IsSnapEnable = !mDisableSnap.IsChecked;
             var shape = ToolHelper.GetNewShape<PolylineShape>(
                 mTool,
-                buttonAction == ButtonAction.LeftDown,
+                buttonAction == ButtonAction.Down,
                 (s) => { mP = p.Copy(); s.AddPoint(p.Copy()); });
             if (shape != null)
             {
-                // With the default Space of 2, a release 1.5 units from the last vertex is ignored
-                // and one 2.5 units away adds a vertex.
-                if (buttonAction == ButtonAction.LeftUp && ((p - mP).Hypot() >= mSpace.Value))
+                // With the default Space of 2, a drag point 1.5 units from the last vertex is
+                // ignored and one 2.5 units away adds a vertex.
+                if (buttonAction == ButtonAction.Move && ((p - mP).Hypot() >= mSpace.Value))
                 {
                     mP = p.Copy();
                     shape.AddPoint(p.Copy());
                     shape.Invalidate();
                 }
                 shape.IsClosed = mClose.IsChecked;
-                mTool.ApplyAttributes(shape, ToolProps.Color, ToolProps.FillColor, ToolProps.LayerName, ToolProps.Flatness);
+                mTool.ApplyAttributes(shape, PreCad.Shape.Style.ShapeAttribute.ATTR_LINE_STYLE, PreCad.Shape.Style.ShapeAttribute.ATTR_STARTARROW_STYLE, PreCad.Shape.Style.ShapeAttribute.ATTR_ENDARROW_STYLE, PreCad.Shape.Style.ShapeAttribute.ATTR_FILL_STYLE);
 
-                // A right click ends the stroke. With fewer than two points the pending command is
+                // The release ends the stroke. With fewer than two points the pending command is
                 // dropped, so no one-point polyline is kept.
-                if (buttonAction == ButtonAction.RightClick)
+                if (buttonAction == ButtonAction.Up)
                 {
                     if (shape.Points.Count < 2) mTool.ModifyCommands.Clear();
                     return true;

@@ -22,7 +22,7 @@ namespace Standard
 
         public string ToolTip => Properties.Resources.ToolTip_HalfCircle;
 
-        public ToolCategory ToolCategory => ToolCategory.Arc;
+        public ToolCategory ToolCategory => ToolCategory.CIRCLE;
 
         public Bitmap Icon => Properties.Resources.ic_tool_halfcircle_16;
         #endregion
@@ -59,8 +59,8 @@ namespace Standard
             var arcs = MakeShape();
             foreach (var arc in arcs)
             {
-                mTool.ApplyAttributes(arc, ToolProps.Color, ToolProps.Flatness);
-                mTool.ApplyAttributes(arc, ToolProps.FillColor, ToolProps.LayerName);
+                mTool.ApplyAttributes(arc, PreCad.Shape.Style.ShapeAttribute.ATTR_LINE_STYLE, PreCad.Shape.Style.ShapeAttribute.ATTR_FILL_STYLE);
+                mTool.ApplyAttributes(arc, PreCad.Shape.Style.ShapeAttribute.ATTR_STARTARROW_STYLE, PreCad.Shape.Style.ShapeAttribute.ATTR_ENDARROW_STYLE);
                 // Normalize runs after the attributes are set, before the arc becomes a command.
                 arc.Normalize();
                 mTool.ModifyCommands.Add(new NewShapeCommand(arc, null));

@@ -28,7 +28,7 @@ namespace Standard
         public string Name => GetType().Name;
         public string DisplayName => Properties.Resources.ToolName_ImageExport;
         public string ToolTip => Properties.Resources.ToolTip_ImageExport;
-        public ToolCategory ToolCategory => ToolCategory.Others;
+        public ToolCategory ToolCategory => ToolCategory.UNCATEGORIZED;
         public Bitmap Icon => Properties.Resources.ExportPerformanceReport_16x;
         public double ObjectMargin { get; set; }
         #endregion
@@ -170,14 +170,14 @@ namespace Standard
         string mSavePath = "";
 
         /// <summary>
-        /// LeftDown decides between dragging a handle and moving the area. LeftUp and RightClick
-        /// apply the drag; only RightClick ends it and shows the handles again.
+        /// The press decides between dragging a handle and moving the area. The drag and the
+        /// release apply it; only the release ends it and shows the handles again.
         /// </summary>
         public bool OnSetPoint(CadPoint p, ButtonAction buttonAction, ModifierKey key)
         {
             switch (buttonAction)
             {
-                case ButtonAction.LeftDown:
+                case ButtonAction.Down:
                     mHitHandle = mTool.HitTestHandle(p);
                     if (mHitHandle >= 0)
                     {
@@ -192,8 +192,8 @@ namespace Standard
                         mTool.IsHandleVisible = false;
                     }
                     break;
-                case ButtonAction.LeftUp:
-                case ButtonAction.RightClick:
+                case ButtonAction.Move:
+                case ButtonAction.Up:
                     switch (mHitState)
                     {
                         case HitState.HitArea:
@@ -206,7 +206,7 @@ namespace Standard
                             mTouchPoint.Set(p);
                             break;
                     }
-                    if (buttonAction == ButtonAction.RightClick)
+                    if (buttonAction == ButtonAction.Up)
                     {
                         mTool.IsHandleVisible = true;
                         mHitState = HitState.None;
@@ -225,7 +225,7 @@ namespace Standard
             var v = mImageArea.GetVertices();
             if (i >= 0 && i < 4)
             {
-                return new HandlePoint(v[i]);
+                return new HandlePoint(v[i], PreCad.Tool.HandleType.Rect);
             }
             else
             {

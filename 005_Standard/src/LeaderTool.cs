@@ -1,7 +1,6 @@
 using System;
 using CadMath2D;
 using PreCad;
-using PreCad.Math;
 using PreCad.Plugin;
 using PreCad.Shape;
 using PreCad.Tool;
@@ -29,7 +28,7 @@ namespace Standard
         public string ToolTip => Properties.Resources.ToolTip_Leader;
 
         /// <inheritdoc/>
-        public ToolCategory ToolCategory => ToolCategory.Leader;
+        public ToolCategory ToolCategory => ToolCategory.DIMENSION;
 
         /// <inheritdoc/>
         public System.Drawing.Bitmap Icon => Properties.Resources.ic_tool_leader;
@@ -85,11 +84,11 @@ namespace Standard
             // appended.
             shape.Points[^1].Set(p);
             shape.Invalidate();
-            // A double click fixes the current vertex; a new trailing vertex is added only on the
-            // first step so the cursor has one to drag.
-            if (buttonAction == ButtonAction.Double)
+            // A click fixes the current vertex; a new trailing vertex is added only on the first
+            // step so the cursor has one to drag, and the click after it completes the leader.
+            if (buttonAction == ButtonAction.Up)
             {
-                // ダブルクリックの場合は、1ポイントは必ずつながっているはずなので接点を追加しない
+                // 2回目のクリックの場合は、1ポイントは必ずつながっているはずなので接点を追加しない
                 if (mTool.ProcessCount >= 1)
                 {
                     return true;

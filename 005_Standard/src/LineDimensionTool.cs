@@ -1,7 +1,6 @@
 using System;
 using CadMath2D;
 using PreCad;
-using PreCad.Math;
 using PreCad.Plugin;
 using PreCad.Shape;
 using PreCad.Shape.Style;
@@ -31,7 +30,7 @@ namespace Standard
         }
 
         private IToolPluginHost mTool;
-        private readonly DimensionShapeOptions mDimensionOptions = new(0);
+        private readonly DimensionShapeOptions mDimensionOptions = new(0, DimensionShapeOptions.Options.None);
         private CircleDimensionMode mCircleDimensionMode;
 
         private readonly OptionItemSelector mCircleMode = new("CircleMode", circleModes, "Dimension");
@@ -67,7 +66,7 @@ namespace Standard
         public string ToolTip => Properties.Resources.ToolTip_LineDimension;
 
         /// <inheritdoc/>
-        public ToolCategory ToolCategory => ToolCategory.Dimension;
+        public ToolCategory ToolCategory => ToolCategory.DIMENSION;
 
         /// <inheritdoc/>
         public System.Drawing.Bitmap Icon => Properties.Resources.ic_tool_linedimension;
@@ -178,7 +177,7 @@ namespace Standard
 
             // A double click finishes this dimension and returns to selection mode so the next
             // shape can be picked.
-            if (mTool.ProcessCount >= 0 && buttonAction == ButtonAction.Double)
+            if (mTool.ProcessCount >= 0 && buttonAction == ButtonAction.DoubleClick)
             {
                 mTool.IsSelectMode = true;
                 mTool.SelectedShapes.Clear();

@@ -26,7 +26,7 @@ namespace Standard
         public string ToolTip => Properties.Resources.ToolTip_Marker;
 
         /// <inheritdoc/>
-        public ToolCategory ToolCategory => ToolCategory.Other;
+        public ToolCategory ToolCategory => ToolCategory.UNCATEGORIZED;
 
         /// <inheritdoc/>
         public System.Drawing.Bitmap Icon => Properties.Resources.ic_tool_marker;

@@ -2,8 +2,7 @@ using System.Collections.Generic;
 using CadMath2D;
 using PreCad;
 using PreCad.Document;
-using PreCad.ExtensionMethod;
-using PreCad.Math;
+using PreCad.UI.PropertyEditor;
 using PreCad.Plugin;
 using PreCad.Shape;
 using PreCad.Tool;
@@ -33,7 +32,7 @@ namespace Standard
         public string ToolTip => Properties.Resources.ToolTip_MeasureArea;
 
         /// <inheritdoc/>
-        public ToolCategory ToolCategory => ToolCategory.Measure;
+        public ToolCategory ToolCategory => ToolCategory.MEASURE;
 
         /// <inheritdoc/>
         public System.Drawing.Bitmap Icon => Properties.Resources.ic_tool_measurearea;
@@ -109,7 +108,7 @@ namespace Standard
         /// <inheritdoc/>
         public bool OnSetPoint(CadPoint p, ButtonAction buttonAction, ModifierKey key)
         {
-            if (buttonAction == ButtonAction.Right)
+            if (buttonAction == ButtonAction.RButtonUp)
             {
                 OnFinish();
                 return false;
@@ -144,7 +143,7 @@ namespace Standard
             lastShape.Invalidate();
             // A double click fixes the current vertex and adds a new one for the cursor; any other
             // action just moves the last vertex.
-            if (buttonAction == ButtonAction.Double)
+            if (buttonAction == ButtonAction.DoubleClick)
             {
                 lastShape.AddPoint(p.Copy());
             }
@@ -183,7 +182,7 @@ namespace Standard
         /// <inheritdoc/>
         public void OnNotifyChanged(NotifyMessage message, NotifyArgs args)
         {
-            if (message == NotifyMessage.CadPointsChanged)
+            if (message == NotifyMessage.UnitOfLength)
             {
                 UpdateValue();
             }

@@ -5,6 +5,7 @@ using PreCad.Plugin;
 using PreCad.Tool;
 using PreCad.Tool.Helper;
 using PreCad.UI.ToolControl;
+using PreCad.UI.PropertyEditor;
 using PreCad.Setting;
 using PreCad.Shape;
 using PreCad.Shape.Style;
@@ -25,7 +26,7 @@ namespace Standard
         public string Name => GetType().Name;
         public string DisplayName => Properties.Resources.ToolName_MeasureCoordinate;
         public string? ToolTip => Properties.Resources.ToolTip_MeasureCoordinate;
-        public ToolCategory ToolCategory => PreCad.Tool.ToolCategory.Inspection;
+        public ToolCategory ToolCategory => PreCad.Tool.ToolCategory.MEASURE;
         public System.Drawing.Bitmap? Icon => Properties.Resources.ic_tool_measurecoordinate;
 
         #endregion
@@ -84,7 +85,7 @@ namespace Standard
                 return false;
             }
 
-            if (buttonAction == ButtonAction.LeftButtonUp)
+            if (buttonAction == ButtonAction.Up)
             {
                 // The point is added before the memo is rebuilt, because the memo lists every
                 // committed point after the reference picks.
@@ -113,7 +114,7 @@ namespace Standard
 
         public void OnNotifyChanged(NotifyMessage message, NotifyArgs args)
         {
-            if (message == NotifyMessage.SheetOptionChanged)
+            if (message == NotifyMessage.UnitOfLength)
                 UpdateMemo();
         }
 

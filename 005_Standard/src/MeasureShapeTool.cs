@@ -3,6 +3,7 @@ using PreCad.Plugin;
 using PreCad.Shape;
 using PreCad.Tool;
 using PreCad.UI.ToolControl;
+using PreCad.UI.PropertyEditor;
 
 namespace Standard
 {
@@ -16,7 +17,7 @@ namespace Standard
         public string Name => GetType().Name;
         public string DisplayName => Properties.Resources.ToolName_MeasureShape;
         public string? ToolTip => Properties.Resources.ToolTip_MeasureShape;
-        public ToolCategory ToolCategory => PreCad.Tool.ToolCategory.Inspection;
+        public ToolCategory ToolCategory => PreCad.Tool.ToolCategory.MEASURE;
         public System.Drawing.Bitmap? Icon => Properties.Resources.ic_tool_measureshape;
 
         #endregion
@@ -48,7 +49,7 @@ namespace Standard
 
         public void OnNotifyChanged(NotifyMessage message, NotifyArgs args)
         {
-            if (message == NotifyMessage.SheetOptionChanged)
+            if (message == NotifyMessage.UnitOfLength)
                 UpdateValue();
         }
 

@@ -17,7 +17,7 @@ namespace Standard
         public string Name => GetType().Name;
         public string DisplayName => Properties.Resources.ToolName_MiddleLine;
         public string? ToolTip => Properties.Resources.ToolTip_MiddleLine;
-        public ToolCategory ToolCategory => PreCad.Tool.ToolCategory.Draw;
+        public ToolCategory ToolCategory => PreCad.Tool.ToolCategory.LINE;
         public System.Drawing.Bitmap? Icon => Properties.Resources.ic_tool_middleline;
 
         #endregion
@@ -81,7 +81,7 @@ namespace Standard
 
         public bool OnSetPoint(CadPoint p, ButtonAction buttonAction, ModifierKey key)
         {
-            LineShape? shape = ToolHelper.GetNewShape<LineShape>(mTool, buttonAction == ButtonAction.LeftButtonDown, null);
+            LineShape? shape = ToolHelper.GetNewShape<LineShape>(mTool, buttonAction == ButtonAction.Down, null);
             if (shape == null)
                 return false;
 
@@ -107,7 +107,7 @@ namespace Standard
                 MakeLine(shape, c1, c2);
 
             // 1つ目でDownした場合は選択を解除して次選択状態にする
-            if (mTool.ProcessCount == 1 && buttonAction == ButtonAction.LeftButtonUp)
+            if (mTool.ProcessCount == 1 && buttonAction == ButtonAction.Up)
             {
                 mTool.SelectedShapes.Clear();
                 mTool.IsSelectMode = true;

@@ -18,7 +18,7 @@ namespace Standard
         public string Name => GetType().Name;
         public string DisplayName => Properties.Resources.ToolName_MultiText;
         public string? ToolTip => Properties.Resources.ToolTip_MultiText;
-        public ToolCategory ToolCategory => PreCad.Tool.ToolCategory.Text;
+        public ToolCategory ToolCategory => PreCad.Tool.ToolCategory.TEXT;
         public System.Drawing.Bitmap? Icon => Properties.Resources.ic_tool_multitext;
 
         #endregion
@@ -47,12 +47,12 @@ namespace Standard
             TextShape? shape = ToolHelper.GetNewShape<TextShape>(mTool);
             // A right click with no shape in progress opens the property dialog instead. Values
             // accepted there are kept as the next defaults.
-            if (shape == null && buttonAction == ButtonAction.RightButtonUp)
+            if (shape == null && buttonAction == ButtonAction.RButtonUp)
             {
                 // 編集ダイアログを開く
                 shape = new TextShape();
                 shape.Text = mText.Value;
-                shape.Basis = General.IntToEnum((int)mBasis.Value, ShapeBasis.Base);
+                shape.Basis = General.IntToEnum((int)mBasis.Value, ShapeBasis.BottomLeft);
                 shape.FrameMode = General.IntToEnum((int)mFrameMode.Value, TextShape.TextFrameMode.None);
                 if (mTool.OpenShapePropertyDialog(shape))
                 {
@@ -78,7 +78,7 @@ namespace Standard
             shape.Height = 0;
 
             // With a fixed angle, the first click jumps straight to the second stage.
-            if (mTool.ProcessCount == 0 && buttonAction == ButtonAction.LeftButtonUp && mAngle.IsChecked)
+            if (mTool.ProcessCount == 0 && buttonAction == ButtonAction.Up && mAngle.IsChecked)
                 ++mTool.ProcessCount;
 
             double rad = (mP[1] - mP[0]).GetAngle();

@@ -24,7 +24,7 @@ namespace Standard
 
         public string ToolTip => Resources.ToolTip_Operation;
 
-        public ToolCategory ToolCategory => ToolCategory.Modify;
+        public ToolCategory ToolCategory => ToolCategory.TRANSFORM;
 
         public Bitmap Icon => Resources.ic_tool_operation;
 
@@ -149,12 +149,12 @@ namespace Standard
                 poly.IsClosed = true;
                 // Line and fill style always come from the first selected shape, and new shapes go
                 // on its layer.
-                if (mTool.SelectedShapes[0].Shape.GetAttribute(CadAttributeType.LineStyle) is LineStyle linestl)
+                if (mTool.SelectedShapes[0].Shape.GetAttribute(ShapeAttribute.ATTR_LINE_STYLE) is LineStyle linestl)
                 {
                     poly.LineStyle.Set(linestl);
 
                 }
-                if (mTool.SelectedShapes[0].Shape.GetAttribute(CadAttributeType.FillStyle) is FillStyle fillstyl)
+                if (mTool.SelectedShapes[0].Shape.GetAttribute(ShapeAttribute.ATTR_FILL_STYLE) is FillStyle fillstyl)
                 {
                     poly.FillStyle.Set(fillstyl);
                 }
@@ -198,12 +198,12 @@ namespace Standard
                 var dst = BooleanOperation3.DoBooleanOperation(path0, path1, op);
                 var pathShape = new PathShape();
                 pathShape.AddPath(dst);
-                if (mTool.SelectedShapes[0].Shape.GetAttribute(CadAttributeType.LineStyle) is LineStyle linestl)
+                if (mTool.SelectedShapes[0].Shape.GetAttribute(ShapeAttribute.ATTR_LINE_STYLE) is LineStyle linestl)
                 {
                     pathShape.LineStyle.Set(linestl);
 
                 }
-                if (mTool.SelectedShapes[0].Shape.GetAttribute(CadAttributeType.FillStyle) is FillStyle fillstyl)
+                if (mTool.SelectedShapes[0].Shape.GetAttribute(ShapeAttribute.ATTR_FILL_STYLE) is FillStyle fillstyl)
                 {
                     pathShape.FillStyle.Set(fillstyl);
                 }

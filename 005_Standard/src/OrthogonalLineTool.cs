@@ -23,7 +23,7 @@ namespace Standard
 
         public string ToolTip => Resources.ToolTip_OrthogonalLine;
 
-        public ToolCategory ToolCategory => ToolCategory.Line;
+        public ToolCategory ToolCategory => ToolCategory.LINE;
 
         public Bitmap Icon => Resources.ic_tool_perpline_16;
 
@@ -65,7 +65,7 @@ namespace Standard
         {
             var line = mTool.GetNewShape<LineShape>(buttonAction == ButtonAction.Down);
             if (line == null) return false;
-            mTool.ApplyAttributes(line, CadAttributeType.LineStyle);
+            mTool.ApplyAttributes(line, PreCad.Shape.Style.ShapeAttribute.ATTR_LINE_STYLE);
             line.Invalidate();
             // Points not yet fixed by ProcessCount follow the cursor, so during the first drag
             // both start and end equal the current point.

@@ -28,7 +28,7 @@ namespace Standard
 
         public string ToolTip => Resources.ToolTip_OutlineText;
 
-        public ToolCategory ToolCategory => ToolCategory.Special;
+        public ToolCategory ToolCategory => ToolCategory.TEXT;
 
         public Bitmap Icon => Resources.ic_tool_outlinetext;
 
@@ -56,9 +56,9 @@ namespace Standard
             if (!string.IsNullOrEmpty(mText.Value))
             {
                 var path = new GraphicsPath();
-                string fontName = (string)mTool.GetShapeAttribute(CadAttributeType.FontName);
-                float fontSize = (float)mTool.GetShapeAttribute(CadAttributeType.FontSize);
-                int fontStyle = (int)mTool.GetShapeAttribute(CadAttributeType.FontStyle);
+                string fontName = (string)mTool.GetShapeAttribute(ShapeAttribute.ATTR_TEXT_STYLE_FONTNAME_STRING);
+                float fontSize = (float)mTool.GetShapeAttribute(ShapeAttribute.ATTR_TEXT_STYLE_HEIGHT_FLOAT);
+                int fontStyle = (int)mTool.GetShapeAttribute(ShapeAttribute.ATTR_TEXT_STYLE_FLAG_INT);
                 // Only bold and italic are carried over, mapped from these flag bits to GDI+ style
                 // values 1 and 2.
                 int fs = (fontStyle & 0x80000) != 0 ? 1 : 0;
@@ -103,8 +103,8 @@ namespace Standard
                     }
                 }
 
-                float widthScale = (float)mTool.GetShapeAttribute(CadAttributeType.TextWidthScale);
-                double shear = CadMath.DegToRad((float)mTool.GetShapeAttribute(CadAttributeType.TextOblique));
+                float widthScale = (float)mTool.GetShapeAttribute(ShapeAttribute.ATTR_TEXT_STYLE_FONTWIDTHSCALE_FLOAT);
+                double shear = CadMath.DegToRad((float)mTool.GetShapeAttribute(ShapeAttribute.ATTR_TEXT_STYLE_FONTSLANTANGLE_FLOAT));
                 // Centers the union bounding box of all glyph polylines on the clicked point; with
                 // no polylines the raw point is used as offset.
                 var offset = mRect != null ? p - mRect.Center() : p;
@@ -196,7 +196,7 @@ namespace Standard
             {
                 UpdateBezier();
                 mPoly.IsClosed = isClosed;
-                mTool.ApplyAttributes(mPoly, CadAttributeType.LineStyle);
+                mTool.ApplyAttributes(mPoly, ShapeAttribute.ATTR_LINE_STYLE);
                 mTool.ModifyCommands.Add(new NewShapeCommand(mPoly, null));
                 var rect = mPoly.GetCachedExtent(mTool.DrawContext);
                 if (mRect == null)

@@ -28,7 +28,7 @@ namespace Standard
 
         public string DisplayName => Resources.ToolName_Oval2P;
 
-        public ToolCategory ToolCategory => ToolCategory.Circle;
+        public ToolCategory ToolCategory => ToolCategory.CIRCLE;
 
         public Bitmap Icon => Resources.ic_tool_oval2p_16;
 
@@ -51,16 +51,16 @@ namespace Standard
                 ""
             );
 
-            mTool.ShiftKeyMode = ShiftKeyMode.SnapToObject;
+            mTool.ShiftKeyMode = ShiftKeyMode.None;
         }
 
         public bool OnSetPoint(CadPoint p, ButtonAction buttonAction, ModifierKey key)
         {
-            var shape = mTool.GetNewShape<CircleShape>(buttonAction == ButtonAction.Click);
+            var shape = mTool.GetNewShape<CircleShape>(buttonAction == ButtonAction.Up);
             if (shape == null) return false;
 
             shape.Invalidate();
-            mTool.ApplyAttributes(shape, CadAttributeType.LineStyle, CadAttributeType.FillStyle);
+            mTool.ApplyAttributes(shape, PreCad.Shape.Style.ShapeAttribute.ATTR_LINE_STYLE, PreCad.Shape.Style.ShapeAttribute.ATTR_FILL_STYLE);
             for (int i = mTool.ProcessCount; i < PointCount; ++i)
             {
                 mP[i] = p.Copy();

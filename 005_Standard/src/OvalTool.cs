@@ -31,7 +31,7 @@ namespace Standard
 
         public string Name => GetType().Name;
         public string DisplayName => Resources.ToolName_Oval;
-        public ToolCategory ToolCategory => ToolCategory.Circle;
+        public ToolCategory ToolCategory => ToolCategory.CIRCLE;
         public System.Drawing.Bitmap Icon => Resources.ic_tool_oval_16;
 
         public void Initialize(IToolPluginHost tool)

@@ -4,7 +4,6 @@ using PreCad.Document;
 using PreCad.Plugin;
 using PreCad.Shape;
 using PreCad.Tool;
-using PreCad.Tool.Helper;
 using PreCad.UI.ToolControl;
 using Standard.Properties;
 using System;
@@ -28,7 +27,7 @@ namespace Standard
         public string Name => GetType().Name;
         public string DisplayName => Resources.ToolName_OverlapLine;
         public string ToolTip => Resources.ToolTip_OverlapLine;
-        public ToolCategory ToolCategory => ToolCategory.Modify;
+        public ToolCategory ToolCategory => ToolCategory.TRANSFORM;
         public System.Drawing.Bitmap Icon => Resources.ic_tool_overlapline_16;
 
         public void Initialize(IToolPluginHost tool)

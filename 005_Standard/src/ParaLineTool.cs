@@ -25,7 +25,7 @@ namespace Standard
 
         public string Name => GetType().Name;
         public string DisplayName => Resources.ToolName_ParaLine;
-        public ToolCategory ToolCategory => ToolCategory.Line;
+        public ToolCategory ToolCategory => ToolCategory.LINE;
         public Bitmap Icon => Resources.ic_tool_paraline_16;
 
         public void Initialize(IToolPluginHost tool)

@@ -29,7 +29,7 @@ namespace Standard
         public string Name => GetType().Name;
         public string DisplayName => Resources.ToolName_QuarterCircle;
         public string Description => Resources.Description;
-        public ToolCategory ToolCategory => ToolCategory.Circle;
+        public ToolCategory ToolCategory => ToolCategory.CIRCLE;
         public System.Drawing.Bitmap Icon => Resources.ic_tool_quartercircle_16;
 
         public void Initialize(IToolPluginHost tool)

@@ -3,7 +3,6 @@ using CadMath2D.Parameters;
 using PreCad.Plugin;
 using PreCad.Shape;
 using PreCad.Tool;
-using PreCad.Tool.Helper;
 using PreCad.UI.ToolControl;
 using Standard.Properties;
 using System.Drawing;
@@ -30,7 +29,7 @@ namespace Standard
         public string Name => GetType().Name;
         public string DisplayName => Resources.ToolName_Rotate;
         public string ToolTip => Resources.ToolTip_RotateTool;
-        public ToolCategory ToolCategory => ToolCategory.ModifyInConvert;
+        public ToolCategory ToolCategory => ToolCategory.TRANSFORM;
         public Bitmap Icon => Resources.ic_tool_rotate;
 
         public void Initialize(IToolPluginHost tool)

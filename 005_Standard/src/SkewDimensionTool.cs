@@ -23,7 +23,7 @@ public class SkewDimensionTool : IToolPlugin {
 
 	public string ToolTip => Resources.ToolTip_SkewDimension;
 
-	public ToolCategory ToolCategory => ToolCategory.Constraints;
+	public ToolCategory ToolCategory => ToolCategory.DIMENSION;
 
 	public System.Drawing.Bitmap? Icon => Resources.ic_tool_skewdimension;
 
@@ -114,7 +114,7 @@ public class SkewDimensionTool : IToolPlugin {
 
 		// Commands were cleared above, so only this single modification is ever pending.
 		mTool.ModifyCommands.Add(new ModifyShapeCommand(mTool.SelectedShapes[0].Hit, newShape));
-		if (buttonAction == ButtonAction.Left) {
+		if (buttonAction == ButtonAction.Up) {
 			mTool.IsSelectMode = true;
 			mTool.SelectedShapes.Clear();
 			return true;

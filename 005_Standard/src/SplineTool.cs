@@ -16,7 +16,7 @@ public class SplineTool : IToolPlugin {
 
 	public string DisplayName => Resources.ToolName_Spline;
 
-	public ToolCategory ToolCategory => ToolCategory.Paint;
+	public ToolCategory ToolCategory => ToolCategory.LINE;
 
 	public System.Drawing.Bitmap? Icon => Resources.ic_tool_spline;
 
@@ -35,7 +35,7 @@ public class SplineTool : IToolPlugin {
 	}
 
 	public bool OnSetPoint(CadPoint p, ButtonAction buttonAction, ModifierKey key) {
-		if (buttonAction == ButtonAction.Right) {
+		if (buttonAction == ButtonAction.RButtonUp) {
 			OnFinish();
 			return false;
 		} 
@@ -47,7 +47,7 @@ public class SplineTool : IToolPlugin {
 		newShape.IsClosed = mClose.IsChecked;
 		mTool.ApplyAttributes(newShape, 100, 400, 500, 2000);
 
-		if (buttonAction == ButtonAction.Left) {
+		if (buttonAction == ButtonAction.Up) {
 			// A click that finds the shape empty seeds it with the clicked point.
 			if (newShape.Points.Count == 0)
 				newShape.AddPoint(p.Copy());

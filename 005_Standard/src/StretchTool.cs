@@ -3,7 +3,6 @@ using PreCad.Plugin;
 using PreCad.Shape;
 using PreCad.Shape.Helpers;
 using PreCad.Tool;
-using PreCad.Tool.Helper;
 using Standard.Properties;
 
 namespace Standard;
@@ -19,7 +18,7 @@ public class StretchTool : IToolPlugin {
 
 	public string DisplayName => Resources.ToolName_Stretch;
 
-	public ToolCategory ToolCategory => ToolCategory.Edit;
+	public ToolCategory ToolCategory => ToolCategory.TRANSFORM;
 
 	public System.Drawing.Bitmap? Icon => Resources.ic_tool_stretch;
 
@@ -114,7 +113,7 @@ public class StretchTool : IToolPlugin {
 			return false;
 
 		if (mTool.ProcessCount == 0) {
-			if (buttonAction == ButtonAction.Left) {
+			if (buttonAction == ButtonAction.Up) {
 				mStartPoint = p.Copy();
 				mLastPoint = p.Copy();
 				mTool.UIShape = null;
@@ -149,7 +148,7 @@ public class StretchTool : IToolPlugin {
 			}
 		}
 
-		if (buttonAction == ButtonAction.Left) {
+		if (buttonAction == ButtonAction.Up) {
 			mHandles.Clear();
 			mTool.IsSelectMode = true;
 			return true;
@@ -202,7 +201,7 @@ public class StretchTool : IToolPlugin {
 		if (i >= mHandles.Count)
 			return null;
 		// Everything except Fixed is shown as movable, including moved-whole handles.
-		var type = mHandles[i].Flag == HandleType.Fixed ? PreCad.Tool.HandleType.Fixed : PreCad.Tool.HandleType.Movable;
+		var type = mHandles[i].Flag == HandleType.Fixed ? PreCad.Tool.HandleType.Circle : PreCad.Tool.HandleType.Rect;
 		return (new HandlePoint(mHandles[i].P, type));
 	}
 }

@@ -13,7 +13,7 @@ public class TangentLine2Tool : IToolPlugin {
 
 	public string ToolTip { get { return Resources.ToolTip_TangentLine2; } }
 
-	public ToolCategory ToolCategory => ToolCategory.Paint;
+	public ToolCategory ToolCategory => ToolCategory.LINE;
 
 	public System.Drawing.Bitmap? Icon => Resources.ic_tool_tangentline2_16;
 
@@ -38,6 +38,9 @@ public class TangentLine2Tool : IToolPlugin {
 	}
 
 	public bool OnSetPoint(CadPoint p, ButtonAction buttonAction, ModifierKey key) {
+		// The click after the second pick makes the line: only a release commits, and a move or
+		// press ending the tool here would leave the line uncommitted.
+		if (buttonAction != ButtonAction.Up) return false;
 		// Any calculation failure becomes an error message; selection is reset either way.
 		if (mTool.SelectedShapes[0].Shape is CircleShape c1 && mTool.SelectedShapes[1].Shape is CircleShape c2) {
 			try {

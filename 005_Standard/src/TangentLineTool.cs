@@ -26,7 +26,7 @@ public class TangentLineTool : IToolPlugin {
 
 	public string ToolTip { get { return Resources.ToolTip_TangentLine; } }
 
-	public ToolCategory ToolCategory => ToolCategory.Paint;
+	public ToolCategory ToolCategory => ToolCategory.LINE;
 
 	public System.Drawing.Bitmap? Icon => Resources.ic_tool_tangentline_16;
 
@@ -89,7 +89,7 @@ public class TangentLineTool : IToolPlugin {
 			LineForCircle(newShape, circleShapeSource, p);
 		}
 
-		if (mTool.ProcessCount == 1 && buttonAction == ButtonAction.Left) {
+		if (mTool.ProcessCount == 1 && buttonAction == ButtonAction.Up) {
 			mTool.IsSelectMode = true;
 			mTool.SelectedShapes.Clear();
 			return true;

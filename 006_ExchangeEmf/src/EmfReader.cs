@@ -24,7 +24,6 @@ internal partial class EmfReader
     {
         this.PaperOffsetX = 0.0;
         this.PaperOffsetY = 0.0;
-        this.mLayer = null!;
 
     }
     /// <summary>
@@ -69,16 +68,18 @@ internal partial class EmfReader
     public void ReadFromStream(Stream stream)
     {
         EnhMetafileHeader emh;
-        // Disposing the BinaryReader also closes the stream it wraps, so the stream cannot be read
-        // again after the header.
+        // Disposing the BinaryReader also closes the stream it wraps, so the records after the
+        // header are read here too.
         using (BinaryReader br = new BinaryReader(stream))
         {
             //EnhMetafileHeaderを受け取る
             emh = EnhMetafileHeader.ReceiveFromFile(br);
+            this.mEmfBuf = ReadRecordBytes(br, emh);
         }
         //Rulerとなる矩形を出す
-        this.mWidth = 0.01 * emh.szlMillimeters.cx;
-        this.mHeight = 0.01 * emh.szlMillimeters.cy;
+        // szlMillimeters is the reference device's size in whole millimetres.
+        this.mWidth = emh.szlMillimeters.cx;
+        this.mHeight = emh.szlMillimeters.cy;
         //LogicalPointがMillimeter,PageSizeがDevicePixelなので
         //Dpmを求める
         this.mDpm_X = emh.szlDevice.cx / this.mWidth;
@@ -94,9 +95,8 @@ internal partial class EmfReader
         {
             var bw = new BinaryWriter(ms);
             emh.Send(bw);
-            // Only nBytes bytes are copied after the header, so mEmfBuf must hold at least that
-            // many.
-            this.mEmfSize = emh.nBytes;
+            // The header and the records after it make the file again.
+            this.mEmfSize = this.mEmfBuf.Length;
             ms.Write(mEmfBuf, 0, mEmfSize);
             ms.Seek(0, SeekOrigin.Begin);
             emfFile = (Metafile)Metafile.FromStream(ms);
@@ -109,22 +109,11 @@ internal partial class EmfReader
         // A starting state always sits on the stack so records that read the top never find it
         // empty.
         mGraphicsStack.Push(new GraphicsState());
-        mLayer = mHost.GetCurrentLayer();
-        //xxyとする
-        System.Numerics.Matrix3x2 m = new(
-            1.0f, 0.0f,
-            0.0f, (float)PixelConvertY(0), 
-            (float)PixelConvertX(0), 0.0f);
-        // Each record is handed to OnFrame in file order while the metafile is enumerated.
-        emfFile.EnumerateMetafile(m, OnFrame);
-
-
-        // After reading, every shape gets the current layer, replacing any layer set while records
-        // were handled.
-        this.mShapes.ForEach((shape) =>
-        {
-            shape.Layer = mLayer;
-        });
+        // GDI+ has read the file above; libgdiplus does not implement its record enumeration
+        // (Graphics.EnumerateMetafile), so each record is handed to OnFrame in file order from the
+        // file's bytes. The shapes get their layer where they are added (AddShape, a paste).
+        emfFile.Dispose();
+        EnumerateRecords(OnFrame);
     }
 
     double PixelConvertX(int val)

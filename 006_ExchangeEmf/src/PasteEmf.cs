@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Windows.Forms;
 using PreCad.CopyPaste;
+using PreCad.Tool;
 
 namespace ExchangeEmf;
 
@@ -84,6 +85,39 @@ public class PasteEmf : IEditPastePlugin
     public void Initialize(IEditPastePluginHost host)
     {
         mHost = host;
+    }
+
+    /// <summary>
+    /// 貼り付け
+    /// Both formats hold the metafile's bytes (the host reads an EMF handle's bits), read into
+    /// shapes as an .emf file is; each becomes a new shape on the current layer. The paste reference
+    /// is the centre of their extent; null when the clipboard held nothing.
+    /// </summary>
+    /// <param name="supportFomatIndex"></param>
+    /// <param name="stream"></param>
+    /// <param name="modifyCommands"></param>
+    /// <returns></returns>
+    public CadPoint? OnPaste(int supportFomatIndex, Stream stream, List<ModifyCommand> modifyCommands)
+    {
+        if (stream.Length == 0)
+        {
+            return null;
+        }
+        CadRect? rect = null;
+        foreach (var shape in ReadEmf(stream))
+        {
+            modifyCommands.Add(new NewShapeCommand(shape));
+            var extent = shape.GetCachedExtent(mHost.DrawContext).Copy();
+            if (rect == null)
+            {
+                rect = extent;
+            }
+            else
+            {
+                rect.Spread(extent);
+            }
+        }
+        return rect?.Center();
     }
 
     private List<CadShape> ReadEmf(Stream stream)

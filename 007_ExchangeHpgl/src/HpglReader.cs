@@ -178,17 +178,17 @@ public class HpglReader
 		                ShapeBasis.TopLeft,  // 1
 		                ShapeBasis.TopCenter, // 2
 		                ShapeBasis.TopRight,  // 3
-		                ShapeBasis.MiddleLeft,//4
-		                ShapeBasis.MiddleCenter,//5
-		                ShapeBasis.MiddleRight,//6
+		                ShapeBasis.CenterLeft,//4
+		                ShapeBasis.Center,//5
+		                ShapeBasis.CenterRight,//6
 		                ShapeBasis.BottomLeft,//7
 		                ShapeBasis.BottomCenter,//8
 		                ShapeBasis.BottomRight,//9
                     };
                     // Per-origin offsets in half character cells for label origins 11 to 19, which
                     // sit half a character away from the anchor; index 0 is unused.
-                    double[] ox = new double[] { 0, 1, 1, 1, 0, 0, 0, -1, -1, -1 };
-                    double[] oy = new double[] { 0, 1, 0, -1, 1, 0, -1, 1, 0, -1 };
+                    double[] ox = new double[] { 0, 1, 0, -1, 1, 0, -1, 1, 0, -1 };
+                    double[] oy = new double[] { 0, -1, -1, -1, 0, 0, 0, 1, 1, 1 };
 
                     T.P0.Set(ConvertPoint(ss.P0));
                     // Origin modulo 10 maps 11 to 19 onto the same corner as 1 to 9; origin 0 is

@@ -74,16 +74,16 @@ class HpglWriter
     {
         var s = new List<CadShape>();
 
-        // Lines and polylines are always requested; circles and arcs come natively unless the
-        // flags ask for them as lines.
-        ShapeSegment segments = ShapeSegment.LineSegment | ShapeSegment.PolylineSegment;
+        // Lines, polylines and texts (kept whole for the label case below) are always requested;
+        // circles and arcs of circles come natively unless the flags ask for them as lines.
+        ShapeSegment segments = ShapeSegment.SHAPESEGMENT_ALLOWMULTITEXT | ShapeSegment.SHAPESEGMENT_ALLOWPOLYLINE;
         if (!circleToLines)
         {
-            segments |= ShapeSegment.CircleSegment;
+            segments |= ShapeSegment.SHAPESEGMENT_ALLOWCIRCLE;
         }
         if (!arcToLines)
         {
-            segments |= ShapeSegment.ArcSegment;
+            segments |= ShapeSegment.SHAPESEGMENT_ALLOWCIRCLEARC;
         }
         shape.GetShapeSegment(d, s, segments);
 
@@ -163,15 +163,16 @@ class HpglWriter
                                 ShapeBasis.TopCenter => 2,
                                 ShapeBasis.TopRight => 3,
 
-                                ShapeBasis.MiddleLeft => 4,
-                                ShapeBasis.MiddleCenter => 5,
-                                ShapeBasis.MiddleRight => 6,
+                                ShapeBasis.CenterLeft => 4,
+                                ShapeBasis.Center => 5,
+                                ShapeBasis.CenterRight => 6,
 
                                 ShapeBasis.BottomLeft => 7,
                                 ShapeBasis.BottomCenter => 8,
                                 ShapeBasis.BottomRight => 9,
                                 _ => 5
                             },
+                            PenNumber = hpglPen
                         });
                         break;
                     }

@@ -1,4 +1,5 @@
 using CadMath2D;
+using PreCad;
 using PreCad.Plugin;
 using PreCad.Shape;
 using System.Collections.Generic;
@@ -255,15 +256,15 @@ namespace ExchangeHpgl
 		{
 			var shapes = new List<CadShape>();
 
-			var option = ShapeSegment.PositionOnly;
+			var option = ShapeSegment.SHAPESEGMENT_ALLOWPOLYLINE;
 
 			// Both flags are passed straight into the segment options. The shape's GetShapeSegment
 			// decides what each flag does.
 			if (!circleToLines)
-				option |= ShapeSegment.CircleToArc;
+				option |= ShapeSegment.SHAPESEGMENT_ALLOWCIRCLE;
 
 			if (!arcToLines)
-				option |= ShapeSegment.ArcToLine;
+				option |= ShapeSegment.SHAPESEGMENT_ALLOWCIRCLEARC;
 
 			shape.GetShapeSegment(d, shapes, option);
 

@@ -38,16 +38,16 @@ namespace ExchangeSfc
         /// <returns></returns>
         public LayerShape[] ConvertShape(SxfShape sxfShape)
         {
-            if (sxfShape is SxfPointMarker point)
+            if (sxfShape is SxfPointMarker pointMarker)
             {
                 var marker = new MarkerShape();
-                marker.P0.Set(point.StartX, point.StartY);
-                marker.Angle = point.RotateAngle;
+                marker.P0.Set(pointMarker.StartX, pointMarker.StartY);
+                marker.Angle = pointMarker.RotateAngle;
                 // The marker size is 2.5 units per unit of scale. Unknown codes fall back to "x".
-                marker.MarkerStyle.Size = (float)(2.5 * point.Scale);
-                int color = ConvertColor(point.Color);
+                marker.MarkerStyle.Size = (float)(2.5 * pointMarker.Scale);
+                int color = ConvertColor(pointMarker.Color);
                 marker.SetLineColor(color);
-                string markerName = point.MarkerCode switch
+                string markerName = pointMarker.MarkerCode switch
                 {
                     1 => "asterisk",
                     2 => "circle",
@@ -61,12 +61,12 @@ namespace ExchangeSfc
                 marker.MarkerStyle.TypeName = markerName;
                 return [new LayerShape(sxfShape.Layer, marker)];
             }
-            else if (sxfShape is SxfLineShape line)
+            else if (sxfShape is SxfLineShape sxfLine)
             {
                 var l = new LineShape();
-                l.P0.Set(ConvertPoint(line.StartX, line.StartY));
-                l.P1.Set(ConvertPoint(line.EndX, line.EndY));
-                SetLineStyle(l, line.Color, line.LineType, line.LineWidth);
+                l.P0.Set(ConvertPoint(sxfLine.StartX, sxfLine.StartY));
+                l.P1.Set(ConvertPoint(sxfLine.EndX, sxfLine.EndY));
+                SetLineStyle(l, sxfLine.Color, sxfLine.LineType, sxfLine.LineWidth);
                 return [new LayerShape(sxfShape.Layer, l)];
             }
             else if (sxfShape is SxfPolylineShape polyline)
@@ -170,16 +170,16 @@ namespace ExchangeSfc
                 // 基準点の設定
                 t.Basis = text.BPnt switch
                 {
-                    1 => ShapeBasis.LeftTop,
-                    2 => ShapeBasis.CenterTop,
-                    3 => ShapeBasis.RightTop,
-                    4 => ShapeBasis.LeftCenter,
+                    1 => ShapeBasis.TopLeft,
+                    2 => ShapeBasis.TopCenter,
+                    3 => ShapeBasis.TopRight,
+                    4 => ShapeBasis.CenterLeft,
                     5 => ShapeBasis.Center,
-                    6 => ShapeBasis.RightCenter,
-                    7 => ShapeBasis.LeftBottom,
-                    8 => ShapeBasis.CenterBottom,
-                    9 => ShapeBasis.RightBottom,
-                    _ => ShapeBasis.LeftTop,
+                    6 => ShapeBasis.CenterRight,
+                    7 => ShapeBasis.BottomLeft,
+                    8 => ShapeBasis.BottomCenter,
+                    9 => ShapeBasis.BottomRight,
+                    _ => ShapeBasis.TopLeft,
                 };
 
                 // 高さと幅の設定（高さが異なる場合、１が何低減しているので、書式で調整する）
@@ -470,7 +470,7 @@ namespace ExchangeSfc
                 LeaderStyle style = l.LeaderStyle;
                 style.ArrowStyle.ArrowType = ConvertArrow(label.ArrCode, 1, label.ArrR).type;
                 style.ArrowStyle.Size = ConvertArrow(label.ArrCode, 1, label.ArrR).size;
-                style.LeaderBasis = LeaderBasis.None;
+                style.LeaderBasis = LeaderBasis.Free;
                 if (l.Points.Count == 0)
                 {
                     return [];
@@ -870,17 +870,17 @@ namespace ExchangeSfc
             }
             return code1 switch
             {
-                1 => (ArrowType.Dot, (float)size * 7.5f), //塗り丸
-                2 => (ArrowType.Zero, (float)size * 2.5f),//白丸
-                3 => (ArrowType.VectorFilled, (float)size * 2.5f), // 三角
-                4 => (ArrowType.VectorFilled, (float)size * 2.5f), // 矢印（角有）
+                1 => (ArrowType.FilledCircle, (float)size * 7.5f), //塗り丸
+                2 => (ArrowType.Circle, (float)size * 2.5f),//白丸
+                3 => (ArrowType.FilledArrow, (float)size * 2.5f), // 三角
+                4 => (ArrowType.FilledArrow, (float)size * 2.5f), // 矢印（角有）
                 5 => (ArrowType.Slash, (float)size * 2.5f), // スラッシュ矢印
-                6 => (ArrowType.TriangleFilled, (float)size * 7.5f), //塗り三角
-                7 => (ArrowType.TriangleNoFilled, (float)size * 2.5f), //白三角
-                8 => (ArrowType.LineTowardsInside, (float)size * 5), //イン矢印（線）
-                9 => (ArrowType.LineTowardsOutside, (float)size * 7.5f), //アウト矢印（線）
-                10 => (ArrowType.ClosedVectorFilled, (float)size * 5), //イン矢印（塗り三角付き線）
-                11 => (ArrowType.Dot, (float)size * 7.5f), //アウト矢印（白三角付き線）
+                6 => (ArrowType.FilledArrow, (float)size * 7.5f), //塗り三角
+                7 => (ArrowType.UnfilledArrow, (float)size * 2.5f), //白三角
+                8 => (ArrowType.OpenArrow, (float)size * 5), //イン矢印（線）
+                9 => (ArrowType.OpenArrow, (float)size * 7.5f), //アウト矢印（線）
+                10 => (ArrowType.FilledArrow, (float)size * 5), //イン矢印（塗り三角付き線）
+                11 => (ArrowType.FilledCircle, (float)size * 7.5f), //アウト矢印（白三角付き線）
                 _ => (ArrowType.None, (float)size * 2.5f),
             };
         }

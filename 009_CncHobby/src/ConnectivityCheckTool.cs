@@ -10,6 +10,7 @@ using CncHobby.Properties;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using SelectType = PreCad.Tool.SelectType;
 
 namespace CncHobby
 {
@@ -30,7 +31,7 @@ namespace CncHobby
 
         public string ToolTip => Resources.ToolTip_ConnectivityCheck;
 
-        public ToolCategory ToolCategory => ToolCategory.Other1;
+        public ToolCategory ToolCategory => ToolCategory.UNCATEGORIZED;
 
         public Bitmap Icon => Resources.ic_tool_connectivitycheck;
 
@@ -84,7 +85,7 @@ namespace CncHobby
                 shapes.Clear();
                 // The list is cleared for each hit shape, so only the basic segments of that shape
                 // are collected.
-                hs.Hit.Shape.GetShapeSegment(mTool.DrawContext, shapes, ShapeSegment.BasicShapes);
+                hs.Hit.Shape.GetShapeSegment(mTool.DrawContext, shapes, ShapeSegment.SHAPESEGMENT_ALLOWPOLYLINE);
                 foreach (var s in  shapes)
                 {
                     if (s is LineShape line)

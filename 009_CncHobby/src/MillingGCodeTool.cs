@@ -4,7 +4,6 @@ using CncHobby.Properties;
 using PreCad;
 using PreCad.Plugin;
 using PreCad.Shape;
-using PreCad.Shape.Helper;
 using PreCad.Tool;
 using PreCad.Tool.Helper;
 using PreCad.UI.ToolControl;
@@ -17,7 +16,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Xml.Serialization;
 using static System.Math;
-using Region = CadMath2D.Region;
+using SelectType = PreCad.Tool.SelectType;
 
 namespace CncHobby
 {
@@ -50,7 +49,7 @@ namespace CncHobby
 
         public string ToolTip => Resources.ToolTip_MillingGCode;
 
-        public ToolCategory ToolCategory => ToolCategory.Other1;
+        public ToolCategory ToolCategory => ToolCategory.UNCATEGORIZED;
 
         public Bitmap Icon => Resources.ic_tool_millinggcode_16;
 
@@ -209,7 +208,7 @@ namespace CncHobby
             var shapes = new List<CadShape>();
             foreach (var hs in mTool.SelectedShapes)
             {
-                hs.Hit.Shape.GetShapeSegment(context, shapes, ShapeSegment.OpenShape | ShapeSegment.Region);
+                hs.Hit.Shape.GetShapeSegment(context, shapes, ShapeSegment.SHAPESEGMENT_ALLOWMARKER | ShapeSegment.SHAPESEGMENT_ALLOWPOLYLINE | ShapeSegment.SHAPESEGMENT_ALLOWCIRCLE | ShapeSegment.SHAPESEGMENT_ALLOWCIRCLEARC);
             }
             using (var sw = new StreamWriter(path, false))
             {
@@ -222,9 +221,10 @@ namespace CncHobby
                 plotter.IsPocketEnable = param.IsPocketEnable;
                 plotter.PocketDelta = param.PocketDelta;
 
-                // The sheet scale is inverted for the plotter; a sheet scale of 2 gives 0.5.
-                var scale = 1.0 / mTool.CurrentSheet.GetScale();
-                plotter.Start(sw, mBasis, scale, param.StartHeight, param.SpindleSpeed);
+                // The plotter divides paper lengths by the sheet scale, which gives document
+                // lengths; the start height is its Z origin.
+                var scale = mTool.CurrentSheet.GetScale();
+                plotter.Start(sw, mBasis, param.StartHeight, scale, param.SpindleSpeed);
                 // The first pass uses the first layer depth when that option is checked, and is
                 // clipped to the full depth.
                 double z = mFirstLayerDepth.IsChecked ? mFirstLayerDepth.Value : param.LayerDepth;

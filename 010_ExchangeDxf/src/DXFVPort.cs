@@ -1,7 +1,5 @@
 using CadMath2D;
-using PreCad.DxfPe.Common;
 using PreCad.Parts;
-using PreCad.DxfPe;
 using PreCad;
 
 namespace ExchangeDxf

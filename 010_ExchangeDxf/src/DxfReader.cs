@@ -1165,7 +1165,7 @@ namespace ExchangeDxf
             s.Basis = GetTextBasis(isAttrib);
             // Any alignment other than left-baseline positions text by the second alignment point
             // (code 11), not the first.
-            if (s.Basis != ShapeBasis.LeftBottom)
+            if (s.Basis != ShapeBasis.BottomLeft)
             {
                 s.P0.Set(GetDXFPoint(1));
             }
@@ -1263,16 +1263,16 @@ namespace ExchangeDxf
             // bottom. Missing or other values give left-bottom.
             return GetDXFFlag(1) switch
             {
-                1 => ShapeBasis.LeftTop,
-                2 => ShapeBasis.CenterTop,
-                3 => ShapeBasis.RightTop,
-                4 => ShapeBasis.LeftMiddle,
-                5 => ShapeBasis.CenterMiddle,
-                6 => ShapeBasis.RightMiddle,
-                7 => ShapeBasis.LeftBottom,
-                8 => ShapeBasis.CenterBottom,
-                9 => ShapeBasis.RightBottom,
-                _ => ShapeBasis.LeftBottom,
+                1 => ShapeBasis.TopLeft,
+                2 => ShapeBasis.TopCenter,
+                3 => ShapeBasis.TopRight,
+                4 => ShapeBasis.CenterLeft,
+                5 => ShapeBasis.Center,
+                6 => ShapeBasis.CenterRight,
+                7 => ShapeBasis.BottomLeft,
+                8 => ShapeBasis.BottomCenter,
+                9 => ShapeBasis.BottomRight,
+                _ => ShapeBasis.BottomLeft,
             };
         }
 
@@ -1293,11 +1293,11 @@ namespace ExchangeDxf
             {
                 return code0 switch
                 {
-                    0 => ShapeBasis.LeftBottom,
-                    1 => ShapeBasis.CenterBottom,
-                    2 => ShapeBasis.RightBottom,
-                    4 => ShapeBasis.CenterMiddle,
-                    _ => ShapeBasis.LeftBottom,
+                    0 => ShapeBasis.BottomLeft,
+                    1 => ShapeBasis.BottomCenter,
+                    2 => ShapeBasis.BottomRight,
+                    4 => ShapeBasis.Center,
+                    _ => ShapeBasis.BottomLeft,
                 };
             }
             // 文字位置Code1が、中央揃えのとき
@@ -1305,10 +1305,10 @@ namespace ExchangeDxf
             {
                 return code0 switch
                 {
-                    0 => ShapeBasis.LeftMiddle,
-                    1 => ShapeBasis.CenterMiddle,
-                    2 => ShapeBasis.RightMiddle,
-                    _ => ShapeBasis.LeftMiddle,
+                    0 => ShapeBasis.CenterLeft,
+                    1 => ShapeBasis.Center,
+                    2 => ShapeBasis.CenterRight,
+                    _ => ShapeBasis.CenterLeft,
                 };
             }
             // 文字位置Code1が、上揃えのとき
@@ -1316,14 +1316,14 @@ namespace ExchangeDxf
             {
                 return code0 switch
                 {
-                    0 => ShapeBasis.LeftTop,
-                    1 => ShapeBasis.CenterTop,
-                    2 => ShapeBasis.RightTop,
-                    _ => ShapeBasis.LeftTop,
+                    0 => ShapeBasis.TopLeft,
+                    1 => ShapeBasis.TopCenter,
+                    2 => ShapeBasis.TopRight,
+                    _ => ShapeBasis.TopLeft,
                 };
             }
 
-            return ShapeBasis.LeftBottom;
+            return ShapeBasis.BottomLeft;
         }
 
         /// <summary>

@@ -645,14 +645,15 @@ namespace ExchangeDxf
 
 		void WriteShape(TextWriter tw, CadShape shape, CadLayer layer, DrawContext d)
 		{
-			// Polyline and Hatch segments are requested only in UTF-8 mode. Segment types with no
-			// case below are dropped.
-			var opt = ShapeSegment.Line | ShapeSegment.Arc | ShapeSegment.Text;
+			// Polyline and path (hatching) segments are requested only in UTF-8 mode. Segment types
+			// with no case below are dropped. Lines always come whole; circles and arcs come whole
+			// at any flatness, since flattened ones are written as ELLIPSE.
+			var opt = ShapeSegment.SHAPESEGMENT_ALLOWOVAL | ShapeSegment.SHAPESEGMENT_ALLOWARC | ShapeSegment.SHAPESEGMENT_ALLOWMULTITEXT;
 
 			// on-cad形式以下もろもろ問題が多いので、形状を分割して出力する
 			if (mIsUtf8)
 			{
-				opt |= ShapeSegment.Polyline | ShapeSegment.Hatch;
+				opt |= ShapeSegment.SHAPESEGMENT_ALLOWPOLYLINE | ShapeSegment.SHAPESEGMENT_ALLOWPATH;
 			}
 
 			var shapes = new List<CadShape>();
@@ -828,9 +829,9 @@ namespace ExchangeDxf
 
 			var list = new List<CadShape>();
 
-			// The outline is re-split into hatch segments, and each is passed back through
-			// WriteShape after its fill colour is changed.
-			shape.GetShapeSegment(d, list, ShapeSegment.Hatch);
+			// The outline is re-split into polylines, and each is passed back through WriteShape
+			// after its fill colour is changed.
+			shape.GetShapeSegment(d, list, ShapeSegment.SHAPESEGMENT_ALLOWPOLYLINE);
 
 			foreach (var s in list)
 			{
@@ -984,9 +985,9 @@ namespace ExchangeDxf
 				case ShapeBasis.BottomCenter: (hjust, vjust) = (2, 2); break;
 				case ShapeBasis.BottomRight: (hjust, vjust) = (2, 3); break;
 
-				case ShapeBasis.MiddleLeft: (hjust, vjust) = (1, 0); break;
-				case ShapeBasis.MiddleCenter: (hjust, vjust) = (1, 2); break;
-				case ShapeBasis.MiddleRight: (hjust, vjust) = (1, 3); break;
+				case ShapeBasis.CenterLeft: (hjust, vjust) = (1, 0); break;
+				case ShapeBasis.Center: (hjust, vjust) = (1, 2); break;
+				case ShapeBasis.CenterRight: (hjust, vjust) = (1, 3); break;
 
 				case ShapeBasis.TopLeft: (hjust, vjust) = (0, 0); break;
 				case ShapeBasis.TopCenter: (hjust, vjust) = (0, 2); break;
@@ -1024,9 +1025,9 @@ namespace ExchangeDxf
 				case ShapeBasis.BottomCenter: (hjust, vjust) = (1, 0); break;
 				case ShapeBasis.BottomRight: (hjust, vjust) = (2, 0); break;
 
-				case ShapeBasis.MiddleLeft: (hjust, vjust) = (0, 2); break;
-				case ShapeBasis.MiddleCenter: (hjust, vjust) = (1, 2); break;
-				case ShapeBasis.MiddleRight: (hjust, vjust) = (2, 2); break;
+				case ShapeBasis.CenterLeft: (hjust, vjust) = (0, 2); break;
+				case ShapeBasis.Center: (hjust, vjust) = (1, 2); break;
+				case ShapeBasis.CenterRight: (hjust, vjust) = (2, 2); break;
 
 				case ShapeBasis.TopLeft: (hjust, vjust) = (0, 3); break;
 				case ShapeBasis.TopCenter: (hjust, vjust) = (1, 3); break;

@@ -55,5 +55,14 @@ namespace ExchangeJwc
             var color = s.GetAttribute( ATTR_TEXT_COLOR );
             return color is int ? (int)color : null;
         }
+
+        /// <summary>
+        /// Reinterprets the bits of an ARGB literal such as 0xFF00_0000 as the signed int that
+        /// colours are stored in.
+        /// </summary>
+        public static int ToInt( this uint value )
+        {
+            return unchecked( (int)value );
+        }
     }
 }

@@ -16,7 +16,7 @@ namespace ExchangeJwc
 
         public SupportFileType GetSupportFileType()
         {
-            return new SupportFileType( "jwc file", "jwc" );
+            return new SupportFileType( "jwc file", new[] { "jwc" } );
         }
         public void Initialize( IImportPluginHost host )
         {

@@ -8,7 +8,6 @@ using PreCad.Shape;
 using CadMath2D;
 using PreCad.Setting;
 using PreCad.Shape.Style;
-using PreCad.Core;
 
 namespace ExchangeJwc
 {
@@ -194,7 +193,7 @@ namespace ExchangeJwc
                 line.P0.Set( GetJwcPoint( x1, y1 ) );
                 line.P1.Set( GetJwcPoint( x2, y2 ) );
 
-                SetLineStyle( line, header, typ, pen );
+                SetLineStyle( line, header, pen, typ );
                 AddShape( line, layer );
             }
         }
@@ -230,7 +229,7 @@ namespace ExchangeJwc
                     arc.Flatness = f * 0.0001;
                     arc.Angle = -(ad * a);
 
-                    SetLineStyle( arc, header, typ, pen );
+                    SetLineStyle( arc, header, pen, typ );
                     AddShape( arc, layer );
                 }
                 else
@@ -249,7 +248,7 @@ namespace ExchangeJwc
                     arc.StartAngle  = startAngle;
                     arc.SweepAngle  = sweepAngle;
 
-                    SetLineStyle( arc, header, typ, pen );
+                    SetLineStyle( arc, header, pen, typ );
                     AddShape( arc, layer );
                 }
             }
@@ -282,7 +281,7 @@ namespace ExchangeJwc
 
                 var text = new TextShape();
                 text.P0.Set( st );
-                text.Basis = ShapeBasis.LT;     // jwcのテキストは常に左下
+                text.Basis = ShapeBasis.BottomLeft;     // jwcのテキストは常に左下
                 // The pen byte indexes the 11-entry text style table directly. A value of 11 or
                 // more is outside that table.
                 text.TextStyle.Color = header.ConvertColor( mStringInfoArray[pen].Pen );

@@ -1,5 +1,6 @@
 using CadMath2D;
 using JwwHelper;
+using PreCad.Document;
 using PreCad.Parts;
 using PreCad.Plugin;
 using PreCad.Setting;

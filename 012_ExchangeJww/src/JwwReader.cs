@@ -91,11 +91,11 @@ namespace ExchangeJww
                 var sheet = mHost.CreateNewSheet(h.m_aStrGLayName[i]);
                 var vEditMode = h.m_anGLay[i];
                 sheet.Visible = (vEditMode != 0);
-                sheet.Editable = (vEditMode == 2 || vEditMode == 3);
                 // Same scale rule as the parts import: a positive value is inverted and a negative
-                // value is negated.
+                // value is negated. The scale is set first: SetScale does nothing on a locked sheet.
                 if (h.m_adScale[i] > 0) sheet.SetScale(1.0 / h.m_adScale[i], true);
                 else sheet.SetScale(-h.m_adScale[i], true);
+                sheet.Editable = (vEditMode == 2 || vEditMode == 3);
 
                 mHost.Sheets.Add(sheet);
 

@@ -230,6 +230,8 @@ namespace PreCad
 
             SetupRecentToolsMenu(Part_RecentToolMenu);
             SetupFavoriteToolsMenu(Part_FavoriteToolMenu);
+            // Every tool change reorders the recent tools, so their menu is rebuilt each time.
+            ToolManager.GetInstance().RecentToolList.CollectionChanged += (s, a) => SetupRecentToolsMenu(Part_RecentToolMenu);
 
             DispatcherTimer timer = new DispatcherTimer();
             timer.Interval = new TimeSpan(0, 0, 0, 0, 600);

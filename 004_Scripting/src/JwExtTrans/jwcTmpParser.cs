@@ -7,6 +7,7 @@ using PreCad.Shape.Style;
 using PreCad.Document;
 using PreCad.Shape;
 using PreCad.Tool;
+using PreCad.Tool.Helper;
 using CadMath2D;
 using PreCad.Plugin;
 using PreCad.Utility;
@@ -239,9 +240,9 @@ internal class JwcTmpParser
 							'1' => ShapeBasis.TopLeft,
 							'2' => ShapeBasis.TopCenter,
 							'3' => ShapeBasis.TopRight,
-							'4' => ShapeBasis.MiddleLeft,
-							'5' => ShapeBasis.MiddleCenter,
-							'6' => ShapeBasis.MiddleRight,
+							'4' => ShapeBasis.CenterLeft,
+							'5' => ShapeBasis.Center,
+							'6' => ShapeBasis.CenterRight,
 							'7' => ShapeBasis.BottomLeft,
 							'8' => ShapeBasis.BottomCenter,
 							_ => ShapeBasis.BottomRight,

@@ -1,14 +1,13 @@
 using System;
 using CadMath2D;
-using PreCad.DataType;
 using PreCad.Document;
 using PreCad.Shape;
 using PreCad.Shape.Style;
-using PreCad.Shape.Style.Note;
 using PreCad.Tool;
 using PreCad.Tool.Helper;
 using PreCad.UI.Dialog;
 using PreCad.Utility;
+using Scripting.UI;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -145,10 +144,10 @@ internal class JwOpt4ScriptManager : IScriptManager
 		}
 		// The text prompt is passed only on right-button release; other clicks get null and act as
 		// preview input.
-		int retCode = mTmpCurrentItem.MakeShape(mTool.Host, p, mSelectClickPoint, (buttonAction != ButtonAction.R_UP) ? ((Func<string, string>?)null) : InputText);
+		int retCode = mTmpCurrentItem.MakeShape(mTool.Host, p, mSelectClickPoint, (buttonAction != ButtonAction.RButtonUp) ? ((Func<string, string>?)null) : InputText);
 		// Only right-button release ends the operation, resets the selection and lets the return
 		// code pick the next item.
-		if (buttonAction == ButtonAction.R_UP)
+		if (buttonAction == ButtonAction.RButtonUp)
 		{
 			if (!mIsSetPointOnly)
 			{

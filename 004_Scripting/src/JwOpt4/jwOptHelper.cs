@@ -42,16 +42,16 @@ internal static class JwOptHelper
 
     public static ShapeBasis GetTextBasis(int code)
     {
-        // The hundreds digit picks the anchor, e.g. code 512 gives MiddleCenter; 0 and 9 fall to
+        // The hundreds digit picks the anchor, e.g. code 512 gives Center; 0 and 9 fall to
         // BottomRight.
         return ((code / 100) % 10) switch
         {
             1 => ShapeBasis.TopLeft,
             2 => ShapeBasis.TopCenter,
             3 => ShapeBasis.TopRight,
-            4 => ShapeBasis.MiddleLeft,
-            5 => ShapeBasis.MiddleCenter,
-            6 => ShapeBasis.MiddleRight,
+            4 => ShapeBasis.CenterLeft,
+            5 => ShapeBasis.Center,
+            6 => ShapeBasis.CenterRight,
             7 => ShapeBasis.BottomLeft,
             8 => ShapeBasis.BottomCenter,
             _ => ShapeBasis.BottomRight, 

@@ -59,9 +59,9 @@ public static class PaperSizeManager
     }
 
     /// <summary>
-    /// Picks the stock size with the smallest sum of side differences, compared without rotation,
-    /// so a portrait input can land on a larger landscape size. Papers[0] is kept when nothing
-    /// beats it.
+    /// Picks the stock size with the smallest sum of side differences, compared as given and
+    /// rotated; a rotated match comes back portrait, as GetPaperSize does. Papers[0] is kept when
+    /// nothing beats it.
     /// </summary>
     public static PaperSize GetNearStockPaperSize(CadMath2D.CadSize s)
     {
@@ -76,6 +76,12 @@ public static class PaperSizeManager
             {
                 areaDiff = d;
                 result = v;
+            }
+            d = Math.Abs(v.GetSize().Width - s.Height) + Math.Abs(v.GetSize().Height - s.Width);
+            if (d < areaDiff)
+            {
+                areaDiff = d;
+                result = new PaperSize(v.Name, v.Height, v.Width);
             }
         }
         return result;

@@ -121,10 +121,9 @@ namespace PreCad.Document {
          dst.Name = src.Name;
          dst.Visible = src.Visible;
          dst.Printable = src.Printable;
-         dst.Editable = src.Editable;
-         // SetScale only acts when dst is editable, and Editable is copied just above, so a
-         // non-editable source leaves dst at its default scale.
+         // SetScale only acts while dst is editable, so the scale goes before Editable.
          dst.SetScale(src.GetScale());
+         dst.Editable = src.Editable;
       }
 
       /// <summary>

@@ -185,6 +185,16 @@ namespace PreCad.Shape
         }
 
         /// <summary>
+        /// An image has no lines to break into, so it always passes whole (exporters that keep
+        /// images, such as SakraCad's, take it; the others skip it).
+        /// </summary>
+        public override int GetShapeSegment(DrawContext d, IList<CadShape> shapes, ShapeSegment flag)
+        {
+            shapes.Add(Clone());
+            return 1;
+        }
+
+        /// <summary>
         /// The outline of the image as a closed polyline.
         /// </summary>
         public override PolylineShape? GetPolyline(DrawContext d)

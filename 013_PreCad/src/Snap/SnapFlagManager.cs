@@ -285,7 +285,7 @@ public class SnapFlagManager
     /// The sub grid point (spacing GridSizeOnPaper / GridDiv, turned by the grid angle about the
     /// grid origin) nearest to p.
     /// </summary>
-    private static CadPoint? GetNearestGridPoint(Grid grid, CadPoint p)
+    internal static CadPoint? GetNearestGridPoint(Grid grid, CadPoint p)
     {
         double spacing = grid.GridSizeOnPaper / Math.Max(grid.GridDiv, 1);
         if (!(spacing > 0))

@@ -90,7 +90,7 @@ namespace PreCad.Tool
         /// to the first. Each extension line is the arc radius minus the distance of its leg point,
         /// positive towards the vertex (AngleShape's convention).
         /// </summary>
-        private static void SetArc(AngleShape shape, CadPoint vertex, CadPoint leg0, CadPoint leg1, CadPoint position)
+        internal static void SetArc(AngleShape shape, CadPoint vertex, CadPoint leg0, CadPoint leg1, CadPoint position)
         {
             var a0 = (leg0 - vertex).GetAngle360();
             var a1 = (leg1 - vertex).GetAngle360();

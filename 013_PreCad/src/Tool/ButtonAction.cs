@@ -1,7 +1,8 @@
 namespace PreCad.Tool;
 
 /// <summary>
-/// Mouse button stage passed to tools; Cancel aborts the current operation.
+/// Mouse button stage passed to tools; Cancel aborts the current operation. RButtonUp is the
+/// right button's release, for plug-ins that take it as a confirming click.
 /// </summary>
 public enum ButtonAction
 {
@@ -10,5 +11,6 @@ public enum ButtonAction
     Move,
     Up,
     DoubleClick,
-    Cancel
+    Cancel,
+    RButtonUp
 }

@@ -71,7 +71,7 @@ namespace PreCad.Tool
         /// side is judged along the line, so a line picked beyond the crossing keeps that part.
         /// Null when nothing of the line would be left on that side.
         /// </summary>
-        private static LineShape? MakeCorner(HitShape hit, CadPoint crossPoint)
+        internal static LineShape? MakeCorner(HitShape hit, CadPoint crossPoint)
         {
             var src = (LineShape)hit.Shape;
             var d = src.P1 - src.P0;

@@ -529,9 +529,11 @@ namespace PreCad.Tool
         private void SelectByRectangle(CadRect r, CadPoint p)
         {
             // Dragging left to right takes only shapes wholly inside, right to left every shape
-            // the box touches; the plug-in bits force the whole-inside rule.
-            bool whole = (SelectType & (SelectType.ShapesInRect | SelectType.Entire | SelectType.Enclosed)) != 0
-                || mTrackStart.X <= mTrackEnd.X;
+            // the box touches; Entire and Enclosed force the whole-inside rule, ShapesInRect offers
+            // every shape the box touches and leaves the choice to the tool's IsShapeSelectable
+            // (005 StretchTool: a handle inside the box).
+            bool whole = !SelectType.HasFlag(SelectType.ShapesInRect)
+                && ((SelectType & (SelectType.Entire | SelectType.Enclosed)) != 0 || mTrackStart.X <= mTrackEnd.X);
             var captured = new List<ShapePosition>();
             foreach (var sp in DrawController.CaptureShapesByRectangle(r, whole, null))
             {
@@ -807,6 +809,8 @@ namespace PreCad.Tool
             sToolAttributes.SetToolAttribute(id, attrValue);
             OnSetShapeAttribute(id, attrValue);
             OnNotifyChanged(NotifyMessage.ShapeAttribute, new ShapeAttributeNotifyArgs(id, attrValue));
+            // The toolbars show the current attributes.
+            DrawController?.OnShapeAttributeChanged();
         }
 
         /// <summary>
@@ -873,7 +877,9 @@ namespace PreCad.Tool
             {
                 return new CadRect();
             }
-            return new CadRect(mTrackStart, mTrackEnd);
+            // Edges in drag order: the fence line of ToolHelper.CreateIntersectionLine runs from
+            // the start to the end, and the callers that need it sorted call Sort.
+            return new CadRect(mTrackStart.X, mTrackStart.Y, mTrackEnd.X, mTrackEnd.Y);
         }
 
         /// <summary>

@@ -134,9 +134,25 @@ namespace PreCad.Tool
             mPlugin.OnProcessCountChanged(oldValue, newValue);
         }
 
+        /// <summary>
+        /// While shapes are being picked the plug-in's OnRButtonUp takes the right button (005's
+        /// copy tools end the selection with it). While points are being placed the release is a
+        /// point of its own, ButtonAction.RButtonUp: a true result completes the operation like a
+        /// completing click; false leaves the context menu to open.
+        /// </summary>
         internal override bool OnRButtonUp(CadPoint p, ModifierKey key)
         {
-            return mPlugin.OnRButtonUp(p, key);
+            if (IsSelectMode)
+            {
+                return mPlugin.OnRButtonUp(p, key);
+            }
+            if (!SetPoint(p, ButtonAction.RButtonUp, key))
+            {
+                return false;
+            }
+            UpdateShape();
+            ResetProcess(false);
+            return true;
         }
 
         public override void GetContextMenuItems(IList<ContextMenuItem> menus)

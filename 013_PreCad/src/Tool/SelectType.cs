@@ -36,7 +36,7 @@ namespace PreCad.Tool
         Constructing = 1 << 12,
         /// <summary>Only shapes on the current layer.</summary>
         CurrentLayer = 1 << 13,
-        /// <summary>A dragged box selects only the shapes wholly inside it.</summary>
+        /// <summary>A dragged box offers every shape it touches; the tool's IsShapeSelectable decides.</summary>
         ShapesInRect = 1 << 14,
         Entire = 1 << 15,
         Enclosed = 1 << 16,

@@ -68,7 +68,8 @@ namespace PreCad.Tool
         /// </summary>
         public static CadPoint[] GetPaperWideLinePoints(IToolPluginHost tool, CadPoint p, CadPoint dir, double margin)
         {
-            var paper = new CadRect(new CadPoint(), tool.PaperSize.GetSize());
+            var size = tool.PaperSize.GetSize();
+            var paper = new CadRect(new CadPoint(-size.Width / 2, -size.Height / 2), size);
             paper.Inflate(-margin, -margin);
             // A margin of more than half the paper leaves no area at all.
             if (paper.Width() < 0 || paper.Height() < 0)

@@ -56,11 +56,11 @@ namespace PreCad.Utility
             }
             foreach (FileInfo fileInfo in sourceDirectory.GetFiles())
             {
-                fileInfo.CopyTo(destinationDirectory.FullName + @"\" + fileInfo.Name, true);
+                fileInfo.CopyTo(Path.Combine(destinationDirectory.FullName, fileInfo.Name), true);
             }
             foreach (DirectoryInfo directoryInfo in sourceDirectory.GetDirectories())
             {
-                DirectoryCopy(directoryInfo.FullName, destinationDirectory.FullName + @"\" + directoryInfo.Name);
+                DirectoryCopy(directoryInfo.FullName, Path.Combine(destinationDirectory.FullName, directoryInfo.Name));
             }
         }
     }

@@ -402,8 +402,10 @@ namespace PreCad.ViewModel
         /// <returns>紙全体の大きさ</returns>
         public CadRect GetPaperArea()
         {
-            // The rectangle starts at the origin and has the paper size, in mm.
-            return new(new CadPoint(), PaperSize.GetSize());
+            // The paper is centred on the origin (as the editor draws it and PrintCenter (0, 0)
+            // centres the print area), in mm.
+            var size = PaperSize.GetSize();
+            return new(new CadPoint(-size.Width / 2, -size.Height / 2), size);
         }
 
         /// <summary>

@@ -3,6 +3,7 @@ using PreCad.CopyPaste;
 using PreCad.Document;
 using PreCad.Properties;
 using PreCad.Shape;
+using PreCad.Shape.Style;
 using PreCad.Snap;
 using PreCad.Tool;
 using PreCad.Tool.Helper;
@@ -262,6 +263,157 @@ namespace PreCad.ViewModel
         {
             mCurrentTool.SetShapeAttribute(id, attrValue);
             InvalidateView(false);
+        }
+
+        /// <summary>
+        /// Re-reads the attribute bindings of the Line, Fill and Text toolbars.
+        /// </summary>
+        public void OnShapeAttributeChanged()
+        {
+            OnPropertyChanged(nameof(LineColor));
+            OnPropertyChanged(nameof(LineWidth));
+            OnPropertyChanged(nameof(LineType));
+            OnPropertyChanged(nameof(FillColor));
+            OnPropertyChanged(nameof(TextColor));
+        }
+
+        /// <summary>
+        /// 線の色(線ツールバー)。ByLayerはレイヤーの色。
+        /// </summary>
+        public CadColor? LineColor
+        {
+            get => GetShapeAttribute(ShapeAttribute.ATTR_LINE_STYLE) is LineStyle ls
+                ? (ls.IsColorByLayer ? CadColor.ByLayer() : CadColor.FromColor(ls.Color)) : null;
+            set => ChangeLineStyle(value, s =>
+            {
+                s.IsColorByLayer = value!.IsByLayer;
+                s.Color = value.IsByLayer ? s.Color : value.Color;
+            });
+        }
+
+        /// <summary>
+        /// 線の太さ(線ツールバー)。LineWidthListForUIの項目か、入力された太さ(mm)。
+        /// </summary>
+        public CadLineWidth? LineWidth
+        {
+            get => GetShapeAttribute(ShapeAttribute.ATTR_LINE_STYLE) is LineStyle ls
+                ? (ls.IsWidthByLayer ? new CadLineWidth(0, CadLineWidth.LINEWIDTH_FLAG_BYLAYER) : new CadLineWidth(ls.Width)) : null;
+            set => ChangeLineStyle(value, s =>
+            {
+                s.IsWidthByLayer = value!.Flag == CadLineWidth.LINEWIDTH_FLAG_BYLAYER;
+                s.Width = s.IsWidthByLayer ? s.Width : value.Width;
+            });
+        }
+
+        /// <summary>
+        /// 線種(線ツールバー)。補助線とByLayerはフラグで表す。
+        /// </summary>
+        public LineType? LineType
+        {
+            get
+            {
+                if (GetShapeAttribute(ShapeAttribute.ATTR_LINE_STYLE) is not LineStyle ls)
+                {
+                    return null;
+                }
+                if (ls.IsTypeByLayer)
+                {
+                    return LineTypeManager.ByLayerLineType;
+                }
+                if (ls.IsConstruction)
+                {
+                    return LineTypeManager.ConstructionLineType;
+                }
+                return LineTypeList.FirstOrDefault(x => x.Name == ls.LineType.Name) ?? ls.LineType;
+            }
+            set => ChangeLineStyle(value, s =>
+            {
+                s.IsTypeByLayer = value == LineTypeManager.ByLayerLineType;
+                s.IsConstruction = value == LineTypeManager.ConstructionLineType;
+                s.LineType = s.IsTypeByLayer || s.IsConstruction ? s.LineType : value!;
+            });
+        }
+
+        public IReadOnlyList<CadLineWidth> LineWidthList => LineWidthManager.LineWidthListForUI;
+
+        public IReadOnlyList<LineType> LineTypeList => UiLineTypeManager.LineTypeListForUI;
+
+        /// <summary>
+        /// 塗りの色(塗りツールバー)。グラデーションの時はnull。
+        /// </summary>
+        public CadColor? FillColor
+        {
+            get => GetShapeAttribute(ShapeAttribute.ATTR_FILL_STYLE_FILLCOLOR) switch
+            {
+                FillByLayer => CadColor.ByLayer(),
+                FillSolid fs => CadColor.FromColor(fs.Color),
+                _ => null,
+            };
+            set
+            {
+                if (value != null && !value.Equals(FillColor))
+                {
+                    SetShapeAttribute(ShapeAttribute.ATTR_FILL_STYLE_FILLCOLOR, FillColorManager.CreateFillColor(value.Color, value.IsByLayer));
+                }
+            }
+        }
+
+        /// <summary>
+        /// 文字の色(文字ツールバー)
+        /// </summary>
+        public CadColor? TextColor
+        {
+            get => GetShapeAttribute(ShapeAttribute.ATTR_TEXT_STYLE) is TextStyle ts
+                ? (ts.IsColorByLayer ? CadColor.ByLayer() : CadColor.FromColor(ts.Color)) : null;
+            set
+            {
+                if (value == null || value.Equals(TextColor) || GetShapeAttribute(ShapeAttribute.ATTR_TEXT_STYLE) is not TextStyle ts)
+                {
+                    return;
+                }
+                var flag = value.IsByLayer ? ts.Flag | 1 : ts.Flag & ~1;
+                if (!value.IsByLayer && value.Color != ts.Color)
+                {
+                    SetShapeAttribute(ShapeAttribute.ATTR_TEXT_STYLE_COLOR_INT, value.Color);
+                }
+                if (flag != ts.Flag)
+                {
+                    SetShapeAttribute(ShapeAttribute.ATTR_TEXT_STYLE_FLAG_INT, flag);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Edits a copy of the current line style and sets only the parts that changed, so the
+        /// selected shapes keep their other parts.
+        /// </summary>
+        private void ChangeLineStyle(object? value, Action<LineStyle> change)
+        {
+            if (value == null || GetShapeAttribute(ShapeAttribute.ATTR_LINE_STYLE) is not LineStyle ls)
+            {
+                return;
+            }
+            var s = new LineStyle();
+            s.Set(ls);
+            change(s);
+            var old = new LineStyle();
+            old.Set(ls);
+            if (s.Color != old.Color)
+            {
+                SetShapeAttribute(ShapeAttribute.ATTR_LINE_STYLE_COLOR_INT, s.Color);
+            }
+            if (s.Width != old.Width)
+            {
+                SetShapeAttribute(ShapeAttribute.ATTR_LINE_STYLE_WIDTH_FLOAT, s.Width);
+            }
+            if (s.LineType.Name != old.LineType.Name)
+            {
+                SetShapeAttribute(ShapeAttribute.ATTR_LINE_STYLE_TYPE_STRING, s.LineType.Name);
+            }
+            if (s.Flag != old.Flag)
+            {
+                SetShapeAttribute(ShapeAttribute.ATTR_LINE_STYLE_FLAG_INT, s.Flag);
+            }
         }
         #endregion
 
@@ -914,6 +1066,7 @@ namespace PreCad.ViewModel
                 ["EditPaste"] = (CanPaste, () => CopyPasteManager.Paste(this, false)),
                 ["EditPasteSelectedLayer"] = (CanPaste, () => CopyPasteManager.Paste(this, true)),
                 ["EditPasteSpecial"] = (CanPaste, () => CopyPasteManager.PasteSpecial(this, false)),
+                ["EditCopyPasteSettings"] = (IsReady, () => CopyPasteManager.OpenSettings(this)),
                 ["EditDelete"] = (HasSelection, DeleteSelection),
                 ["EditSelectAll"] = (IsReady, SelectAll),
                 ["EditInsertImage"] = (IsReady, InsertImage),
@@ -1045,7 +1198,7 @@ namespace PreCad.ViewModel
         /// </summary>
         private void OpenSettings()
         {
-            if (!UIManager.ShowDialog(new UI.Dialog.SettingsDialog()))
+            if (!UIManager.ShowDialog(new UI.Dialog.SettingsDialog { DataContext = this }))
             {
                 return;
             }

@@ -31,6 +31,8 @@ namespace PreCad.ViewModel
            { "Snap::Surface" , SnapFlag.Surface },
            { "Snap::Tangent" , SnapFlag.Tangent },
            { "Snap::Vertex" , SnapFlag.Vertex },
+           { "Snap::OrthoFrom" , SnapFlag.OrthoFrom },
+           { "Snap::TangentFrom" , SnapFlag.TangentFrom },
         };
         internal SnapViewModel(DrawController dc)
         {

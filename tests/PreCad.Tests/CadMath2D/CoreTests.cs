@@ -104,8 +104,11 @@ namespace PreCad.Tests.CadMath2DTests
 		public void RectangleUnionContainmentAndRotation()
 		{
 			var r = new CadRect(P(4, 6), P(0, 2));
-			r.Sort();
 			Assert.Equal((0, 2, 4, 6), (r.Left, r.Bottom, r.Right, r.Top));
+			var given = new CadRect(4, 6, 0, 2);
+			Assert.Equal(-4, given.Width());
+			given.Sort();
+			Assert.Equal((0, 2, 4, 6), (given.Left, given.Bottom, given.Right, given.Top));
 			var u = r.Copy();
 			u.Spread(new CadRect(10, -1, 11, 3));
 			Assert.Equal((0, -1, 11, 6), (u.Left, u.Bottom, u.Right, u.Top));

@@ -83,7 +83,7 @@ namespace Scripting.JwExtTrans.Commands
         /// 座標と図形位置のリスト
         /// 座標の表示整形のためにscaleが渡される
         /// </summary>
-        public virtual List<(int, CadMath2D.CadPoint, PointFlag, ShapePosition)> GetPointList(double scale)
+        public virtual List<(int pointId, CadMath2D.CadPoint p, PointFlag pointFlag, ShapePosition hit)> GetPointList(double scale)
             => new List<(int, CadMath2D.CadPoint, PointFlag, ShapePosition)>();
 
         public virtual bool WriteShape(StringBuilder sb, double scale)
@@ -189,15 +189,15 @@ namespace Scripting.JwExtTrans.Commands
                 {
                     int tb = ts.Basis switch
                     {
-                        ShapeBasis.LT => 0,
-                        ShapeBasis.CT => 1,
-                        ShapeBasis.RT => 2,
-                        ShapeBasis.LM => 3,
-                        ShapeBasis.CM => 4,
-                        ShapeBasis.RM => 5,
-                        ShapeBasis.LB => 6,
-                        ShapeBasis.CB => 7,
-                        ShapeBasis.RB => 8,
+                        ShapeBasis.TopLeft => 0,
+                        ShapeBasis.TopCenter => 1,
+                        ShapeBasis.TopRight => 2,
+                        ShapeBasis.CenterLeft => 3,
+                        ShapeBasis.Center => 4,
+                        ShapeBasis.CenterRight => 5,
+                        ShapeBasis.BottomLeft => 6,
+                        ShapeBasis.BottomCenter => 7,
+                        ShapeBasis.BottomRight => 8,
                         _ => 0,
                     };
                     // The cc line is written only when the basis changes, so a run of texts with

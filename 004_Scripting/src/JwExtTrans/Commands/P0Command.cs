@@ -46,7 +46,7 @@ namespace Scripting.JwExtTrans.Commands
         {
             ShowMessage(tool);
             P.Set(p);
-            return buttonAction == ButtonAction.Start; // 確定ボタンなら終了
+            return buttonAction == ButtonAction.Up; // 確定ボタンなら終了
         }
 
         public override bool OnCancel(IToolPluginHost tool)

@@ -3,7 +3,6 @@ using PreCad.Document;
 using PreCad.Plugin;
 using PreCad.Tool;
 using PreCad.Tool.Helper;
-using PreCad.UI.Style;
 using System.Collections.Generic;
 using System.Text;
 
@@ -91,7 +90,7 @@ namespace Scripting.JwExtTrans.Commands
         {
             P = p.Copy();
             ShowMessage(tool);
-            return buttonAction == ButtonAction.Start;
+            return buttonAction == ButtonAction.Up;
         }
 
         public override void OnSelect(IToolPluginHost tool, ShapePosition shapePosition, CadPoint p)
@@ -132,7 +131,7 @@ namespace Scripting.JwExtTrans.Commands
             return true; // 終了
         }
 
-        public override List<(int, CadPoint, PointFlag, ShapePosition)> GetPointList(double scale)
+        public override List<(int pointId, CadPoint p, PointFlag pointFlag, ShapePosition hit)> GetPointList(double scale)
         {
             if (P == null)
             {

@@ -139,7 +139,7 @@ namespace Scripting.JwExtTrans.Commands
             }
 
             mHitShapes[mHitShapes.Count - 1] = (p, null, false);
-            if (buttonAction == ButtonAction.Start)
+            if (buttonAction == ButtonAction.Up)
             {
                 // ダブルクリック時はOnSetPointで次の座標番号にすすみPnRangeCommand.OnSet(Point|Select)で反映される
                 if (Start + mIndex >= End)
@@ -176,7 +176,7 @@ namespace Scripting.JwExtTrans.Commands
             return false;
         }
 
-        public override List<(int, CadMath2D.CadPoint, PointFlag, ShapePosition)> GetPointList(double scale)
+        public override List<(int pointId, CadMath2D.CadPoint p, PointFlag pointFlag, ShapePosition hit)> GetPointList(double scale)
         {
             if (mHitShapes.Count == 0)
             {

@@ -43,7 +43,6 @@ namespace Scripting.JwExtTrans.Commands
             switch (PointFlag)
             {
                 case PointFlag.None:
-                case PointFlag.PointUnselectable:
                 // Any unknown flag is treated as plain point entry.
                 default:
                     tool.IsSelectMode = false;

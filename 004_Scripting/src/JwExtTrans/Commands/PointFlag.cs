@@ -1,15 +1,10 @@
 using PreCad;
 using PreCad.Tool;
 using CadMath2D;
-using PreCad.Script.Sketch;
-using cv = PreCad.CadView;
 using PreCad.Shape;
-using PreCad.Clipboard;
-using PreCad.Tool.ShapeHitTest;
 using PreCad.Tool.Helper;
 using PreCad.Script;
 using PreCad.Document;
-using PreCad.Plotter;
 
 namespace Scripting.JwExtTrans.Commands {
     /// <summary>

@@ -3,15 +3,11 @@ using System.Text;
 using PreCad;
 using PreCad.Tool;
 using CadMath2D;
-using PreCad.Script.Sketch;
-using cv = PreCad.CadView;
 using PreCad.Shape;
-using PreCad.Clipboard;
-using PreCad.Tool.ShapeHitTest;
 using PreCad.Tool.Helper;
 using PreCad.Script;
 using PreCad.Document;
-using PreCad.Plotter;
+using SelectType = PreCad.Tool.SelectType;
 
 namespace Scripting.JwExtTrans.Commands {
     /// <summary>

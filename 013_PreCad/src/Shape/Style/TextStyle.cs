@@ -322,13 +322,14 @@ namespace PreCad.Shape.Style
             if (IsFontStrikeout) sb.Append('s');
             if (SlantOnlyCharacter) sb.Append('l');
             if (FrameBorder) sb.Append('f');
+            if (IsTextVertical) sb.Append('v');
             return sb.ToString();
         }
 
         private void SetStyleLabel(string sf)
         {
-            // Keeps only the by-layer bit. Every other bit, including vertical, is cleared before
-            // the letters set their flags again. Unknown letters are ignored.
+            // Keeps only the by-layer bit. Every other bit is cleared before the letters set their
+            // flags again. Unknown letters are ignored.
             Flag &= 1;
             foreach (var c in sf)
             {
@@ -340,6 +341,7 @@ namespace PreCad.Shape.Style
                     case 's': IsFontStrikeout = true; break;
                     case 'l': SlantOnlyCharacter = true; break;
                     case 'f': FrameBorder = true; break;
+                    case 'v': IsTextVertical = true; break;
                 }
             }
         }

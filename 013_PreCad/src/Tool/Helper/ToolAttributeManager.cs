@@ -185,9 +185,8 @@ namespace PreCad.Tool.Helper
                     v.Value.style.Write(writer, STYLE_COMMON_NAME);
 
                     sw.Flush();
-                    // Builds the same file name that ReadShapeStyles looks for, joined with a
-                    // backslash.
-                    System.IO.File.WriteAllText(path + "\\" + styleName + EXT_STYLE, sw.ToString());
+                    // The same file name that ReadShapeStyles looks for.
+                    System.IO.File.WriteAllText(Path.Combine(path, styleName + EXT_STYLE), sw.ToString());
                 }
                 catch (Exception e)
                 {

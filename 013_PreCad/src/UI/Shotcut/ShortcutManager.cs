@@ -52,8 +52,8 @@ namespace PreCad.UI.Shotcut
         public void InitShortcutFromMainMenu(Menu menu, InputBindingCollection inputBindings, IReadOnlyList<string> ignoreMenuItemNameList)
         {
             // Menu items are registered as commands first, then existing key bindings are
-            // attached. A binding whose CommandParameter matches no registered menu command is
-            // silently dropped.
+            // attached. A binding whose CommandParameter matches no menu command is registered as
+            // a command of its own, so its key survives the rebuilds of UpdateShortcutToInputBindings.
             var mainScope = new ShortcutScope(MainScopeName, Resources.Shortcut_ScopeName_Main);
 
             //メインメニューからのショートカットの登録
@@ -72,7 +72,10 @@ namespace PreCad.UI.Shotcut
                 {
                     if (key.CommandParameter is string commandParameter)
                     {
-                        mainScope.SetShortcutIfExist(commandParameter, key.Key, key.Modifiers);
+                        if (!mainScope.SetShortcutIfExist(commandParameter, key.Key, key.Modifiers))
+                        {
+                            Add(mainScope, new ShortcutKey(key.Key, key.Modifiers), new ShortcutCommand(key.Command, commandParameter, commandParameter, ""));
+                        }
                     }
                 }
             }
@@ -142,7 +145,7 @@ namespace PreCad.UI.Shotcut
 
         /// <summary>
         /// A command is always registered, but a key mapping is added only when key is non-null.
-        /// The initializers pass null, so commands start unbound.
+        /// The menu and tool initializers pass null, so their commands start unbound.
         /// </summary>
         public void Add(ShortcutScope scope, ShortcutKey key, ShortcutCommand cmd)
         {

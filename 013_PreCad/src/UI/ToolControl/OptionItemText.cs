@@ -19,7 +19,11 @@ namespace PreCad.UI.ToolControl
     readonly bool mIsCommitOnEnterPressed;
     readonly int mLines;
     string value;
-    TextBox? mTextBox;
+    /// <summary>
+    /// Shows a value in the box of the latest activation (set when the box is made); held as a
+    /// delegate so that setting Value never names the WPF box where no panel exists.
+    /// </summary>
+    Action<string>? mShowValue;
 
     public OptionItemText(string tag, string value, bool isCommitOnLostFocus, bool isCommitOnTextChanged, bool isCommitOnEnterPressed, int lines = 1) : base(tag)
     {
@@ -40,10 +44,7 @@ namespace PreCad.UI.ToolControl
         this.value = value;
         // The box is updated only when it shows something else, so text echoed back from the box
         // does not move the caret.
-        if (mTextBox != null && mTextBox.Text != value)
-        {
-          mTextBox.Text = value;
-        }
+        mShowValue?.Invoke(value);
         OnPropertyChanged(nameof(Value));
       }
     }
@@ -73,7 +74,13 @@ namespace PreCad.UI.ToolControl
         textBox.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
       }
       textBox.Text = value;
-      mTextBox = textBox;
+      mShowValue = v =>
+      {
+        if (textBox.Text != v)
+        {
+          textBox.Text = v;
+        }
+      };
 
       if (mIsCommitOnTextChanged)
       {

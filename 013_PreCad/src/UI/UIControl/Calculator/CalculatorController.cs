@@ -249,9 +249,10 @@ namespace PreCad.UI.UIControl.Calculator
       if (mCurrentScope.IsCmdEmpty() == false
         && GetOpOrder(cmd) <= GetOpOrder(mCurrentScope.PeekCmd()))
       {
-        // Once reduction starts it empties the whole scope, not just the operators of higher or
-        // equal order.
-        while (mCurrentScope.IsCmdEmpty() == false)
+        // Reduction stops at the first pending operator that binds looser than the new one, so
+        // "1 + 2 * 3 *" reduces only "2 * 3" and keeps "+" waiting.
+        while (mCurrentScope.IsCmdEmpty() == false
+          && GetOpOrder(cmd) <= GetOpOrder(mCurrentScope.PeekCmd()))
         {
           var op = mCurrentScope.PopCmd();
           switch (op)
