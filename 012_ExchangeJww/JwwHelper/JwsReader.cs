@@ -23,14 +23,7 @@ namespace JwwHelper
         /// </summary>
         internal void Serialize(JwwArchive ar)
         {
-            if (ar.IsStoring) ar.Version = m_nVersion;
-            ar.DWord(ref m_nVersion);
-            if (!ar.IsStoring)
-            {
-                if (m_nVersion < 230 || m_nVersion > 9999)
-                    throw new InvalidDataException("error : version " + m_nVersion);
-                ar.Version = m_nVersion;
-            }
+            ar.HeaderVersion(ref m_nVersion);
             for (int g = 0; g < 16; g++) ar.Double(ref m_Scales[g]);
             ar.Double(ref m_Origin_x);
             ar.Double(ref m_Origin_y);

@@ -70,6 +70,23 @@ namespace JwwHelper
         }
 
         /// <summary>
+        /// The version that opens a header (a DWORD), which the rest of the file is read or written
+        /// by. Loading a version below 230 (before the fields this reader knows) or above 9999 is a
+        /// broken file.
+        /// </summary>
+        internal void HeaderVersion(ref uint version)
+        {
+            if (IsStoring) Version = version;
+            DWord(ref version);
+            if (!IsStoring)
+            {
+                if (version < 230 || version > 9999)
+                    throw new InvalidDataException("error : version " + version);
+                Version = version;
+            }
+        }
+
+        /// <summary>
         /// A DWORD.
         /// </summary>
         public void DWord(ref uint v)

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 
 namespace JwwHelper
@@ -173,19 +172,11 @@ namespace JwwHelper
         }
 
         /// <summary>
-        /// Loads or stores the header. The version decides the parts older files lack; loading a
-        /// version below 230 (before the fields this reader knows) is a broken file.
+        /// Loads or stores the header. The version decides the parts older files lack.
         /// </summary>
         internal void Serialize(JwwArchive ar)
         {
-            if (ar.IsStoring) ar.Version = m_jwwDataVersion;
-            ar.DWord(ref m_jwwDataVersion);
-            if (!ar.IsStoring)
-            {
-                if (m_jwwDataVersion < 230 || m_jwwDataVersion > 9999)
-                    throw new InvalidDataException("error : version " + m_jwwDataVersion);
-                ar.Version = m_jwwDataVersion;
-            }
+            ar.HeaderVersion(ref m_jwwDataVersion);
             uint v = m_jwwDataVersion;
 
             ar.String(ref m_strMemo);

@@ -82,23 +82,12 @@ namespace PreCad.Tool
         public override void GetContextMenuItems(IList<ContextMenuItem> menus)
         {
             base.GetContextMenuItems(menus);
-            menus.Add(new ContextSubMenuItem(Resources.ToolOption_Option, new ContextMenuItem[]
-            {
-                new ContextCheckableMenuItem("Option::Fan", Resources.ToolOption_Fan, () => mFan.IsChecked),
-            }));
+            ArcTool.AddFanMenu(menus, mFan);
         }
 
         internal override bool OnCommand(string cmd, bool checkOnly)
         {
-            if (cmd == "Option::Fan")
-            {
-                if (!checkOnly)
-                {
-                    mFan.IsChecked = !mFan.IsChecked;
-                }
-                return true;
-            }
-            return base.OnCommand(cmd, checkOnly);
+            return ArcTool.OnFanCommand(mFan, cmd, checkOnly) || base.OnCommand(cmd, checkOnly);
         }
     }
 }

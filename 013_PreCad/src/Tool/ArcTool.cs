@@ -124,23 +124,39 @@ namespace PreCad.Tool
         public override void GetContextMenuItems(IList<ContextMenuItem> menus)
         {
             base.GetContextMenuItems(menus);
-            menus.Add(new ContextSubMenuItem(Resources.ToolOption_Option, new ContextMenuItem[]
-            {
-                new ContextCheckableMenuItem("Option::Fan", Resources.ToolOption_Fan, () => mFan.IsChecked),
-            }));
+            AddFanMenu(menus, mFan);
         }
 
         internal override bool OnCommand(string cmd, bool checkOnly)
         {
-            if (cmd == "Option::Fan")
+            return OnFanCommand(mFan, cmd, checkOnly) || base.OnCommand(cmd, checkOnly);
+        }
+
+        /// <summary>
+        /// The option submenu with the fan check.
+        /// </summary>
+        internal static void AddFanMenu(IList<ContextMenuItem> menus, OptionItemBoolean fan)
+        {
+            menus.Add(new ContextSubMenuItem(Resources.ToolOption_Option, new ContextMenuItem[]
             {
-                if (!checkOnly)
-                {
-                    mFan.IsChecked = !mFan.IsChecked;
-                }
-                return true;
+                new ContextCheckableMenuItem("Option::Fan", Resources.ToolOption_Fan, () => fan.IsChecked),
+            }));
+        }
+
+        /// <summary>
+        /// The fan check's command: true when cmd is it, and the check is toggled unless checkOnly.
+        /// </summary>
+        internal static bool OnFanCommand(OptionItemBoolean fan, string cmd, bool checkOnly)
+        {
+            if (cmd != "Option::Fan")
+            {
+                return false;
             }
-            return base.OnCommand(cmd, checkOnly);
+            if (!checkOnly)
+            {
+                fan.IsChecked = !fan.IsChecked;
+            }
+            return true;
         }
     }
 }

@@ -5,6 +5,7 @@ using PreCad.Shape.Style;
 using PreCad.Tool;
 using PreCad.Tool.Helper;
 using Xunit;
+using static PreCad.Tests.CadMath2DTests.Geo;
 
 namespace PreCad.Tests.Engine
 {
@@ -18,11 +19,6 @@ namespace PreCad.Tests.Engine
 	/// </summary>
 	public class ToolGeometryTests
 	{
-		private static CadPoint P(double x, double y) => new CadPoint(x, y);
-
-		private static void AssertPoint(CadPoint expected, CadPoint actual) =>
-			Assert.True(CadPoint.PointEQ(expected, actual), $"expected {expected}, got {actual}");
-
 		/// <summary>A click as DrawTool.OnMouseEvent hands it on: true when the tool finished.</summary>
 		private static bool Click(DrawTool tool, CadPoint p)
 		{

@@ -1,9 +1,12 @@
 using CadMath2D;
 using PreCad.Document;
 using PreCad.Plugin;
+using PreCad.Shape;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
+using System.Text;
+using Xunit;
 
 namespace PreCad.Tests.Hosts
 {
@@ -142,6 +145,77 @@ namespace PreCad.Tests.Hosts
 	{
 		public static PluginDllInfo CreateDllInfo(IPlugin plugin)
 			=> new(plugin.GetType().Assembly.GetName().Name!, "test", plugin.GetType().Assembly.Location, null!);
+
+		/// <summary>
+		/// Shift-JIS (code page 932), in which the Japanese formats are written; its code pages provider is
+		/// registered first.
+		/// </summary>
+		public static Encoding ShiftJis { get; } = GetShiftJis();
+
+		private static Encoding GetShiftJis()
+		{
+			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+			return Encoding.GetEncoding(932);
+		}
+
+		/// <summary>
+		/// Open as FileController.OpenFileAsync runs it through the plug-in's import host: PreProcess (which must
+		/// accept the file), then Load.
+		/// </summary>
+		public static PageManager Open(IImportPlugin plugin, string path)
+		{
+			var host = new ImportHost(plugin);
+			Assert.True(host.PreProcess(path));
+			return Load(host, path);
+		}
+
+		/// <summary>
+		/// Open for ImportJWC and ImportJww, whose PreProcess only shows the options dialog: its two check boxes go
+		/// into the module setting instead, then Load.
+		/// </summary>
+		public static PageManager OpenJw(IImportPlugin plugin, string path, bool layerNameMatching, bool expandLayerGroup)
+		{
+			var host = new ImportHost(plugin);
+			var ms = host.GetModuleSetting();
+			ms.PutBoolean("LayerNameMatching", layerNameMatching);
+			ms.PutBoolean("ExpandLayerGroup", expandLayerGroup);
+			return Load(host, path);
+		}
+
+		/// <summary>
+		/// The rest of FileController.OpenFileAsync after PreProcess: CadDocument.Load, then the imported page made
+		/// current (Load leaves none current, so the last page is chosen).
+		/// </summary>
+		public static PageManager Load(ImportHost host, string path)
+		{
+			var doc = CadDocument.GetInstance();
+			doc.Load(host, path, false);
+			doc.PageManager.CurrentPage = doc.PageManager.Pages.Last();
+			return doc.PageManager;
+		}
+
+		/// <summary>
+		/// Save As as FileController.SaveFile runs it through the plug-in's export host: PreProcess (which must
+		/// accept the path), then CadDocument.Save.
+		/// </summary>
+		public static void Save(IExportPlugin plugin, string path)
+		{
+			var host = new ExportHost(plugin);
+			Assert.True(host.PreProcess(path));
+			CadDocument.GetInstance().Save(host, path);
+		}
+
+		/// <summary>
+		/// The shapes on the layer of that name in the current page's sheet of that index.
+		/// </summary>
+		public static CadShapeArray ShapesOf(PageManager pm, string layer, int sheet = 0)
+			=> pm.Sheets[sheet].GetShapes(pm.Layers.First(l => l.Name == layer));
+
+		/// <summary>
+		/// The shapes on the layer of that name in the current page's sheet of that name.
+		/// </summary>
+		public static CadShapeArray ShapesOf(PageManager pm, string sheet, string layer)
+			=> pm.Sheets.First(s => s.Name == sheet).GetShapes(pm.Layers.First(l => l.Name == layer));
 
 		/// <summary>
 		/// As FileExchangePluginBase.GetDrawContext: the host's one file context, pointed at the sheet and layer.

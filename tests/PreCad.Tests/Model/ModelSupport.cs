@@ -4,6 +4,7 @@ using PreCad.Document;
 using PreCad.Shape;
 using PreCad.Shape.Style;
 using PreCad.Snap;
+using System.Reflection;
 
 namespace PreCad.Tests.Model
 {
@@ -51,10 +52,43 @@ namespace PreCad.Tests.Model
 			Document.PaperSize = PaperSizeManager.PapaerSize_A4;
 		}
 
+		/// <summary>
+		/// A new document as CadDocument.NewDocument makes it (one empty page, the current one); its pages.
+		/// </summary>
+		public PageManager NewDocument()
+		{
+			Document.NewDocument();
+			return Document.PageManager;
+		}
+
 		public void Dispose()
 		{
 			Reset();
 		}
+	}
+
+	/// <summary>
+	/// Opaque colours as the program keeps them: ARGB in an int.
+	/// </summary>
+	internal static class Argb
+	{
+		public const int Black = unchecked((int)0xFF000000);
+		public const int White = unchecked((int)0xFFFFFFFF);
+		public const int Red = unchecked((int)0xFFFF0000);
+		public const int Green = unchecked((int)0xFF00FF00);
+		public const int Blue = unchecked((int)0xFF0000FF);
+		public const int Cyan = unchecked((int)0xFF00FFFF);
+		public const int Magenta = unchecked((int)0xFFFF00FF);
+	}
+
+	internal static class NonPublic
+	{
+		/// <summary>
+		/// Runs the object's non-public instance method of that name, as the object's own code (a button handler,
+		/// the step after a dialog) runs it.
+		/// </summary>
+		public static object? Invoke(object target, string method, params object[] args)
+			=> target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(target, args);
 	}
 
 	/// <summary>

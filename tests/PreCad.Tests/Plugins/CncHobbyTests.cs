@@ -8,6 +8,7 @@ using PreCad.Tests.Model;
 using System.Reflection;
 using System.Xml.Serialization;
 using Xunit;
+using static PreCad.Tests.Model.NonPublic;
 
 namespace PreCad.Tests.Plugins
 {
@@ -19,15 +20,6 @@ namespace PreCad.Tests.Plugins
 	[Collection("Document")]
 	public class CncHobbyTests
 	{
-		private static object? Invoke(object target, string method, params object[] args)
-			=> target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(target, args);
-
-		private static PageManager NewDocument(DocumentScope scope)
-		{
-			scope.Document.NewDocument();
-			return scope.Document.PageManager;
-		}
-
 		/// <summary>
 		/// Puts the shapes on the current layer and picks them with the tool, as the user selects them.
 		/// </summary>
@@ -74,7 +66,7 @@ namespace PreCad.Tests.Plugins
 		{
 			using var scope = new DocumentScope();
 			using var dir = new TempDir();
-			var pm = NewDocument(scope);
+			var pm = scope.NewDocument();
 			var tool = new MillingGCodeTool();
 			var host = new ToolHost(tool);
 			Select(pm, host,
@@ -134,7 +126,7 @@ namespace PreCad.Tests.Plugins
 		public void ConnectivityCheckMarksTheLooseEndsOfOpenChains()
 		{
 			using var scope = new DocumentScope();
-			var pm = NewDocument(scope);
+			var pm = scope.NewDocument();
 			var tool = new ConnectivityCheckTool();
 			var host = new ToolHost(tool);
 			var closed = new PolylineShape { IsClosed = true };
@@ -166,7 +158,7 @@ namespace PreCad.Tests.Plugins
 		{
 			using var scope = new DocumentScope();
 			using var dir = new TempDir();
-			var pm = NewDocument(scope);
+			var pm = scope.NewDocument();
 			var tool = new MillingGCodeTool();
 			var host = new ToolHost(tool);
 			Select(pm, host, new LineShape { P0 = new CadPoint(0, 0), P1 = new CadPoint(10, 0) });
@@ -190,7 +182,7 @@ namespace PreCad.Tests.Plugins
 		{
 			using var scope = new DocumentScope();
 			using var dir = new TempDir();
-			var pm = NewDocument(scope);
+			var pm = scope.NewDocument();
 			var tool = new MillingGCodeTool();
 			var host = new ToolHost(tool);
 			Select(pm, host,
@@ -212,7 +204,7 @@ namespace PreCad.Tests.Plugins
 		{
 			using var scope = new DocumentScope();
 			using var dir = new TempDir();
-			var pm = NewDocument(scope);
+			var pm = scope.NewDocument();
 			pm.CurrentSheet!.SetPaperScale(new PaperScale("1:2", 0.5));
 			var tool = new MillingGCodeTool();
 			var host = new ToolHost(tool);

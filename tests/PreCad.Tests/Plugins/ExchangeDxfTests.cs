@@ -3,12 +3,13 @@ using System.Text;
 using CadMath2D;
 using ExchangeDxf;
 using PreCad.Document;
-using PreCad.Plugin;
 using PreCad.Shape;
 using PreCad.Shape.Style;
 using PreCad.Tests.Hosts;
 using PreCad.Tests.Model;
 using Xunit;
+using static PreCad.Tests.Hosts.FileExchangeHost;
+using static PreCad.Tests.Model.Argb;
 
 namespace PreCad.Tests.Plugins
 {
@@ -20,12 +21,6 @@ namespace PreCad.Tests.Plugins
 	[Collection("Document")]
 	public class ExchangeDxfTests
 	{
-		private const int Red = unchecked((int)0xFFFF0000);
-		private const int Green = unchecked((int)0xFF00FF00);
-		private const int Blue = unchecked((int)0xFF0000FF);
-		private const int Cyan = unchecked((int)0xFF00FFFF);
-		private const int Black = unchecked((int)0xFF000000);
-
 		/// <summary>
 		/// A DXF text from lines "code value" (the value may hold spaces).
 		/// </summary>
@@ -91,24 +86,7 @@ namespace PreCad.Tests.Plugins
 			0 ENDSEC
 			""";
 
-		private static CadDocument Open(string path, IDocumentReader reader)
-		{
-			var doc = CadDocument.GetInstance();
-			Assert.True(reader.PreProcess(path));
-			doc.Load(reader, path, false);
-			doc.PageManager.CurrentPage = doc.PageManager.Pages.Last();
-			return doc;
-		}
-
-		private static PluginFileReader CreateReader()
-		{
-			var plugin = new ImportDxf();
-			var reader = new PluginFileReader(plugin, FileExchangeHost.CreateDllInfo(plugin));
-			plugin.Initialize(reader);
-			return reader;
-		}
-
-		private static CadShapeArray ShapesOf(PageManager pm, string layer) => pm.Sheets[0].GetShapes(pm.Layers.First(l => l.Name == layer));
+		private static PageManager Open(string path) => FileExchangeHost.Open(new ImportDxf(), path);
 
 		[Fact]
 		public void OpenDxfGivesSheetLayersAndShapes()
@@ -235,7 +213,7 @@ namespace PreCad.Tests.Plugins
 				0 EOF
 				"""));
 
-			var pm = Open(dir["drawing.dxf"], CreateReader()).PageManager;
+			var pm = Open(dir["drawing.dxf"]);
 
 			Assert.Single(pm.Sheets);
 			Assert.Equal(1.0, pm.Sheets[0].GetScale());
@@ -298,12 +276,7 @@ namespace PreCad.Tests.Plugins
 			return (baseLayer, plan);
 		}
 
-		private static void Save(string path)
-		{
-			var writer = new ExportHost(new ExportDxf());
-			Assert.True(writer.PreProcess(path));
-			CadDocument.GetInstance().Save(writer, path);
-		}
+		private static void Save(string path) => FileExchangeHost.Save(new ExportDxf(), path);
 
 		[Fact]
 		public void SaveAsDxfAndReadBackGivesTheSameShapes()
@@ -327,7 +300,7 @@ namespace PreCad.Tests.Plugins
 
 			Save(path);
 			var written = File.ReadAllText(path);
-			var read = Open(path, CreateReader()).PageManager;
+			var read = Open(path);
 
 			Assert.Contains("AC1021", written);
 			// Layer "0", which every DXF has, comes first.
@@ -390,7 +363,7 @@ namespace PreCad.Tests.Plugins
 			{
 				Save(path);
 				lines = File.ReadAllLines(path).Select(l => l.Trim()).ToList();
-				read = Open(path, CreateReader()).PageManager;
+				read = Open(path);
 			}
 			finally
 			{
@@ -421,9 +394,7 @@ namespace PreCad.Tests.Plugins
 				10 1000
 				20 1420
 				"""));
-			var importer = new ImportHost(new ImportDxf());
-			scope.Document.Load(importer, path, false);
-			pm.CurrentPage = pm.Pages.Last();
+			Open(path);
 			var poly = (PolylineShape)Assert.Single(ShapesOf(pm, "0"));
 			Assert.Equal(0.5, pm.Sheets[0].GetScale());
 			Assert.Equal(new[] { (-148.5, -105.0), (148.5, -105.0), (148.5, 105.0), (-148.5, 105.0) }, poly.Points.Select(p => (Math.Round(p.X, 9), Math.Round(p.Y, 9))));
@@ -440,7 +411,7 @@ namespace PreCad.Tests.Plugins
 			File.WriteAllText(path, EntitiesFile("9 $EXTMIN\n10 -148.5\n20 -105\n9 $EXTMAX\n10 148.5\n20 105", string.Concat(
 				new[] { 1, 5, 11, 250, 255, 256 }.Select(c => $"0 LINE\n8 0\n62 {c}\n11 10\n"))));
 
-			var lines = ShapesOf(Open(path, CreateReader()).PageManager, "0").Cast<LineShape>().ToList();
+			var lines = ShapesOf(Open(path), "0").Cast<LineShape>().ToList();
 
 			Assert.Equal(new[] { Red, Blue, unchecked((int)0xFFFF7F7F), unchecked((int)0xFF333333), Black }, lines.Take(5).Select(l => l.LineStyle.Color));
 			Assert.True(lines[5].LineStyle.IsColorByLayer);
@@ -452,7 +423,7 @@ namespace PreCad.Tests.Plugins
 			shapes.Add(new LineShape { P1 = new CadPoint(10, 0), LineStyle = new LineStyle(unchecked((int)0xFFFF8080), 0, LineTypeManager.LineTypeSolid, 0) });
 			shapes.Add(new LineShape { P1 = new CadPoint(20, 0), LineStyle = new LineStyle(0x00FF0000, 0, LineTypeManager.LineTypeSolid, 0) });
 			Save(path);
-			var back = Assert.Single(ShapesOf(Open(path, CreateReader()).PageManager, "Base"));
+			var back = Assert.Single(ShapesOf(Open(path), "Base"));
 			Assert.Equal(unchecked((int)0xFFFF7F7F), ((LineShape)back).LineStyle.Color);
 		}
 
@@ -465,7 +436,7 @@ namespace PreCad.Tests.Plugins
 
 			// Not a drawing: no layer table, so nothing could be read.
 			File.WriteAllText(path, "hello\nworld\n");
-			Assert.Throws<FileFormatException>(() => Open(path, CreateReader()));
+			Assert.Throws<FileFormatException>(() => Open(path));
 			Assert.Empty(scope.Document.PageManager.Pages);
 
 			// Cut off in the middle of a group after a whole LINE: the line is kept; a line on a layer the table
@@ -473,7 +444,7 @@ namespace PreCad.Tests.Plugins
 			var whole = EntitiesFile("9 $EXTMIN\n10 -148.5\n20 -105\n9 $EXTMAX\n10 148.5\n20 105",
 				"0 LINE\n8 Nowhere\n11 5\n0 LINE\n8 0\n11 10\n21 20\n0 CIRCLE\n8 0\n10 5\n");
 			File.WriteAllText(path, whole[..whole.IndexOf("CIRCLE")]);
-			var line = (LineShape)Assert.Single(ShapesOf(Open(path, CreateReader()).PageManager, "0"));
+			var line = (LineShape)Assert.Single(ShapesOf(Open(path), "0"));
 			Assert.Equal((10.0, 20.0), (line.P1.X, line.P1.Y));
 		}
 
@@ -482,17 +453,16 @@ namespace PreCad.Tests.Plugins
 		{
 			using var scope = new DocumentScope();
 			using var dir = new TempDir();
-			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 			var path = dir["sjis.dxf"];
 			var text = EntitiesFile("9 $ACADVER\n1 AC1015\n9 $EXTMIN\n10 -148.5\n20 -105\n9 $EXTMAX\n10 148.5\n20 105",
 				"0 TEXT\n8 0\n40 5\n1 図面\n");
-			File.WriteAllText(path, text, Encoding.GetEncoding(932));
+			File.WriteAllText(path, text, FileExchangeHost.ShiftJis);
 
-			var read = (TextShape)Assert.Single(ShapesOf(Open(path, CreateReader()).PageManager, "0"));
+			var read = (TextShape)Assert.Single(ShapesOf(Open(path), "0"));
 
 			Assert.Equal("図面", read.Text);
 			File.WriteAllText(path, text.Replace("AC1015", "AC1021"), new UTF8Encoding(false));
-			Assert.Equal("図面", ((TextShape)Assert.Single(ShapesOf(Open(path, CreateReader()).PageManager, "0"))).Text);
+			Assert.Equal("図面", ((TextShape)Assert.Single(ShapesOf(Open(path), "0"))).Text);
 		}
 	}
 }

@@ -8,6 +8,8 @@ using PreCad.Tests.Hosts;
 using PreCad.Tests.Model;
 using PreCad.Tool;
 using Xunit;
+using static PreCad.Tests.Model.Argb;
+using static PreCad.Tests.Plugins.Geo;
 
 namespace PreCad.Tests.Plugins
 {
@@ -21,10 +23,6 @@ namespace PreCad.Tests.Plugins
 	[Collection("Document")]
 	public class ExchangeEmfTests
 	{
-		private const int Red = unchecked((int)0xFFFF0000);
-		private const int Blue = unchecked((int)0xFF0000FF);
-		private const int Green = unchecked((int)0xFF008000);
-
 		// Record types ([MS-EMF] 2.1.1).
 		private const int EMR_POLYGON = 3, EMR_SETWINDOWEXTEX = 9, EMR_SETWINDOWORGEX = 10, EMR_SETVIEWPORTEXTEX = 11,
 			EMR_SETVIEWPORTORGEX = 12, EMR_SETMAPMODE = 17, EMR_SETTEXTALIGN = 22, EMR_SETTEXTCOLOR = 24, EMR_MOVETOEX = 27,
@@ -157,30 +155,23 @@ namespace PreCad.Tests.Plugins
 
 		private static int ColorRef(int r, int g, int b) => r | g << 8 | b << 16;
 
-		private static void AssertPoint(double x, double y, CadPoint actual)
-			=> Assert.True(CadPoint.PointEQ(new CadPoint(x, y), actual), $"expected {x}, {y}; got {actual.X}, {actual.Y}");
-
-		private static void AssertPoints(double[] xy, IEnumerable<CadPoint> actual)
-		{
-			var list = actual.ToList();
-			Assert.Equal(xy.Length / 2, list.Count);
-			for (int i = 0; i < list.Count; i++)
-			{
-				AssertPoint(xy[i * 2], xy[i * 2 + 1], list[i]);
-			}
-		}
-
 		private static PageManager Open(TempDir dir, byte[] emf)
 		{
 			File.WriteAllBytes(dir["drawing.emf"], emf);
-			var plugin = new ImportEmf();
-			var reader = new PluginFileReader(plugin, FileExchangeHost.CreateDllInfo(plugin));
-			plugin.Initialize(reader);
-			var doc = CadDocument.GetInstance();
-			Assert.True(reader.PreProcess(dir["drawing.emf"]));
-			doc.Load(reader, dir["drawing.emf"], false);
-			doc.PageManager.CurrentPage = doc.PageManager.Pages.Last();
-			return doc.PageManager;
+			return FileExchangeHost.Open(new ImportEmf(), dir["drawing.emf"]);
+		}
+
+		/// <summary>
+		/// PasteEmf on its paste host, over a new page.
+		/// </summary>
+		private static PasteEmf CreatePaster()
+		{
+			var pm = CadDocument.GetInstance().PageManager;
+			pm.NewDocument();
+			pm.CurrentPage = pm.AddNewPage();
+			var plugin = new PasteEmf();
+			new PasteHost(plugin);
+			return plugin;
 		}
 
 		/// <summary>
@@ -188,13 +179,8 @@ namespace PreCad.Tests.Plugins
 		/// </summary>
 		private static List<CadShape> Paste(byte[] emf)
 		{
-			var pm = CadDocument.GetInstance().PageManager;
-			pm.NewDocument();
-			pm.CurrentPage = pm.AddNewPage();
-			var plugin = new PasteEmf();
-			new PasteHost(plugin);
 			var commands = new List<ModifyCommand>();
-			plugin.OnPaste(0, new MemoryStream(emf), commands);
+			CreatePaster().OnPaste(0, new MemoryStream(emf), commands);
 			return commands.Select(c => c.GetNewShape()!).ToList();
 		}
 
@@ -235,34 +221,34 @@ namespace PreCad.Tests.Plugins
 			var shapes = pm.Sheets.Single().GetShapes(layer).ToList();
 			Assert.Equal(new[] { "L", "P", "P", "B", "C", "A", "P", "P", "L", "T" }, shapes.Select(s => s.ShortName));
 			var line = (LineShape)shapes[0];
-			AssertPoints(new[] { -138.5, 95, -118.5, 95 }, new[] { line.P0, line.P1 });
+			Points(new[] { line.P0, line.P1 }, -138.5, 95, -118.5, 95);
 			Assert.Equal((Red, 2f), (line.LineStyle.Color, line.LineStyle.Width));
 			var polyline = (PolylineShape)shapes[1];
 			Assert.False(polyline.IsClosed);
-			AssertPoints(new[] { -138.5, 85, -128.5, 75, -118.5, 85 }, polyline.Points);
+			Points(polyline.Points, -138.5, 85, -128.5, 75, -118.5, 85);
 			var polygon = (PolylineShape)shapes[2];
 			Assert.True(polygon.IsClosed);
-			AssertPoints(new[] { -108.5, 95, -98.5, 95, -103.5, 85 }, polygon.Points);
+			Points(polygon.Points, -108.5, 95, -98.5, 95, -103.5, 85);
 			Assert.Equal(Blue, ((FillSolid)polygon.FillStyle.FillColor).Color);
-			AssertPoints(new[] { -138.5, 65, -133.5, 70, -123.5, 70, -118.5, 65 }, ((BezierShape)shapes[3]).Points);
+			Points(((BezierShape)shapes[3]).Points, -138.5, 65, -133.5, 70, -123.5, 70, -118.5, 65);
 			var ellipse = (CircleShape)shapes[4];
-			AssertPoint(-98.5, 70, ellipse.P0);
+			Near(-98.5, 70, ellipse.P0);
 			Assert.Equal((10.0, 0.5, Blue), (Math.Round(ellipse.Radius, 9), Math.Round(ellipse.Flatness, 9), ((FillSolid)ellipse.FillStyle.FillColor).Color));
 			// From the right round to the top, counter-clockwise as on the screen.
 			var arc = (ArcShape)shapes[5];
-			AssertPoint(-78.5, 85, arc.P0);
+			Near(-78.5, 85, arc.P0);
 			Assert.Equal((10.0, 0.0, 90.0), (Math.Round(arc.Radius, 9), Math.Round(arc.StartAngle.NormalizeAngle360(), 9), Math.Round(arc.SweepAngle, 9)));
-			AssertPoints(new[] { -138.5, 55, -118.5, 55, -118.5, 45, -138.5, 45 }, ((PolylineShape)shapes[6]).Points);
+			Points(((PolylineShape)shapes[6]).Points, -138.5, 55, -118.5, 55, -118.5, 45, -138.5, 45);
 			var transformed = (PolylineShape)shapes[7];
-			AssertPoints(new[] { -98.5, 55, -88.5, 55, -88.5, 50, -98.5, 50 }, transformed.Points);
+			Points(transformed.Points, -98.5, 55, -88.5, 55, -88.5, 50, -98.5, 50);
 			Assert.Equal(4f, transformed.LineStyle.Width, 5);
 			// After RESTOREDC the transform is gone again; the current position stayed where LINETO left it.
 			var after = (LineShape)shapes[8];
-			AssertPoints(new[] { -118.5, 95, -118.5, 90 }, new[] { after.P0, after.P1 });
+			Points(new[] { after.P0, after.P1 }, -118.5, 95, -118.5, 90);
 			var text = (TextShape)shapes[9];
 			Assert.Equal(("Hi", ShapeBasis.BottomCenter, 0.0), (text.Text, text.Basis, Math.Round(text.Angle, 9)));
-			AssertPoint(-78.5, 55, text.P0);
-			Assert.Equal(("Arial", 5f, Green, true), (text.TextStyle.FontName, (float)Math.Round(text.TextStyle.FontHeight, 5), text.TextStyle.Color, text.TextStyle.IsFontBold));
+			Near(-78.5, 55, text.P0);
+			Assert.Equal(("Arial", 5f, unchecked((int)0xFF008000), true), (text.TextStyle.FontName, (float)Math.Round(text.TextStyle.FontHeight, 5), text.TextStyle.Color, text.TextStyle.IsFontBold));
 		}
 
 		/// <summary>
@@ -312,11 +298,7 @@ namespace PreCad.Tests.Plugins
 		public void PasteEmfGivesNewShapes()
 		{
 			using var scope = new DocumentScope();
-			var pm = scope.Document.PageManager;
-			pm.NewDocument();
-			pm.CurrentPage = pm.AddNewPage();
-			var plugin = new PasteEmf();
-			new PasteHost(plugin);
+			var plugin = CreatePaster();
 			var commands = new List<ModifyCommand>();
 			var emf = new Emf().Record(EMR_MOVETOEX, 100, 100).Record(EMR_LINETO, 300, 300).Record(EMR_RECTANGLE, 400, 100, 600, 200).ToArray();
 
@@ -324,9 +306,9 @@ namespace PreCad.Tests.Plugins
 
 			var shapes = commands.Cast<NewShapeCommand>().Select(c => c.Shape).ToList();
 			Assert.Equal(new[] { "L", "P" }, shapes.Select(s => s.ShortName));
-			AssertPoints(new[] { 10.0, -10, 30, -30 }, new[] { ((LineShape)shapes[0]).P0, ((LineShape)shapes[0]).P1 });
-			AssertPoints(new[] { 40.0, -10, 60, -10, 60, -20, 40, -20 }, ((PolylineShape)shapes[1]).Points);
-			AssertPoint(35, -20, reference!);
+			Points(new[] { ((LineShape)shapes[0]).P0, ((LineShape)shapes[0]).P1 }, 10.0, -10, 30, -30);
+			Points(((PolylineShape)shapes[1]).Points, 40.0, -10, 60, -10, 60, -20, 40, -20);
+			Near(35, -20, reference!);
 			Assert.Null(plugin.OnPaste(0, new MemoryStream(), commands));
 			Assert.Equal(2, commands.Count);
 		}
@@ -371,12 +353,12 @@ namespace PreCad.Tests.Plugins
 
 			var lines = shapes.Cast<LineShape>().Select(l => new[] { l.P0, l.P1 }).ToList();
 			Assert.Equal(5, lines.Count);
-			AssertPoints(new[] { 0.0, 0, 10, -5 }, lines[0]);
-			AssertPoints(new[] { 50.0, -50, 60, -45 }, lines[1]);
+			Points(lines[0], 0.0, 0, 10, -5);
+			Points(lines[1], 50.0, -50, 60, -45);
 			// (10, 10) scaled to (20, 20), moved to (30, 20): 20 window units right and 10 up from the window origin.
-			AssertPoints(new[] { 54.0, -48, 58, -48 }, lines[2]);
-			AssertPoints(new[] { 54.0, -47, 58, -47 }, lines[3]);
-			AssertPoints(new[] { 50.0, -50, 52, -50 }, lines[4]);
+			Points(lines[2], 54.0, -48, 58, -48);
+			Points(lines[3], 54.0, -47, 58, -47);
+			Points(lines[4], 50.0, -50, 52, -50);
 		}
 
 		/// <summary>
@@ -407,7 +389,7 @@ namespace PreCad.Tests.Plugins
 			Assert.Equal(new[] { "B", "Pa", "P", "P" }, shapes.Select(s => s.ShortName));
 			var outline = (BezierShape)shapes[0];
 			// The line as a curve with its handles at its ends, the curve, then the line closing the figure.
-			AssertPoints(new[] { 0.0, 0, 0, 0, 10, 0, 10, 0, 10, -5, 5, -10, 0, -10, 0, -10, 0, 0, 0, 0 }, outline.Points);
+			Points(outline.Points, 0.0, 0, 0, 0, 10, 0, 10, 0, 10, -5, 5, -10, 0, -10, 0, -10, 0, 0, 0, 0);
 			Assert.Equal((Red, 0f, Blue), (outline.LineStyle.Color, outline.LineStyle.Width, ((FillSolid)outline.FillStyle.FillColor).Color));
 			var holed = (PathShape)shapes[1];
 			Assert.Equal(2, holed.PathElements.OfType<CadMath2D.Path.StartPathElement>().Count());
@@ -443,18 +425,18 @@ namespace PreCad.Tests.Plugins
 
 			Assert.Equal(new[] { "A", "B", "B", "L", "A" }, shapes.Select(s => s.ShortName));
 			var clockwise = (ArcShape)shapes[0];
-			AssertPoint(10, -10, clockwise.P0);
+			Near(10, -10, clockwise.P0);
 			Assert.Equal((0.0, -270.0), (Math.Round(clockwise.StartAngle.NormalizeAngle360(), 9), Math.Round(clockwise.SweepAngle, 9)));
 			var chord = ((BezierShape)shapes[1]).Points;
-			AssertPoint(20, -10, chord[0]);
-			AssertPoint(10, 0, chord[3]);
-			AssertPoint(20, -10, chord[^1]);
+			Near(20, -10, chord[0]);
+			Near(10, 0, chord[3]);
+			Near(20, -10, chord[^1]);
 			var pie = ((BezierShape)shapes[2]).Points;
-			AssertPoint(10, -10, pie[6]);
-			AssertPoint(20, -10, pie[^1]);
+			Near(10, -10, pie[6]);
+			Near(20, -10, pie[^1]);
 			Assert.True(((BezierShape)shapes[2]).FillStyle.FillColor is FillSolid { Color: unchecked((int)0xFFFFFFFF) });
 			var line = (LineShape)shapes[3];
-			AssertPoints(new[] { 0.0, -10, 20, -10 }, new[] { line.P0, line.P1 });
+			Points(new[] { line.P0, line.P1 }, 0.0, -10, 20, -10);
 			Assert.Equal((0.0, 90.0), (Math.Round(((ArcShape)shapes[4]).StartAngle.NormalizeAngle360(), 9), Math.Round(((ArcShape)shapes[4]).SweepAngle, 9)));
 		}
 
@@ -477,9 +459,9 @@ namespace PreCad.Tests.Plugins
 
 			var texts = shapes.Cast<TextShape>().ToList();
 			Assert.Equal((ShapeBasis.TopRight, 90.0, 3f, false), (texts[0].Basis, Math.Round(texts[0].Angle, 9), (float)Math.Round(texts[0].TextStyle.FontHeight, 5), texts[0].TextStyle.IsFontBold));
-			AssertPoint(10, -20, texts[0].P0);
+			Near(10, -20, texts[0].P0);
 			Assert.Equal(ShapeBasis.TopLeft, texts[1].Basis);
-			AssertPoint(30, -40, texts[1].P0);
+			Near(30, -40, texts[1].P0);
 		}
 
 		/// <summary>

@@ -6,6 +6,9 @@ using PreCad.Shape.Style;
 using PreCad.Tests.Hosts;
 using PreCad.Tests.Model;
 using Xunit;
+using static PreCad.Tests.Hosts.FileExchangeHost;
+using static PreCad.Tests.Model.Argb;
+using static PreCad.Tests.Plugins.Geo;
 
 namespace PreCad.Tests.Plugins
 {
@@ -19,38 +22,19 @@ namespace PreCad.Tests.Plugins
 	public class ExchangeHpglTests
 	{
 		private const string ETX = "\u0003";
-		private const int Black = unchecked((int)0xFF000000);
-		private const int Blue = unchecked((int)0xFF0000FF);
-		private const int Red = unchecked((int)0xFFFF0000);
-		private const int Magenta = unchecked((int)0xFFFF00FF);
 
 		/// <summary>
 		/// A point in plotter units as it lies in the drawing.
 		/// </summary>
 		private static CadPoint Plot(double x, double y) => new(x * 0.025 - 148.5, y * 0.025 - 105);
 
-		private static void AssertPoint(CadPoint expected, CadPoint actual)
-			=> Assert.True(CadPoint.PointEQ(expected, actual), $"expected {expected.X}, {expected.Y}; got {actual.X}, {actual.Y}");
-
-		private static PageManager Open(string path)
-		{
-			var plugin = new ImportHPGL();
-			var reader = new PluginFileReader(plugin, FileExchangeHost.CreateDllInfo(plugin));
-			plugin.Initialize(reader);
-			var doc = CadDocument.GetInstance();
-			Assert.True(reader.PreProcess(path));
-			doc.Load(reader, path, false);
-			doc.PageManager.CurrentPage = doc.PageManager.Pages.Last();
-			return doc.PageManager;
-		}
+		private static PageManager Open(string path) => FileExchangeHost.Open(new ImportHPGL(), path);
 
 		private static PageManager OpenPlot(TempDir dir, string plot, string name = "plot.hpgl")
 		{
 			File.WriteAllText(dir[name], plot);
 			return Open(dir[name]);
 		}
-
-		private static CadShapeArray ShapesOf(PageManager pm, string layer) => pm.Sheets[0].GetShapes(pm.Layers.First(l => l.Name == layer));
 
 		[Fact]
 		public void OpenHpglGivesOneLayerPerPenAndItsShapes()
@@ -73,21 +57,21 @@ namespace PreCad.Tests.Plugins
 			var pen1 = ShapesOf(pm, "1");
 			Assert.Equal(new[] { "L", "L", "L", "T" }, pen1.Select(s => s.ShortName));
 			var lines = pen1.Take(3).Cast<LineShape>().ToList();
-			AssertPoint(Plot(400, 400), lines[0].P0);
-			AssertPoint(Plot(800, 400), lines[0].P1);
-			AssertPoint(Plot(800, 800), lines[1].P1);
-			AssertPoint(Plot(400, 800), lines[2].P1);
+			Near(Plot(400, 400), lines[0].P0);
+			Near(Plot(800, 400), lines[0].P1);
+			Near(Plot(800, 800), lines[1].P1);
+			Near(Plot(400, 800), lines[2].P1);
 			var text = (TextShape)pen1[3];
 			Assert.Equal(("Hello", ShapeBasis.TopLeft, 90.0, 5f, 0.6f), (text.Text, text.Basis, Math.Round(text.Angle, 9), text.TextStyle.FontHeight, (float)Math.Round(text.TextStyle.FontWidthScale, 6)));
-			AssertPoint(Plot(400, 4000), text.P0);
+			Near(Plot(400, 4000), text.P0);
 
 			var pen2 = ShapesOf(pm, "2");
 			Assert.Equal(new[] { "C", "A" }, pen2.Select(s => s.ShortName));
 			var circle = (CircleShape)pen2[0];
-			AssertPoint(Plot(2000, 2000), circle.P0);
+			Near(Plot(2000, 2000), circle.P0);
 			Assert.Equal((10.0, 1.0), (circle.Radius, circle.Flatness));
 			var arc = (ArcShape)pen2[1];
-			AssertPoint(Plot(2400, 2000), arc.P0);
+			Near(Plot(2400, 2000), arc.P0);
 			Assert.Equal((10.0, 0.0, 90.0), (Math.Round(arc.Radius, 9), Math.Round(arc.StartAngle, 9), Math.Round(arc.SweepAngle, 9)));
 
 			var pen3 = ShapesOf(pm, "3").Cast<PolylineShape>().ToList();
@@ -98,22 +82,17 @@ namespace PreCad.Tests.Plugins
 				pen3[0].Points.Select(p => (Math.Round(p.X, 9), Math.Round(p.Y, 9))));
 			Assert.False(pen3[0].FillStyle.FillColor is FillByLayer);
 			Assert.True(pen3[1].FillStyle.FillColor is FillByLayer && pen3[1].LineStyle.Color == 0x00FFFFFF);
-			AssertPoint(Plot(4800, 2800), pen3[1].Points[2]);
+			Near(Plot(4800, 2800), pen3[1].Points[2]);
 			// The wedges: the arc from 0 to 90 degrees closed through the centre; the filled one from 180 back to 90.
-			AssertPoint(Plot(4400, 2000), pen3[2].Points[0]);
-			AssertPoint(Plot(4000, 2400), pen3[2].Points[^2]);
-			AssertPoint(Plot(4000, 2000), pen3[2].Points[^1]);
+			Near(Plot(4400, 2000), pen3[2].Points[0]);
+			Near(Plot(4000, 2400), pen3[2].Points[^2]);
+			Near(Plot(4000, 2000), pen3[2].Points[^1]);
 			Assert.True(pen3[3].FillStyle.FillColor is FillByLayer);
-			AssertPoint(Plot(3600, 2000), pen3[3].Points[0]);
-			AssertPoint(Plot(4000, 2400), pen3[3].Points[^2]);
+			Near(Plot(3600, 2000), pen3[3].Points[0]);
+			Near(Plot(4000, 2400), pen3[3].Points[^2]);
 		}
 
-		private static void Save(string path)
-		{
-			var writer = new ExportHost(new ExportHpgl());
-			Assert.True(writer.PreProcess(path));
-			CadDocument.GetInstance().Save(writer, path);
-		}
+		private static void Save(string path) => FileExchangeHost.Save(new ExportHpgl(), path);
 
 		[Fact]
 		public void SaveAsHpglAndReadBackGivesTheSameShapes()
@@ -155,21 +134,21 @@ namespace PreCad.Tests.Plugins
 			var back = ShapesOf(read, "1");
 			Assert.Equal(new[] { "L", "L", "L", "L", "C", "A" }, back.Select(s => s.ShortName));
 			var line = (LineShape)back[0];
-			AssertPoint(new CadPoint(-50, -20), line.P0);
-			AssertPoint(new CadPoint(30, 40), line.P1);
+			Near(new CadPoint(-50, -20), line.P0);
+			Near(new CadPoint(30, 40), line.P1);
 			// The closed polyline comes back as its three edges.
 			Assert.Equal(new[] { (0.0, 0.0, 20.0, 0.0), (20, 0, 20, 10), (20, 10, 0, 0) },
 				back.Skip(1).Take(3).Cast<LineShape>().Select(l => (Math.Round(l.P0.X, 6), Math.Round(l.P0.Y, 6), Math.Round(l.P1.X, 6), Math.Round(l.P1.Y, 6))));
 			var circle = (CircleShape)back[4];
-			AssertPoint(new CadPoint(10, 10), circle.P0);
+			Near(new CadPoint(10, 10), circle.P0);
 			Assert.Equal(15.0, circle.Radius, 6);
 			var arc = (ArcShape)back[5];
-			AssertPoint(new CadPoint(-30, 30), arc.P0);
+			Near(new CadPoint(-30, 30), arc.P0);
 			// The arc's start is written to 0.001 plotter unit.
 			Assert.Equal((10.0, 30.0, 90.0), (Math.Round(arc.Radius, 4), Math.Round(arc.StartAngle, 4), Math.Round(arc.SweepAngle, 4)));
 			var readText = (TextShape)Assert.Single(ShapesOf(read, "2"));
 			Assert.Equal(("Hello", ShapeBasis.TopLeft, 30.0, 5f), (readText.Text, readText.Basis, Math.Round(readText.Angle, 3), (float)Math.Round(readText.TextStyle.FontHeight, 4)));
-			AssertPoint(new CadPoint(0, -60), readText.P0);
+			Near(new CadPoint(0, -60), readText.P0);
 		}
 
 		/// <summary>
@@ -185,16 +164,16 @@ namespace PreCad.Tests.Plugins
 
 			var shapes = ShapesOf(pm, "1");
 			Assert.Equal(new[] { "L", "L", "C", "L" }, shapes.Select(s => s.ShortName));
-			AssertPoint(new CadPoint(-148.5, -105), ((LineShape)shapes[0]).P0);
-			AssertPoint(new CadPoint(-147.5, -105), ((LineShape)shapes[0]).P1);
+			Near(new CadPoint(-148.5, -105), ((LineShape)shapes[0]).P0);
+			Near(new CadPoint(-147.5, -105), ((LineShape)shapes[0]).P1);
 			// User (10, 20) is P2 = (4000, 4000); 20 user units down are 4000 plotter units.
-			AssertPoint(Plot(4000, 4000), ((LineShape)shapes[1]).P0);
-			AssertPoint(Plot(4000, 0), ((LineShape)shapes[1]).P1);
+			Near(Plot(4000, 4000), ((LineShape)shapes[1]).P0);
+			Near(Plot(4000, 0), ((LineShape)shapes[1]).P1);
 			var ellipse = (CircleShape)shapes[2];
-			AssertPoint(Plot(2000, 2000), ellipse.P0);
+			Near(Plot(2000, 2000), ellipse.P0);
 			Assert.Equal((50.0, 0.5), (ellipse.Radius, ellipse.Flatness));
 			// SC alone turns the scale off again.
-			AssertPoint(Plot(80, 40), ((LineShape)shapes[3]).P1);
+			Near(Plot(80, 40), ((LineShape)shapes[3]).P1);
 		}
 
 		/// <summary>
@@ -210,7 +189,7 @@ namespace PreCad.Tests.Plugins
 
 			Assert.Equal(new[] { ("1", Blue), ("8", Blue), ("7", Black), ("2", Red) }, pm.Layers.Select(l => (l.Name, l.Color)));
 			Assert.Equal(4, pm.Layers.Sum(l => pm.Sheets[0].GetShapes(l).Count));
-			AssertPoint(Plot(120, 0), ((LineShape)Assert.Single(ShapesOf(pm, "7"))).P0);
+			Near(Plot(120, 0), ((LineShape)Assert.Single(ShapesOf(pm, "7"))).P0);
 		}
 
 		/// <summary>
@@ -234,7 +213,7 @@ namespace PreCad.Tests.Plugins
 
 			var text = (TextShape)Assert.Single(ShapesOf(pm, "1"));
 			Assert.Equal(basis, text.Basis);
-			AssertPoint(new CadPoint(Plot(4000, 4000).X + dx, Plot(4000, 4000).Y + dy), text.P0);
+			Near(new CadPoint(Plot(4000, 4000).X + dx, Plot(4000, 4000).Y + dy), text.P0);
 		}
 
 		/// <summary>
@@ -249,7 +228,7 @@ namespace PreCad.Tests.Plugins
 			var pm = OpenPlot(dir, "IN;SP1;PU0,0;PD400,0,400,400,800,\r\nSP2;PU0,800;LBcut of");
 
 			var line = Assert.IsType<LineShape>(Assert.Single(ShapesOf(pm, "1").Skip(1)));
-			AssertPoint(Plot(400, 400), line.P1);
+			Near(Plot(400, 400), line.P1);
 			Assert.Equal("cut of", ((TextShape)Assert.Single(ShapesOf(pm, "2"))).Text);
 		}
 

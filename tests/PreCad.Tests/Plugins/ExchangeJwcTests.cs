@@ -7,6 +7,8 @@ using PreCad.Shape;
 using PreCad.Tests.Hosts;
 using PreCad.Tests.Model;
 using Xunit;
+using static PreCad.Tests.Hosts.FileExchangeHost;
+using static PreCad.Tests.Model.Argb;
 
 namespace PreCad.Tests.Plugins
 {
@@ -18,18 +20,6 @@ namespace PreCad.Tests.Plugins
 	[Collection("Document")]
 	public class ExchangeJwcTests
 	{
-		private const int Cyan = unchecked((int)0xFF00FFFF);
-		private const int Black = unchecked((int)0xFF000000);
-		private const int Green = unchecked((int)0xFF00FF00);
-
-		private static readonly Encoding Sjis;
-
-		static ExchangeJwcTests()
-		{
-			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-			Sjis = Encoding.GetEncoding("Shift_JIS");
-		}
-
 		/// <summary>
 		/// A .jwc as JwcHeader and JwcReader read it: four 200-byte header blocks, then the fixed sections and the
 		/// records. Coordinates are given on an A3 screen 420 units wide, so a unit is a millimetre from the paper's
@@ -53,7 +43,7 @@ namespace PreCad.Tests.Plugins
 				foreach (var t in Texts)
 				{
 					offsets.Add((int)pool.Length);
-					var b = Sjis.GetBytes(t.text);
+					var b = ShiftJis.GetBytes(t.text);
 					pool.Write(b);
 					pool.WriteByte(0);
 				}
@@ -117,25 +107,13 @@ namespace PreCad.Tests.Plugins
 			private static byte[] Slot(string? name, int size)
 			{
 				var slot = new byte[size];
-				if (name != null) Sjis.GetBytes(name).CopyTo(slot, 0);
+				if (name != null) ShiftJis.GetBytes(name).CopyTo(slot, 0);
 				return slot;
 			}
 		}
 
 		private static PageManager Open(string path, bool layerNameMatching = false, bool expandLayerGroup = false)
-		{
-			var host = new ImportHost(new ImportJWC());
-			var ms = host.GetModuleSetting();
-			ms.PutBoolean("LayerNameMatching", layerNameMatching);
-			ms.PutBoolean("ExpandLayerGroup", expandLayerGroup);
-			var doc = CadDocument.GetInstance();
-			doc.Load(host, path, false);
-			doc.PageManager.CurrentPage = doc.PageManager.Pages.Last();
-			return doc.PageManager;
-		}
-
-		private static CadShapeArray ShapesOf(PageManager pm, string sheet, string layer)
-			=> pm.Sheets.First(s => s.Name == sheet).GetShapes(pm.Layers.First(l => l.Name == layer));
+			=> FileExchangeHost.OpenJw(new ImportJWC(), path, layerNameMatching, expandLayerGroup);
 
 		[Fact]
 		public void OpenJwcGivesSheetsLayersAndShapes()

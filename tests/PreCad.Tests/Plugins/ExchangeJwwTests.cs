@@ -9,6 +9,8 @@ using PreCad.Shape.Style;
 using PreCad.Tests.Hosts;
 using PreCad.Tests.Model;
 using Xunit;
+using static PreCad.Tests.Hosts.FileExchangeHost;
+using static PreCad.Tests.Model.Argb;
 
 namespace PreCad.Tests.Plugins
 {
@@ -23,11 +25,6 @@ namespace PreCad.Tests.Plugins
 	[Collection("Document")]
 	public class ExchangeJwwTests
 	{
-		private const int Black = unchecked((int)0xFF000000);
-		private const int Red = unchecked((int)0xFFFF0000);
-		private const int Green = unchecked((int)0xFF00FF00);
-		private const int Blue = unchecked((int)0xFF0000FF);
-
 		static ExchangeJwwTests()
 		{
 			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
@@ -43,19 +40,7 @@ namespace PreCad.Tests.Plugins
 			=> Rec(new JwwSen { m_start_x = x0, m_start_y = y0, m_end_x = x1, m_end_y = y1 }, group, layer, pen);
 
 		private static PageManager Open(string path, bool layerNameMatching = false, bool expandLayerGroup = false)
-		{
-			var host = new ImportHost(new ExchangeJww.ImportJww());
-			var ms = host.GetModuleSetting();
-			ms.PutBoolean("LayerNameMatching", layerNameMatching);
-			ms.PutBoolean("ExpandLayerGroup", expandLayerGroup);
-			var doc = CadDocument.GetInstance();
-			doc.Load(host, path, false);
-			doc.PageManager.CurrentPage = doc.PageManager.Pages.Last();
-			return doc.PageManager;
-		}
-
-		private static CadShapeArray ShapesOf(PageManager pm, string sheet, string layer)
-			=> pm.Sheets.First(s => s.Name == sheet).GetShapes(pm.Layers.First(l => l.Name == layer));
+			=> FileExchangeHost.OpenJw(new ExchangeJww.ImportJww(), path, layerNameMatching, expandLayerGroup);
 
 		private static bool Near(CadPoint p, double x, double y) => CadPoint.PointEQ(p, new CadPoint(x, y), 1e-9);
 
@@ -176,12 +161,7 @@ namespace PreCad.Tests.Plugins
 			Assert.Equal((20.0, 10.0), (Math.Round(image.Width, 9), Math.Round(image.Height, 9)));
 		}
 
-		private static void Save(string path)
-		{
-			var writer = new ExportHost(new ExchangeJww.ExportJww());
-			Assert.True(writer.PreProcess(path));
-			CadDocument.GetInstance().Save(writer, path);
-		}
+		private static void Save(string path) => FileExchangeHost.Save(new ExchangeJww.ExportJww(), path);
 
 		[Fact]
 		public void SaveAsJwwAndOpenAgainGivesTheSameShapes()

@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Text;
 using CadMath2D;
 using ExchangeLilliCad;
 using PreCad.Document;
@@ -8,6 +7,8 @@ using PreCad.Shape.Style;
 using PreCad.Tests.Hosts;
 using PreCad.Tests.Model;
 using Xunit;
+using static PreCad.Tests.Model.Argb;
+using static PreCad.Tests.Plugins.Geo;
 
 namespace PreCad.Tests.Plugins
 {
@@ -21,34 +22,14 @@ namespace PreCad.Tests.Plugins
 	[Collection("Document")]
 	public class ExchangeLilliCadTests
 	{
-		private const int Red = unchecked((int)0xFFFF0000);
-		private const int Green = unchecked((int)0xFF00FF00);
-		private const int Blue = unchecked((int)0xFF0000FF);
-
-		static ExchangeLilliCadTests()
-		{
-			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-		}
-
-		private static PageManager Open(string path)
-		{
-			var doc = CadDocument.GetInstance();
-			var reader = new ImportHost(new ImportLcd());
-			Assert.True(reader.PreProcess(path));
-			doc.Load(reader, path, false);
-			doc.PageManager.CurrentPage = doc.PageManager.Pages.Last();
-			return doc.PageManager;
-		}
+		private static PageManager Open(string path) => FileExchangeHost.Open(new ImportLcd(), path);
 
 		private static string Write(TempDir dir, string text)
 		{
 			var path = dir["drawing.lcd"];
-			File.WriteAllText(path, text.Replace("\r\n", "\n"), Encoding.GetEncoding("shift_jis"));
+			File.WriteAllText(path, text.Replace("\r\n", "\n"), FileExchangeHost.ShiftJis);
 			return path;
 		}
-
-		private static void AssertPoint(double x, double y, CadPoint p)
-			=> Assert.True(CadPoint.PointEQ(new CadPoint(x, y), p), $"expected {x}, {y}; got {p.X}, {p.Y}");
 
 		/// <summary>
 		/// A bitmap entry: the image bytes in three blocks, plain, DEFLATE behind a two-byte header (indented
@@ -176,8 +157,8 @@ namespace PreCad.Tests.Plugins
 			Assert.Equal(new[] { "Dim", "Rad", "Dia", "Ang", "Lea", "Bal", "G", "Img" }, notes.Select(s => s.ShortName));
 
 			var line = (LineShape)shapes[0];
-			AssertPoint(-210, 148.5, line.P0);
-			AssertPoint(-205, 158.5, line.P1);
+			Near(-210, 148.5, line.P0);
+			Near(-205, 158.5, line.P1);
 			Assert.Equal((Red, 0.5f, ArrowType.None, ArrowType.OpenArrow, 2.5f),
 				(line.LineStyle.Color, line.LineStyle.Width, line.StartArrowStyle.ArrowType, line.EndArrowStyle.ArrowType, line.EndArrowStyle.Size));
 			var polygon = (PolylineShape)shapes[1];
@@ -186,12 +167,12 @@ namespace PreCad.Tests.Plugins
 			Assert.Equal(3, ((SplineShape)shapes[2]).Points.Count);
 			var text = (TextShape)shapes[3];
 			Assert.Equal(("Hello\nworld", "Arial", 2.5f, Red), (text.Text, text.TextStyle.FontName, text.TextStyle.FontHeight, text.TextStyle.Color));
-			AssertPoint(-205, 158.5, text.P0);
+			Near(-205, 158.5, text.P0);
 			var rect = (PolylineShape)shapes[4];
 			Assert.Equal(new[] { (-210.0, 148.5), (-200.0, 148.5), (-200.0, 153.5), (-210.0, 153.5) }, rect.Points.Select(p => (p.X, p.Y)));
 			Assert.Equal(Blue, ((FillSolid)rect.FillStyle.FillColor).Color);
 			var circle = (CircleShape)shapes[5];
-			AssertPoint(-160, 198.5, circle.P0);
+			Near(-160, 198.5, circle.P0);
 			Assert.Equal(10.0, circle.Radius);
 			var ellipse = (CircleShape)shapes[6];
 			Assert.Equal((10.0, 0.5), (ellipse.Radius, ellipse.Flatness));
@@ -200,27 +181,27 @@ namespace PreCad.Tests.Plugins
 			Assert.True(((MarkerShape)shapes[8]).LineStyle.IsConstruction);
 
 			var size = (DimensionShape)notes[0];
-			AssertPoint(-210, 148.5, size.P0);
-			AssertPoint(-190, 148.5, size.P1);
+			Near(-210, 148.5, size.P0);
+			Near(-190, 148.5, size.P1);
 			Assert.Equal(("40", 5.0, 0.5f, true), (size.Text, size.ExtensionLine0, size.TextPosition, size.EnableAutoDimension));
 			var radius = (RadiusShape)notes[1];
-			AssertPoint(-205, 148.5, radius.P1);
+			Near(-205, 148.5, radius.P1);
 			Assert.Equal(("R10", 0.5f), (radius.Text, radius.TextPosition));
 			var diameter = (DiameterShape)notes[2];
-			AssertPoint(-215, 148.5, diameter.P1);
+			Near(-215, 148.5, diameter.P1);
 			Assert.Equal(("D20", 0.5f, false), (diameter.Text, diameter.TextPosition, diameter.EnableAutoDimension));
 			var angle = (AngleShape)notes[3];
 			Assert.Equal(("90", 5.0, 90.0, 0.5f), (angle.Text, angle.Radius, Math.Round(angle.SweepAngle, 9), angle.TextPosition));
 			var leader = (LeaderShape)notes[4];
 			Assert.Equal(("Note", 2, 1.5f), (leader.Text, leader.Points.Count, leader.TextStyle.FontHeight));
-			AssertPoint(-205, 153.5, leader.Points[1]);
+			Near(-205, 153.5, leader.Points[1]);
 			var balloon = (BalloonShape)notes[5];
 			Assert.Equal(("1", 2), (balloon.Text, balloon.Points.Count));
 			Assert.True(balloon.BalloonStyle.Radius > 1);
 			var group = (GroupShape)notes[6];
 			Assert.Equal(new[] { "L", "C" }, group.Shapes.Select(s => s.ShortName));
 			var image = (ImageShape)notes[7];
-			AssertPoint(-205, 151, image.P0);
+			Near(-205, 151, image.P0);
 			Assert.Equal((10.0, 5.0), (image.Width, image.Height));
 			Assert.Equal(SampleDrawing.ImageBytes, image.Bytes![..SampleDrawing.ImageBytes.Length]);
 		}
@@ -241,7 +222,7 @@ namespace PreCad.Tests.Plugins
 
 			var pm = Open(path);
 
-			AssertPoint(x, y, ((MarkerShape)pm.Sheets[0].GetShapes(pm.Layers[0])[0]).P0);
+			Near(x, y, ((MarkerShape)pm.Sheets[0].GetShapes(pm.Layers[0])[0]).P0);
 		}
 
 		[Fact]

@@ -1,4 +1,3 @@
-using System.Text;
 using CadMath2D;
 using ExchangeSakraCad;
 using PreCad.Document;
@@ -7,6 +6,9 @@ using PreCad.Shape.Style;
 using PreCad.Tests.Hosts;
 using PreCad.Tests.Model;
 using Xunit;
+using static PreCad.Tests.Hosts.FileExchangeHost;
+using static PreCad.Tests.Model.Argb;
+using static PreCad.Tests.Plugins.Geo;
 
 namespace PreCad.Tests.Plugins
 {
@@ -20,44 +22,24 @@ namespace PreCad.Tests.Plugins
 	[Collection("Document")]
 	public class ExchangeSakraCadTests
 	{
-		private const int Red = unchecked((int)0xFFFF0000);
-		private const int Green = unchecked((int)0xFF00FF00);
-		private const int Blue = unchecked((int)0xFF0000FF);
-
-		static ExchangeSakraCadTests()
-		{
-			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-		}
-
+		/// <summary>
+		/// Open as the program runs it (the last page made current), then the first page shown.
+		/// </summary>
 		private static PageManager Open(string path)
 		{
-			var doc = CadDocument.GetInstance();
-			var reader = new ImportHost(new ImportSkc());
-			Assert.True(reader.PreProcess(path));
-			doc.Load(reader, path, false);
-			doc.PageManager.CurrentPage = doc.PageManager.Pages[0];
-			return doc.PageManager;
+			var pm = FileExchangeHost.Open(new ImportSkc(), path);
+			pm.CurrentPage = pm.Pages[0];
+			return pm;
 		}
 
-		private static void Save(string path)
-		{
-			var writer = new ExportHost(new ExportSkc());
-			Assert.True(writer.PreProcess(path));
-			CadDocument.GetInstance().Save(writer, path);
-		}
+		private static void Save(string path) => FileExchangeHost.Save(new ExportSkc(), path);
 
 		private static string Write(TempDir dir, string text)
 		{
 			var path = dir["drawing.skc"];
-			File.WriteAllText(path, text, Encoding.GetEncoding("shift_jis"));
+			File.WriteAllText(path, text, FileExchangeHost.ShiftJis);
 			return path;
 		}
-
-		private static void AssertPoint(double x, double y, CadPoint p)
-			=> Assert.True(CadPoint.PointEQ(new CadPoint(x, y), p), $"expected {x}, {y}; got {p.X}, {p.Y}");
-
-		private static CadShapeArray ShapesOf(PageManager pm, string sheet, string layer)
-			=> pm.Sheets.First(s => s.Name == sheet).GetShapes(pm.Layers.First(l => l.Name == layer));
 
 		[Fact]
 		public void OpenSkcGivesOnePagePerSakraCadPage()
@@ -129,18 +111,18 @@ namespace PreCad.Tests.Plugins
 			Assert.Equal(("Main", 1.0, true), (main.Name, main.GetScale(), main.Printable));
 			var shapes = ShapesOf(pm, "Main", "Base");
 			var line = (LineShape)shapes[0];
-			AssertPoint(-200, -128.5, line.P0);
-			AssertPoint(-100, -78.5, line.P1);
+			Near(-200, -128.5, line.P0);
+			Near(-100, -78.5, line.P1);
 			Assert.Equal((Red, 0.5f, ArrowType.OpenArrow), (line.LineStyle.Color, line.LineStyle.Width, line.EndArrowStyle.ArrowType));
 			var circle = (CircleShape)shapes[1];
-			AssertPoint(0, 0, circle.P0);
+			Near(0, 0, circle.P0);
 			Assert.Equal((20.0, Blue), (circle.Radius, ((FillSolid)circle.FillStyle.FillColor).Color));
 
 			pm.CurrentPage = pm.Pages[1];
 			var sheet = Assert.Single(pm.Sheets);
 			Assert.Equal(("S", 0.5, false), (sheet.Name, sheet.GetScale(), sheet.Printable));
 			var text = (TextShape)Assert.Single(ShapesOf(pm, "S", "L"));
-			AssertPoint(-205, -5, text.P0);
+			Near(-205, -5, text.P0);
 			Assert.Equal(("Hello\nworld", ShapeBasis.TopLeft, 2.5f, "Arial", Red),
 				(text.Text, text.Basis, text.TextStyle.FontHeight, text.TextStyle.FontName, text.TextStyle.Color));
 		}
@@ -246,16 +228,16 @@ namespace PreCad.Tests.Plugins
 			Assert.Equal(new[] { "L", "C", "C", "A", "P", "S", "T", "G", "Dim", "Rad", "Dia", "Ang", "Lea", "Bal", "M", "Img" }, back.Select(s => s.ShortName));
 
 			var line = (LineShape)back[0];
-			AssertPoint(-50, -20, line.P0);
-			AssertPoint(30, 40, line.P1);
+			Near(-50, -20, line.P0);
+			Near(30, 40, line.P1);
 			Assert.Equal((Red, 0.35f, "dashed"), (line.LineStyle.Color, line.LineStyle.Width, line.LineStyle.LineType.Name));
 			var circle = (CircleShape)back[1];
-			AssertPoint(10, 10, circle.P0);
+			Near(10, 10, circle.P0);
 			Assert.Equal((15.0, Blue), (circle.Radius, circle.LineStyle.Color));
 			var ellipse = (CircleShape)back[2];
 			Assert.Equal((20.0, 0.5, 30.0), (ellipse.Radius, ellipse.Flatness, ellipse.Angle));
 			var arc = (ArcShape)back[3];
-			AssertPoint(-30, 30, arc.P0);
+			Near(-30, 30, arc.P0);
 			Assert.Equal((10.0, 30.0, 90.0), (arc.Radius, arc.StartAngle, Math.Round(arc.SweepAngle, 9)));
 			var readPoly = (PolylineShape)back[4];
 			Assert.True(readPoly.IsClosed);
@@ -264,34 +246,34 @@ namespace PreCad.Tests.Plugins
 			var readSpline = (SplineShape)back[5];
 			Assert.True(!readSpline.IsClosed && readSpline.Points.Zip(spline.Points).All(p => CadPoint.PointEQ(p.First, p.Second)));
 			var readText = (TextShape)back[6];
-			AssertPoint(0, -60, readText.P0);
+			Near(0, -60, readText.P0);
 			Assert.Equal(("Hello\nworld", 5f, Red, 30.0, true, false), (readText.Text, readText.TextStyle.FontHeight, readText.TextStyle.Color,
 				Math.Round(readText.Angle, 9), readText.TextStyle.IsFontBold, readText.TextStyle.IsTextVertical));
 			var readGroup = (GroupShape)back[7];
 			Assert.Equal(new[] { "L", "C" }, readGroup.Shapes.Select(s => s.ShortName));
-			AssertPoint(3, 3, ((CircleShape)readGroup.Shapes[1]).P0);
+			Near(3, 3, ((CircleShape)readGroup.Shapes[1]).P0);
 			var dim = (DimensionShape)back[8];
-			AssertPoint(40, 0, dim.P1);
+			Near(40, 0, dim.P1);
 			Assert.Equal(("40", 10.0, 8.0, 0.25f), (dim.Text, Math.Round(dim.ExtensionLine0, 9), Math.Round(dim.ExtensionLine1, 9), dim.TextPosition));
-			AssertPoint(0, 1, dim.Direction);
+			Near(0, 1, dim.Direction);
 			var radius = (RadiusShape)back[9];
-			AssertPoint(0, 10, radius.P1);
+			Near(0, 10, radius.P1);
 			var diameter = (DiameterShape)back[10];
-			AssertPoint(-10, 0, diameter.P0);
-			AssertPoint(10, 0, diameter.P1);
+			Near(-10, 0, diameter.P0);
+			Near(10, 0, diameter.P1);
 			Assert.Equal(("D20", 0.25f), (diameter.Text, diameter.TextPosition));
 			var angle = (AngleShape)back[11];
 			Assert.Equal((10.0, 30.0, 90.0, 5.0), (angle.Radius, angle.StartAngle, Math.Round(angle.SweepAngle, 9), angle.ExtensionLine0));
 			var readLeader = (LeaderShape)back[12];
 			Assert.Equal("Note", readLeader.Text);
-			AssertPoint(10, 10, readLeader.Points[1]);
+			Near(10, 10, readLeader.Points[1]);
 			var readBalloon = (BalloonShape)back[13];
 			Assert.Equal(("1", 5f), (readBalloon.Text, readBalloon.BalloonStyle.Radius));
 			var marker = (MarkerShape)back[14];
-			AssertPoint(5, 5, marker.P0);
+			Near(5, 5, marker.P0);
 			Assert.Equal(("circle", 3f), (marker.MarkerStyle.TypeName, marker.MarkerStyle.Size));
 			var image = (ImageShape)back[15];
-			AssertPoint(50, 50, image.P0);
+			Near(50, 50, image.P0);
 			Assert.Equal((10.0, 5.0), (image.Width, image.Height));
 			using (var img = System.Drawing.Image.FromStream(new MemoryStream(image.Bytes!)))
 			{
@@ -300,7 +282,7 @@ namespace PreCad.Tests.Plugins
 
 			read.CurrentPage = read.Pages[1];
 			var second = (LineShape)Assert.Single(read.Sheets[0].GetShapes(read.Layers[0]));
-			AssertPoint(3, 4, second.P1);
+			Near(3, 4, second.P1);
 		}
 
 		[Fact]

@@ -7,6 +7,8 @@ using PreCad.Shape.Style;
 using PreCad.Tests.Hosts;
 using PreCad.Tests.Model;
 using Xunit;
+using static PreCad.Tests.Hosts.FileExchangeHost;
+using static PreCad.Tests.Model.Argb;
 
 namespace PreCad.Tests.Plugins
 {
@@ -19,14 +21,6 @@ namespace PreCad.Tests.Plugins
 	[Collection("Document")]
 	public class ExchangeSfcTests
 	{
-		private const int Red = unchecked((int)0xFFFF0000);
-		private const int White = unchecked((int)0xFFFFFFFF);
-
-		static ExchangeSfcTests()
-		{
-			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-		}
-
 		/// <summary>
 		/// The tables the shapes refer to: layers 1 Base, 2 Notes (hidden); colours 1 black, 2 red,
 		/// 3 (0, 128, 255); line types 1 continuous, 2 dashed, 3 a user type 12-1.5-3.5-1.5; widths 1 0.13,
@@ -54,9 +48,6 @@ namespace PreCad.Tests.Plugins
 		/// </summary>
 		private static CadPoint P(double x, double y) => new(x - 210, y - 148.5);
 
-		private static void AssertPoint(CadPoint expected, CadPoint actual)
-			=> Assert.True(CadPoint.PointEQ(expected, actual), $"expected {expected.X}, {expected.Y}; got {actual.X}, {actual.Y}");
-
 		/// <summary>
 		/// An .sfc file: the header, then one feature comment per feature (numbered #10, #20 ... unless it
 		/// starts with its own "#id =").
@@ -77,22 +68,10 @@ namespace PreCad.Tests.Plugins
 			return sb.ToString();
 		}
 
-		private static PageManager Open(string path)
-		{
-			var plugin = new ImportSfc();
-			var reader = new PluginFileReader(plugin, FileExchangeHost.CreateDllInfo(plugin));
-			plugin.Initialize(reader);
-			var doc = CadDocument.GetInstance();
-			Assert.True(reader.PreProcess(path));
-			doc.Load(reader, path, false);
-			doc.PageManager.CurrentPage = doc.PageManager.Pages.Last();
-			return doc.PageManager;
-		}
-
 		private static PageManager OpenText(TempDir dir, string text)
 		{
-			File.WriteAllBytes(dir["drawing.sfc"], Encoding.GetEncoding(932).GetBytes(text));
-			return Open(dir["drawing.sfc"]);
+			File.WriteAllBytes(dir["drawing.sfc"], FileExchangeHost.ShiftJis.GetBytes(text));
+			return FileExchangeHost.Open(new ImportSfc(), dir["drawing.sfc"]);
 		}
 
 		/// <summary>
@@ -100,9 +79,6 @@ namespace PreCad.Tests.Plugins
 		/// </summary>
 		private static PageManager OpenShapes(TempDir dir, params string[] shapes)
 			=> OpenText(dir, Sfc(Tables.Concat(shapes).Append(A3Sheet)));
-
-		private static CadShapeArray ShapesOf(PageManager pm, string layer, int sheet = 0)
-			=> pm.Sheets[sheet].GetShapes(pm.Layers.First(l => l.Name == layer));
 
 		[Fact]
 		public void OpenSfcGivesTheSheetLayersAndLines()
@@ -119,8 +95,8 @@ namespace PreCad.Tests.Plugins
 			Assert.Equal(new[] { ("Base", true), ("Notes", false) }, pm.Layers.Select(l => (l.Name, l.Visible)));
 			Assert.Equal(PaperSizeManager.PapaerSize_A3, scope.Document.PaperSize);
 			var line = Assert.IsType<LineShape>(Assert.Single(ShapesOf(pm, "Base")));
-			AssertPoint(P(10, 20), line.P0);
-			AssertPoint(P(110, 20), line.P1);
+			Geo.Near(P(10, 20), line.P0);
+			Geo.Near(P(110, 20), line.P1);
 			Assert.Equal((Red, 0.5f, "dashed"), (line.LineStyle.Color, line.LineStyle.Width, line.LineStyle.LineType.Name));
 			// The file's black is shown white (and its white black), as on a dark screen.
 			var other = Assert.IsType<LineShape>(Assert.Single(ShapesOf(pm, "Notes")));
@@ -136,9 +112,9 @@ namespace PreCad.Tests.Plugins
 
 			var polyline = Assert.IsType<PolylineShape>(Assert.Single(ShapesOf(pm, "Base")));
 			Assert.Equal(3, polyline.Points.Count);
-			AssertPoint(P(0, 0), polyline.Points[0]);
-			AssertPoint(P(10, 10), polyline.Points[1]);
-			AssertPoint(P(20, 0), polyline.Points[2]);
+			Geo.Near(P(0, 0), polyline.Points[0]);
+			Geo.Near(P(10, 10), polyline.Points[1]);
+			Geo.Near(P(20, 0), polyline.Points[2]);
 			// The user line type 12-1.5-3.5-1.5 is a chain line.
 			Assert.Equal("center", polyline.LineStyle.LineType.Name);
 		}
@@ -151,7 +127,7 @@ namespace PreCad.Tests.Plugins
 			var pm = OpenShapes(dir, "circle_feature('1','2','1','1','100','80','25')");
 
 			var circle = Assert.IsType<CircleShape>(Assert.Single(ShapesOf(pm, "Base")));
-			AssertPoint(P(100, 80), circle.P0);
+			Geo.Near(P(100, 80), circle.P0);
 			Assert.Equal(25, circle.Radius);
 		}
 
@@ -166,7 +142,7 @@ namespace PreCad.Tests.Plugins
 
 			var arcs = ShapesOf(pm, "Base").Cast<ArcShape>().ToList();
 			Assert.Equal(2, arcs.Count);
-			AssertPoint(P(100, 80), arcs[0].P0);
+			Geo.Near(P(100, 80), arcs[0].P0);
 			Assert.Equal((25.0, 30.0, 90.0), (arcs[0].Radius, arcs[0].StartAngle, arcs[0].SweepAngle), new DoubleTupleComparer());
 			// Clockwise from 120 to 30 degrees: the same span swept backwards.
 			Assert.Equal((25.0, 120.0, -90.0), (arcs[1].Radius, arcs[1].StartAngle, arcs[1].SweepAngle), new DoubleTupleComparer());
@@ -186,7 +162,7 @@ namespace PreCad.Tests.Plugins
 			var shapes = ShapesOf(pm, "Base");
 			Assert.Equal(2, shapes.Count);
 			var ellipse = Assert.IsType<CircleShape>(shapes[0]);
-			AssertPoint(P(100, 80), ellipse.P0);
+			Geo.Near(P(100, 80), ellipse.P0);
 			Assert.Equal((20.0, 0.5, 30.0), (ellipse.Radius, ellipse.Flatness, ellipse.Angle), new DoubleTupleComparer());
 			var arc = Assert.IsType<ArcShape>(shapes[1]);
 			Assert.Equal((20.0, 0.5, 30.0), (arc.Radius, arc.Flatness, arc.Angle), new DoubleTupleComparer());
@@ -204,7 +180,7 @@ namespace PreCad.Tests.Plugins
 
 			var texts = ShapesOf(pm, "Base").Cast<TextShape>().ToList();
 			Assert.Equal("Title", texts[0].Text);
-			AssertPoint(P(50, 60), texts[0].P0);
+			Geo.Near(P(50, 60), texts[0].P0);
 			Assert.Equal((15.0, ShapeBasis.BottomLeft, Red), (texts[0].Angle, texts[0].Basis, texts[0].TextStyle.Color));
 			Assert.Equal((5f, false), (texts[0].TextStyle.FontHeight, texts[0].TextStyle.IsTextVertical));
 			// The width of the whole string is reached through the width scale.
@@ -223,9 +199,9 @@ namespace PreCad.Tests.Plugins
 
 			var bezier = Assert.IsType<BezierShape>(Assert.Single(ShapesOf(pm, "Base")));
 			Assert.Equal(7, bezier.Points.Count);
-			AssertPoint(P(0, 0), bezier.Points[0]);
-			AssertPoint(P(30, 0), bezier.Points[3]);
-			AssertPoint(P(60, 0), bezier.Points[6]);
+			Geo.Near(P(0, 0), bezier.Points[0]);
+			Geo.Near(P(30, 0), bezier.Points[3]);
+			Geo.Near(P(60, 0), bezier.Points[6]);
 		}
 
 		[Fact]
@@ -246,19 +222,19 @@ namespace PreCad.Tests.Plugins
 
 			var shapes = ShapesOf(pm, "Base");
 			var linear = Assert.IsType<DimensionShape>(shapes[0]);
-			AssertPoint(P(100, 120), linear.P0);
-			AssertPoint(P(200, 120), linear.P1);
+			Geo.Near(P(100, 120), linear.P0);
+			Geo.Near(P(200, 120), linear.P1);
 			Assert.Equal(18, linear.ExtensionLine0, 6);
 			Assert.Equal(("100", ArrowType.FilledArrow), (linear.Text, linear.GetDimensionStyle().StartArrowStyle.ArrowType));
 			var angle = Assert.IsType<AngleShape>(shapes[1]);
-			AssertPoint(P(300, 100), angle.P0);
+			Geo.Near(P(300, 100), angle.P0);
 			Assert.Equal((30.0, 0.0, 90.0), (angle.Radius, angle.StartAngle, angle.SweepAngle));
 			var radius = Assert.IsType<RadiusShape>(shapes[2]);
-			AssertPoint(P(100, 200), radius.P0);
-			AssertPoint(P(120, 200), radius.P1);
+			Geo.Near(P(100, 200), radius.P0);
+			Geo.Near(P(120, 200), radius.P1);
 			var diameter = Assert.IsType<DiameterShape>(shapes[3]);
-			AssertPoint(P(180, 200), diameter.P0);
-			AssertPoint(P(220, 200), diameter.P1);
+			Geo.Near(P(180, 200), diameter.P0);
+			Geo.Near(P(220, 200), diameter.P1);
 			Assert.All(new DimensionShapeBase[] { linear, angle, radius, diameter }, d => Assert.Equal("100", d.Text));
 		}
 
@@ -272,8 +248,8 @@ namespace PreCad.Tests.Plugins
 			var leader = Assert.IsType<LeaderShape>(Assert.Single(ShapesOf(pm, "Base")));
 			Assert.Equal("Note", leader.Text);
 			Assert.Equal(3, leader.Points.Count);
-			AssertPoint(P(10, 10), leader.Points[0]);
-			AssertPoint(P(40, 20), leader.Points[2]);
+			Geo.Near(P(10, 10), leader.Points[0]);
+			Geo.Near(P(40, 20), leader.Points[2]);
 			// The text centre, relative to the last vertex.
 			Assert.Equal((LeaderBasis.Free, 2f, 1f), (leader.LeaderStyle.LeaderBasis, leader.LeaderStyle.LeaderOffset, leader.LeaderStyle.TextOffset));
 			Assert.Equal(ArrowType.FilledCircle, leader.LeaderStyle.ArrowStyle.ArrowType);
@@ -288,8 +264,8 @@ namespace PreCad.Tests.Plugins
 
 			var balloon = Assert.IsType<BalloonShape>(Assert.Single(ShapesOf(pm, "Base")));
 			Assert.Equal("7", balloon.Text);
-			AssertPoint(P(50, 50), balloon.Points[0]);
-			AssertPoint(P(60, 60), balloon.Points[1]);
+			Geo.Near(P(50, 50), balloon.Points[0]);
+			Geo.Near(P(60, 60), balloon.Points[1]);
 			Assert.Equal((5f, ArrowType.Circle), (balloon.BalloonStyle.Radius, balloon.BalloonStyle.ArrowStyle.ArrowType));
 		}
 
@@ -344,15 +320,15 @@ namespace PreCad.Tests.Plugins
 
 			var onBase = ShapesOf(pm, "Base");
 			var placed = Assert.IsType<LineShape>(onBase[0]);
-			AssertPoint(P(100, 50), placed.P0);
-			AssertPoint(P(100, 70), placed.P1);
+			Geo.Near(P(100, 50), placed.P0);
+			Geo.Near(P(100, 70), placed.P1);
 			var marker = Assert.IsType<MarkerShape>(onBase[1]);
-			AssertPoint(P(30, 30), marker.P0);
+			Geo.Near(P(30, 30), marker.P0);
 			Assert.Equal(("plus", 2.5f), (marker.MarkerStyle.TypeName, marker.MarkerStyle.Size));
 			var group = Assert.IsType<GroupShape>(Assert.Single(ShapesOf(pm, "Notes")));
 			var member = Assert.IsType<LineShape>(Assert.Single(group.Shapes));
-			AssertPoint(P(200, 50), member.P0);
-			AssertPoint(P(210, 50), member.P1);
+			Geo.Near(P(200, 50), member.P0);
+			Geo.Near(P(210, 50), member.P1);
 		}
 
 		// Rules the jobs rest on.
@@ -379,7 +355,7 @@ namespace PreCad.Tests.Plugins
 			{
 				Assert.Equal(name, scope.Document.PaperSize.Name);
 			}
-			AssertPoint(new CadPoint(x, y), ((LineShape)ShapesOf(pm, "Base")[0]).P0);
+			Geo.Near(new CadPoint(x, y), ((LineShape)ShapesOf(pm, "Base")[0]).P0);
 		}
 
 		/// <summary>
@@ -406,8 +382,8 @@ namespace PreCad.Tests.Plugins
 
 			Assert.Equal(new[] { ("A", true), ("A[1]", true), ("B", false) }, pm.Layers.Select(l => (l.Name, l.Visible)));
 			Assert.Equal(new[] { ("S", 1.0), ("S[1]", 0.5) }, pm.Sheets.Select(s => (s.Name, s.GetScale())));
-			AssertPoint(P(20, 0), ((LineShape)Assert.Single(ShapesOf(pm, "A[1]"))).P1);
-			AssertPoint(P(5, 0), ((LineShape)Assert.Single(ShapesOf(pm, "A", 1))).P1);
+			Geo.Near(P(20, 0), ((LineShape)Assert.Single(ShapesOf(pm, "A[1]"))).P1);
+			Geo.Near(P(5, 0), ((LineShape)Assert.Single(ShapesOf(pm, "A", 1))).P1);
 		}
 
 		/// <summary>

@@ -10,8 +10,9 @@ using PreCad.Tool.Helper;
 using Scripting;
 using Scripting.JwExtTrans;
 using System.Reflection;
-using System.Text;
 using Xunit;
+using static PreCad.Tests.Model.NonPublic;
+using static PreCad.Tests.Plugins.Geo;
 
 namespace PreCad.Tests.Plugins
 {
@@ -25,18 +26,6 @@ namespace PreCad.Tests.Plugins
 	public class ScriptingTests
 	{
 		private static readonly int JwPen1 = unchecked((int)0xFF00C0C0);
-
-		private static void AssertPoint(double x, double y, CadPoint actual)
-			=> Assert.True(CadPoint.PointEQ(new CadPoint(x, y), actual), $"expected {x}, {y}; got {actual.X}, {actual.Y}");
-
-		private static object? Invoke(object target, string method, params object[] args)
-			=> target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(target, args);
-
-		private static PageManager NewDocument(DocumentScope scope)
-		{
-			scope.Document.NewDocument();
-			return scope.Document.PageManager;
-		}
 
 		private static CadShapeArray ShapesOf(PageManager pm, CadLayer layer) => pm.CurrentSheet!.GetShapes(layer);
 
@@ -64,7 +53,7 @@ namespace PreCad.Tests.Plugins
 		{
 			using var scope = new DocumentScope();
 			using var dir = new TempDir();
-			var pm = NewDocument(scope);
+			var pm = scope.NewDocument();
 			var tool = new CoordinateFileTool();
 			var host = new ToolHost(tool);
 			File.WriteAllText(dir["points.txt"], "# outline\n0 0\n10 0\n10 5\n\n20 0   # second chain\n20 5\n");
@@ -79,18 +68,18 @@ namespace PreCad.Tests.Plugins
 			Assert.Empty(host.ModifyCommands);
 			var lines = ShapesOf(pm, pm.CurrentLayer!).Select(Ends).ToList();
 			Assert.Equal(3, lines.Count);
-			AssertPoint(110, 60, lines[0].Item1);
-			AssertPoint(120, 60, lines[0].Item2);
-			AssertPoint(120, 65, lines[1].Item2);
-			AssertPoint(130, 60, lines[2].Item1);
-			AssertPoint(130, 65, lines[2].Item2);
+			Near(110, 60, lines[0].Item1);
+			Near(120, 60, lines[0].Item2);
+			Near(120, 65, lines[1].Item2);
+			Near(130, 60, lines[2].Item1);
+			Near(130, 65, lines[2].Item2);
 		}
 
 		[Fact]
 		public void PrecoScriptDrawsStyledShapesOnTheLayersItNames()
 		{
 			using var scope = new DocumentScope();
-			var pm = NewDocument(scope);
+			var pm = scope.NewDocument();
 			var current = pm.CurrentLayer!;
 			var tool = new CoordinateFileTool();
 			var host = new ToolHost(tool);
@@ -101,12 +90,12 @@ namespace PreCad.Tests.Plugins
 			var holes = pm.GetLayer("Holes");
 			Assert.NotNull(holes);
 			var circle = Assert.IsType<CircleShape>(Assert.Single(ShapesOf(pm, holes!)));
-			AssertPoint(60, 60, circle.P0);
+			Near(60, 60, circle.P0);
 			Assert.Equal(3.0, circle.Radius);
 			Assert.Equal(unchecked((int)0xFFFF0000), circle.LineStyle.Color);
 			var line = Assert.IsType<LineShape>(Assert.Single(ShapesOf(pm, current)));
-			AssertPoint(50, 50, line.P0);
-			AssertPoint(55, 50, line.P1);
+			Near(50, 50, line.P0);
+			Near(55, 50, line.P1);
 			Assert.NotEqual(unchecked((int)0xFFFF0000), line.LineStyle.Color);
 		}
 		#endregion
@@ -151,8 +140,7 @@ namespace PreCad.Tests.Plugins
 				Directory.SetCurrentDirectory(cwd);
 			}
 			Assert.NotEmpty(host.Messages);
-			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-			return File.ReadAllLines(dir["JWC_TEMP.TXT"], Encoding.GetEncoding(932));
+			return File.ReadAllLines(dir["JWC_TEMP.TXT"], FileExchangeHost.ShiftJis);
 		}
 
 		[Fact]
@@ -160,7 +148,7 @@ namespace PreCad.Tests.Plugins
 		{
 			using var scope = new DocumentScope();
 			using var dir = new TempDir();
-			var pm = NewDocument(scope);
+			var pm = scope.NewDocument();
 			var line = new LineShape { P0 = new CadPoint(0, 0), P1 = new CadPoint(10, 0) };
 			ShapesOf(pm, pm.CurrentLayer!).Add(line);
 
@@ -183,7 +171,7 @@ namespace PreCad.Tests.Plugins
 		public void ExternalTransformResultBecomesShapesAndRemovesTheSelection()
 		{
 			using var scope = new DocumentScope();
-			var pm = NewDocument(scope);
+			var pm = scope.NewDocument();
 			var first = pm.CurrentLayer!;
 			var second = pm.CreateNewLayer("B");
 			pm.InsertLayer(-1, second);
@@ -199,16 +187,16 @@ namespace PreCad.Tests.Plugins
 
 			var kept = Assert.IsType<LineShape>(Assert.Single(ShapesOf(pm, first)));
 			Assert.NotSame(old, kept);
-			AssertPoint(100, 100, kept.P0);
-			AssertPoint(110, 100, kept.P1);
+			Near(100, 100, kept.P0);
+			Near(110, 100, kept.P1);
 			Assert.Equal(JwPen1, kept.LineStyle.Color);
 			var drawn = ShapesOf(pm, second);
 			Assert.Equal(new[] { "L", "L", "C", "T" }, drawn.Select(s => s.ShortName));
-			AssertPoint(110, 110, ((LineShape)drawn[1]).P1);
-			AssertPoint(105, 105, ((CircleShape)drawn[2]).P0);
+			Near(110, 110, ((LineShape)drawn[1]).P1);
+			Near(105, 105, ((CircleShape)drawn[2]).P0);
 			var text = (TextShape)drawn[3];
 			Assert.Equal("Hello", text.Text);
-			AssertPoint(100, 120, text.P0);
+			Near(100, 120, text.P0);
 			Assert.Empty(host.SelectedShapes);
 		}
 		#endregion
@@ -234,7 +222,7 @@ namespace PreCad.Tests.Plugins
 		{
 			using var scope = new DocumentScope();
 			using var dir = new TempDir();
-			var pm = NewDocument(scope);
+			var pm = scope.NewDocument();
 			File.WriteAllText(dir["marks.txt"], "#Marks\n1\n999\n1 Corner mark\n# an L: two lines from the clicked point\n0 0 0 0 10 0\n0 0 0 0 0 5\n999\n");
 			var tool = new ScriptingTool();
 			var host = new ToolHost(tool);
@@ -254,9 +242,9 @@ namespace PreCad.Tests.Plugins
 			Assert.Empty(host.ModifyCommands);
 			var lines = ShapesOf(pm, pm.CurrentLayer!).Select(Ends).ToList();
 			Assert.Equal(2, lines.Count);
-			AssertPoint(20, 30, lines[0].Item1);
-			AssertPoint(30, 30, lines[0].Item2);
-			AssertPoint(20, 35, lines[1].Item2);
+			Near(20, 30, lines[0].Item1);
+			Near(30, 30, lines[0].Item2);
+			Near(20, 35, lines[1].Item2);
 		}
 		#endregion
 
@@ -265,7 +253,7 @@ namespace PreCad.Tests.Plugins
 		public void PastedCoordinateTextBecomesNewShapesOnTheCurrentLayer()
 		{
 			using var scope = new DocumentScope();
-			var pm = NewDocument(scope);
+			var pm = scope.NewDocument();
 			pm.CurrentSheet!.SetPaperScale(new PaperScale("1:2", 0.5));
 			var plugin = new PasteCoordinate();
 			_ = new PasteHost(plugin);
@@ -280,8 +268,8 @@ namespace PreCad.Tests.Plugins
 			Assert.All(commands, c => Assert.Equal(pm.CurrentLayer!.Name, Assert.IsType<NewShapeLayerNameCommand>(c).LayerName));
 			var lines = commands.Select(c => Ends(c.GetNewShape()!)).ToList();
 			Assert.Equal(2, lines.Count);
-			AssertPoint(5, 0, lines[0].Item2);
-			AssertPoint(5, 5, lines[1].Item2);
+			Near(5, 0, lines[0].Item2);
+			Near(5, 5, lines[1].Item2);
 		}
 		#endregion
 
@@ -298,7 +286,7 @@ namespace PreCad.Tests.Plugins
 		public void CoordinateTextErrorsNameTheLine(string text, string message, int queued)
 		{
 			using var scope = new DocumentScope();
-			NewDocument(scope);
+			scope.NewDocument();
 			var tool = new CoordinateFileTool();
 			var host = new ToolHost(tool);
 
@@ -315,7 +303,7 @@ namespace PreCad.Tests.Plugins
 		{
 			using var scope = new DocumentScope();
 			using var dir = new TempDir();
-			var pm = NewDocument(scope);
+			var pm = scope.NewDocument();
 			pm.CurrentSheet!.SetPaperScale(new PaperScale("1:2", 0.5));
 			var line = new LineShape { P0 = new CadPoint(0, 0), P1 = new CadPoint(10, 0) };
 			ShapesOf(pm, pm.CurrentLayer!).Add(line);
@@ -351,7 +339,7 @@ namespace PreCad.Tests.Plugins
 		public void ResultLinesSetLayerColourTypeAndArcs()
 		{
 			using var scope = new DocumentScope();
-			var pm = NewDocument(scope);
+			var pm = scope.NewDocument();
 			pm.InsertLayer(-1, pm.CreateNewLayer("B"));
 			var host = new ToolHost(new JwExtTransTool());
 
@@ -364,11 +352,11 @@ namespace PreCad.Tests.Plugins
 
 			var shapes = ShapesOf(pm, pm.Layers[^1]);
 			var arc = Assert.IsType<ArcShape>(shapes[0]);
-			AssertPoint(100, 100, arc.P0);
+			Near(100, 100, arc.P0);
 			Assert.Equal((0.0, 90.0), (arc.StartAngle, arc.SweepAngle));
 			Assert.True(arc.LineStyle.IsConstruction);
 			var line = Assert.IsType<LineShape>(shapes[1]);
-			AssertPoint(1, 1, line.P0);
+			Near(1, 1, line.P0);
 			Assert.Equal(unchecked((int)0xFF00C000), line.LineStyle.Color);
 			Assert.Equal(LineTypeManager.LineTypeDot.Name, line.LineStyle.LineType.Name);
 		}
@@ -380,7 +368,7 @@ namespace PreCad.Tests.Plugins
 		public void ResultThatChangesNothingOrReportsAnErrorIsRefused(string result, string message)
 		{
 			using var scope = new DocumentScope();
-			NewDocument(scope);
+			scope.NewDocument();
 			var host = new ToolHost(new JwExtTransTool());
 
 			var e = Assert.ThrowsAny<Exception>(() => new JwcTmpParser(host, result, new CadPoint()).Parse());

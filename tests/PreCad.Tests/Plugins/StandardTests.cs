@@ -98,6 +98,8 @@ namespace PreCad.Tests.Plugins
 		public static void Near(CadPoint expected, CadPoint actual)
 			=> Assert.True(CadPoint.PointEQ(expected, actual), $"expected ({expected.X}, {expected.Y}), got ({actual.X}, {actual.Y})");
 
+		public static void Near(double x, double y, CadPoint actual) => Near(P(x, y), actual);
+
 		public static void Points(IEnumerable<CadPoint> actual, params double[] xy)
 		{
 			var list = actual.ToList();

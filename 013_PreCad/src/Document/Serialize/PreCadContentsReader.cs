@@ -46,6 +46,26 @@ namespace PreCad.Document.Serialize
         /// </summary>
         private void ReadShapes(ParSerializeReader r)
         {
+            ReadShapes(r,
+                x =>
+                {
+                    var sheetName = x.ReadString();
+                    return mSheets.Find(s => s.Name == sheetName);
+                },
+                x =>
+                {
+                    var layerName = x.ReadString();
+                    return mLayers.Find(l => l.Name == layerName);
+                });
+        }
+
+        /// <summary>
+        /// Reads the body of "shapes". A "sheet" or "layer" tag chooses, through findSheet or
+        /// findLayer (which read the tag's value), where the following shapes go; shapes before
+        /// the first of both, or where a find gave null, are read and dropped.
+        /// </summary>
+        internal static void ReadShapes(ParSerializeReader r, Func<ParSerializeReader, Sheet?> findSheet, Func<ParSerializeReader, CadLayer?> findLayer)
+        {
             // スタイルの状態は書き込み時と同じ順序で更新される
             var ctx = new SerializeContext();
             Sheet? sheet = null;
@@ -55,13 +75,11 @@ namespace PreCad.Document.Serialize
                 switch (tag)
                 {
                     case "sheet":
-                        var sheetName = x.ReadString();
-                        sheet = mSheets.Find(s => s.Name == sheetName);
+                        sheet = findSheet(x);
                         return true;
 
                     case "layer":
-                        var layerName = x.ReadString();
-                        layer = mLayers.Find(l => l.Name == layerName);
+                        layer = findLayer(x);
                         return true;
 
                     default:

@@ -76,31 +76,9 @@ namespace PreCad.Document.Serialize
         /// </summary>
         private void ReadShapes(ParSerializeReader r)
         {
-            var ctx = new SerializeContext();
-            Sheet? sheet = null;
-            CadLayer? layer = null;
-            r.ReadTags2((x, tag) =>
-            {
-                switch (tag)
-                {
-                    case "sheet":
-                        rc.IDSheetMap.TryGetValue(x.ReadInt(), out sheet);
-                        return true;
-
-                    case "layer":
-                        rc.IDLayerMap.TryGetValue(x.ReadInt(), out layer);
-                        return true;
-
-                    default:
-                        return ctx.Read(x, tag, shape =>
-                        {
-                            if (sheet != null && layer != null)
-                            {
-                                sheet.GetShapes(layer).Add(shape);
-                            }
-                        });
-                }
-            });
+            PreCadContentsReader.ReadShapes(r,
+                x => rc.IDSheetMap.TryGetValue(x.ReadInt(), out var sheet) ? sheet : null,
+                x => rc.IDLayerMap.TryGetValue(x.ReadInt(), out var layer) ? layer : null);
         }
     }
 }

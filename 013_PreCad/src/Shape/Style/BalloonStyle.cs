@@ -72,12 +72,7 @@ namespace PreCad.Shape.Style
         public override bool Equals(object? obj)
         {
             return obj is BalloonStyle d &&
-                   DimensionLineExtension == d.DimensionLineExtension &&
-                   ArrowMode == d.ArrowMode &&
-                   TextStyle.Equals(d.TextStyle) &&
-                   TextOffset == d.TextOffset &&
-                   Tolerance2LinesTextScale == d.Tolerance2LinesTextScale &&
-                   FormatStyle.Equals(d.FormatStyle) &&
+                   EqualsBase(d) &&
                    ArrowStyle.Equals(d.ArrowStyle) &&
                    Radius == d.Radius;
         }

@@ -78,6 +78,20 @@ namespace PreCad.Shape.Style
             }
         }
 
+        /// <summary>
+        /// Whether the shared values equal those of s; the subclasses' Equals compare their own
+        /// values after this.
+        /// </summary>
+        protected bool EqualsBase(DimensionStyleBase s)
+        {
+            return DimensionLineExtension == s.DimensionLineExtension &&
+                   ArrowMode == s.ArrowMode &&
+                   TextStyle.Equals(s.TextStyle) &&
+                   TextOffset == s.TextOffset &&
+                   Tolerance2LinesTextScale == s.Tolerance2LinesTextScale &&
+                   FormatStyle.Equals(s.FormatStyle);
+        }
+
         //-------------------------
         internal override void Write(ParSerializeWriter w, string tag) => Write(w, tag, DefaultStyle);
 

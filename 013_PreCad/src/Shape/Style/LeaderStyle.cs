@@ -105,12 +105,7 @@ namespace PreCad.Shape.Style
         public override bool Equals(object? obj)
         {
             return obj is LeaderStyle d &&
-                   DimensionLineExtension == d.DimensionLineExtension &&
-                   ArrowMode == d.ArrowMode &&
-                   TextStyle.Equals(d.TextStyle) &&
-                   TextOffset == d.TextOffset &&
-                   Tolerance2LinesTextScale == d.Tolerance2LinesTextScale &&
-                   FormatStyle.Equals(d.FormatStyle) &&
+                   EqualsBase(d) &&
                    ArrowStyle.Equals(d.ArrowStyle) &&
                    LeaderBasis == d.LeaderBasis &&
                    LeaderOrientation == d.LeaderOrientation &&

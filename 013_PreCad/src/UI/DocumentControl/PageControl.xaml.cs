@@ -35,24 +35,8 @@ namespace PreCad.UI.DocumentControl
             this.mDragDropManager = new ListViewDragDropManager<CadPage>(this.Part_ListPage, () => { return vm.DocumentViewModel.Pages; }, "PageListItem", true,
                 (int oldIndex, int newIndex, DragEventArgs a) =>
                 {
-                    var d = vm.DocumentViewModel.Pages;
-                    // Ctrl while dropping copies the page; the copy may go after the last page.
-                    var copy = a.KeyStates.HasFlag(DragDropKeyStates.ControlKey);
-                    if (!copy)
-                    {
-                        if (newIndex >= d.Count)
-                        {
-                            newIndex = d.Count - 1;
-                        }
-                        // Dropping in place records no undo step.
-                        if (oldIndex == newIndex)
-                        {
-                            return;
-                        }
-                    }
-                    vm.DocumentViewModel.UndoEdit();
-                    vm.DocumentViewModel.MovePage(oldIndex, newIndex, copy);
-                    vm.DocumentViewModel.UndoUpdate();
+                    var dvm = vm.DocumentViewModel;
+                    DocumentListDrop.Drop(dvm, dvm.Pages.Count, oldIndex, newIndex, a, dvm.MovePage);
                 }
             );
         }

@@ -35,28 +35,12 @@ namespace PreCad.UI.DocumentControl
             this.mDragDropManager = new ListViewDragDropManager<Sheet>(this.Part_ListSheet, () => { return vm.DocumentViewModel.Sheets; }, "SheetListItem", true,
                 (int oldIndex, int newIndex, DragEventArgs a) =>
                 {
-                    var d = vm.DocumentViewModel.Sheets;
-                    if (d == null)
+                    var dvm = vm.DocumentViewModel;
+                    if (dvm.Sheets == null)
                     {
                         return;
                     }
-                    // Ctrl while dropping copies the sheet; the copy may go after the last sheet.
-                    var copy = a.KeyStates.HasFlag(DragDropKeyStates.ControlKey);
-                    if (!copy)
-                    {
-                        if (newIndex >= d.Count)
-                        {
-                            newIndex = d.Count - 1;
-                        }
-                        // Dropping in place records no undo step.
-                        if (oldIndex == newIndex)
-                        {
-                            return;
-                        }
-                    }
-                    vm.DocumentViewModel.UndoEdit();
-                    vm.DocumentViewModel.MoveSheet(oldIndex, newIndex, copy);
-                    vm.DocumentViewModel.UndoUpdate();
+                    DocumentListDrop.Drop(dvm, dvm.Sheets.Count, oldIndex, newIndex, a, (o, n, copy) => dvm.MoveSheet(o, n, copy));
                 }
             );
         }
