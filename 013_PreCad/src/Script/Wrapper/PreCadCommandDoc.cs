@@ -387,35 +387,16 @@ namespace PreCad.Script.Wrapper
 	}
 
 	// ArcShapeのラッパー
-	public class Arc : Shape
+	public class Arc : Circle
 	{
 		///マクロに公開するのはここまで
 		private PreCad.Shape.ArcShape Shape { get => (PreCad.Shape.ArcShape)BaseShape; }
 		/// <summary>
-		/// As with Circle, P0 is bound to the shape's centre point. The angles are in degrees; a
+		/// A Circle whose centre, radius, flatness and angle it shares; the angles are in degrees and a
 		/// negative sweep runs clockwise.
 		/// </summary>
-		public Arc(PreCad.Shape.ArcShape s) : base(s) => mP0 = new Point2D(s.P0);
+		public Arc(PreCad.Shape.ArcShape s) : base(s) { }
 		public Arc() : this(new PreCad.Shape.ArcShape()) { }
-		Point2D mP0;
-		public Point2D P0 { get => mP0; set => mP0.Set(value); }
-		public double Radius
-		{
-			get => Shape.Radius;
-			set => Shape.Radius = value;
-		}
-
-		public double Flatness
-		{
-			get => Shape.Flatness;
-			set => Shape.Flatness = value;
-		}
-
-		public double Angle
-		{
-			get => Shape.Angle;
-			set => Shape.Angle = value;
-		}
 
 		public double StartAngle
 		{
