@@ -3,6 +3,7 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Windows;
+using PreCad.Document;
 using PreCad.Setting;
 using PreCad.Utility;
 
@@ -22,6 +23,13 @@ namespace PreCad
 			PortableSettingsProvider.SettingsFileName = "settings.config";
 			PortableSettingsProviderBase.SettingsDirectory = SystemUtility.GetSettingRootFolder();
 			PortableSettingsProvider.ApplyProvider(PreCad.Properties.Settings.Default);
+
+			// The lists that the window binds raise their changes on its thread, made here before the
+			// document, since the file jobs change them from a worker task.
+			var dispatcher = Dispatcher;
+			PageManager.NewPageList = () => new DispatchObservableCollection<CadPage> { EventDispatcher = dispatcher };
+			PageManager.NewSheetList = () => new DispatchObservableCollection<Sheet> { EventDispatcher = dispatcher };
+			PageManager.NewLayerList = () => new DispatchObservableCollection<CadLayer> { EventDispatcher = dispatcher };
 
 			var folder = App.GetAppFolder();
 			LocalizedFolder = folder;

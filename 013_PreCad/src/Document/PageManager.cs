@@ -48,7 +48,16 @@ namespace PreCad.Document
 
         public MediaManager MediaManager { get; }
 
-        public ObservableCollection<CadPage> Pages { get; } = new();
+        public ObservableCollection<CadPage> Pages { get; } = NewPageList();
+
+        /// <summary>
+        /// Make the lists that the window binds: Pages, and the Sheets and Layers that each page switch
+        /// replaces. App sets them to make DispatchObservableCollections of the window's thread, so that
+        /// a load may change the lists from its task; without the window they are plain collections.
+        /// </summary>
+        internal static Func<ObservableCollection<CadPage>> NewPageList { get; set; } = () => new();
+        internal static Func<ObservableCollection<Sheet>> NewSheetList { get; set; } = () => new();
+        internal static Func<ObservableCollection<CadLayer>> NewLayerList { get; set; } = () => new();
 
         /// <summary>
         /// The sheets of the current page (index 0 is the bottom one).
@@ -625,7 +634,7 @@ namespace PreCad.Document
 
         private ObservableCollection<Sheet> CreateSheetCollection(IEnumerable<Sheet> sheets)
         {
-            var c = new ObservableCollection<Sheet>();
+            var c = NewSheetList();
             c.CollectionChanged += (s, e) => TrackItems(e, SheetItem_PropertyChanged);
             foreach (var sheet in sheets)
             {
@@ -636,7 +645,7 @@ namespace PreCad.Document
 
         private ObservableCollection<CadLayer> CreateLayerCollection(IEnumerable<CadLayer> layers)
         {
-            var c = new ObservableCollection<CadLayer>();
+            var c = NewLayerList();
             c.CollectionChanged += (s, e) => TrackItems(e, LayerItem_PropertyChanged);
             foreach (var layer in layers)
             {
