@@ -162,24 +162,6 @@ namespace Scripting
 		}
 
 		/// <summary>
-		/// While the item waits for points, the right button confirms it: it is drawn and the tool
-		/// starts the next one. Otherwise the host opens its context menu.
-		/// </summary>
-		public bool OnRButtonUp(CadPoint p, ModifierKey key)
-		{
-			if (mScriptManager.CurrentItem == null || Host.IsSelectMode)
-			{
-				return false;
-			}
-			if (mScriptManager.OnSetPoint(p, ButtonAction.RButtonUp) == ReturnCode.OK)
-			{
-				Host.UpdateShape();
-				Host.ResetProcess(false);
-			}
-			return true;
-		}
-
-		/// <summary>
 		/// Once the item has its lines, it is drawn at once when it needs no point, else the tool
 		/// takes points.
 		/// </summary>

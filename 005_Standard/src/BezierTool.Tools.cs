@@ -17,7 +17,7 @@ namespace Standard
     public class BezierTool : IToolPlugin
     {
         private IToolPluginHost mTool;
-        private const string CmdFinish = "EditFinish";
+        private const string CmdFinish = "EditOk";
 
         public string Name => GetType().Name;
         public string DisplayName => Resources.ToolName_Bezier;

@@ -34,7 +34,7 @@ public class ExtendLineTool : IToolPlugin
     {
         mTool.SetStatusMessage("", Properties.Resources.ToolStatusMessage_ExtendLine_Sel);
         mTool.IsSelectMode = true;
-        mTool.SelectType = SelectType.Line | SelectType.Constructing;
+        mTool.SelectType = SelectType.Line | SelectType.Polyline | SelectType.Circle | SelectType.Bezier | SelectType.Hatching | SelectType.Constructing;
     }
 
     public bool IsShapeSelectable(CadShape shape)
@@ -50,9 +50,9 @@ public class ExtendLineTool : IToolPlugin
     {
         if (buttonAction == ButtonAction.Up) {
             if (mTool.SelectedShapes.Count > 0) {
-                mTool.SelectType = SelectType.Group | SelectType.Line | SelectType.Constructing;
+                mTool.SelectType = SelectType.Group | SelectType.Line | SelectType.Polyline | SelectType.Circle | SelectType.Bezier | SelectType.Hatching | SelectType.Constructing;
             } else {
-                mTool.SelectType = SelectType.Line | SelectType.Constructing;
+                mTool.SelectType = SelectType.Line | SelectType.Polyline | SelectType.Circle | SelectType.Bezier | SelectType.Hatching | SelectType.Constructing;
             }
         }
 

@@ -390,7 +390,9 @@ namespace Standard
         private string GetCoordinateString(CadPoint p)
         {
             CadPoint target = GetCoordinate(p);
-            return format.Convert(target.X) + ", " + format.Convert(target.Y);
+            // DimensionFormat.Convert gives a length without its sign.
+            string Signed(double v) => (v < 0 ? "-" : "") + format.Convert(v);
+            return Signed(target.X) + ", " + Signed(target.Y);
         }
 
         private CadPoint Normalize(CadPoint p)

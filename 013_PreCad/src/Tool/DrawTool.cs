@@ -597,7 +597,8 @@ namespace PreCad.Tool
             }
             return s switch
             {
-                ArcShape => kinds.HasFlag(SelectType.Arc),
+                // An arc is a kind of circle (ArcShape is a CircleShape): it passes under either.
+                ArcShape => kinds.HasFlag(SelectType.Arc) || kinds.HasFlag(SelectType.Circle),
                 CircleShape => kinds.HasFlag(SelectType.Circle),
                 LineShape => kinds.HasFlag(SelectType.Line),
                 PolylineShape => kinds.HasFlag(SelectType.Polyline),

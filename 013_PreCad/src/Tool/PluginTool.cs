@@ -25,6 +25,8 @@ namespace PreCad.Tool
         private readonly PluginDllInfo mPluginDllInfo;
         private string mStatusMessageSet = "";
         private string mStatusMessageSelect = "";
+        private bool mIsDialogOpened;
+        private bool mIsStepMoved;
 
         public PluginTool(IToolPlugin plugin, PluginDllInfo pluginDllInfo)
         {
@@ -131,6 +133,7 @@ namespace PreCad.Tool
 
         public override void OnProcessCountChanged(int oldValue, int newValue)
         {
+            mIsStepMoved = true;
             mPlugin.OnProcessCountChanged(oldValue, newValue);
         }
 
@@ -138,7 +141,9 @@ namespace PreCad.Tool
         /// While shapes are being picked the plug-in's OnRButtonUp takes the right button (005's
         /// copy tools end the selection with it). While points are being placed the release is a
         /// point of its own, ButtonAction.RButtonUp: a true result completes the operation like a
-        /// completing click; false leaves the context menu to open.
+        /// completing click. A false one still takes the release when the plug-in finished on it,
+        /// committing or dropping all its pending shapes (Bézier, spline, double line, area), or
+        /// opened a dialog (multi-line text); otherwise the context menu opens.
         /// </summary>
         internal override bool OnRButtonUp(CadPoint p, ModifierKey key)
         {
@@ -146,9 +151,11 @@ namespace PreCad.Tool
             {
                 return mPlugin.OnRButtonUp(p, key);
             }
+            var count = ModifyCommands.Count;
+            mIsDialogOpened = false;
             if (!SetPoint(p, ButtonAction.RButtonUp, key))
             {
-                return false;
+                return (count > 0 && ModifyCommands.Count == 0) || mIsDialogOpened;
             }
             UpdateShape();
             ResetProcess(false);
@@ -193,9 +200,13 @@ namespace PreCad.Tool
 
         /// <summary>
         /// A plug-in with its own cancel (IsCancelable) handles it: when it reports the cancel as
-        /// done, the host drops its pending state too, otherwise the tool stays as it is. Other
-        /// plug-ins get a Cancel point at the cursor (ButtonAction.Cancel), and a true result
-        /// finishes the operation like a completing click.
+        /// done, the host drops its pending state too, otherwise the tool stays as it is. While
+        /// points are placed, other plug-ins get a Cancel point at the cursor (ButtonAction.Cancel).
+        /// One that takes it ends its placement there and answers true: it goes back to picking
+        /// (ParaLineTool and RotateTool finish their line or turn) or moves its step on (OvalTool
+        /// skips to the end over fixed values), and the shape is committed. Any other answer, a
+        /// true one included (a tool complete at any point), commits nothing: DrawTool's cancel
+        /// steps back or starts over.
         /// </summary>
         protected override bool OnCommandCancel()
         {
@@ -209,13 +220,18 @@ namespace PreCad.Tool
                 }
                 return true;
             }
-            var p = Controller.CrossCursor.CurrentPoint.Copy();
-            if (SetPoint(p, ButtonAction.Cancel, ModifierKey.None))
+            if (!IsSelectMode)
             {
-                UpdateShape();
-                ResetProcess(false);
+                mIsStepMoved = false;
+                var p = Controller.CrossCursor.CurrentPoint.Copy();
+                if (SetPoint(p, ButtonAction.Cancel, ModifierKey.None) && (IsSelectMode || mIsStepMoved))
+                {
+                    UpdateShape();
+                    ResetProcess(false);
+                    return true;
+                }
             }
-            return true;
+            return base.OnCommandCancel();
         }
 
         protected override int NumHandle()
@@ -242,6 +258,7 @@ namespace PreCad.Tool
 
         public bool OpenDialog(Window w)
         {
+            mIsDialogOpened = true;
             return Controller.UIManager.ShowDialog(w);
         }
 
@@ -294,6 +311,16 @@ namespace PreCad.Tool
         #endregion
 
         #region IToolPluginHost
+        /// <summary>
+        /// A plug-in that commits its shapes itself (Bézier's finish) starts its next shape from
+        /// the first step, as after a completing click.
+        /// </summary>
+        void IToolPluginHost.UpdateShape()
+        {
+            UpdateShape();
+            ResetProcess(false);
+        }
+
         public CadLayer CurrentLayer => Controller.DocumentViewModel.CurrentLayer
             ?? throw new Exception($"{nameof(PluginTool)}: {nameof(CurrentLayer)}: value is null. Maybe document is not initialized.");
 
@@ -435,6 +462,7 @@ namespace PreCad.Tool
         /// </summary>
         public bool OpenShapePropertyDialog(CadShape shape)
         {
+            mIsDialogOpened = true;
             return Controller.UIManager.ShowShapePropertyDialog(shape);
         }
         #endregion

@@ -105,7 +105,8 @@ namespace PreCad.Tests.Hosts
 		/// <summary>
 		/// The right button's release (DrawController.OnRButtonUp -> PluginTool.OnRButtonUp): true when the tool
 		/// took it (no context menu). While picking, the plug-in's OnRButtonUp; while placing points, a
-		/// ButtonAction.RButtonUp point whose true result commits like a completing click.
+		/// ButtonAction.RButtonUp point whose true result commits like a completing click, and whose false one
+		/// is taken when the plug-in committed or dropped all its pending shapes or opened a dialog.
 		/// </summary>
 		public bool RightClick(CadPoint p)
 		{
@@ -113,9 +114,11 @@ namespace PreCad.Tests.Hosts
 			{
 				return OnRButtonUp(p, ModifierKey.None);
 			}
+			var count = ModifyCommands.Count;
+			mIsDialogOpened = false;
 			if (!SetPoint(p, ButtonAction.RButtonUp, ModifierKey.None))
 			{
-				return false;
+				return (count > 0 && ModifyCommands.Count == 0) || mIsDialogOpened;
 			}
 			UpdateShape();
 			ResetProcess(false);
@@ -187,8 +190,9 @@ namespace PreCad.Tests.Hosts
 
 		/// <summary>
 		/// The cancel command (EditCancel, Esc) as PluginTool.OnCommandCancel runs it with the cursor at p: a
-		/// plug-in with IsCancelable handles it (true from OnCancel drops the pending work); another gets a
-		/// ButtonAction.Cancel point, and true commits like a completing click.
+		/// plug-in with IsCancelable handles it (true from OnCancel drops the pending work); while points are
+		/// placed another gets a ButtonAction.Cancel point, and true commits when the plug-in went back to picking
+		/// or moved its step. Otherwise DrawTool's cancel: a step back, or at the first step a restart.
 		/// </summary>
 		public void Cancel(CadPoint p)
 		{
@@ -201,11 +205,23 @@ namespace PreCad.Tests.Hosts
 				}
 				return;
 			}
-			if (SetPoint(p, ButtonAction.Cancel, ModifierKey.None))
+			if (!IsSelectMode)
 			{
-				UpdateShape();
-				ResetProcess(false);
+				mIsStepMoved = false;
+				if (SetPoint(p, ButtonAction.Cancel, ModifierKey.None) && (IsSelectMode || mIsStepMoved))
+				{
+					UpdateShape();
+					ResetProcess(false);
+					return;
+				}
 			}
+			if (ProcessCount > 0 && !IsSelectMode)
+			{
+				ProcessCount--;
+				return;
+			}
+			Restart();
+			Plugin.OnActivated();
 		}
 
 		/// <summary>
@@ -338,8 +354,20 @@ namespace PreCad.Tests.Hosts
 		public new CadPoint PaperToDoc(CadPoint p, bool enableUnit = true) => new(PaperToDoc(p.X), PaperToDoc(p.Y));
 
 		/// <summary>
+		/// Notes a step moved, as PluginTool does for its cancel.
+		/// </summary>
+		public override void OnProcessCountChanged(int oldValue, int newValue)
+		{
+			mIsStepMoved = true;
+			base.OnProcessCountChanged(oldValue, newValue);
+		}
+
+		private bool mIsStepMoved;
+
+		/// <summary>
 		/// Commits ModifyCommands to the current sheet as the commands' DoUpdate does through DrawController
-		/// (AddShape skips an invalid shape; a layer named by NewShapeLayerNameCommand is made when missing).
+		/// (AddShape skips an invalid shape; a layer named by NewShapeLayerNameCommand is made when missing), then,
+		/// as PluginTool's IToolPluginHost.UpdateShape, starts the tool over from its first step.
 		/// </summary>
 		public new void UpdateShape()
 		{
@@ -389,7 +417,7 @@ namespace PreCad.Tests.Hosts
 						throw new NotSupportedException(command.GetType().Name);
 				}
 			}
-			ModifyCommands.Clear();
+			ResetProcess(false);
 		}
 		#endregion
 
@@ -412,7 +440,13 @@ namespace PreCad.Tests.Hosts
 		/// </summary>
 		public Func<CadShape, bool>? ShapePropertyDialog { get; set; }
 
-		public new bool OpenShapePropertyDialog(CadShape shape) => ShapePropertyDialog?.Invoke(shape) ?? false;
+		public new bool OpenShapePropertyDialog(CadShape shape)
+		{
+			mIsDialogOpened = true;
+			return ShapePropertyDialog?.Invoke(shape) ?? false;
+		}
+
+		private bool mIsDialogOpened;
 
 		public new void SetErrorMessage(string message) => Messages.Add(message);
 
