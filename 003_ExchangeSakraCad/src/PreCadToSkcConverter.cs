@@ -494,7 +494,7 @@ namespace ExchangeSakraCad
                 arrow.ArrowType == ArrowType.UnfilledArrow ? new SkcArrowAttribute(2, s / 3) :
                 arrow.ArrowType == ArrowType.FilledCircle ? new SkcArrowAttribute(3, s) :
                 arrow.ArrowType == ArrowType.Box ? new SkcArrowAttribute(4, s) :
-                arrow.ArrowType == ArrowType.UnfilledArrow ? new SkcArrowAttribute(5, s) :
+                arrow.ArrowType == ArrowType.Slash ? new SkcArrowAttribute(5, s) :
                 arrow.ArrowType == ArrowType.FilledArrow ? new SkcArrowAttribute(6, s / 3) :
                 arrow.ArrowType == ArrowType.Circle ? new SkcArrowAttribute(7, s) :
                 new SkcArrowAttribute(0, 3);

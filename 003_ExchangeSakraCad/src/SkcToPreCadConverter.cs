@@ -667,10 +667,10 @@ namespace ExchangeSakraCad
                 1 => new ArrowStyle(ArrowType.OpenArrow, size),
                 2 => new ArrowStyle(ArrowType.UnfilledArrow, size),
                 3 => new ArrowStyle(ArrowType.FilledCircle, size),
-                4 => new ArrowStyle(ArrowType.FilledCircle, size),
+                4 => new ArrowStyle(ArrowType.Box, size),
                 5 => new ArrowStyle(ArrowType.Slash, 0.75F),
                 6 => new ArrowStyle(ArrowType.FilledArrow, size),
-                7 => new ArrowStyle(ArrowType.OpenArrow, size),
+                7 => new ArrowStyle(ArrowType.Circle, size),
                 _ => new ArrowStyle(ArrowType.None, 3.0F)
             };
         }

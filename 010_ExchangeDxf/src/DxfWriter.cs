@@ -675,6 +675,10 @@ namespace ExchangeDxf
 					WriteCircle(tw, x, layer, d);
 					break;
 
+				case TextShape x when x.Text.Contains('\n') || x.Text.Contains('\r'):
+					WriteMText(tw, x, layer, d);
+					break;
+
 				case TextShape x:
 					WriteText(tw, x, layer, d);
 					break;
@@ -1067,6 +1071,29 @@ namespace ExchangeDxf
 			WriteSubClass(tw, "AcDbText");
 			if (vjust > 0)
 				WriteTag(tw, 73, vjust);
+		}
+
+		/// <summary>
+		/// A text of several lines is one MTEXT (a TEXT value holds one line), as DxfReader reads it
+		/// back: the lines joined by \P, the point at the basis (attachment 71, numbered from the top
+		/// row), the direction of the angle (11), and the slant and width scale as \Q and \W.
+		/// </summary>
+		void WriteMText(TextWriter tw, TextShape shape, CadLayer layer, DrawContext d)
+		{
+			var col = GetDXFTextColor(shape, layer);
+			if (col < 0)
+				return;
+			StartEntity(tw, "MTEXT", layer, mHandleModelSpace);
+			WriteColorIndex(tw, col);
+			WriteSubClass(tw, "AcDbMText");
+			WriteTag(tw, 10, ConvertPoint(shape.P0));
+			WriteTag(tw, 40, ConvertLength(shape.TextStyle.FontHeight));
+			var b = (int)shape.Basis;
+			WriteTag(tw, 71, (2 - b / 3) * 3 + b % 3 + 1);
+			var text = ShapeHelper.ConvertToPrintText(d, shape.Text).Replace("\\", "\\\\").Replace("{", "\\{").Replace("}", "\\}");
+			var format = FormattableString.Invariant($"\\Q{shape.TextStyle.FontSlantAngle};\\W{shape.TextStyle.FontWidthScale};");
+			WriteTag(tw, 1, format + text.Replace("\r\n", "\n").Replace('\r', '\n').Replace("\n", "\\P"));
+			WriteTag(tw, 11, CadPoint.Pole(shape.Angle.DegToRad()));
 		}
 
 		/// <summary>

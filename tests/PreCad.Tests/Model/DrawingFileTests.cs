@@ -59,5 +59,33 @@ namespace PreCad.Tests.Model
 				pm.ClearAllPages();
 			}
 		}
+
+		[Fact]
+		public void ConstructionLinesKeepTheirOwnLineType()
+		{
+			var pm = new PageManager();
+			try
+			{
+				pm.NewDocument();
+				var first = pm.AddNewPage();
+				var second = pm.AddNewPage();
+				pm.CurrentPage = first;
+				var lines = new[] { (LineTypeManager.LineTypeCenter, false), (LineTypeManager.LineTypeDot, true), (LineTypeManager.LineTypeDashed, true) };
+				foreach (var (type, construction) in lines)
+				{
+					pm.Sheets[0].GetShapes(pm.Layers[0]).Add(new LineShape { P1 = new CadPoint(10, 0), LineStyle = new LineStyle { LineType = type, IsConstruction = construction } });
+				}
+				first.IsDirty = true;
+				pm.CurrentPage = second;
+				pm.CurrentPage = first;
+
+				var back = pm.Sheets[0].GetShapes(pm.Layers[0]).Cast<LineShape>().Select(l => (l.LineStyle.LineType.Name, l.LineStyle.IsConstruction));
+				Assert.Equal(lines.Select(l => (l.Item1.Name, l.Item2)), back);
+			}
+			finally
+			{
+				pm.ClearAllPages();
+			}
+		}
 	}
 }

@@ -325,6 +325,30 @@ namespace PreCad.Tests.Plugins
 			Assert.Equal(("Hello", 5f, 0.0, -60.0), (readText.Text, readText.TextStyle.FontHeight, Math.Round(readText.P0.X, 9), Math.Round(readText.P0.Y, 9)));
 		}
 
+		[Fact]
+		public void TextOfTwoLinesIsSavedAsOneMTextAndTheShapeAfterItStays()
+		{
+			using var scope = new DocumentScope();
+			using var dir = new TempDir();
+			var pm = scope.Document.PageManager;
+			var (baseLayer, _) = CreateDrawing(pm, 1);
+			var shapes = pm.Sheets[0].GetShapes(baseLayer);
+			var text = new TextShape { Text = "AB\nCD", P0 = new CadPoint(10, 20), Basis = ShapeBasis.TopLeft, Angle = 30 };
+			text.TextStyle.FontHeight = 5;
+			shapes.Add(text);
+			shapes.Add(new LineShape { P0 = new CadPoint(0, 0), P1 = new CadPoint(30, 40) });
+			var path = dir["text.dxf"];
+
+			Save(path);
+			var back = ShapesOf(Open(path), "Base");
+
+			Assert.Equal(new[] { "T", "L" }, back.Select(s => s.ShortName));
+			var readText = (TextShape)back[0];
+			Assert.Equal(("AB\nCD", ShapeBasis.TopLeft, 30.0, 5f, 10.0, 20.0), (readText.Text, readText.Basis, Math.Round(readText.Angle, 9),
+				readText.TextStyle.FontHeight, Math.Round(readText.P0.X, 9), Math.Round(readText.P0.Y, 9)));
+			Assert.True(CadPoint.PointEQ(((LineShape)back[1]).P1, new CadPoint(30, 40)));
+		}
+
 		/// <summary>
 		/// The header, the layer table with layer "0" only, and ENTITIES holding the given records.
 		/// </summary>

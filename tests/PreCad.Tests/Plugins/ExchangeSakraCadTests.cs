@@ -286,6 +286,26 @@ namespace PreCad.Tests.Plugins
 		}
 
 		[Fact]
+		public void EveryArrowTypeOfSakraCadComesBack()
+		{
+			using var scope = new DocumentScope();
+			using var dir = new TempDir();
+			var pm = scope.Document.PageManager;
+			var (baseLayer, main) = CreateDrawing(pm);
+			// SakraCad has no filled box and no integral sign.
+			var types = new[] { ArrowType.None, ArrowType.OpenArrow, ArrowType.UnfilledArrow, ArrowType.FilledArrow, ArrowType.Circle, ArrowType.FilledCircle, ArrowType.Box, ArrowType.Slash };
+			foreach (var type in types)
+			{
+				main.GetShapes(baseLayer).Add(new LineShape { P1 = new CadPoint(10, 0), EndArrowStyle = new ArrowStyle(type, 3f) });
+			}
+			var path = dir["arrows.skc"];
+
+			Save(path);
+
+			Assert.Equal(types, ShapesOf(Open(path), "Main", "Base").Cast<LineShape>().Select(l => l.EndArrowStyle.ArrowType));
+		}
+
+		[Fact]
 		public void ColoursAreBgrWithMarksForNoColourAndConstructionLines()
 		{
 			using var scope = new DocumentScope();

@@ -217,7 +217,8 @@ namespace PreCad.Shape.Style
         //
         // ls(c(0xFF000000) w(0.25) t("dashed") f(0))
         // Colour, width and type each take the label %l when they follow the layer; the type takes
-        // %c for a construction line. "f" carries only the flag bits that the other tags do not.
+        // %c and its name for a construction line (t(%c "dotted")). "f" carries only the flag bits
+        // that the other tags do not.
 
         internal override void Write(ParSerializeWriter w, string tag) => Write(w, tag, DefaultStyle);
 
@@ -317,7 +318,7 @@ namespace PreCad.Shape.Style
         }
 
         /// <summary>
-        /// Reads a line type name, %l (by layer) or %c (construction). An unknown name falls back
+        /// Reads a line type name, %l (by layer) or %c (construction) and its name. An unknown name falls back
         /// to solid, as ShapeAttribute does.
         /// </summary>
         internal void ReadType(ParSerializeReader r)
@@ -327,6 +328,10 @@ namespace PreCad.Shape.Style
                 {
                     IsTypeByLayer = x == "%l";
                     IsConstruction = x == "%c";
+                    if (IsConstruction && r.Check(Tokenizer.TokenKind.String))
+                    {
+                        LineType = LineTypeManager.GetLineType(r.ReadString()) ?? LineTypeManager.LineTypeSolid;
+                    }
                 },
                 x =>
                 {
@@ -343,7 +348,7 @@ namespace PreCad.Shape.Style
         private string GetTypeParam()
         {
             if (IsTypeByLayer) return "%l";
-            if (IsConstruction) return "%c";
+            if (IsConstruction) return "%c " + ParSerializeWriter.StringToParam(LineType.Name);
             return ParSerializeWriter.StringToParam(LineType.Name);
         }
 
@@ -366,12 +371,12 @@ namespace PreCad.Shape.Style
         }
 
         /// <summary>
-        /// Only a plain line type is written by name, so the name counts only then.
+        /// A by-layer line type is written without its name, so the name counts only otherwise.
         /// </summary>
         private bool IsTypeEqual(LineStyle other)
         {
             int field = Flag & STYLE_LINETYPE_MASK;
-            return field == (other.Flag & STYLE_LINETYPE_MASK) && (field != 0 || LineType?.Name == other.LineType?.Name);
+            return field == (other.Flag & STYLE_LINETYPE_MASK) && (field == STYLE_LINETYPE_BYLAYER || LineType?.Name == other.LineType?.Name);
         }
 
         public override bool Equals(object? obj)
