@@ -645,7 +645,10 @@ namespace PreCad.Tool
             menus.Add(new ContextCommandMenuItem("EditDelete", Resources.Menu_Edit_Delete, Resources.ToolTip_EditDelete));
             menus.Add(new ContextCheckableMenuItem("Select::ConnectedLine", Resources.Menu_Select_ConnectedLinesSelectMode,
                 () => State.IsConnectedLineModeEnable, Resources.ToolTip_ConnectedLinesSelectMode, true));
+            menus.Add(new ContextCommandMenuItem(FindReplaceCommand, Resources.Menu_Select_FindReplace, Resources.ToolTip_SelectSearchReplace));
         }
+
+        private const string FindReplaceCommand = "Select::FindReplace";
 
         internal override bool OnCommand(string cmd, bool checkOnly)
         {
@@ -654,6 +657,16 @@ namespace PreCad.Tool
                 if (!checkOnly)
                 {
                     State.SelectMode ^= flag;
+                }
+                return true;
+            }
+            if (cmd == FindReplaceCommand)
+            {
+                if (!checkOnly)
+                {
+                    // The panel takes the option panel, which the select tool has to itself.
+                    DrawController.ClearOptionItems();
+                    DrawController.AddOptionItem(new UI.ToolControl.OptionItemControl("TextSearch", new UI.ToolControl.TextSearchPanel(DrawController), true));
                 }
                 return true;
             }

@@ -1094,6 +1094,9 @@ namespace PreCad.ViewModel
                 ["ViewFullScreenCrossCursor"] = (() => true, () => IsFullScreenCrossCursor = !IsFullScreenCrossCursor),
                 ["ViewPrintArea"] = (() => true, () => IsPrintAreaON = !IsPrintAreaON),
                 ["ViewOptions"] = (() => true, OpenSettings),
+
+                // ツール
+                ["ToolShortcut"] = (() => true, OpenShortcutSettings),
             };
         }
 
@@ -1208,6 +1211,17 @@ namespace PreCad.ViewModel
             InvalidateProperty();
             UIManager.InvalidateUI();
             InvalidateView(true);
+        }
+
+        /// <summary>
+        /// ショートカットキーの設定。OKならウィンドウのキー割り当てを作り直す。
+        /// </summary>
+        private void OpenShortcutSettings()
+        {
+            if (UIManager.ShowDialog(new UI.Dialog.ShortcutDialog()))
+            {
+                UIManager.UpdateShortcut(mCurrentTool.ToolID);
+            }
         }
 
         /// <summary>
