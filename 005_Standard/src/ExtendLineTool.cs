@@ -11,6 +11,12 @@ public class ExtendLineTool : IToolPlugin
 {
     private IToolPluginHost mTool;
 
+    /// <summary>
+    /// The kinds that IsShapeSelectable takes (an arc passes as a circle), construction lines
+    /// included.
+    /// </summary>
+    private const SelectType Kinds = SelectType.Line | SelectType.Polyline | SelectType.Circle | SelectType.Bezier | SelectType.Hatching | SelectType.Constructing;
+
     public string Name => GetType().Name;
 
     public string DisplayName => Properties.Resources.ToolName_ExtendLine;
@@ -34,7 +40,7 @@ public class ExtendLineTool : IToolPlugin
     {
         mTool.SetStatusMessage("", Properties.Resources.ToolStatusMessage_ExtendLine_Sel);
         mTool.IsSelectMode = true;
-        mTool.SelectType = SelectType.Line | SelectType.Polyline | SelectType.Circle | SelectType.Bezier | SelectType.Hatching | SelectType.Constructing;
+        mTool.SelectType = Kinds;
     }
 
     public bool IsShapeSelectable(CadShape shape)
@@ -50,9 +56,9 @@ public class ExtendLineTool : IToolPlugin
     {
         if (buttonAction == ButtonAction.Up) {
             if (mTool.SelectedShapes.Count > 0) {
-                mTool.SelectType = SelectType.Group | SelectType.Line | SelectType.Polyline | SelectType.Circle | SelectType.Bezier | SelectType.Hatching | SelectType.Constructing;
+                mTool.SelectType = SelectType.Group | Kinds;
             } else {
-                mTool.SelectType = SelectType.Line | SelectType.Polyline | SelectType.Circle | SelectType.Bezier | SelectType.Hatching | SelectType.Constructing;
+                mTool.SelectType = Kinds;
             }
         }
 

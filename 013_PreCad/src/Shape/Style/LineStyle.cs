@@ -318,8 +318,8 @@ namespace PreCad.Shape.Style
         }
 
         /// <summary>
-        /// Reads a line type name, %l (by layer) or %c (construction) and its name. An unknown name falls back
-        /// to solid, as ShapeAttribute does.
+        /// Reads a line type name, %l (by layer) or %c (construction) and its name. An unknown
+        /// name falls back to solid, as ShapeAttribute does.
         /// </summary>
         internal void ReadType(ParSerializeReader r)
         {
