@@ -452,6 +452,7 @@ namespace ExchangeSakraCad
                                 stream.Write(fh, 0, fh.Length);
                                 stream.Write(ih, 0, ih.Length);
                                 stream.Write(ib, 0, ib.Length);
+                                stream.Position = 0;
 
                                 image.Width = SkcToPreCad(bitmapShape.Width);
                                 image.Height = SkcToPreCad(bitmapShape.Height);
