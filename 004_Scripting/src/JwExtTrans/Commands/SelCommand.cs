@@ -122,7 +122,7 @@ namespace Scripting.JwExtTrans.Commands {
                         break;
                     }
                 }
-                if(!found) {
+                if(!found && mShapePositionList.FindIndex(sp=>sp.Shape == hs.Shape) < 0) {
                     // Store the hit position of each shape that was not in the snapshot; earlier
                     // selections are left out.
                     mShapePositionList.Add(hs.Hit);
