@@ -444,6 +444,10 @@ namespace Scripting.JwExtTrans
                                     {
                                         itemList.Add(cmd_str.Substring(index, nextIndex - index));
                                     }
+                                    else
+                                    {
+                                        break;
+                                    }
                                     index = nextIndex + 1;
                                 }
                                 if (itemList.Count <= 0)
@@ -720,6 +724,10 @@ namespace Scripting.JwExtTrans
                 if (start >= 0)
                 {
                     var cmd = General.SubString(line, start);
+                    if (cmd.Length == 0)
+                    {
+                        continue;
+                    }
                     if (cmd[0] == 'e')
                     {
                         return false;
@@ -769,6 +777,10 @@ namespace Scripting.JwExtTrans
                 if (start >= 0)
                 {
                     var cmd = General.SubString(line, start);
+                    if (cmd.Length == 0)
+                    {
+                        continue;
+                    }
                     if (cmd[0] == 'e')
                     {
                         break;
@@ -797,8 +809,8 @@ namespace Scripting.JwExtTrans
             if (endLine > 0)
             {
                 mLineNumber = endLine;
-                SkipLine();
             }
+            SkipLine();
         }
 
         private void SkipToLabel(int label)
@@ -817,6 +829,10 @@ namespace Scripting.JwExtTrans
                 if (start >= 0)
                 {
                     var cmd = General.SubString(line, start);
+                    if (cmd.Length == 0)
+                    {
+                        continue;
+                    }
                     // Labels are ":" followed by one digit, so only labels 0 to 9 can be reached.
                     if (cmd[0] == ':')
                     {
