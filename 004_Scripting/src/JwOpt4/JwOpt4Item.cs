@@ -782,6 +782,7 @@ namespace Scripting.JwOpt4
                 cs.P0.Set(p0);
                 cs.Radius = radius;
                 cs.Flatness = flat;
+                cs.Rotate(p0, angle);
                 circle = cs;
             }
             else
@@ -796,7 +797,7 @@ namespace Scripting.JwOpt4
                 {
                     arc.SweepAngle += 360;
                 }
-                // Only arcs are rotated, so for a full circle the rotation angle is ignored.
+                // Arcs and full circles are both rotated about the center by the rotation angle.
                 arc.Rotate(p0, angle);
                 circle = arc;
             }
