@@ -88,6 +88,8 @@ namespace Standard
             // example, foot (0,0), cursor (0,10), radius 50 gives centre (0,50).
             if (mRadius.IsChecked)
             {
+                if (CadPoint.PointEQ(p, cp.P))
+                    dp = (src.P1 - src.P0).RotatePoint(Math.PI * 0.5);
                 dp.Unit();
                 dst.Radius = mTool.DocToPaper(mRadius, true);
                 dp.Magnify(dst.Radius);
