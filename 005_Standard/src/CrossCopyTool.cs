@@ -96,11 +96,11 @@ namespace Standard
         private void Copy()
         {
             var ps = new List<CadPoint>();
-            // Both ordered pairs of each two shapes are tested, so an intersection may be found
-            // twice and copied twice.
+            // Each pair of two shapes is tested once, so an intersection is found
+            // and copied once.
             for (int j = 0; j < mTool.SelectedShapes.Count; j++)
             {
-                for (int i = 0; i < mTool.SelectedShapes.Count; i++)
+                for (int i = j + 1; i < mTool.SelectedShapes.Count; i++)
                 {
                     if (i != j)
                     {

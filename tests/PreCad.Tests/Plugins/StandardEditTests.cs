@@ -176,11 +176,8 @@ namespace PreCad.Tests.Plugins
 			t.Pick(h, P(15, 5));
 			Assert.True(t.Host.RightClick(P(15, 5)));
 
-			// The crossing is found from both lines, so it gets two copies; without Copy the first moves
-			// the source there.
-			var centres = t.Shapes.OfType<CircleShape>().Select(c => c.P0).ToList();
-			Assert.Equal(2, centres.Count);
-			Assert.All(centres, c => Near(P(10, 5), c));
+			// The crossing is found once, so it gets one copy; without Copy it moves the source there.
+			Near(P(10, 5), Assert.Single(t.Shapes.OfType<CircleShape>()).P0);
 		}
 
 		[Fact]
