@@ -384,6 +384,8 @@ namespace Standard
                 if (pp.Count == 2)
                 {
                     var s1 = new LineShape();
+                    if (s0 is LineShape ls0) { s1.LineStyle.Set(ls0.LineStyle); }
+                    else if (s0 is PolylineShape ps0) { s1.LineStyle.Set(ps0.LineStyle); }
                     s1.P0.Set(pp[0]);
                     s1.P1.Set(pp[1]);
                     mTool.ModifyCommands.Add(new ModifyShapeCommand(ss, s1));
@@ -391,6 +393,8 @@ namespace Standard
                 else
                 {
                     var s1 = new PolylineShape();
+                    if (s0 is LineShape ls0) { s1.LineStyle.Set(ls0.LineStyle); }
+                    else if (s0 is PolylineShape ps0) { s1.LineStyle.Set(ps0.LineStyle); }
                     s1.AddPoints(PolylineHelper.CopyPoints(pp));
                     mTool.ModifyCommands.Add(new ModifyShapeCommand(ss, s1));
                 }
