@@ -241,7 +241,8 @@ namespace Standard
 
                     work = newWork;
                 }
-                dst.AddRange(work);
+                if (ps.Count > 0)
+                    dst.AddRange(work);
             }
         }
 
