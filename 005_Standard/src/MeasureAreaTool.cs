@@ -191,7 +191,7 @@ namespace Standard
         private void OnFinish()
         {
             var shape = GetPolylineShape();
-            if (shape == null)
+            if (shape == null || isFinished)
             {
                 return;
             }
