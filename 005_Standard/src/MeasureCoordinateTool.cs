@@ -180,10 +180,12 @@ namespace Standard
                 if(mReferenceType!= dialog.ReferenceType)
                 {
                     mTool.ResetProcess(true);
+                    mPoints.Clear();
                     mReferenceType = dialog.ReferenceType;
                 }
 
                 ClearValue();
+                UpdateMemo();
                 UpdateOptionInfo();
             }
         }
