@@ -61,6 +61,7 @@ namespace Standard
                     mText.Value = shape.Text;
                     mBasis.Value = (int)shape.Basis;
                     mFrameMode.Value = (int)shape.FrameMode;
+                    return true;
                 }
             }
 
