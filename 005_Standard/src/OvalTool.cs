@@ -147,7 +147,7 @@ namespace Standard
                     break;
 
                 case 3:
-                    shape.Angle = (shape.P0 - mP[3]).GetAngle360();
+                    shape.Angle = (mP[3] - shape.P0).GetAngle360();
                     break;
             }
 
