@@ -110,8 +110,8 @@ namespace Standard
                 }
             }
 
-            // Cancel on the second step finishes the line and goes back to choosing a line.
-            if (mTool!.ProcessCount == 1 && (buttonAction == ButtonAction.Cancel))
+            // A click or cancel on the second step finishes the line and goes back to choosing a line.
+            if (mTool!.ProcessCount == 1 && (buttonAction == ButtonAction.Up || buttonAction == ButtonAction.Cancel))
             {
                 mTool!.IsSelectMode = true;
                 mTool!.SelectedShapes.Clear();
