@@ -440,6 +440,7 @@ namespace ExchangeSfc
                     diameter.EnableAutoDimension = false;
                     SetTextColor(diameter, diameterDim.Color);
                 }
+                diameter.EnableAutoDimension = false;
                 dimStyle.StartArrowStyle.ArrowType = ConvertArrow(diameterDim.Arr1Code1, diameterDim.Arr1Code2, diameterDim.Arr1R).type;
                 dimStyle.StartArrowStyle.Size = ConvertArrow(diameterDim.Arr1Code1, diameterDim.Arr1Code2, diameterDim.Arr1R).size;
                 dimStyle.EndArrowStyle.ArrowType = ConvertArrow(diameterDim.Arr2Code1, diameterDim.Arr2Code2, diameterDim.Arr2R).type;
@@ -497,7 +498,7 @@ namespace ExchangeSfc
                         tvec.X += tmpText.Width / 2;
                         break;
                     case 6:
-                        tvec.Y += tmpText.Height / 2;
+                        tvec.X -= tmpText.Width / 2;
                         break;
                     case 7:
                         tvec.X += tmpText.Width / 2;
