@@ -137,9 +137,16 @@ namespace CncHobby
                 {
                     // A file that does not deserialize to a MillingParameter leaves the current
                     // settings unchanged.
-                    if (serializer.Deserialize(sr) is MillingParameter param)
+                    try
                     {
-                        SetMillingParameter(param);
+                        if (serializer.Deserialize(sr) is MillingParameter param)
+                        {
+                            SetMillingParameter(param);
+                        }
+                    }
+                    catch (InvalidOperationException ex)
+                    {
+                        mTool.ShowErrorDialog(ex);
                     }
                 }
             }
@@ -239,7 +246,9 @@ namespace CncHobby
                 // full depth if needed. Example: depth 3, layer 0.7, first 0.2, last 0.1 gives
                 // 0.2, 0.9, 1.6, 2.3, then 2.9 and 3.0.
                 double zLast = depth - lastLayerThickness;
-                // A LayerDepth of zero or less makes this loop never end.
+                // A LayerDepth of zero or less would make this loop never end, so it is refused.
+                if (param.LayerDepth <= 0)
+                    throw new ArgumentOutOfRangeException(nameof(param), "LayerDepth must be greater than zero.");
                 for (; z <= zLast; z += param.LayerDepth)
                 {
                     Plot(sw, plotter, z, shapes);
