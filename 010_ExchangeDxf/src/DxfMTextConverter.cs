@@ -107,6 +107,11 @@ namespace ExchangeDxf {
 		/// </summary>
 		/// <param name="s">MTEXT の文字列</param>
 		private void ParseFormat( string s ) {
+			if( mPos >= s.Length ) {
+				// 文字列の末尾の \ はそのまま追加
+				mSB.Append( '\\' );
+				return;
+			}
 			char c = s[ mPos ];
 			switch( c ) {
 			case '\\':
