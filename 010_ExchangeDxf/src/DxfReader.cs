@@ -704,8 +704,15 @@ namespace ExchangeDxf
                     {
                         if (Param == "VERTEX")
                         {
+                            var polylineValues = new Dictionary<int, string>(mValueMap);
                             (Code, Param) = ParseValues(reader);
                             mPointList.Add(GetDXFPoint(0));
+                            mValueMap.Clear();
+                            foreach (var pair in polylineValues)
+                            {
+                                mValueMap[pair.Key] = pair.Value;
+                            }
+
                             continue;
                         }
                         else if (Param == "SEQEND")
@@ -784,8 +791,15 @@ namespace ExchangeDxf
                     {
                         if (Param == "VERTEX")
                         {
+                            var polylineValues = new Dictionary<int, string>(mValueMap);
                             (Code, Param) = ParseValues(reader);
                             mPointList.Add(GetDXFPoint(0));
+                            mValueMap.Clear();
+                            foreach (var pair in polylineValues)
+                            {
+                                mValueMap[pair.Key] = pair.Value;
+                            }
+
                             continue;
                         }
                         else if (Param == "SEQEND")
@@ -1570,7 +1584,7 @@ namespace ExchangeDxf
                     mBlockMap[blockName] = new DxfBlockShapeEntity();
 
                     // DXFブロック図形を作って返却する
-                    DxfBlockShape child = new(GetDXFPoint(0), GetDXFMagnifyX(), GetDXFMagnifyY(), GetDXFAngle(0), lspen.Color, lspen.LineType, lspen.Width, mBlockMap[GetDXFTagString()]);
+                    DxfBlockShape child = new(GetDXFPoint(0), 1, 1, 0, lspen.Color, lspen.LineType, lspen.Width, mBlockMap[GetDXFTagString()]);
                     return new DxfShapeLayerPair(child, layer, flag);
                 }
                 else
