@@ -116,7 +116,7 @@ namespace ExchangeDxf
 			mScale = sheet.GetScale();
 			mOrigin = new CadPoint(mHost.PaperSize.GetSize().Width / 2, mHost.PaperSize.GetSize().Height / 2);
 
-			// In UTF-8 mode every handle comes from the running counter, but $HANDSEED in the
+			// In UTF-8 mode the handles come from the running counter, but $HANDSEED in the
 			// header needs the next free handle before any table is written. This first pass into
 			// Stream.Null only advances the counter to its final value. Its text is thrown away.
 			if (mIsUtf8)
@@ -496,6 +496,10 @@ namespace ExchangeDxf
 
 			WriteTag(tw, 70, 2);
 
+			// The two space records take the fixed handles that blocks and entities name as their
+			// owner; the counter then goes on where it was.
+			var nextHandle = mTableHandle;
+			mTableHandle = mHandleModelSpace;
 			StartTableRecord(tw, "BLOCK_RECORD", "*Model_Space", handle, "AcDbBlockTableRecord");
 			{
 				WriteTag(tw, 340, 0x0A);
@@ -504,6 +508,7 @@ namespace ExchangeDxf
 				WriteTag(tw, 281, 0);
 			}
 
+			mTableHandle = mHandlePaperSpace;
 			StartTableRecord(tw, "BLOCK_RECORD", "*Paper_Space", handle, "AcDbBlockTableRecord");
 			{
 				WriteTag(tw, 340, 0x0A);
@@ -511,6 +516,7 @@ namespace ExchangeDxf
 				WriteTag(tw, 280, 1);
 				WriteTag(tw, 281, 0);
 			}
+			mTableHandle = nextHandle;
 
 			WriteTag(tw, 0, "ENDTAB");
 		}
@@ -899,6 +905,10 @@ namespace ExchangeDxf
 				sa = sa.NormalizeAngle360();
 				var ea = sa + shape.SweepAngle;
 				ea = ea.NormalizeAngle360();
+				if (shape.SweepAngle < 0)
+				{
+					(sa, ea) = (ea, sa);
+				}
 
 				WriteSubClass(tw, "AcDbArc");
 				WriteTag(tw, 50, sa);
@@ -932,8 +942,6 @@ namespace ExchangeDxf
 
             	WriteTag(tw, 11, ap);
 				WriteTag(tw, 40, fp);
-				WriteTag(tw, 41, 0.0);
-				WriteTag(tw, 42, Math.PI * 2);
 			}
 			else
 			{
@@ -947,7 +955,7 @@ namespace ExchangeDxf
 				// Parameters are measured from the major axis, so they shift by 90 degrees when
 				// the axes were swapped. A negative sweep is swapped so the range runs upward:
 				// StartAngle 30, SweepAngle -60 gives -30 to 30 degrees.
-				double ka = ar ? 90 : 0;
+				double ka = ar ? -90 : 0;
 
 				double startA = sa.StartAngle + ka;
 				double endA = startA + sa.SweepAngle;
