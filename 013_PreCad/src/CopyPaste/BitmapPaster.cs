@@ -81,8 +81,9 @@ namespace PreCad.CopyPaste
 
                     // The first four DIB bytes are the info header size (little-endian). Pixel
                     // data starts after the file header and the info header, e.g. 14 + 40 = 54.
-                    // Any colour table that follows the info header is not counted in this sum.
-                    int bmpDataOffset = 14 + bytes[0] + (bytes[1] << 8) + (bytes[2] << 16) + (bytes[3] << 24);
+                    // Any bit-field masks and colour table that follow the info header are added too.
+                    int bmpDataOffset = 14 + bytes[0] + (bytes[1] << 8) + (bytes[2] << 16) + (bytes[3] << 24)
+                        + DibMasksAndColorTableSize(bytes);
                     stream.WriteByte((byte)((bmpDataOffset >> 0 * 8) & 0xff));
                     stream.WriteByte((byte)((bmpDataOffset >> 1 * 8) & 0xff));
                     stream.WriteByte((byte)((bmpDataOffset >> 2 * 8) & 0xff));
@@ -114,6 +115,27 @@ namespace PreCad.CopyPaste
                 dc.CurrentTool = tool;
                 tool.PasteImage(image);
             }
+        }
+
+        /// <summary>
+        /// Returns the number of bytes between the DIB info header and the pixel data.
+        /// </summary>
+        private static int DibMasksAndColorTableSize(byte[] dib)
+        {
+            int headerSize = System.BitConverter.ToInt32(dib, 0);
+            if (headerSize == 12)
+            {
+                int coreBits = System.BitConverter.ToUInt16(dib, 10);
+                return coreBits <= 8 ? 3 * (1 << coreBits) : 0;
+            }
+            int bitCount = System.BitConverter.ToUInt16(dib, 14);
+            int compression = System.BitConverter.ToInt32(dib, 16);
+            int clrUsed = System.BitConverter.ToInt32(dib, 32);
+            int size = 0;
+            if (headerSize == 40 && compression == 3) size += 12;
+            else if (headerSize == 40 && compression == 6) size += 16;
+            if (clrUsed == 0 && bitCount > 0 && bitCount <= 8) clrUsed = 1 << bitCount;
+            return size + clrUsed * 4;
         }
     }
 }
