@@ -141,18 +141,19 @@ namespace PreCad.Plugin
         /// <returns></returns>
         public static ModuleSetting GetModuleSetting(PluginDllInfo info)
         {
-            // The cache is keyed by product name, so every DLL reporting the same ProductName
-            // shares one ModuleSetting instance.
-            if (_moduleSettingMap.ContainsKey(info.Name))
+            // The cache is keyed by product name (or by DLL path when there is none), so every
+            // DLL reporting the same ProductName shares one ModuleSetting instance.
+            var key = info.Name ?? info.Path;
+            if (_moduleSettingMap.ContainsKey(key))
             {
-                return _moduleSettingMap[info.Name];
+                return _moduleSettingMap[key];
             }
             else
             {
                 // The setting is cached before it is read, so if Read throws, an unread setting
                 // stays cached.
                 var setting = new ModuleSetting();
-                _moduleSettingMap[info.Name] = setting;
+                _moduleSettingMap[key] = setting;
                 var folderName = GetPluginSettingFolderName(info);
                 setting.Read(folderName);
                 return setting;
@@ -166,7 +167,7 @@ namespace PreCad.Plugin
         /// <returns></returns>
         public static bool HasModuleSetting(PluginDllInfo info)
         {
-            return _moduleSettingMap.ContainsKey(info.Name);
+            return _moduleSettingMap.ContainsKey(info.Name ?? info.Path);
         }
 
         // Plugin フォルダからプラグイン読み込んで初期化
