@@ -527,7 +527,7 @@ namespace PreCad.Preco
 
             List<double> l = GetValues(tokens, 1);
             if (l.Count < 2) throw mPreCo.CreateException("Few parameters.");
-            mPreCo.Origin.Set(ConvertPoint(l, 0));
+            mPreCo.Origin.Set(new CadPoint(l[0], l[1]));
         }
 
         private void SetLayer(IReadOnlyList<Token> tokens)
