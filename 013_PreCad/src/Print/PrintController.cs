@@ -321,7 +321,8 @@ namespace PreCad.Print
         private string GetPrinterSettingPath(PrintDocument doc)
         {
             var settingFolder = Utility.SystemUtility.GetSettingFolder("Printer");
-            return Path.Combine(settingFolder, doc.PrinterSettings.PrinterName + ".dat");
+            var fileName = string.Join("_", doc.PrinterSettings.PrinterName.Split(Path.GetInvalidFileNameChars()));
+            return Path.Combine(settingFolder, fileName + ".dat");
         }
     }
 }
