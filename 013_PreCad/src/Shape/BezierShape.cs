@@ -308,7 +308,7 @@ public class BezierShape : CadShape, IOpenFillableCurve, IVertexEditable
             int n0 = p0.Count - (index + 1);
             if (n0 > 0)
             {
-                p0.RemoveRange(index, n0);
+                p0.RemoveRange(index + 1, n0);
             }
             int n1 = index;
             if (n1 > 0)
@@ -336,7 +336,7 @@ public class BezierShape : CadShape, IOpenFillableCurve, IVertexEditable
         else
         {
             // Otherwise the segment is split in two. p[0..3] ends the first part, p[3..6] starts
-            // the second, and p[3] is shared by both.
+            // the second, which takes its own copy of p[3].
             var p = BezierHelper.SplitBezier3(p0[index], p0[index + 1],
                 p0[index + 2], p0[index + 3], t);
             int n0 = (p0.Count - index);
@@ -351,7 +351,7 @@ public class BezierShape : CadShape, IOpenFillableCurve, IVertexEditable
             p0.Add(p[3]);
             int n1 = index + 4;
             p1.RemoveRange(0, n1);
-            p1.Insert(0, p[3]);
+            p1.Insert(0, p[3].Copy());
             p1.Insert(1, p[4]);
             p1.Insert(2, p[5]);
             p1.Insert(3, p[6]);
