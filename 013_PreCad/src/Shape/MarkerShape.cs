@@ -196,7 +196,7 @@ namespace PreCad.Shape
             Angle = rect.AngleDeg;
             // The new Size comes from the transformed rectangle's width and height, so the marker
             // follows the scaling.
-            MarkerStyle.Size = (float)CadMath.Hypot(rect.Width, rect.Height);
+            MarkerStyle.Size = (float)(CadMath.Hypot(rect.Width, rect.Height) / Math.Sqrt(2.0));
             if (withLineWidth)
                 LineStyle.TransformWithParameter(m);
             Invalidate();
