@@ -41,6 +41,11 @@ public class SimpleHatchingStyle : HatchingStyle
         // are a quarter pitch apart. For a height of 20 the pitch is 8 and the space is 2.
         float pitch = extent.Height / 2.5f;
         float space = pitch / 4f;
+        if (pitch <= 0)
+        {
+            g.Restore(st);
+            return;
+        }
 
         // Half the diagonal of the box, so that after rotation about the centre the lines still
         // cover the whole rectangle.
