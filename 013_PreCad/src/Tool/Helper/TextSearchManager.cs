@@ -326,6 +326,8 @@ namespace PreCad.Tool.Helper
             // The return value is ignored: after a fresh search the loop runs over the new
             // results.
             ReplacePresearch();
+            // Start from the first match so matches before the cursor are also replaced.
+            CurrentIndex = 0;
 
             // 現在の検索文字列は使えるので全置き換え
             var option = GetCompareOption();
