@@ -498,7 +498,7 @@ namespace PreCad.Tool
             if (!mCopy.IsChecked)
             {
                 if (mSrc != null) ModifyCommands.Add(new RemoveShapeCommand(mSrc));
-                if (SelectedShapes.Count > 0) ModifyCommands.Add(new RemoveShapeCommand(SelectedShapes[0].Hit));
+                else if (SelectedShapes.Count > 0) ModifyCommands.Add(new RemoveShapeCommand(SelectedShapes[0].Hit));
             }
             // Remembered so a repeat still has a layer after the selection is cleared.
             if (SelectedShapes.Count > 0) mLastSelect = SelectedShapes[0].Hit;
