@@ -218,10 +218,11 @@ namespace PreCad.Tool
             // Splitting an empty setting yields one empty name. It matches no tool and is skipped,
             // as is any ID that is no longer registered.
             var recentNames = Settings.Default.RecentToolNames.Split(" ");
+            Array.Reverse(recentNames);
             foreach (var name in recentNames)
             {
-                // Each loaded name is inserted at the front, so the stored order is reversed on
-                // every load. Loading also applies the same favourite exclusion and size limit.
+                // Names are read oldest first and each is inserted at the front, so the stored
+                // order is kept. Loading also applies the same favourite exclusion and size limit.
                 var tool = GetTool(name);
                 if (tool != null)
                 {
