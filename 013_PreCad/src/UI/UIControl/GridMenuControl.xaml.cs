@@ -49,14 +49,19 @@ namespace PreCad.UI.UIControl
             InitializeComponent();
         }
 
+        private bool handlersAttached;
+
         /// <summary>
-        /// Handlers are attached on each Loaded event, so reloading the control adds another set
-        /// and the callback can fire more than once.
+        /// Handlers are attached on the first Loaded event only, so reloading the control
+        /// does not add another set.
         /// </summary>
         private void root_Loaded(object sender, RoutedEventArgs e)
         {
             // Focus goes to the list so Enter and Escape reach it without a click.
             Part_ListView.Focus();
+
+            if (handlersAttached) return;
+            handlersAttached = true;
 
             EventHandler<KeyEventArgs> eventHandler = (a, b) =>
             {
