@@ -30,9 +30,13 @@ namespace PreCad.UI.UIControl
         {
             base.OnRender(drawingContext);
             // Size is truncated to whole pixels; a Bitmap needs a width and height of at least 1,
-            // so a zero-size control throws here.
+            // so a zero-size control draws nothing.
             int width = (int)ActualWidth;
             int height = (int)ActualHeight;
+            if (width <= 0 || height <= 0)
+            {
+                return;
+            }
             using (Bitmap canvas = new Bitmap(width, height))
             {
                 using (Graphics g = Graphics.FromImage(canvas))
