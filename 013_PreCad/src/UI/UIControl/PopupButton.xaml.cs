@@ -17,7 +17,7 @@ internal partial class PopupButton : UserControl
             (d, e) =>
             {
                 // Each Popup* setting is pushed into the template's Part_Popup. If no such popup
-                // is found yet, the value is only stored on the property.
+                // is found yet, the value is stored on the property and pushed on Loaded.
                 var ctrl = (PopupButton)d;
 
                 if (e.NewValue != e.OldValue)
@@ -187,10 +187,23 @@ internal partial class PopupButton : UserControl
         // been applied.
         var popup = Template.FindName("Part_Popup", this) as Popup;
 
+        // Values set before the template was applied could not reach the popup; push them now.
+        if (HasPopupValue(PopupPlacementProperty)) popup.Placement = PopupPlacement;
+        if (HasPopupValue(PopupMinWidthProperty)) popup.MinWidth = PopupMinWidth;
+        if (HasPopupValue(PopupMaxWidthProperty)) popup.MaxWidth = PopupMaxWidth;
+        if (HasPopupValue(PopupMinHeightProperty)) popup.MinHeight = PopupMinHeight;
+        if (HasPopupValue(PopupMaxHeightProperty)) popup.MaxHeight = PopupMaxHeight;
+
         popup.PreviewMouseDown += (a, b) =>
         {
             var point = b.GetPosition(popup);
             var popup_border = Template.FindName("Part_PopupBorder", this) as Border;
         };
+    }
+
+    /// <summary>Whether the property has a value other than its registered default.</summary>
+    private bool HasPopupValue(DependencyProperty property)
+    {
+        return DependencyPropertyHelper.GetValueSource(this, property).BaseValueSource != BaseValueSource.Default;
     }
 }
