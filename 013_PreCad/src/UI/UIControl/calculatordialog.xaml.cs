@@ -452,7 +452,7 @@ namespace PreCad.UI.UIControl
 
 		private string KeyCodeToUnicode(Key key)
 		{
-			var keyboardState = new byte[255];
+			var keyboardState = new byte[256];
 
 			if (!Win32.GetKeyboardState(keyboardState))
 			{
