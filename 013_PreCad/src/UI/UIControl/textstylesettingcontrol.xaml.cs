@@ -14,8 +14,8 @@ namespace PreCad.UI.UIControl
         #region フィールド
 
         /// <summary>
-        /// A separate TextStyle owned by this control. The setters below write into it, not into
-        /// the current tool's attribute.
+        /// A separate TextStyle owned by this control. Its values are shown when the current tool
+        /// has no text style.
         /// </summary>
         private TextStyle? _ts = new TextStyle();
 
@@ -41,26 +41,26 @@ namespace PreCad.UI.UIControl
         public double TextWidthScale
         {
             // The getter reads the current tool's style. The setter narrows the double to float.
-            get => TextStyle.FontWidthScale;
-            set => _ts.FontWidthScale = (float)value;
+            get => (TextStyle ?? _ts)!.FontWidthScale;
+            set { if (TextStyle is { } ts) ts.FontWidthScale = (float)value; }
         }
 
         public double TextSpace
         {
-            get => TextStyle.FontSpace;
-            set => _ts.FontSpace = (float)value;
+            get => (TextStyle ?? _ts)!.FontSpace;
+            set { if (TextStyle is { } ts) ts.FontSpace = (float)value; }
         }
 
         public double TextSlantAngle
         {
-            get => TextStyle.FontSlantAngle;
-            set => _ts.FontSlantAngle = (float)value;
+            get => (TextStyle ?? _ts)!.FontSlantAngle;
+            set { if (TextStyle is { } ts) ts.FontSlantAngle = (float)value; }
         }
 
         public bool SlantOnlyCharacter
         {
-            get => TextStyle.SlantOnlyCharacter;
-            set => _ts.SlantOnlyCharacter = value;
+            get => (TextStyle ?? _ts)!.SlantOnlyCharacter;
+            set { if (TextStyle is { } ts) ts.SlantOnlyCharacter = value; }
         }
         #endregion
 
