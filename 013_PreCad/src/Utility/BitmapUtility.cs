@@ -39,16 +39,20 @@ namespace PreCad.Utility
         }
 
         /// <summary>
-        /// Both bitmaps stay locked during the copy and are unlocked in reverse order. Exactly dst
-        /// stride × src height bytes are copied, so dst needs at least src.Height rows. The dirty
-        /// rect is added before Unlock so that WPF repaints the area.
+        /// Both bitmaps stay locked during the copy and are unlocked in reverse order. Each of the
+        /// src.Height rows is copied up to the smaller of the two strides, so dst needs at least
+        /// src.Height rows. The dirty rect is added before Unlock so that WPF repaints the area.
         /// </summary>
         internal static void CopyBitmapToWritableBitmap(WriteableBitmap dst, System.Drawing.Bitmap src)
         {
             var srcData = src.LockBits(new System.Drawing.Rectangle(0, 0, src.Width, src.Height),
                     ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             dst.Lock();
-            CopyMemory(dst.BackBuffer, srcData.Scan0, dst.BackBufferStride * src.Height);
+            for (int y = 0; y < src.Height; y++)
+            {
+                CopyMemory(dst.BackBuffer + y * dst.BackBufferStride, srcData.Scan0 + y * srcData.Stride,
+                    Math.Min(dst.BackBufferStride, srcData.Stride));
+            }
             dst.AddDirtyRect(new System.Windows.Int32Rect(0, 0, src.Width, src.Height));
             dst.Unlock();
             src.UnlockBits(srcData);
