@@ -127,7 +127,7 @@ namespace Standard
                 var p2 = mBasis.RotatePoint(mP[0], angle);
                 mTool!.SetSupportLine(mP[0], p2);
 
-                if (buttonAction == ButtonAction.Cancel)
+                if (buttonAction == ButtonAction.Up || buttonAction == ButtonAction.Cancel)
                 {
                     mTool!.SelectedShapes.Clear();
                     mTool!.IsSelectMode = true;
