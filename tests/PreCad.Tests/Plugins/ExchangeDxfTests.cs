@@ -254,6 +254,49 @@ namespace PreCad.Tests.Plugins
 			Assert.Equal(4.0, blockCircle.Radius, 9);
 		}
 
+		[Fact]
+		public void ClosedPolylineKeepsItsFlagAndColourOverThoseOfItsVertices()
+		{
+			using var scope = new DocumentScope();
+			using var dir = new TempDir();
+			File.WriteAllText(dir["drawing.dxf"], Dxf(HeaderAndTables, """
+				0 SECTION
+				2 ENTITIES
+				0 POLYLINE
+				8 Walls
+				62 3
+				66 1
+				70 1
+				0 VERTEX
+				8 Walls
+				62 1
+				10 0
+				20 0
+				70 0
+				0 VERTEX
+				8 Walls
+				62 1
+				10 40
+				20 0
+				70 0
+				0 VERTEX
+				8 Walls
+				62 1
+				10 40
+				20 30
+				70 0
+				0 SEQEND
+				8 Walls
+				0 ENDSEC
+				0 EOF
+				"""));
+
+			var poly = (PolylineShape)Assert.Single(ShapesOf(Open(dir["drawing.dxf"]), "Walls"));
+
+			Assert.Equal(new[] { (0.0, 0.0), (40.0, 0.0), (40.0, 30.0) }, poly.Points.Select(p => (p.X, p.Y)));
+			Assert.Equal((true, Green), (poly.IsClosed, poly.LineStyle.Color));
+		}
+
 		/// <summary>
 		/// Layers "Base" and "図面" (green, 0.5 wide, not plotted) on one sheet of the given scale.
 		/// </summary>
@@ -293,6 +336,9 @@ namespace PreCad.Tests.Plugins
 			shapes.Add(new CircleShape { P0 = new CadPoint(10, 10), Radius = 15, LineStyle = new LineStyle(Blue, 0, LineTypeManager.LineTypeSolid, 0) });
 			shapes.Add(new ArcShape { P0 = new CadPoint(-30, 30), Radius = 10, StartAngle = 30, SweepAngle = 90 });
 			shapes.Add(new CircleShape { P0 = new CadPoint(60, -40), Radius = 20, Flatness = 0.5, Angle = 30 });
+			shapes.Add(new ArcShape { P0 = new CadPoint(0, -30), Radius = 10, StartAngle = 90, SweepAngle = -60 });
+			var tallArc = new ArcShape { P0 = new CadPoint(40, 40), Radius = 10, Flatness = 2, StartAngle = 0, SweepAngle = 90 };
+			shapes.Add(tallArc);
 			var text = new TextShape { Text = "Hello", P0 = new CadPoint(0, -60) };
 			text.TextStyle.FontHeight = 5;
 			pm.Sheets[0].GetShapes(plan).Add(text);
@@ -308,7 +354,7 @@ namespace PreCad.Tests.Plugins
 			var readPlan = read.Layers[2];
 			Assert.Equal((Green, 0.5f, false), (readPlan.Color, readPlan.LineWidth, readPlan.Printable));
 			var back = ShapesOf(read, "Base");
-			Assert.Equal(new[] { "L", "P", "C", "A", "C" }, back.Select(s => s.ShortName));
+			Assert.Equal(new[] { "L", "P", "C", "A", "C", "A", "A" }, back.Select(s => s.ShortName));
 			var line = (LineShape)back[0];
 			Assert.True(CadPoint.PointEQ(line.P0, new CadPoint(-50, -20)) && CadPoint.PointEQ(line.P1, new CadPoint(30, 40)));
 			Assert.Equal((Red, 0.35f, "dashed"), (line.LineStyle.Color, line.LineStyle.Width, line.LineStyle.LineType.Name));
@@ -321,6 +367,12 @@ namespace PreCad.Tests.Plugins
 			Assert.Equal((10.0, 30.0, 90.0), (arc.Radius, Math.Round(arc.StartAngle, 9), Math.Round(arc.SweepAngle, 9)));
 			var ellipse = (CircleShape)back[4];
 			Assert.Equal((20.0, 0.5, 30.0), (Math.Round(ellipse.Radius, 9), Math.Round(ellipse.Flatness, 9), Math.Round(ellipse.Angle, 9)));
+			// DXF arcs run counter-clockwise: the arc drawn clockwise comes back from its other end.
+			var reversed = (ArcShape)back[5];
+			Assert.Equal((30.0, 60.0), (Math.Round(reversed.StartAngle, 9), Math.Round(reversed.SweepAngle, 9)));
+			// The arc of an ellipse taller than wide is written about its longer axis and keeps its ends.
+			var readTall = (ArcShape)back[6];
+			Assert.True(CadPoint.PointEQ(readTall.GetStartPoint(), tallArc.GetStartPoint()) && CadPoint.PointEQ(readTall.GetEndPoint(), tallArc.GetEndPoint()));
 			var readText = (TextShape)Assert.Single(ShapesOf(read, "図面"));
 			Assert.Equal(("Hello", 5f, 0.0, -60.0), (readText.Text, readText.TextStyle.FontHeight, Math.Round(readText.P0.X, 9), Math.Round(readText.P0.Y, 9)));
 		}

@@ -71,6 +71,18 @@ namespace PreCad.Tests.Plugins
 		}
 
 		[Fact]
+		public void EraseLineByDragKeepsAPickedShapeTheLineMissesOnce()
+		{
+			using var t = new ToolScope(new EraseLineTool());
+			t.Add(Line(0, 0, 100, 0));
+			t.Add(Line(49, 8, 51, 8));
+			// Right to left: the box takes both lines; its diagonal crosses only the first.
+			t.Host.DragBox(P(60, -10), P(40, 10));
+
+			Assert.Single(t.Shapes.OfType<LineShape>(), l => Ends(l) == (49.0, 8.0, 51.0, 8.0));
+		}
+
+		[Fact]
 		public void ExtendLineStretchesThePickedEndToTheBoundary()
 		{
 			using var t = new ToolScope(new ExtendLineTool());
@@ -97,6 +109,22 @@ namespace PreCad.Tests.Plugins
 			Assert.Equal(2, lines.Count);
 			Assert.Contains((0.0, 0.0, 40.0, 0.0), lines);
 			Assert.Contains((40.0, 0.0, 100.0, 0.0), lines);
+		}
+
+		[Fact]
+		public void CutCurveSplitsABezierAtAVertexOrInsideASegmentIntoSeparateParts()
+		{
+			var bezier = new BezierShape();
+			bezier.AddPoint(P(0, 0));
+			bezier.AddCurve(P(1, 1), P(2, 1), P(3, 0));
+			bezier.AddCurve(P(4, -1), P(5, -1), P(6, 0));
+
+			var atVertex = bezier.CutCurve(3, 0);
+			Points(atVertex[0].Points, 0, 0, 1, 1, 2, 1, 3, 0);
+			Points(atVertex[1].Points, 3, 0, 4, -1, 5, -1, 6, 0);
+
+			var inside = bezier.CutCurve(0, 0.5);
+			Assert.NotSame(inside[0].Points[^1], inside[1].Points[0]);
 		}
 
 		[Fact]

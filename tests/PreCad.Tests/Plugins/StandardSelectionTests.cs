@@ -60,6 +60,22 @@ namespace PreCad.Tests.Plugins
 		}
 
 		[Fact]
+		public void ParaLineFinishesOnTheClickOfItsSecondPoint()
+		{
+			using var t = new ToolScope(new ParaLineTool());
+			var baseLine = t.Add(Line(0, 0, 100, 50));
+			t.Pick(baseLine, P(50, 25));
+			t.Host.Click(P(0, 20));
+			t.Host.Move(P(40, 60));
+			t.Host.Click(P(40, 60));
+
+			var line = Assert.IsType<LineShape>(t.Shapes[1]);
+			Near(P(0, 20), line.P0);
+			Near(P(48, 44), line.P1);
+			Assert.True(t.Host.IsSelectMode);
+		}
+
+		[Fact]
 		public void MiddleLineRunsHalfwayBetweenTheTwoPickedLinesOverTheClickedSpan()
 		{
 			using var t = new ToolScope(new MiddleLineTool());
