@@ -10,7 +10,7 @@ using Xunit;
 namespace PreCad.Tests.Engine
 {
 	/// <summary>
-	/// The "PreCAD_Data" clipboard text (E-3 copy, E-7 paste). NativeCopyer takes it from
+	/// The "PreCAD_Data" clipboard text of copy and paste. NativeCopyer takes it from
 	/// DrawTool.CreateCopyString, which needs no DrawController, so it is built here by a tool as the
 	/// program does. SelectTool.PasteFromeCopyString needs the DrawController for the target layers
 	/// and the paste preview, so the text is read back by the same reader calls it makes

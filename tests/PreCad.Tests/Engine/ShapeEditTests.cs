@@ -6,7 +6,7 @@ using Xunit;
 namespace PreCad.Tests.Engine
 {
 	/// <summary>
-	/// The sheet edits under undo/redo (E-1, E-2). The ModifyCommands commit through
+	/// The sheet edits under undo/redo. The ModifyCommands commit through
 	/// DrawController.AddShape/InsertShape/ModifyShape/RemoveShape -> DocumentViewModel -> Sheet, and the
 	/// undo nodes (UndoAdd/Remove/ModifyShapeNode) turn each edit back by the position the sheet
 	/// returned; both ends need the DrawController, so the sheet's returns are checked against what

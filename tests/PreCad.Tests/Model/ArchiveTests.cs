@@ -13,7 +13,7 @@ using Xunit;
 namespace PreCad.Tests.Model
 {
 	/// <summary>
-	/// The native archive (.pcad, jobs F-9/F-10). PreCadArchiveWriter/Reader reach the document only
+	/// The native archive (.pcad). PreCadArchiveWriter/Reader reach the document only
 	/// through DrawController (WPF), so <see cref="Archive"/> takes their steps, in their order, on the
 	/// document itself.
 	/// </summary>

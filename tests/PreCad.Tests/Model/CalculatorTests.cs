@@ -4,7 +4,7 @@ using Xunit;
 namespace PreCad.Tests.Model
 {
 	/// <summary>
-	/// The calculator (jobs C-2, C-3): CalculatorController evaluates the keys as CalculatorDialog
+	/// The calculator: CalculatorController evaluates the keys as CalculatorDialog
 	/// passes them; the dialog (WPF) is replaced by a listener holding a few of its functions.
 	/// </summary>
 	public class CalculatorTests

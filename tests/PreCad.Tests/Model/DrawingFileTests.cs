@@ -7,7 +7,7 @@ using Xunit;
 namespace PreCad.Tests.Model
 {
 	/// <summary>
-	/// The page drawing file ("precad_document", job F-11): PageManager writes the page it leaves with
+	/// The page drawing file ("precad_document"): PageManager writes the page it leaves with
 	/// PreCadWriter and reads the page it shows with PreCadReader.
 	/// </summary>
 	public class DrawingFileTests

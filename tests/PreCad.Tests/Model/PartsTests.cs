@@ -7,7 +7,7 @@ using Xunit;
 namespace PreCad.Tests.Model
 {
 	/// <summary>
-	/// The parts group file (.pcp, "precad_parts", job PT-6), written and read by PartsHelper.
+	/// The parts group file (.pcp, "precad_parts"), written and read by PartsHelper.
 	/// </summary>
 	public class PartsTests
 	{

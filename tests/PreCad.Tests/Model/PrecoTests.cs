@@ -7,7 +7,7 @@ using Xunit;
 namespace PreCad.Tests.Model
 {
 	/// <summary>
-	/// Preco script text parsed into shapes (job SC-1), delivered to a listener as 004's
+	/// Preco script text parsed into shapes, delivered to a listener as 004's
 	/// CoordinateFileTool receives them; document lengths are half as long on paper here.
 	/// </summary>
 	public class PrecoTests

@@ -4,7 +4,7 @@ using Xunit;
 namespace PreCad.Tests.Model
 {
 	/// <summary>
-	/// The pages to print (job PR-1): the print dialog hands its mode and page range ("1-3,5") to
+	/// The pages to print: the print dialog hands its mode and page range ("1-3,5") to
 	/// PrintController.SetupPrintPageIndexList, and PrintPage prints PrintPageIndexList in order.
 	/// </summary>
 	[Collection("Document")]

@@ -5,7 +5,7 @@ using ProgramSettings = PreCad.Properties.Settings;
 namespace PreCad.Tests.Model
 {
 	/// <summary>
-	/// Settings kept in settings.config (job ST-2): App installs PortableSettingsProvider on the
+	/// Settings kept in settings.config: App installs PortableSettingsProvider on the
 	/// program's Settings with the file in the settings root; here two Settings instances stand for two
 	/// sessions and the folder is a temp folder.
 	/// </summary>

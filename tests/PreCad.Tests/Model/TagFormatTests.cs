@@ -6,7 +6,7 @@ using Xunit;
 namespace PreCad.Tests.Model
 {
 	/// <summary>
-	/// The tag(value) text format under every file of the program (job F-12): ParSerializeWriter writes
+	/// The tag(value) text format under every file of the program: ParSerializeWriter writes
 	/// it, the Tokenizer splits it and ParSerializeReader reads it back.
 	/// </summary>
 	public class TagFormatTests

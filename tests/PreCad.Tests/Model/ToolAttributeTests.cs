@@ -5,7 +5,7 @@ using Xunit;
 namespace PreCad.Tests.Model
 {
 	/// <summary>
-	/// The current drawing attributes kept between sessions (job S-5): DrawTool.SaveAttribute and
+	/// The current drawing attributes kept between sessions: DrawTool.SaveAttribute and
 	/// LoadAttribute run ToolAttributeManager.WriteShapeStyles / ReadShapeStyles, one file per style
 	/// in the settings folder "Style". The settings root (the user's application data, $XDG_CONFIG_HOME
 	/// here) points at a temp folder meanwhile.

@@ -5,7 +5,7 @@ using Xunit;
 namespace PreCad.Tests.Model
 {
 	/// <summary>
-	/// Text variables (job SC-5): a print context carries the document's VariableManager, and
+	/// Text variables: a print context carries the document's VariableManager, and
 	/// ShapeHelper.ConvertToPrintText (what TextShape draws and TextCopyer copies) expands them for the
 	/// sheet being printed.
 	/// </summary>

@@ -14,8 +14,8 @@ using static PreCad.Tests.Plugins.Geo;
 namespace PreCad.Tests.Plugins
 {
 	/// <summary>
-	/// 006_ExchangeEmf: Open .emf (job X-5: ImportEmf through PluginFileReader, as FileController.OpenFileAsync
-	/// runs it), Save As .emf (X-6: ExportEmf through the export host) and Paste EMF (E-11: PluginPaster hands
+	/// 006_ExchangeEmf: Open .emf (ImportEmf through PluginFileReader, as FileController.OpenFileAsync
+	/// runs it), Save As .emf (ExportEmf through the export host) and Paste EMF (PluginPaster hands
 	/// PasteEmf.OnPaste the clipboard's metafile bytes; the clipboard is Windows', so the tests start at OnPaste).
 	/// The metafiles are written record by record here (libgdiplus records no metafile): the reference device is
 	/// 1000 x 1000 pixels on 100 x 100 mm, 10 pixels a millimetre.

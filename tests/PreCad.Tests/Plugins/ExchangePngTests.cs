@@ -12,7 +12,7 @@ using Xunit;
 namespace PreCad.Tests.Plugins
 {
 	/// <summary>
-	/// 001_ExchangePng: Save As .png (job X-1): PluginFileWriter.PreProcess shows ExportPngDialog, whose choices
+	/// 001_ExchangePng: Save As .png: PluginFileWriter.PreProcess shows ExportPngDialog, whose choices
 	/// go to the plug-in's module setting; CadDocument.Save then runs ExportPng.ExportFile, which renders the paper
 	/// or the print area through IExportPluginHost.CreateBitmap (DocumentViewModel.CreateBitmap ->
 	/// DocumentHelper.CreateBitmap). The dialog is WPF: the tests put its choices into the module setting.

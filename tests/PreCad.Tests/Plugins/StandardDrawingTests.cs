@@ -8,8 +8,7 @@ using static PreCad.Tests.Plugins.Geo;
 namespace PreCad.Tests.Plugins
 {
 	/// <summary>
-	/// 005_Standard's tools that draw from clicked points (T-S05, 07, 08, 09, 16, 21, 27, 28, 30, 32, 37, 40, 41, 42,
-	/// 45, 48).
+	/// 005_Standard's tools that draw from clicked points.
 	/// </summary>
 	[Collection("Document")]
 	public class StandardDrawingTests

@@ -8,8 +8,7 @@ using static PreCad.Tests.Plugins.Geo;
 namespace PreCad.Tests.Plugins
 {
 	/// <summary>
-	/// 005_Standard's tools that change or copy picked shapes (T-S04, 06, 10, 12, 18, 19, 23, 24, 25, 26, 29, 38,
-	/// 43, 46, 49).
+	/// 005_Standard's tools that change or copy picked shapes.
 	/// </summary>
 	[Collection("Document")]
 	public class StandardEditTests

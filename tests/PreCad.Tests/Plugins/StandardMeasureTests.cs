@@ -8,7 +8,7 @@ using static PreCad.Tests.Plugins.Geo;
 namespace PreCad.Tests.Plugins
 {
 	/// <summary>
-	/// 005_Standard's measuring tools (T-S33, 34, 35). The dimension tools (Angle2Line, ArcDimension, LineDimension)
+	/// 005_Standard's measuring tools. The dimension tools (Angle2Line, ArcDimension, LineDimension)
 	/// build their option panel's WPF tolerance control when they are made, so they cannot be made here; the
 	/// dimension shapes they make are tested with the program's shapes.
 	/// </summary>

@@ -8,8 +8,7 @@ using static PreCad.Tests.Plugins.Geo;
 namespace PreCad.Tests.Plugins
 {
 	/// <summary>
-	/// 005_Standard's tools that draw on picked lines and circles (T-S02, 11, 13, 14, 15, 20, 22, 36, 39, 44, 47,
-	/// 50, 51).
+	/// 005_Standard's tools that draw on picked lines and circles.
 	/// </summary>
 	[Collection("Document")]
 	public class StandardSelectionTests
