@@ -3,7 +3,7 @@ using PreCad.Document.Serialize.ParSerialize;
 namespace PreCad.Shape.Style {
 	/// <summary>
 	/// The centre is a fraction of the fill extent, with the default 0.5 centring the circle in it.
-	/// This part reads the centre in its "x"/"y" form; the rest of the class is in RadialGradient.2.cs.
+	/// This part reads the centre in its "x"/"y" form; the rest of the class is in RadialGradient.cs.
 	/// </summary>
 	public partial class RadialGradient {
 		/// <summary>
