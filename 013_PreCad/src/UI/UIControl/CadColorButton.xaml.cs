@@ -188,10 +188,10 @@ namespace PreCad.UI.UIControl
                 items.Add(new(1, c, CadColor.FromColor(ColorHelper.Rgb((c & 2) == 0 ? 0 : 128, (c & 4) == 0 ? 0 : 128, (c & 1) == 0 ? 0 : 128))));
             }
             items.Add(new(1, 7, CadColor.FromColor(ColorHelper.Rgb(192, 192, 192))));
-            // Column 8 of row 0 takes a second white, and row 1 column 8 is left for ByLayer; the
-            // XAML grid has exactly 2 rows and 9 columns, so more cells need more definitions
-            // there.
-            items.Add(new(0, 8, CadColor.FromColor(0xFFFFFF)));
+            // Column 8 of row 0 takes transparent (white with zero alpha), and row 1 column 8 is left
+            // for ByLayer; the XAML grid has exactly 2 rows and 9 columns, so more cells need more
+            // definitions there.
+            items.Add(new(0, 8, CadColor.FromColor(ColorHelper.Transparent)));
 
             if (EnableByLayer)
             {
