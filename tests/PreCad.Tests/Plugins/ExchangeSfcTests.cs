@@ -331,7 +331,7 @@ namespace PreCad.Tests.Plugins
 			Geo.Near(P(210, 50), member.P1);
 		}
 
-		// Rules the jobs rest on.
+		// Rules the reader rests on.
 
 		/// <summary>
 		/// The paper comes from the sheet's type (0..4 = A0..A4, 9 = the file's own size, else A3) and

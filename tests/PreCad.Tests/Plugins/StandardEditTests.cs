@@ -289,7 +289,7 @@ namespace PreCad.Tests.Plugins
 	}
 
 	/// <summary>
-	/// The rules 005's jobs rest on: how PluginTool routes the right button, what the tools refuse to pick, and
+	/// The rules 005's tools rest on: how PluginTool routes the right button, what the tools refuse to pick, and
 	/// a failed construction.
 	/// </summary>
 	[Collection("Document")]
