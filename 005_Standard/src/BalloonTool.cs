@@ -11,7 +11,7 @@ using Standard.Properties;
 
 namespace Standard {
 	/// <summary>
-	/// Balloon callout whose leader grows by one point per left click.
+	/// Balloon callout on a two-point leader, as in LeaderTool: the first click fixes its start, the second its end.
 	/// </summary>
 	public class BalloonTool : IToolPlugin {
 		public string Name => GetType().Name;
