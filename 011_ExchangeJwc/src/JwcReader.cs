@@ -476,11 +476,12 @@ namespace ExchangeJwc
                     checkTableLayer[layer] += shapes.Count;
                     checkTableSheet[sheet] += shapes.Count;
                 }
-            foreach( var item in checkTableSheet )
-                if( item.Value == 0 )
+            // Removed from the end, the first sheet and layer are kept when the file has no shapes.
+            foreach( var item in checkTableSheet.Reverse() )
+                if( item.Value == 0 && mHost.Sheets.Count > 1 )
                     mHost.Sheets.Remove( item.Key );
-            foreach( var item in checkTableLayer )
-                if( item.Value == 0 )
+            foreach( var item in checkTableLayer.Reverse() )
+                if( item.Value == 0 && mHost.Layers.Count > 1 )
                     mHost.Layers.Remove( item.Key );
 
             // 全てのシートをシート 0 にまとめる

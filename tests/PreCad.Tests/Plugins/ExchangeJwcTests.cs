@@ -201,6 +201,21 @@ namespace PreCad.Tests.Plugins
 		}
 
 		/// <summary>
+		/// A file without shapes keeps its first sheet and layer, which the reader makes current.
+		/// </summary>
+		[Fact]
+		public void AFileWithoutShapesKeepsItsFirstSheetAndLayer()
+		{
+			using var scope = new DocumentScope();
+			using var dir = new TempDir();
+			File.WriteAllBytes(dir["empty.jwc"], new JwcFile().ToBytes());
+
+			var pm = Open(dir["empty.jwc"]);
+
+			Assert.Equal(("LayerGroup0", "Layer0-0"), (Assert.Single(pm.Sheets).Name, Assert.Single(pm.Layers).Name));
+		}
+
+		/// <summary>
 		/// A file without the signature, and one whose record count runs past its end, are refused before any
 		/// shape is made.
 		/// </summary>
