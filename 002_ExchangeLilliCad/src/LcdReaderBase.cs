@@ -196,7 +196,7 @@ public class LcdReaderBase
         var lc = ConvertInt(tokens, pos++);
         var lw = ConvertFloat(tokens, pos++);
 
-        SetLineAttribute(shape, lc, lt, lw);
+        SetLineAttribute(shape, lt, lc, lw);
         return pos;
     }
 

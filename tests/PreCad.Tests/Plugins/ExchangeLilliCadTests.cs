@@ -16,7 +16,7 @@ namespace PreCad.Tests.Plugins
 	/// 002_ExchangeLilliCad: Open a LilliCad text drawing (ImportLcd through PluginFileReader, as
 	/// FileController.OpenFileAsync runs it: CadDocument.Load, then the imported page is made current). The
 	/// files are made by the tests in Shift-JIS: "PAPER" with width, height, scale, orientation and origin,
-	/// then "LAYER" blocks of entries as LcdReaderBase parses them (the line style is colour, style, width;
+	/// then "LAYER" blocks of entries as LcdReaderBase parses them (the line style is style, colour, width;
 	/// angles are radians; a string is a line count and lines behind one marker character).
 	/// </summary>
 	[Collection("Document")]
@@ -60,7 +60,7 @@ namespace PreCad.Tests.Plugins
 				LAYER
 				Base
 				LINE
-				0 0 10 20 255 0 0.5 0 0 1 2.5
+				0 0 10 20 0 255 0.5 0 0 1 2.5
 				POLYGON
 				0 0 0.25 65280 1 0 0 0
 				3
@@ -237,11 +237,11 @@ namespace PreCad.Tests.Plugins
 				LAYER
 				A
 				LINE
-				0 0 1 1 3368601 0 0 0 0 0 0
+				0 0 1 1 0 3368601 0 0 0 0 0
 				LINE
-				0 0 1 1 16777216 2 0 0 0 0 0
+				0 0 1 1 2 16777216 0 0 0 0 0
 				LINE
-				0 0 1 1 0 128 0 0 0 0 0
+				0 0 1 1 128 0 0 0 0 0 0
 				CIRCLE
 				0 0 1 0 0 0 G1 0.5 2 255 16711680
 				""");
