@@ -113,7 +113,8 @@ public class SplineTool : IToolPlugin {
 	}
 
 	private void OnCancel() {
-		// Cleared before the check below, so the last point is always removed on cancel.
+		// Kept for the check below, then cleared, so after the cancel the last point follows the cursor.
+		var isButtonUp = mIsButtonUp;
 		mIsButtonUp = false;
 		if (mTool.ModifyCommands.Count == 0)
 			return;
@@ -123,7 +124,7 @@ public class SplineTool : IToolPlugin {
 			return;
 		// A rubber-band point trails the fixed ones unless a button-up just happened; that
 		// trailing point is dropped first.
-		if (!mIsButtonUp)
+		if (!isButtonUp)
 			newShape.RemoveLastPoint();
 		newShape.Invalidate();
 		mTool.ProcessCount--;

@@ -134,6 +134,26 @@ namespace PreCad.Tests.Plugins
 			Points(spline.Points, 0, 0, 10, 10, 20, 0);
 		}
 
+		/// <summary>
+		/// Cancel right after a click takes back that click alone: its point follows the cursor again.
+		/// </summary>
+		[Fact]
+		public void SplineCancelAfterAClickTakesBackOnlyThatClick()
+		{
+			using var t = new ToolScope(new SplineTool());
+			t.Host.Move(P(0, 0));
+			t.Host.Click(P(0, 0));
+			t.Host.Move(P(10, 10));
+			t.Host.Click(P(10, 10));
+			t.Host.Command("EditCancel");
+			t.Host.Move(P(5, 5));
+			t.Host.Click(P(5, 5));
+			t.Host.Move(P(20, 0));
+			t.Host.RightClick(P(20, 0));
+
+			Points(Assert.IsType<SplineShape>(Assert.Single(t.Shapes)).Points, 0, 0, 5, 5);
+		}
+
 		[Fact]
 		public void BezierTakesThreePointsPerSegmentAndTheRightClickDropsTheTrailingOne()
 		{
