@@ -312,9 +312,9 @@ namespace ExchangeHpgl
 			var p0 = iTerminal == 0 ? Convert(s.P0) : Convert(s.P1);
 			var p1 = iTerminal == 1 ?Convert(s.P0) : Convert(s.P1);
 
-			// A pen-up move is needed only when the line does not start where the pen already is.
-			// Otherwise the point extends the current run.
-			if (!CadPoint.PointEQ(mCurrent, p0))
+			// A pen-up move is needed only when the line does not start where the pen already is,
+			// or the pen is up there with no run buffered. Otherwise the point extends the current run.
+			if (!CadPoint.PointEQ(mCurrent, p0) || (!mIsPenDown && mLinePoints.Count == 0))
 			{
 				UpdateLines(tw);
 				mLinePoints.Add(p0);
@@ -385,7 +385,7 @@ namespace ExchangeHpgl
 
 			var p0 = Convert(points[0]);
 
-			if (!CadPoint.PointEQ(mCurrent, p0))
+			if (!CadPoint.PointEQ(mCurrent, p0) || (!mIsPenDown && mLinePoints.Count == 0))
 			{
 				UpdateLines(tw);
 				mLinePoints.Add(p0);
@@ -412,9 +412,13 @@ namespace ExchangeHpgl
 			double r = Convert(s.Radius);
 
 			if (!CadPoint.PointEQ(mCurrent, p0))
+			{
 				tw.WriteLine($"PU{p0.X:#######0.########},{p0.Y:#######0.########};");
+				mIsPenDown = false;
+			}
 
 			tw.WriteLine($"CI{r:#######0.########};");
+			mCurrent = p0;
 		}
 
 		/// <summary>
