@@ -258,8 +258,7 @@ namespace ExchangeHpgl
 
 			var option = ShapeSegment.SHAPESEGMENT_ALLOWPOLYLINE;
 
-			// Both flags are passed straight into the segment options. The shape's GetShapeSegment
-			// decides what each flag does.
+			// Circles and arcs of circles come whole unless the flags ask for them as lines.
 			if (!circleToLines)
 				option |= ShapeSegment.SHAPESEGMENT_ALLOWCIRCLE;
 
