@@ -380,7 +380,7 @@ namespace PreCad.Document {
          if (shapes == null) return captured;
          if (pl == null || pl.IsClosed) return captured;
 
-         // These points are the target's own point objects, and Set changes them in place below.
+         // These points belong to GetPolyline's new polyline, so Set below leaves the target as it is.
          var line = new [] { pl.Points[0], pl.Points.Last() };
          var list = new List<(CadShape shape, CadPoint p0, CadPoint p1)>();
 
