@@ -33,13 +33,14 @@ namespace PreCad.Shape.Helpers
             } else if ( shape is PolylineShape p ) {
                 bz = new BezierShape();
                 // The callback receives each segment (p0, p1). Only the first segment adds its
-                // start point, so shared vertices are not added twice. With IsClosed set, the
+                // start point, so shared vertices are not added twice; each segment becomes a
+                // curve with its controls at its ends, as a line does. With IsClosed set, the
                 // closing segment back to the first point is included.
                 PolylineHelper.EnumPoints( p.Points, p.IsClosed, ( p0, p1, i ) => {
                     if ( i == 0 ) {
                         bz.AddPoint( p0.Copy() );
                     }
-                    bz.AddPoint( p1 );
+                    bz.AddCurve( p0.Copy(), p1.Copy(), p1.Copy() );
                     return true;
                 } );
                 // Arrow styles are only carried over for open shapes, since a closed outline has
