@@ -408,12 +408,12 @@ namespace PreCad.Shape.Helpers
                     continue;
                 }
                 var item = shapes[i];
-                // The endpoint-equality test stands outside the Count guard, so an open polyline
-                // whose first and last points meet is also treated as closed.
+                // The endpoint-equality test stands outside the two-point guard, so an open
+                // polyline whose first and last points meet is also treated as closed.
                 if ( item is PolylineShape ) {
                     var pl = item as PolylineShape;
                     if ( ( pl.Points.Count > 1 && pl.IsClosed ) ||
-                         CadPoint.PointEQ( pl.Points[0], pl.Points.Last() ) ) {
+                         ( pl.Points.Count > 0 && CadPoint.PointEQ( pl.Points[0], pl.Points.Last() ) ) ) {
                         pm.AddPolyline( PolylineHelper.CopyPoints( pl.Points ), true );
                         shapes[i] = null;
                     }
