@@ -138,8 +138,13 @@ namespace PreCad.Tests.Plugins
 			Assert.Equal((0.0, 0.0, 125.0, 10.0), Ends(Assert.IsType<LineShape>(Assert.Single(t.Shapes))));
 		}
 
-		[Fact]
-		public void RotateTurnsThePickedShapesAboutTheCentreByTheCursorAngle()
+		/// <summary>
+		/// The turn ends on the click of its second point, or on a cancel there.
+		/// </summary>
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void RotateTurnsThePickedShapesAboutTheCentreByTheCursorAngle(bool click)
 		{
 			using var t = new ToolScope(new RotateTool());
 			var line = t.Add(Line(10, 0, 20, 0));
@@ -148,7 +153,7 @@ namespace PreCad.Tests.Plugins
 			Assert.True(t.Host.RightClick(P(20, 0)));
 			t.Host.Click(P(0, 0));
 			t.Host.Move(P(0, 20));
-			t.Host.Cancel(P(0, 20));
+			if (click) t.Host.Click(P(0, 20)); else t.Host.Cancel(P(0, 20));
 
 			Assert.Equal((0.0, 10.0, 0.0, 20.0), Ends(Assert.IsType<LineShape>(Assert.Single(t.Shapes))));
 		}
