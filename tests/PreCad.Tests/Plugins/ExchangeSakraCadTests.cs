@@ -184,7 +184,8 @@ namespace PreCad.Tests.Plugins
 			var (baseLayer, main) = CreateDrawing(pm);
 			var shapes = main.GetShapes(baseLayer);
 			shapes.Add(new LineShape { P0 = new CadPoint(-50, -20), P1 = new CadPoint(30, 40), LineStyle = new LineStyle(Red, 0.35f, LineTypeManager.LineTypeDashed, 0) });
-			shapes.Add(new CircleShape { P0 = new CadPoint(10, 10), Radius = 15, LineStyle = new LineStyle(Blue, 0, LineTypeManager.LineTypeSolid, 0) });
+			shapes.Add(new CircleShape { P0 = new CadPoint(10, 10), Radius = 15, LineStyle = new LineStyle(Blue, 0, LineTypeManager.LineTypeSolid, 0),
+				FillStyle = new FillStyle(new RadialGradient(new[] { new Gradient.GradientStop(0, Red), new Gradient.GradientStop(1, Blue) }, 0.25f, 0.75f)) });
 			shapes.Add(new CircleShape { P0 = new CadPoint(60, -40), Radius = 20, Flatness = 0.5, Angle = 30 });
 			shapes.Add(new ArcShape { P0 = new CadPoint(-30, 30), Radius = 10, StartAngle = 30, SweepAngle = 90 });
 			var poly = new PolylineShape { IsClosed = true, FillStyle = new FillStyle(Green) };
@@ -234,6 +235,8 @@ namespace PreCad.Tests.Plugins
 			var circle = (CircleShape)back[1];
 			Near(10, 10, circle.P0);
 			Assert.Equal((15.0, Blue), (circle.Radius, circle.LineStyle.Color));
+			var radial = (RadialGradient)circle.FillStyle.FillColor;
+			Assert.Equal((0.25f, 0.75f), (radial.X, radial.Y));
 			var ellipse = (CircleShape)back[2];
 			Assert.Equal((20.0, 0.5, 30.0), (ellipse.Radius, ellipse.Flatness, ellipse.Angle));
 			var arc = (ArcShape)back[3];
