@@ -23,6 +23,7 @@ namespace PreCad.Tests.Model
 				var second = pm.AddNewPage();
 				pm.CurrentPage = first;
 				SampleDrawing.Fill(pm);
+				((TextShape)pm.Sheets[0].GetShapes(pm.Layers[0])[5]).TextStyle.IsTextVertical = true;
 				first.IsDirty = true;
 				pm.CurrentPage = second;
 				var written = File.ReadAllText(pm.GetDrawingFullPath(first));
@@ -44,7 +45,7 @@ namespace PreCad.Tests.Model
 				Assert.Equal((unchecked((int)0xFFFF0000), 0.35f, "center", ArrowType.FilledArrow), (line.LineStyle.Color, line.LineStyle.Width, line.LineStyle.LineType.Name, line.EndArrowStyle.ArrowType));
 				Assert.True(((PolylineShape)shapes[1]).LineStyle.IsTypeByLayer);
 				Assert.IsType<LinearGradient>(((CircleShape)shapes[4]).FillStyle.FillColor);
-				Assert.Equal(SampleDrawing.TextWithEscapes, ((TextShape)shapes[5]).Text);
+				Assert.Equal((SampleDrawing.TextWithEscapes, true), (((TextShape)shapes[5]).Text, ((TextShape)shapes[5]).TextStyle.IsTextVertical));
 				Assert.Equal(2, ((GroupShape)shapes[6]).Shapes.Count);
 				Assert.Equal(SampleDrawing.ImageBytes, ((ImageShape)shapes[11]).Bytes);
 				var arcDim = (ArcDimensionShape)pm.Sheets[1].GetShapes(notes)[4];
