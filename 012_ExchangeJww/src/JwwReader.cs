@@ -150,10 +150,11 @@ namespace ExchangeJww
                     sc[s] += shapes.Count;
                 }
             }
+            // Removed from the end, the first sheet and layer are kept when the file has no shapes.
             //未使用シートを削除
-            foreach (var x in sc) if (x.Value == 0) mHost.Sheets.Remove(x.Key);
+            foreach (var x in sc.Reverse()) if (x.Value == 0 && mHost.Sheets.Count > 1) mHost.Sheets.Remove(x.Key);
             //未使用レイヤーを削除
-            foreach (var x in lc) if (x.Value == 0) mHost.Layers.Remove(x.Key);
+            foreach (var x in lc.Reverse()) if (x.Value == 0 && mHost.Layers.Count > 1) mHost.Layers.Remove(x.Key);
             //レイヤーグループを展開する
             if(mOpt.ExpandLayerGroup) {
                 // With group expansion, every remaining sheet's shapes are moved into the first

@@ -116,6 +116,23 @@ namespace PreCad.Tests.Plugins
 		}
 
 		/// <summary>
+		/// A drawing without shapes keeps its first group and layer.
+		/// </summary>
+		[Fact]
+		public void ADrawingWithoutShapesKeepsItsFirstSheetAndLayer()
+		{
+			using var scope = new DocumentScope();
+			using var dir = new TempDir();
+			var w = new JwwWriter();
+			(w.Header.m_aStrGLayName[0], w.Header.m_aStrLayName[0][0]) = ("A", "Wall");
+			w.Write(dir["empty.jww"]);
+
+			var pm = Open(dir["empty.jww"]);
+
+			Assert.Equal(("A", "Wall"), (Assert.Single(pm.Sheets).Name, Assert.Single(pm.Layers).Name));
+		}
+
+		/// <summary>
 		/// The other records: an elliptic arc, a temporary point, a solid of its own colour, a block inserted
 		/// magnified and turned, a dimension and an image kept in the drawing.
 		/// </summary>
